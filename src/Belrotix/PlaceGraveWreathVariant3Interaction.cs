@@ -1,0 +1,62 @@
+using System;
+using System.Globalization;
+using Sims3.Gameplay.Abstracts;
+using Sims3.Gameplay.Actors;
+using Sims3.Gameplay.Autonomy;
+using Sims3.Gameplay.EventSystem;
+using Sims3.Gameplay.Interactions;
+using Sims3.Gameplay.Objects;
+
+namespace ZenneLor
+{
+    public class PlaceGraveWreathVariant3Interaction : GraveDecorationInteractionBase
+    {
+        protected override ulong DecorationInstance => 5950588210745140310UL;
+
+        protected override bool ResolvePearlescentCandle => false;
+
+        protected override int DecorationCost => 150;
+
+        protected override string DecorationLabel => "Венок — цвет 3";
+
+        protected override int DecorationPresetIndex => 2;
+
+        protected override int DecorationReplaceGroup => 2;
+
+        public static readonly InteractionDefinition Singleton = (InteractionDefinition) new Definition();
+
+        [DoesntRequireTuning]
+        private sealed class Definition : ImmediateInteractionDefinition<Sim, Urnstone, PlaceGraveWreathVariant3Interaction>,
+            IHasTraitIcon,
+            IHasMenuPathIcon,
+            IOverridesVisualType
+        {
+            public Sims3.SimIFace.ResourceKey GetTraitIcon(Sim actor, GameObject target)
+            {
+                return AfterlifeMenuIcons.Spirit;
+            }
+
+            public Sims3.SimIFace.ResourceKey GetPathIcon(Sim actor, GameObject target)
+            {
+                return AfterlifeMenuIcons.Spirit;
+            }
+
+            InteractionVisualTypes IOverridesVisualType.GetVisualType => InteractionVisualTypes.Push;
+
+            public override string[] GetPath(bool isFemale)
+            {
+                return new string[] { AfterlifeText.Player("Положить венок...", "Lay a Wreath...") };
+            }
+
+            public override string GetInteractionName(Sim actor, Urnstone target, InteractionObjectPair interaction)
+            {
+                return AfterlifeText.Player("Цвет 3 (", "Color 3 (") + 150.ToString((IFormatProvider) CultureInfo.InvariantCulture) + " §)";
+            }
+
+            public override bool Test(Sim actor, Urnstone target, bool isAutonomous, ref Sims3.SimIFace.GreyedOutTooltipCallback greyedOutTooltipCallback)
+            {
+                return Bootstrap.IsGraveDecorationSeasonAvailable() && !isAutonomous && actor != null && target != null && !target.HasBeenDestroyed;
+            }
+        }
+    }
+}
