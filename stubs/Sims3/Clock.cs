@@ -1,0 +1,227 @@
+// Stand-in of The Sims 3's script API for the ZenneLor Afterlife mod: only what the mod calls.
+// Game time: the clock, alarms and the simulator's tasks; time passes only when the game program waits or when
+// running script sleeps.
+using System;
+using System.Collections.Generic;
+using Sims3.SimIFace;
+using Sims3.StandIn;
+
+namespace Sims3.Gameplay.Utilities
+{
+    public enum TimeUnit { Seconds, Minutes, Hours, Days, Weeks }
+
+    public delegate void AlarmTimerCallback();
+
+    public enum AlarmType { DeleteOnReset, AlwaysPersisted, NeverPersisted }
+
+    public struct AlarmHandle
+    {
+        internal readonly long mId;
+        internal AlarmHandle(long id) { mId = id; }
+        public static readonly AlarmHandle kInvalidHandle = new AlarmHandle(0);
+        public static bool operator ==(AlarmHandle a, AlarmHandle b) { return a.mId == b.mId; }
+        public static bool operator !=(AlarmHandle a, AlarmHandle b) { return a.mId != b.mId; }
+        public override bool Equals(object o) { return o is AlarmHandle && ((AlarmHandle)o).mId == mId; }
+        public override int GetHashCode() { return mId.GetHashCode(); }
+    }
+
+    public struct DateAndTime : IComparable<DateAndTime>
+    {
+        public long Ticks;
+        public DateAndTime(long ticks) { Ticks = ticks; }
+        public int Hour { get { return (int)(Ticks / GameClock.TicksPerMinute / 60 % 24); } }
+        public int Minute { get { return (int)(Ticks / GameClock.TicksPerMinute % 60); } }
+        public int Day { get { return (int)(Ticks / GameClock.TicksPerDay); } }
+        public int CompareTo(DateAndTime other) { return Ticks.CompareTo(other.Ticks); }
+        public static bool operator >(DateAndTime a, DateAndTime b) { return a.Ticks > b.Ticks; }
+        public static bool operator <(DateAndTime a, DateAndTime b) { return a.Ticks < b.Ticks; }
+        public static bool operator >=(DateAndTime a, DateAndTime b) { return a.Ticks >= b.Ticks; }
+        public static bool operator <=(DateAndTime a, DateAndTime b) { return a.Ticks <= b.Ticks; }
+        public override string ToString() { return "day " + (Day + 1) + " " + Hour.ToString("00") + ":" + Minute.ToString("00"); }
+    }
+
+    public static class SimClock
+    {
+        public static long CurrentTicks { get { return GameClock.Now; } }
+        public static DateAndTime CurrentTime() { return new DateAndTime(GameClock.Now); }
+        public static float HoursPassedOfDay { get { return (float)(GameClock.Now % GameClock.TicksPerDay) / (GameClock.TicksPerMinute * 60f); } }
+        public static float Hours24 { get { return HoursPassedOfDay; } }
+        public static int ElapsedCalendarDays() { return (int)(GameClock.Now / GameClock.TicksPerDay); }
+
+        public static long ConvertToTicks(float amount, TimeUnit unit)
+        {
+            return (long)Math.Round(amount * MinutesPer(unit) * GameClock.TicksPerMinute);
+        }
+
+        public static float ConvertFromTicks(long ticks, TimeUnit unit)
+        {
+            return ticks / (float)GameClock.TicksPerMinute / MinutesPer(unit);
+        }
+
+        public static float ElapsedTime(TimeUnit unit) { return ConvertFromTicks(GameClock.Now, unit); }
+
+        public static bool IsNightTime()
+        {
+            float hour = HoursPassedOfDay;
+            return hour >= 20f || hour < 6f;
+        }
+
+        private static float MinutesPer(TimeUnit unit)
+        {
+            switch (unit)
+            {
+                case TimeUnit.Seconds: return 1f / 60f;
+                case TimeUnit.Hours: return 60f;
+                case TimeUnit.Days: return 1440f;
+                case TimeUnit.Weeks: return 10080f;
+                default: return 1f;
+            }
+        }
+    }
+
+    public class AlarmManager
+    {
+        public static readonly AlarmManager Global = new AlarmManager();
+
+        internal sealed class Alarm
+        {
+            public long Id, Due, Repeat;
+            public AlarmTimerCallback Callback;
+            public string Name;
+        }
+
+        internal readonly List<Alarm> mAlarms = new List<Alarm>();
+        private long mNextId = 1;
+
+        public AlarmHandle AddAlarm(float time, TimeUnit unit, AlarmTimerCallback callback, string name, AlarmType type, object owner)
+        {
+            return Add(SimClock.ConvertToTicks(time, unit), 0, callback, name);
+        }
+
+        public AlarmHandle AddAlarmRepeating(float time, TimeUnit unit, AlarmTimerCallback callback, float repeat, TimeUnit repeatUnit, string name, AlarmType type, object owner)
+        {
+            return Add(SimClock.ConvertToTicks(time, unit), Math.Max(1L, SimClock.ConvertToTicks(repeat, repeatUnit)), callback, name);
+        }
+
+        public AlarmHandle AddAlarmDay(float hourOfDay, DaysOfTheWeek days, AlarmTimerCallback callback, string name, AlarmType type, object owner)
+        {
+            long dayStart = GameClock.Now - GameClock.Now % GameClock.TicksPerDay;
+            long due = dayStart + SimClock.ConvertToTicks(hourOfDay, TimeUnit.Hours);
+            if (due <= GameClock.Now) due += GameClock.TicksPerDay;
+            return Add(due - GameClock.Now, GameClock.TicksPerDay, callback, name);
+        }
+
+        private AlarmHandle Add(long delay, long repeat, AlarmTimerCallback callback, string name)
+        {
+            Alarm alarm = new Alarm { Id = mNextId++, Due = GameClock.Now + Math.Max(0L, delay), Repeat = repeat, Callback = callback, Name = name };
+            mAlarms.Add(alarm);
+            return new AlarmHandle(alarm.Id);
+        }
+
+        public void RemoveAlarm(AlarmHandle handle) { mAlarms.RemoveAll(a => a.Id == handle.mId); }
+
+        public bool IsAlarmWaiting(AlarmHandle handle) { return mAlarms.Exists(a => a.Id == handle.mId); }
+
+        public float GetTimeLeft(AlarmHandle handle, TimeUnit unit)
+        {
+            Alarm alarm = mAlarms.Find(a => a.Id == handle.mId);
+            return alarm == null ? 0f : SimClock.ConvertFromTicks(alarm.Due - GameClock.Now, unit);
+        }
+
+        /// <summary>The names of the alarms that are waiting (the game program and tests read them).</summary>
+        public List<string> AlarmNames() { return mAlarms.ConvertAll(a => a.Name); }
+
+        internal bool FireDue()
+        {
+            Alarm due = null;
+            foreach (Alarm a in mAlarms) if (a.Due <= GameClock.Now && (due == null || a.Due < due.Due)) due = a;
+            if (due == null) return false;
+            if (due.Repeat > 0) due.Due += due.Repeat; else mAlarms.Remove(due);
+            GameHost.Guard("alarm " + due.Name, () => due.Callback());
+            return true;
+        }
+
+        internal long NextDue()
+        {
+            long next = long.MaxValue;
+            foreach (Alarm a in mAlarms) if (a.Due < next) next = a.Due;
+            return next;
+        }
+    }
+
+    [Flags]
+    public enum DaysOfTheWeek { None = 0, Sunday = 1, Monday = 2, Tuesday = 4, Wednesday = 8, Thursday = 16, Friday = 32, Saturday = 64, All = 127 }
+}
+
+namespace Sims3.StandIn
+{
+    using Sims3.Gameplay.Utilities;
+    using Sims3.Gameplay.Actors;
+
+    /// <summary>The stand-in's time engine: alarms, tasks and the sims' queued interactions run as time passes.</summary>
+    public static class GameClock
+    {
+        public const long TicksPerMinute = 10;
+        public const long TicksPerDay = TicksPerMinute * 60 * 24;
+        public static long Now;
+
+        private static readonly List<KeyValuePair<ObjectGuid, Task>> sTasks = new List<KeyValuePair<ObjectGuid, Task>>();
+        private static ulong sNextTask = 1;
+        private static int sDepth;
+        private static long sSleepBudget;
+
+        internal static ObjectGuid AddTask(Task task)
+        {
+            ObjectGuid id = new ObjectGuid(0xF000000000000000UL + sNextTask++);
+            task.ObjectId = id;
+            sTasks.Add(new KeyValuePair<ObjectGuid, Task>(id, task));
+            return id;
+        }
+
+        internal static void RemoveTask(ObjectGuid id) { sTasks.RemoveAll(t => t.Key == id); }
+
+        public static void Reset() { Now = 0; sTasks.Clear(); AlarmManager.Global.mAlarms.Clear(); sDepth = 0; }
+
+        /// <summary>Game time passes: what is due runs, minute by minute.</summary>
+        public static void Advance(long ticks)
+        {
+            long end = Now + ticks;
+            sSleepBudget = ticks + 3 * TicksPerDay;
+            RunDue();
+            while (Now < end)
+            {
+                Now = Math.Min(end, Now + TicksPerMinute);
+                RunDue();
+            }
+        }
+
+        /// <summary>Script sleeping inside a running interaction or task: time passes and other work runs meanwhile.</summary>
+        internal static void Sleep(uint ticks)
+        {
+            long step = Math.Max(1L, ticks);
+            sSleepBudget -= step;
+            if (sSleepBudget < 0) throw new ResetException();
+            Now += step;
+            if (sDepth < 6) RunDue();
+        }
+
+        private static void RunDue()
+        {
+            sDepth++;
+            try
+            {
+                int guard = 0;
+                while (AlarmManager.Global.FireDue() && guard++ < 10000) { }
+                if (sTasks.Count > 0)
+                {
+                    KeyValuePair<ObjectGuid, Task>[] tasks = sTasks.ToArray();
+                    sTasks.Clear();
+                    foreach (KeyValuePair<ObjectGuid, Task> t in tasks) GameHost.Guard("task", () => t.Value.Simulate());
+                }
+                foreach (Sim sim in GameWorld.Sims())
+                    sim.InteractionQueue.RunNext();
+            }
+            finally { sDepth--; }
+        }
+    }
+}

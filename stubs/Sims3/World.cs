@@ -1,0 +1,213 @@
+// Stand-in of The Sims 3's script API for the ZenneLor Afterlife mod: only what the mod calls.
+// The world in memory: objects, lots, households, sims and the queries over them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Sims3.Gameplay.Abstracts;
+using Sims3.Gameplay.Actors;
+using Sims3.Gameplay.CAS;
+using Sims3.Gameplay.Core;
+using Sims3.Gameplay.Interactions;
+using Sims3.Gameplay.Interfaces;
+using Sims3.SimIFace;
+using Sims3.StandIn;
+
+namespace Sims3.Gameplay.Interfaces
+{
+    public interface IGameObject
+    {
+        ObjectGuid ObjectId { get; }
+        Vector3 Position { get; }
+        bool HasBeenDestroyed { get; }
+        Lot LotCurrent { get; }
+    }
+
+    public interface IActor : IGameObject { }
+}
+
+namespace Sims3.SimIFace
+{
+    public class ScriptObject
+    {
+        private static ulong sNextId = 1;
+        public ObjectGuid ObjectId { get; internal set; }
+        public bool HasBeenDestroyed { get; internal set; }
+        public ScriptObject() { ObjectId = new ObjectGuid(0x0000100000000000UL + sNextId++); }
+        public virtual void Destroy() { HasBeenDestroyed = true; }
+    }
+}
+
+namespace Sims3.Gameplay.Abstracts
+{
+    /// <summary>A game object: where it stands, on which lot and in which room, or in an inventory; its interactions.</summary>
+    public partial class GameObject : ScriptObject, IGameObject
+    {
+        private Vector3 mPosition;
+        private Vector3 mForward = Vector3.UnitZ;
+        private readonly List<InteractionObjectPair> mInteractions = new List<InteractionObjectPair>();
+
+        public GameObject() { GameWorld.Objects.Add(this); }
+
+        /// <summary>The resource key the object was made from (the stand-in's catalogue name).</summary>
+        public ResourceKey ResourceKeyMadeFrom;
+        /// <summary>The colour/design preset applied to the object.</summary>
+        public string DesignPreset;
+
+        public virtual Vector3 Position { get { return mPosition; } }
+        public Vector3 ForwardVector { get { return mForward; } }
+        public bool InWorld { get; internal set; }
+        public bool InInventory { get { return InventoryOwner != null; } }
+        internal GameObject InventoryOwner;
+        public virtual Lot LotCurrent { get { return InWorld ? LotManager.GetLotAtPoint(mPosition) : null; } }
+        public int Level { get { return 0; } }
+        public int RoomId { get { Lot lot = LotCurrent; return lot == null ? 0 : lot.RoomAt(mPosition); } }
+        public virtual string CatalogName { get { return GetType().Name; } }
+        public IGameObject Parent { get; internal set; }
+
+        public List<InteractionObjectPair> Interactions { get { return mInteractions; } }
+
+        public void AddInteraction(InteractionObjectPair pair) { mInteractions.Add(pair); }
+        public void AddInteraction(InteractionDefinition definition) { mInteractions.Add(new InteractionObjectPair(definition, this)); }
+        public void RemoveInteractionByType(Type definitionType) { mInteractions.RemoveAll(p => p.InteractionDefinition != null && p.InteractionDefinition.GetType() == definitionType); }
+        public void RemoveInteractionByType(InteractionDefinition definition) { RemoveInteractionByType(definition.GetType()); }
+
+        public virtual List<InteractionObjectPair> GetAllInteractionsForActor(Sim actor) { return new List<InteractionObjectPair>(mInteractions); }
+
+        public void SetPosition(Vector3 position) { mPosition = position; }
+        public void SetForward(Vector3 forward) { mForward = forward; }
+        public void SetPosition(float x, float y, float z) { mPosition = new Vector3(x, y, z); }
+        public virtual bool AddToWorld() { if (HasBeenDestroyed) return false; InWorld = true; InventoryOwner = null; return true; }
+        public virtual void RemoveFromWorld() { InWorld = false; }
+        public override void Destroy() { base.Destroy(); InWorld = false; GameWorld.Objects.Remove(this); }
+        public Lot GetOwnerLot() { return mOwnerLot ?? LotCurrent; }
+        public void SetOwnerLot(Lot lot) { mOwnerLot = lot; }
+        private Lot mOwnerLot;
+
+        public override string ToString() { return CatalogName; }
+    }
+}
+
+namespace Sims3.Gameplay.Core
+{
+    /// <summary>A lot of the world: residential or community, with rooms (axis-aligned boxes) and its objects.</summary>
+    public partial class Lot : GameObject
+    {
+        public ulong LotId { get; internal set; }
+        public string Name { get; set; }
+        public string Address { get { return Name; } }
+        public string Description { get; set; }
+        public bool IsResidentialLot { get; internal set; }
+        public bool IsCommunityLot { get { return !IsResidentialLot; } }
+        public Vector3 Corner;
+        public float Width = 30f, Depth = 30f;
+        public readonly List<Room> Rooms = new List<Room>();
+
+        public sealed class Room
+        {
+            public int Id;
+            public string Name;
+            public float X0, Z0, X1, Z1;
+            public bool Contains(Vector3 p) { return p.x >= X0 && p.x <= X1 && p.z >= Z0 && p.z <= Z1; }
+        }
+
+        public Lot() { GameWorld.Objects.Remove(this); InWorld = true; }
+
+        public override Vector3 Position { get { return new Vector3(Corner.x + Width / 2f, Corner.y, Corner.z + Depth / 2f); } }
+        public override Lot LotCurrent { get { return this; } }
+        public override string CatalogName { get { return Name; } }
+
+        public bool Contains(Vector3 p) { return p.x >= Corner.x && p.x <= Corner.x + Width && p.z >= Corner.z && p.z <= Corner.z + Depth; }
+
+        public int RoomAt(Vector3 p)
+        {
+            foreach (Room r in Rooms) if (r.Contains(p)) return r.Id;
+            return 0;
+        }
+
+        public T[] GetObjects<T>() where T : class
+        {
+            return GameWorld.Objects.Where(o => o.InWorld && !o.HasBeenDestroyed && o.LotCurrent == this).OfType<T>().ToArray();
+        }
+
+        public List<T> GetObjectsInRoom<T>(int roomId) where T : class
+        {
+            return GameWorld.Objects.Where(o => o.InWorld && !o.HasBeenDestroyed && o.LotCurrent == this && o.RoomId == roomId).OfType<T>().ToList();
+        }
+
+        public Household Household { get { return Household.sHouseholdList.FirstOrDefault(h => h.LotHome == this); } }
+    }
+
+    public static class LotManager
+    {
+        public static readonly Dictionary<ulong, Lot> sLots = new Dictionary<ulong, Lot>();
+        public static IEnumerable<Lot> AllLots { get { return sLots.Values; } }
+        public static Lot ActiveLot { get { Household h = Household.ActiveHousehold; return h == null ? null : h.LotHome; } }
+        public static Lot GetLot(ulong lotId) { Lot lot; return sLots.TryGetValue(lotId, out lot) ? lot : null; }
+        public static Lot GetLotAtPoint(Vector3 p) { return sLots.Values.FirstOrDefault(l => l.Contains(p)); }
+    }
+}
+
+namespace Sims3.Gameplay
+{
+    public static class Queries
+    {
+        public static T[] GetObjects<T>() where T : class
+        {
+            return GameWorld.Objects.Where(o => o.InWorld && !o.HasBeenDestroyed).OfType<T>().ToArray();
+        }
+
+        public static T[] GetObjects<T>(Lot lot) where T : class { return lot == null ? new T[0] : lot.GetObjects<T>(); }
+
+        public static T GetObject<T>() where T : class { return GetObjects<T>().FirstOrDefault(); }
+
+        public static int CountObjects<T>() where T : class { return GetObjects<T>().Length; }
+    }
+}
+
+namespace Sims3.StandIn
+{
+    /// <summary>The world in memory that the queries search.</summary>
+    public static class GameWorld
+    {
+        public static readonly List<GameObject> Objects = new List<GameObject>();
+        /// <summary>Catalogue names of object classes (as the world file and CreateObject name them).</summary>
+        public static readonly Dictionary<string, Type> Classes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Custom content and game resources installed (instance ids of resource keys).</summary>
+        public static readonly HashSet<ulong> InstalledContent = new HashSet<ulong>();
+        /// <summary>Object classes that installed resource keys make.</summary>
+        public static readonly Dictionary<ulong, Type> ContentClasses = new Dictionary<ulong, Type>();
+
+        public static IEnumerable<Sim> Sims() { return Objects.OfType<Sim>().Where(s => !s.HasBeenDestroyed).ToList(); }
+
+        public static void Clear()
+        {
+            Objects.Clear();
+            LotManager.sLots.Clear();
+            Household.sHouseholdList.Clear();
+            SimDescription.sAll.Clear();
+            Household.ActiveHousehold = null;
+        }
+
+        public static GameObject Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            foreach (Sim sim in Sims()) if (string.Equals(sim.FullName, name, StringComparison.OrdinalIgnoreCase) || string.Equals(sim.SimDescription.FirstName, name, StringComparison.OrdinalIgnoreCase)) return sim;
+            foreach (Lot lot in LotManager.AllLots) if (string.Equals(lot.Name, name, StringComparison.OrdinalIgnoreCase)) return lot;
+            ulong id;
+            string hex = name.StartsWith("0x") ? name.Substring(2) : name;
+            if (ulong.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out id))
+                foreach (GameObject o in Objects) if (o.ObjectId.Value == id) return o;
+            foreach (GameObject o in Objects) if (o.InWorld && string.Equals(o.GetType().Name + "#" + o.ObjectId.Value % 100000, name, StringComparison.OrdinalIgnoreCase)) return o;
+            return null;
+        }
+
+        public static string Label(GameObject o)
+        {
+            if (o == null) return "nothing";
+            Sim sim = o as Sim;
+            if (sim != null) return sim.FullName;
+            if (o is Lot) return ((Lot)o).Name;
+            return o.GetType().Name + "#" + o.ObjectId.Value % 100000;
+        }
+    }
+}
