@@ -37,13 +37,13 @@ namespace ZenneLor
             int tier;
             long spent;
             string detail;
-            string coffinGuid;
-            var tester = Bootstrap.CreateSelectedClosedCoffinNearSim(Target, out tier, out spent, out detail, out coffinGuid);
+            string failure;
+            var tester = Bootstrap.CreateSelectedClosedCoffinNearSim(Target, out tier, out spent, out detail, out failure);
             if (tester == null)
             {
                 Bootstrap.ShowAfterlifeDiagnosticDialog(
                     "Afterlife — создание гроба",
-                    "FAIL.\n\nТраурная композиция не создана.\n" + detail + "\n\nСоберите AFTERLIFE_COLLECT_LOGS.bat.",
+                    "FAIL.\n\nТраурная композиция не создана.\n" + failure + "\n\nСоберите AFTERLIFE_COLLECT_LOGS.bat.",
                     PauseMode.PauseTask);
                 return false;
             }

@@ -31,6 +31,8 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static int sTestBurialVariantIndex;
+
         internal static bool PlaceBurialGridTest(int sector, int count, Sim routingProbe, out string detail)
         {
             detail = "";
@@ -127,6 +129,25 @@ namespace ZenneLor
                 + "\nDeathType: " + deathTypesUsed
                 + "\n\nЭто только тестовые пустые могилки. Реальные смерти их использовать не будут.";
             return placed == count;
+        }
+
+        internal static int ClearTestBurialGraves(string reason)
+        {
+            int removed = 0;
+            for (int i = sTestBurialGraves.Count - 1; i >= 0; i--)
+            {
+                Urnstone grave = sTestBurialGraves[i];
+                sTestBurialGraves.RemoveAt(i);
+                try
+                {
+                    if (grave == null || grave.HasBeenDestroyed) continue;
+                    grave.Destroy();
+                    removed++;
+                }
+                catch (Exception ex) { LogException("BURIAL_GRID TEST_CLEAR reason=" + SafeName(reason), ex); }
+            }
+            Log("BURIAL_GRID TEST_CLEAR reason=" + SafeName(reason) + " removed=" + removed.ToString(CultureInfo.InvariantCulture));
+            return removed;
         }
 
         private static bool RealUrnBelongsToSim(Urnstone grave, ulong simId)

@@ -151,6 +151,10 @@ namespace ZenneLor
 
     public sealed class CoffinCalibrationCommand : ImmediateInteraction<Sim, Sim>
     {
+        internal const int Start = 0, Cancel = 1, CancelAll = 2, ShowValues = 3, Save = 4, Recall = 5, ApplyAll = 6, Reset = 7;
+        internal const int SetMoveStep = 8, SetTurnStep = 9, Step1 = 22, Step5 = 23, Step90 = 24;
+        internal const int MoveStep1Cm = 25, MoveStep5Cm = 26, MoveStep90Cm = 27;
+
         internal static readonly InteractionDefinition[] Definitions = new InteractionDefinition[]
         {
             new StartDefinition(), new StopDefinition(), new StopAllDefinition(), new StatusDefinition(),

@@ -22,6 +22,11 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Loaded lazily from sForgottenHauntStore by EnsureForgottenHaunts (null until then).
+        private static Dictionary<ulong, ForgottenGraveState> sForgottenHaunts;
+        private static string sForgottenFamiliesSource;
+        private static bool sAfterlifeHunterUpdateBusy;
+
         private static bool QueueAfterlifeHunterBanish(Sim hunter, Sim ghost, AfterlifeHunterCase c)
         {
             if ((!GhostNightQueueIsFree(hunter) && !HasAfterlifeHunterSearch(hunter, c)) || ghost == null || ghost.InteractionQueue == null || !c.SearchComplete || !EnsureAfterlifeHunterUniform(hunter, c)) return false;

@@ -20,6 +20,10 @@ using StyledNotification = Sims3.UI.StyledNotification;
 
 namespace ZenneLor {
 public partial class Bootstrap {
+    private static int sForgottenRuntimeGeneration;
+    private static bool sPortraitNativeCaptureBusy;
+    private static long sAfterlifeHunterPhoneScan;
+
     static ForgottenGraveState FindHunterTarget(Sim caller) {
         if (sAfterlifeWorldClosing || caller == null || caller.HasBeenDestroyed || caller.SimDescription == null || caller.Household == null || caller.Household!=Household.ActiveHousehold || caller.SimDescription.ToddlerOrBelow || IsAfterlifeDead(caller.SimDescription) || !GameUtils.IsInstalled(ProductVersion.EP3)) return null; EnsureForgottenHaunts();
         Lot lot = caller.Household.LotHome; if (lot == null) return null;

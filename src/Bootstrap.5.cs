@@ -193,7 +193,7 @@ namespace ZenneLor {
                 if (QueueSpiritLeisureParticipation(session)) return true;
                 decision = SpiritLeisureDecision.Stop;
             }
-            if (decision != SpiritLeisureDecision.Retain)
+            if (decision != SpiritLeisureDecision.Protect)
             {
                 LogSpiritSharedActivitySession(session,
                     "LEISURE_END phase=" + state.Phase

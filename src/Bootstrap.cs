@@ -21,6 +21,20 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static Photograph sGravePortraitTestPhoto;
+        private static ResourceKey sGravePortraitTestPictureKey;
+        private static ulong sGravePortraitTestSimId;
+        private static int sPortraitLoadAttempts;
+        private static uint sPortraitPersistenceTraceHandle;
+        // Grave portrait placement (metres) in front of / above the gravestone's origin. The tuned offsets
+        // are recorded nowhere in src/: 0 (no offset) until they are tuned again.
+        internal const float GravePortraitStandingForwardOffset = 0f;
+        internal const float GravePortraitTallForwardOffset = 0f;
+        internal const float GravePortraitTallHeightOffset = 0f;
+        // Upward tilt of a medium grave's portrait; the same 30 is the startup window (minutes) that
+        // RefreshSpiritLeisureStartup passes where RefreshSpiritSharedGameStartup passes 30f.
+        internal const float GravePortraitTiltUpDegrees = 30f;
+
         private static void TryAddRealUrnToScene(Urnstone grave)
         {
             if (grave == null) return;

@@ -13,6 +13,7 @@ using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Plumbing;
 using Sims3.Gameplay.Objects.Electronics;
+using Sims3.Gameplay.Objects.Lighting;
 using Sims3.Gameplay.Objects.Miscellaneous;
 using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Socializing;
@@ -34,6 +35,24 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static long sCeremonyFinaleRealAt;
+        private static long sCeremonyFinaleRetryAt;
+        private static int sCeremonyFinalePhase;
+        private static bool sCeremonyFinaleBusy;
+        private static long sCeremonyFinaleMessageAt;
+        private static bool sCeremonyFarewellShown;
+        private static bool sAgeMortalityEventQueued;
+        private static int sAgeMortalityGeneration;
+        private static uint sCeremonyFinaleSound;
+        private static bool sCeremonyFinaleSoundPlayed;
+        private static int sCeremonyFinaleViewKind;
+        private static Sims3.Gameplay.Abstracts.GameObject sCeremonyFinaleViewObject;
+        private static long sCeremonyFinaleViewAt;
+        private static long sCeremonyGraveEffectsUntil;
+        private static Lot sChapelLightLot;
+        private static LightGameObject[] sChapelLights;
+        private static long sChapelLightSnapshotTicks;
+
         private static void FocusCeremonyFinaleCamera(
             Sims3.Gameplay.Abstracts.GameObject focus,
             bool graveView)

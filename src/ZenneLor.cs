@@ -27,15 +27,8 @@ namespace ZenneLor
         [PersistableStatic]
         private static bool sCeremonyStarted;
         private static bool sCeremonyFamilyGatherStarted;
-        private static List<ulong> sCeremonyFamilyIds;
-        private static Dictionary<ulong, GameObject> sCeremonyFamilySeats;
         private static ulong sCeremonyScriptReleasedSimId;
         private static bool sCeremonyTypeDumpDone;
-        private static Dictionary<ulong, int> sCeremonyFamilySeatStage;
-        private static Dictionary<ulong, long> sCeremonyFamilySeatStageAt;
-        private static Dictionary<ulong, bool> sCeremonyFamilyWasSeated;
-        private static Dictionary<ulong, long> sCeremonyFamilyNextGriefTicks;
-        private static Dictionary<ulong, int> sCeremonyFamilyGriefCount;
 
         private static void DumpCeremonyTypeInfo(Sim sim, GameObject seat)
         {

@@ -28,6 +28,12 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sAfterlifeDiagnosticsEnabled;
+        private static bool sAfterlifeDiagnosticSessionReady;
+        private static bool sAfterlifeDiagnosticCommandRegistered;
+        private static bool sAfterlifeDiagnosticChangePending;
+        private static bool sAfterlifeDiagnosticInvalidPending;
+
         private static bool CanRestoreCeremonyOutfitAtLocation(SimDescription description)
         {
             if (description == null) return false;

@@ -43,6 +43,8 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static InteractionDefinition sCeremonySpeechDefinition;
+
         static void CeremonySpeechController()
         {
             long _ceremonyOpStamp = Talsavel.Performance.AfterlifeCallbackTiming.Begin("CeremonySpeechController");

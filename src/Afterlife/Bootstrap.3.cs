@@ -11,7 +11,6 @@ using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects.TombObjects;
 using Sims3.Gameplay.Objects.TombObjects.Urns;
-using UI.StyleMgr;
 using Sims3.Gameplay.Objects.Electronics;
 using Sims3.Gameplay.Objects.FoodObjects;
 using Sims3.Gameplay.Objects.Gardening;
@@ -36,6 +35,10 @@ using Sims3.UI;
 
 namespace ZenneLor {
 	public partial class Bootstrap {
+		private static bool sHaveSpiritNativeCheckpoint;
+		private static int sLastSpiritNativeCheckpoint;
+		private static bool sSpiritNativeDiagnosticWarningLogged;
+
 		internal static void LogSpiritNativeStage(string stage, string phase,
 			Sim actor, GameObject target) {
 			if (sAfterlifeWorldClosing) return;
@@ -367,7 +370,7 @@ namespace ZenneLor {
 			}
 		}
 		private static void CaptureSpiritDanceReceiver(SpiritSharedSession session) {
-			if (session.Kind == SpiritSharedKind.Music) return;
+			if (session.Kind == SpiritSharedKind.Chess) return;
 			SpiritVisitDanceTogether living =
 				session.LivingAction as SpiritVisitDanceTogether;
 			if (living == null || living.Target != session.Ghost
@@ -478,7 +481,7 @@ namespace ZenneLor {
 					bool livingOutstanding = valid && SpiritSharedActionOutstanding(
 						living, session.LivingAction);
 					bool ghostOutstanding = valid && (session.Kind
-						!= SpiritSharedKind.Music && session.GhostAction == null
+						!= SpiritSharedKind.Chess && session.GhostAction == null
 						? livingOutstanding
 						: SpiritSharedActionOutstanding(ghost,
 							session.GhostAction));
@@ -490,7 +493,7 @@ namespace ZenneLor {
 						now, session.StartupUntil, session.EndsAt, valid, fresh,
 						livingOutstanding, ghostOutstanding, session.Together);
 				}
-				if (decision != SpiritSharedDecision.Continue) {
+				if (decision != SpiritSharedDecision.Protect) {
 					LogSpiritSharedActivitySession(session, decision.ToString());
 					EndSpiritSharedActivitySession(visit.DeadId,
 						decision.ToString(), true);

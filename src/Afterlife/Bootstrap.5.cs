@@ -31,6 +31,12 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sCemeteryLotConfigured;
+        private static bool sPortableCathedralHooks;
+        private static bool sPortableCathedralPending;
+        private static bool sPortableCathedralImporting;
+        private static int sPortableCathedralTokenSerial;
+
         private static bool CathedralResolveFrame(
             Lot lot, PortableCathedralProfile p, out CathedralFrame frame)
         {

@@ -17,6 +17,13 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sMourningReadyForCeremony;
+        private static bool sCeremonySkippedNoChapel;
+        private static bool sHomeCoffinIntroPending;
+        private static bool sHomeCoffinIntroRunning;
+        // GUID of the "days of mourning" buff: the same 0x37F012A0581B1C95 that is checked and removed as BuffNames.
+        internal const ulong MourningDaysBuffGuid = 4030742146378833045UL;
+
         private static int ApplyMourningDaysBuff(Household household, ulong deceasedId)
         {
             if (household == null) return 0;

@@ -2,6 +2,11 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static CeremonyDeliveryRecord sCeremonyDelivery;
+        private static int sCeremonyDeliveryGeneration;
+        private static bool sCeremonyDeliveryWorker;
+        private static bool sCeremonyDeliveryBuilding;
+
         private static string MergeFuneralAppearancePreset(string targetPreset,
             string sourcePreset)
         {

@@ -29,12 +29,13 @@ namespace ZenneLor
             World.sOnWorldQuitEventHandler += OnWorldQuit;
         }
 
+        [Tunable]
         private static bool kInstantiator = false;
 
         private static int kMiddleCoffinWealth = 50000;
         private static int kLuxuryCoffinWealth = 150000;
 
-        private static string sPearlescentCandleInstance = PearlescentCandleInstance;
+        private static ulong sPearlescentCandleInstance = PearlescentCandleInstance;
 
         private static Dictionary<ulong, long> sGhostPerceptionLastCancelTicks = new Dictionary<ulong, long>();
         private static Dictionary<ulong, bool> sGhostScreenHidden = new Dictionary<ulong, bool>();
@@ -168,7 +169,7 @@ namespace ZenneLor
                 ForgottenGraveTestInteraction.NeglectedSingleton
             };
 
-        private static PropList sGraveMenuBits = BuildGraveMenuBits();
+        private static Dictionary<Type, uint> sGraveMenuBits = BuildGraveMenuBits();
         private static string sAfterlifeLivingHouseholdStore = "";
         private static string sAfterlifeFamilyWitnessStore = "";
         private static string sAfterlifeActualMembershipStore = "M1;";

@@ -16,6 +16,11 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static long sKeeperProtectLogAt;
+        private static ulong sCemeteryKeeperSimId;
+        private static int sCemeteryKeeperAge;
+        private static long sCemeteryKeeperLastTravelPushTicks;
+
         private static bool TryGetChapelSceneCoffinSnapshot(int sceneCount, int pointIndex, out Vector3 position, out Vector3 forward, out int model)
         {
             position = new Vector3(0f, 0f, 0f);

@@ -15,7 +15,7 @@ using Sims3.SimIFace;
 using Sims3.UI;
 using Sims3.UI.Hud;
 using Sims3.Gameplay.Objects.RabbitHoles;
-using Sims3.Gameplay.Queries;
+using static Sims3.Gameplay.Queries;
 
 namespace ZenneLor
 {

@@ -8,4 +8,12 @@ namespace ZenneLor
         internal bool WinterPending, WinterStarted, IsWinter, Test, VehicleArrived, VehicleDeparted, SearchComplete;
         internal string SearchedRooms = "";
     }
+
+    // AfterlifeHunterCase.Outcome values (AfterlifeHunterPolicy.Undetermined / Won / Lost).
+    internal enum AfterlifeHunterOutcome
+    {
+        None = 0,
+        Caught = 1,
+        Lost = 2
+    }
 }

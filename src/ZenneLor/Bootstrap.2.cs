@@ -19,12 +19,17 @@ using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Belrotix;
 
 namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static GameObject sTestCoffinTable;
+        private static GameObject sTestCoffin;
+        private static int sTestCoffinTier;
+        private static object sTestTableSlot;
+        private static long sGraveSyncLogAt;
+
         private static bool TryGetBestTableSlot(GameObject table, out object bestSlot, out Vector3 bestPosition, out string detail)
         {
             bestSlot = null;

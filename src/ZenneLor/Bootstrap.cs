@@ -24,6 +24,15 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static EventListener sSimInstantiatedListener;
+        private static EventListener sSimDiedListener;
+        private static EventListener sSimResurrectedListener;
+        private static EventListener sRestoredGhostListener;
+        private static EventListener sGhostViewerSelectedListener;
+        private static EventListener sCemeteryKeeperAgeListener;
+        private static Dictionary<ulong, SimDescription.DeathType> sPermanentDeadCache;
+        private static string sPermanentDeadCacheSource;
+
         private static void OnPreload()
         {
             InitializeLog();

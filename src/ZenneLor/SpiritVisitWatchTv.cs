@@ -1,7 +1,7 @@
 using System;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.Interactions;
-using Sims3.Gameplay.Objects.Electronics.TV;
+using static Sims3.Gameplay.Objects.Electronics.TV;
 using Sims3.SimIFace;
 
 namespace ZenneLor

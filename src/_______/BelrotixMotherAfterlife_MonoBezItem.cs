@@ -26,6 +26,15 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sCeremonyScheduled;
+        private static long sCeremonyStartTicks;
+        private static bool sCeremonyFollowWatchActive;
+        private static bool sCeremonyOneHourGoalLogged;
+        private static bool sCeremonyFamilyAllSeatedNoticeShown;
+        private static bool sCeremonyFamilyControllerRunning;
+        // End of the ghost night, minutes after midnight (06:00); also "6 h before the 12:00 ceremony".
+        internal const int GhostNightEndMinutes = 360;
+
         private static void OnCeremonyFollowWatchAlarm()
         {
             long __afterlifeTiming = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyFollowWatchAlarm");

@@ -16,6 +16,24 @@ namespace ZenneLor;
 
 public partial class Bootstrap
 {
+    private static bool sMourningActive;
+    private static int sCeremonySpeechStage;
+    private static long sCeremonySpeechStageEndTicks;
+    private static int sCeremonySpeechFlowRevision;
+    private static int sCeremonySpeakingStage;
+    private static ulong sCeremonySpeakingSpeaker;
+    private static long sCeremonySpeakingTicks;
+    private static long sCeremonySpeakingRealTicks;
+    private static long sCeremonySpeakingLastGame;
+    private static long sCeremonySpeakingLastReal;
+    private static bool sCeremonySpeakingLastActive;
+    private static bool sCeremonyResumeClosingOnly;
+    private static bool sCeremonyMourningOutfitWorker;
+    private static bool sCeremonyEveningPending;
+    private static long sCeremonyEveningDueTicks;
+    private static int sCeremonyEveningGeneration;
+    private static bool sCeremonyEveningBusy;
+
     internal static bool WaitSpiritWeatherPartner(SpiritSharedWeatherState owner, InteractionInstance action)
     {
         if (owner == null || owner.Kind == 19)

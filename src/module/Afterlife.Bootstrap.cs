@@ -18,6 +18,15 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sForgottenHauntBusy;
+        private static Vector3 sCeremonyStandPoint;
+        private static Vector3 sCeremonyStandForward;
+        private static Vector3 sCeremonyFallbackPoint;
+        private static bool sCeremonyFallbackPointSet;
+        private static Lot sCeremonyAccessLot;
+        private static ulong sCeremonyAccessLotId;
+        private static bool sCeremonyAccessWasPublic;
+
         private static void ForgottenHauntUpdate()
         {
             if (sAfterlifeWorldClosing || sForgottenHauntBusy) return;

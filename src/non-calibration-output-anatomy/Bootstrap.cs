@@ -1,5 +1,9 @@
 namespace ZenneLor {
     public partial class Bootstrap {
+        // Most family members seated at the funeral (two per bench); the same 16 splits the coffin
+        // calibration commands 10-21 into move (10-15) and turn (16-21).
+        private const int kCeremonyFamilyCapacity = 16;
+
         private static void ApplyFuneralAlignment(
             Bootstrap.CoffinBodyBinding binding,
             CoffinPoseProfile profile)

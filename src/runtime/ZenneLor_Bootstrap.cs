@@ -32,6 +32,19 @@ using Sims3.Gameplay.ActorSystems;
 
 namespace ZenneLor {
     public partial class Bootstrap {
+        private static GameObject sMourningCoffin;
+        private static GameObject sMourningTable;
+        private static ulong sMourningDeceasedSimId;
+        private static long sMourningEndTicks;
+        private static bool sCoffinAtCeremonyLot;
+        private static ulong sCeremonyLotId;
+        private static int sHomeMourningRevision;
+        private static ulong sHomeMourningHouseholdId;
+        private static long sHomeMourningBeganTicks;
+        private static long sHomeMourningMaintenanceTicks;
+        // Length of the home mourning before the funeral: the "48 hours of mourning".
+        internal const float HomeMourningHours = 48f;
+
         private static bool TransferFuneralGroupToChapel(out string detail) {
             detail="";
             if(!sMourningActive || sMourningCoffin==null || sMourningCoffin.HasBeenDestroyed) {

@@ -15,6 +15,12 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static int sCeremonyMourningOutfitGeneration;
+        private const string CeremonyMourningOutfitName = "ZenneLorCeremonyMourning";
+        private const int CeremonyMourningOutfitCapacity = 16;
+        private static Urnstone[] sCemeteryGraveSnapshot;
+        private static long sCemeteryGraveSnapshotTicks;
+
         private static bool EnsureCeremonyMourningOutfitVisible(Sim sim, CeremonyMourningOutfitRecord record)
         {
             try {

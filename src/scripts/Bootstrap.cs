@@ -193,7 +193,7 @@ namespace ZenneLor
                 held && SpiritTvInteractionOutstanding(
                     ghost, session.GhostInteraction, session.GhostRunEntered, session.GhostFinished),
                 session.WatchedTogether);
-            if (decision != SpiritTvDecision.Continue)
+            if (decision != SpiritTvDecision.Protect)
             {
                 LogSpiritTvSession(session, decision.ToString());
                 EndSpiritTvSession(visit.DeadId, decision.ToString(), true);

@@ -180,6 +180,9 @@ namespace Sims3.StandIn
 
         internal static void RemoveTask(ObjectGuid id) { sTasks.RemoveAll(t => t.Key == id); }
 
+        /// <summary>How much game time running script may sleep away before it is reset (no run hangs).</summary>
+        public static void AllowSleep(long ticks) { sSleepBudget = ticks; }
+
         public static void Reset() { Now = 0; sTasks.Clear(); AlarmManager.Global.mAlarms.Clear(); sDepth = 0; }
 
         /// <summary>Game time passes: what is due runs, minute by minute.</summary>

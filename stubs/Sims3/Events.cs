@@ -11,8 +11,8 @@ namespace Sims3.Gameplay.EventSystem
 {
     public enum EventTypeId
     {
-        kSimInstantiated, kSimAgeTransition, kRestoredGhost, kSimDied, kSimCreated, kResurrected, kNewBabyBorn,
-        kMovedHouses, kEventSimSelected, kCreatedSim, kAdoptedChild, kRakedLeaves, kSimDescriptionDisposed
+        kSimInstantiated, kSimAgeTransition, kRestoredGhost, kSimDied, kSimCreated, kResurrected, kResurrectedSim, kNewBabyBorn,
+        kMovedHouses, kEventSimSelected, kCreatedSim, kAdoptedChild, kSimDescriptionDisposed, kRakedLeaves = 1161
     }
 
     public enum ListenerAction { Keep, Remove }

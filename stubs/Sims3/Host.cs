@@ -20,6 +20,11 @@ namespace Sims3.StandIn
         public static readonly List<string> ScriptErrors = new List<string>();
         /// <summary>The game's locale (StringTable.GetLocale).</summary>
         public static string Locale = "en-US";
+        /// <summary>The expansion packs installed (ProductVersion flags), from the world file.</summary>
+        public static Sims3.SimIFace.ProductVersion Installed = Sims3.SimIFace.ProductVersion.BaseGame;
+        /// <summary>The season at the start and the days each season lasts, from the world file.</summary>
+        public static string StartSeason = "Summer";
+        public static int DaysPerSeason = 7;
 
         public static void Show(string kind, string text)
         {
@@ -36,14 +41,14 @@ namespace Sims3.StandIn
             return answer;
         }
 
-        internal static void Guard(string what, Action action)
+        public static void Guard(string what, Action action)
         {
             try { action(); }
             catch (Sims3.SimIFace.ResetException) { }
             catch (Exception e) { ScriptError(what, e); }
         }
 
-        internal static void ScriptError(string what, Exception e)
+        public static void ScriptError(string what, Exception e)
         {
             string line = "script error in " + what + ": " + e.GetType().Name + ": " + e.Message;
             ScriptErrors.Add(line + "\n" + e.StackTrace);

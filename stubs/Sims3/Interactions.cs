@@ -13,9 +13,26 @@ namespace Sims3.Gameplay.Autonomy
     [AttributeUsage(AttributeTargets.All)]
     public sealed class DoesntRequireTuningAttribute : Attribute { }
 
+    /// <summary>The tuning of an interaction on an object (the game reads it from its tuning files).</summary>
     public class InteractionTuning
     {
+        public uint mFlags;
+        public string FullInteractionName, FullObjectName, ShortInteractionName, ShortObjectName, CodeVersion, ScoringFunctionString, ActionTopic;
+        public object ScoringFunction, mChecks, PosturePreconditions;
+        public bool ScoringFunctionOnlyAppliesToSpecificCommodity, AlwaysChooseBest;
         public Availability Availability = new Availability();
+        public Tradeoff mTradeoff = new Tradeoff();
+    }
+
+    /// <summary>What an interaction trades: by default it ends when fun is full or the sim is stressed.</summary>
+    public class Tradeoff
+    {
+        public uint mFlags;
+        public string mName;
+        public int mNumParameters;
+        public float TimeEstimate;
+        public object mInputs, mOutputs, mVariableRestrictions;
+        public bool StressExit = true, FunExit = true;
     }
 
     public class Availability { }
@@ -24,18 +41,34 @@ namespace Sims3.Gameplay.Autonomy
 namespace Sims3.Gameplay.Interactions
 {
     using Sims3.Gameplay.Autonomy;
+    using Sims3.Gameplay.Utilities;
 
-    public enum InteractionTestResult { Pass, Fail, Def_TestFailed, Gen_BadTarget }
+    public enum InteractionTestResult { Pass, Fail, Def_TestFailed, Gen_BadTarget, NotInTree }
 
-    public enum InteractionVisualTypes { Pie, Autonomous, AlwaysShowDefaultVisualType, Opportunity, SupernaturalGenerated, Skill, Heart }
+    public enum InteractionVisualTypes
+    {
+        Pie, Autonomous, AlwaysShowDefaultVisualType, Trait, Opportunity, SupernaturalGenerated, Skill, Heart, Special, NoRabbitHole,
+        Push, Debug, SelfAndOthersPie, Computer, AffectsTarget, InSituation, ShowAsCustomInteraction, NonSocial
+    }
 
-    public enum InteractionPriorityLevel { Zero = 0, Autonomous = 1, UserDirected = 5, High = 8, RequiredNPCBehavior = 9, CriticalNPCBehavior = 10, MaxDeath = 11 }
+    public enum InteractionPriorityLevel
+    {
+        Zero = 0, Autonomous = 1, AutonomousGameObjectRequest = 2, Nurturing = 3, UserDirected = 5, LongLivedPostureOrRequiredSubInteraction = 6,
+        High = 8, RequiredNPCBehavior = 9, CriticalNPCBehavior = 10, Pregnant = 11, MaxDeath = 12, Maximum = 13
+    }
 
     [Flags]
     public enum ExitReason
     {
         None = 0, Finished = 1, FinishedNormally = 1, Canceled = 2, CanceledByScript = 4, HigherPriorityNext = 8,
-        UserCanceled = 16, StageComplete = 32, Default = 0x2E, SuspensionRequested = 64, MoodFailure = 128
+        UserCanceled = 16, StageComplete = 32, Default = 0x2E, SuspensionRequested = 64, MoodFailure = 128, MotiveFailed = 256,
+        DefaultActionComplete = 512, MaxTimeReached = 1024
+    }
+
+    /// <summary>The other name the mod gives the player-cancel reason.</summary>
+    public static class InteractionCancelReason
+    {
+        public const InteractionInstance.CancelReason User = InteractionInstance.CancelReason.PlayerCancelled;
     }
 
     public struct InteractionPriority
@@ -98,9 +131,15 @@ namespace Sims3.Gameplay.Interactions
 
         public abstract InteractionTestResult Test(ref InteractionInstanceParameters parameters, ref GreyedOutTooltipCallback greyedOutTooltipCallback);
 
+        public virtual string GetInteractionName(ref InteractionInstanceParameters parameters) { return GetType().Name; }
+
         /// <summary>The menu path and name a player sees for this definition on a target.</summary>
         public abstract string[] GetPathFor(IActor actor);
-        public abstract string GetNameFor(IActor actor, IGameObject target, InteractionObjectPair pair);
+        public string GetNameFor(IActor actor, IGameObject target, InteractionObjectPair pair)
+        {
+            InteractionInstanceParameters parameters = new InteractionInstanceParameters(pair ?? new InteractionObjectPair(this, target), actor, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true);
+            return GetInteractionName(ref parameters);
+        }
     }
 
     public abstract class InteractionDefinition<TActor, TTarget, TInteraction> : InteractionDefinition
@@ -123,7 +162,7 @@ namespace Sims3.Gameplay.Interactions
 
         public virtual bool Test(TActor actor, TTarget target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback) { return true; }
         public virtual string GetInteractionName(TActor actor, TTarget target, InteractionObjectPair interaction) { return typeof(TInteraction).Name; }
-        public virtual string GetInteractionName(ref InteractionInstanceParameters parameters) { return GetInteractionName(parameters.Actor as TActor, parameters.Target as TTarget, parameters.InteractionObjectPair); }
+        public override string GetInteractionName(ref InteractionInstanceParameters parameters) { return GetInteractionName(parameters.Actor as TActor, parameters.Target as TTarget, parameters.InteractionObjectPair); }
         public virtual string[] GetPath(bool isFemale) { return new string[0]; }
 
         public override string[] GetPathFor(IActor actor)
@@ -131,8 +170,6 @@ namespace Sims3.Gameplay.Interactions
             Sim sim = actor as Sim;
             return GetPath(sim != null && sim.SimDescription != null && sim.SimDescription.IsFemale) ?? new string[0];
         }
-
-        public override string GetNameFor(IActor actor, IGameObject target, InteractionObjectPair pair) { return GetInteractionName(actor as TActor, target as TTarget, pair); }
     }
 
     public abstract class ImmediateInteractionDefinition<TActor, TTarget, TInteraction> : InteractionDefinition<TActor, TTarget, TInteraction>
@@ -150,20 +187,28 @@ namespace Sims3.Gameplay.Interactions
         public delegate void InsideLoopFunction(StateMachineClient smc, LoopData loopData);
         public class LoopData { public float mLifeTime; public int mLoopCount; }
 
+        [Flags]
+        public enum CancelReason { None = 0, PlayerCancelled = 1, ScriptCancelled = 2, Failed = 4, GameError = 8, HigherPriority = 16 }
+
+        private static ulong sNextGroup = 1;
         protected StateMachineClient mCurrentStateMachine;
         private InteractionInstanceParameters mParameters;
+        public List<object> mSelectedObjects;
 
-        public IActor InstanceActor { get { return mParameters.Actor; } }
+        public Sim InstanceActor { get { return mParameters.Actor as Sim; } }
         public IGameObject Target { get { return mParameters.Target; } }
         public InteractionDefinition InteractionDefinition { get { return mParameters.InteractionObjectPair == null ? null : mParameters.InteractionObjectPair.InteractionDefinition; } }
         public InteractionObjectPair InteractionObjectPair { get { return mParameters.InteractionObjectPair; } }
         public InteractionPriority GetPriority() { return mParameters.Priority; }
         public bool Autonomous { get { return mParameters.Autonomous; } }
+        public ulong GroupId { get; private set; } = sNextGroup++;
         public bool MustRun { get; set; }
         public bool CancellableByPlayer { get; set; }
         public bool Cancelled { get; internal set; }
-        public ExitReason CancelledReason { get; internal set; }
+        public CancelReason CancelledReason { get; internal set; }
         public InteractionInstance LinkedInteractionInstance { get; set; }
+        /// <summary>Set when the interaction that linked this one says the pair is done.</summary>
+        internal bool LinkedFinished;
 
         public virtual void Init(ref InteractionInstanceParameters parameters)
         {
@@ -172,6 +217,7 @@ namespace Sims3.Gameplay.Interactions
         }
 
         internal Sim ActorSim { get { return mParameters.Actor as Sim; } }
+        internal IActor ActorObject { get { return mParameters.Actor; } }
 
         public virtual bool Test() { return true; }
         public abstract bool Run();
@@ -183,9 +229,9 @@ namespace Sims3.Gameplay.Interactions
             Sim actor = ActorSim;
             if (actor != null) actor.ClearExitReasons();
             bool result = false;
-            try { result = Run(); }
+            try { result = Run(); if (!result && !Cancelled) CancelledReason |= CancelReason.Failed; }
             catch (ResetException) { }
-            catch (Exception e) { GameHost.ScriptError("interaction " + GetType().Name, e); }
+            catch (Exception e) { CancelledReason |= CancelReason.GameError; GameHost.ScriptError("interaction " + GetType().Name, e); }
             finally { GameHost.Guard("cleanup " + GetType().Name, Cleanup); }
             return result;
         }
@@ -196,11 +242,60 @@ namespace Sims3.Gameplay.Interactions
         public void StandardExit(bool removeFromUseList, bool enableAllBalloons) { }
         public void BeginCommodityUpdates() { }
         public void EndCommodityUpdates(bool succeeded) { }
+        public bool EnterStateMachine(string machine, string entryState, string actorName) { mCurrentStateMachine = new StateMachineClient(); return true; }
+        public void AcquireStateMachine(string machine, AnimationPriority priority) { mCurrentStateMachine = new StateMachineClient(); }
+        public void SetActorAndEnter(string name, Sim actor, string state) { }
+        public void SetActor(string name, Sim actor) { }
+        public void SetParameter<T>(string name, T value) { }
+        public void AnimateSim(string state) { }
+
+        /// <summary>The fun exit: the tuning allows it and the sim's fun is full.</summary>
+        public virtual bool DoFunExit()
+        {
+            Sim sim = ActorSim;
+            return InteractionObjectPair != null && InteractionObjectPair.Tuning.mTradeoff.FunExit && sim != null && sim.Motives.GetValue(CommodityKind.Fun) >= 100f;
+        }
+
+        /// <summary>The stress exit: the tuning allows it and a physical need of the sim is failing.</summary>
+        public virtual bool DoStressExit()
+        {
+            Sim sim = ActorSim;
+            return InteractionObjectPair != null && InteractionObjectPair.Tuning.mTradeoff.StressExit && sim != null && sim.Motives.IsFailingPhysical();
+        }
+
+        /// <summary>Starts the pair with the linked interaction: it goes on while the test holds.</summary>
+        public bool StartSync(bool isMaster, bool unused, Func<bool> test, float minutes)
+        {
+            Sim sim = ActorSim;
+            if (sim != null) sim.SynchronizationLevel = Sim.SyncLevel.Started;
+            return test == null || test();
+        }
+
+        public void FinishLinkedInteraction(bool succeeded) { if (LinkedInteractionInstance != null) LinkedInteractionInstance.LinkedFinished = true; }
+
+        /// <summary>Waits (at most the minutes given) until the linked interaction has ended.</summary>
+        public void WaitForSyncComplete(float minutes)
+        {
+            InteractionInstance linked = LinkedInteractionInstance;
+            Sim other = linked == null ? null : linked.ActorSim;
+            long end = GameClock.Now + SimClock.ConvertToTicks(minutes, TimeUnit.Minutes);
+            while (other != null && other.InteractionQueue.IsRunning(linked, false) && GameClock.Now < end) Simulator.Sleep((uint)GameClock.TicksPerMinute);
+        }
+
+        /// <summary>The plain job of a game interaction: the actor goes to the target and uses it for some game minutes.</summary>
+        internal bool DoPlainJob(IGameObject target, float minutes)
+        {
+            Sim sim = ActorSim;
+            GameObject o = target as GameObject;
+            if (sim == null || sim.HasBeenDestroyed) return false;
+            if (o != null && o != sim && !o.HasBeenDestroyed && !(o is Sims3.Gameplay.Core.Lot)) sim.RouteToObjectRadius(o, 1f);
+            return DoTimedLoop(minutes);
+        }
 
         /// <summary>Waits the given game minutes, or until the actor is asked to stop.</summary>
         public bool DoTimedLoop(float minutes)
         {
-            long end = GameClock.Now + Sims3.Gameplay.Utilities.SimClock.ConvertToTicks(minutes, Sims3.Gameplay.Utilities.TimeUnit.Minutes);
+            long end = GameClock.Now + SimClock.ConvertToTicks(minutes, TimeUnit.Minutes);
             while (GameClock.Now < end)
             {
                 if (Cancelled || (ActorSim != null && ActorSim.HasExitReason(ExitReason.Canceled))) return false;
@@ -211,8 +306,8 @@ namespace Sims3.Gameplay.Interactions
 
         public bool DoLoop(ExitReason exitReason) { return DoLoop(exitReason, null, null); }
 
-        /// <summary>Calls the loop function each minute until the actor has one of the exit reasons.</summary>
-        public bool DoLoop(ExitReason exitReason, InsideLoopFunction function, StateMachineClient smc)
+        /// <summary>Calls the loop function each minute until the actor has one of the exit reasons (or the minutes are over).</summary>
+        public bool DoLoop(ExitReason exitReason, InsideLoopFunction function, StateMachineClient smc, float maxMinutes = float.MaxValue)
         {
             LoopData data = new LoopData();
             long start = GameClock.Now;
@@ -220,9 +315,10 @@ namespace Sims3.Gameplay.Interactions
             {
                 if (function != null) function(smc, data);
                 if (Cancelled || (ActorSim != null && ActorSim.HasExitReason(exitReason))) break;
+                if (data.mLifeTime >= maxMinutes) { if (ActorSim != null) ActorSim.AddExitReason(ExitReason.MaxTimeReached); break; }
                 Simulator.Sleep((uint)GameClock.TicksPerMinute);
                 data.mLoopCount++;
-                data.mLifeTime = Sims3.Gameplay.Utilities.SimClock.ConvertFromTicks(GameClock.Now - start, Sims3.Gameplay.Utilities.TimeUnit.Minutes);
+                data.mLifeTime = SimClock.ConvertFromTicks(GameClock.Now - start, TimeUnit.Minutes);
             }
             return !Cancelled;
         }
@@ -230,7 +326,7 @@ namespace Sims3.Gameplay.Interactions
 
     public abstract class Interaction<TActor, TTarget> : InteractionInstance where TActor : class, IActor where TTarget : class, IGameObject
     {
-        public TActor Actor { get { return InstanceActor as TActor; } }
+        public TActor Actor { get { return ActorObject as TActor; } }
         public new TTarget Target { get { return base.Target as TTarget; } }
     }
 
@@ -250,6 +346,9 @@ namespace Sims3.Gameplay.Interactions
         public int Count { get { return InteractionList.Count + mRunningInteractions.Count; } }
         public bool IsRunning(InteractionInstance instance, bool checkLinked) { return mRunningInteractions.Contains(instance); }
         public InteractionInstance RunningInteraction { get { return mRunningInteractions.Count == 0 ? null : mRunningInteractions[mRunningInteractions.Count - 1]; } }
+        /// <summary>The interaction about to take over from the running one.</summary>
+        public InteractionInstance TransitionInteraction { get { return mRunningInteractions.Count > 0 && InteractionList.Count > 0 ? InteractionList[0] : null; } }
+        public List<InteractionInstance> GetInteractionList() { return new List<InteractionInstance>(InteractionList); }
 
         public bool Add(InteractionInstance instance)
         {
@@ -268,20 +367,19 @@ namespace Sims3.Gameplay.Interactions
         }
 
         public bool TryPushAsContinuation(InteractionInstance current, InteractionInstance next) { return AddNext(next); }
-        public bool TransitionInteraction(InteractionInstance current, InteractionInstance next) { return AddNext(next); }
 
         public void CancelInteraction(InteractionInstance instance, bool userCanceled)
         {
             if (instance == null) return;
             instance.Cancelled = true;
-            instance.CancelledReason = userCanceled ? ExitReason.UserCanceled : ExitReason.CanceledByScript;
+            instance.CancelledReason |= userCanceled ? InteractionInstance.CancelReason.PlayerCancelled : InteractionInstance.CancelReason.ScriptCancelled;
             InteractionList.Remove(instance);
         }
 
         public void CancelAllInteractions()
         {
-            foreach (InteractionInstance i in InteractionList) i.Cancelled = true;
-            foreach (InteractionInstance i in mRunningInteractions) i.Cancelled = true;
+            foreach (InteractionInstance i in InteractionList) { i.Cancelled = true; i.CancelledReason |= InteractionInstance.CancelReason.ScriptCancelled; }
+            foreach (InteractionInstance i in mRunningInteractions) { i.Cancelled = true; i.CancelledReason |= InteractionInstance.CancelReason.ScriptCancelled; }
             InteractionList.Clear();
             if (mSim != null) mSim.AddExitReason(ExitReason.Canceled);
         }

@@ -35,6 +35,7 @@ namespace Sims3.SimIFace
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(Vector4 v) { x = v.x; y = v.y; z = v.z; }
         public static readonly Vector3 Zero = new Vector3(0f, 0f, 0f);
         public static readonly Vector3 UnitX = new Vector3(1f, 0f, 0f);
         public static readonly Vector3 UnitY = new Vector3(0f, 1f, 0f);
@@ -74,7 +75,7 @@ namespace Sims3.SimIFace
 
     public struct ObjectGuid : IComparable<ObjectGuid>
     {
-        private readonly ulong mValue;
+        public readonly ulong mValue;
         public ObjectGuid(ulong value) { mValue = value; }
         public ulong Value { get { return mValue; } }
         public static readonly ObjectGuid InvalidObjectGuid = new ObjectGuid(0UL);
@@ -101,7 +102,8 @@ namespace Sims3.SimIFace
     public enum ProductVersion : uint
     {
         BaseGame = 0, EP1 = 1 << 1, EP2 = 1 << 2, EP3 = 1 << 3, EP4 = 1 << 4, EP5 = 1 << 5, EP6 = 1 << 6,
-        EP7 = 1 << 7, EP8 = 1 << 8, EP9 = 1 << 9, EP10 = 1 << 10, EP11 = 1 << 11
+        EP7 = 1 << 7, EP8 = 1 << 8, EP9 = 1 << 9, EP10 = 1 << 10, EP11 = 1 << 11,
+        SP1 = 1 << 16, SP2 = 1 << 17, SP3 = 1 << 18, SP4 = 1 << 19, SP5 = 1 << 20, SP6 = 1 << 21, SP7 = 1 << 22, SP8 = 1 << 23, SP9 = 1 << 24
     }
 
     /// <summary>A piece of script work that the simulator runs.</summary>
@@ -112,18 +114,9 @@ namespace Sims3.SimIFace
         public virtual void Dispose() { }
     }
 
-    public delegate void FunctionTask();
-
-    public class OneShotFunctionTask : Task
-    {
-        private readonly FunctionTask mFunction;
-        public OneShotFunctionTask(FunctionTask function) { mFunction = function; }
-        public override void Simulate() { if (mFunction != null) mFunction(); }
-    }
-
     public static class Simulator
     {
-        public struct ObjectInitParameters { }
+        public class ObjectInitParameters { }
 
         public static ObjectGuid AddObject(Task task) { return GameClock.AddTask(task); }
         public static void DestroyObject(ObjectGuid id) { GameClock.RemoveTask(id); }
@@ -156,7 +149,7 @@ namespace Sims3.SimIFace
 
 namespace Sims3.SimIFace
 {
-    public enum GameObjectHitType { None, Terrain, GameObject, IcePond, UnwalkableWater }
+    public enum GameObjectHitType { None, Terrain, GameObject, IcePond, UnwalkableWater, TerrainWater, WaterPond, Pond, Ocean, NONE = None }
 
     public struct GameObjectHit
     {
@@ -166,13 +159,24 @@ namespace Sims3.SimIFace
         public GameObjectHit(GameObjectHitType type) { mType = type; mPoint = Vector3.Zero; mId = 0UL; }
     }
 
+    public interface IEvent { }
+    public delegate void SacsEventHandler(StateMachineClient sender, IEvent evt);
+    public enum AnimationPriority { kAPDefault = 0, kAPNormal = 1, kAPHigh = 2 }
+
     /// <summary>An animation state machine: the stand-in plays no animation and accepts every call.</summary>
     public class StateMachineClient
     {
         public static StateMachineClient Acquire(Sims3.Gameplay.Interfaces.IGameObject actor, string name) { return new StateMachineClient(); }
+        public static StateMachineClient Acquire(ObjectGuid actor, string name, AnimationPriority priority, bool unused) { return new StateMachineClient(); }
         public void SetActor(string name, Sims3.Gameplay.Interfaces.IGameObject actor) { }
+        public void SetPropActor(string name, ObjectGuid prop) { }
+        public void SetParameter(string name, string value) { }
+        public void SetParameter(string name, string value, ProductVersion version) { }
+        public void SetParameter(string name, Enum value) { }
+        public void AddOneShotScriptEventHandler(uint eventId, SacsEventHandler handler) { }
         public void EnterState(string actor, string state) { }
         public void RequestState(string actor, string state) { }
+        public void RequestState(bool wait, string actor, string state) { }
         public void Dispose() { }
     }
 }

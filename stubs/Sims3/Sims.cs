@@ -1,10 +1,13 @@
 // Stand-in of The Sims 3's script API for the ZenneLor Afterlife mod: only what the mod calls.
 // Sims, their descriptions and households; death and the grave it leaves.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
+using Sims3.Gameplay.ActorSystems;
+using Sims3.Gameplay.Careers;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.Interactions;
@@ -12,6 +15,7 @@ using Sims3.Gameplay.Interfaces;
 using Sims3.SimIFace;
 using Sims3.SimIFace.CAS;
 using Sims3.StandIn;
+using Sims3.UI.Hud;
 
 namespace Sims3.SimIFace.CAS
 {
@@ -25,8 +29,29 @@ namespace Sims3.SimIFace.CAS
 
 namespace Sims3.Gameplay.CAS
 {
-    /// <summary>Who a sim is: name, age, gender, household, and whether alive, dead (how) or a ghost.</summary>
-    public partial class SimDescription
+    /// <summary>The outfits of a sim by category (each category an ArrayList of SimOutfit).</summary>
+    public class OutfitCategoryMap
+    {
+        private readonly Dictionary<OutfitCategories, ArrayList> mMap = new Dictionary<OutfitCategories, ArrayList>();
+        public object this[OutfitCategories category] { get { ArrayList l; return mMap.TryGetValue(category, out l) ? l : null; } }
+        internal ArrayList Get(OutfitCategories category, bool create)
+        {
+            ArrayList l;
+            if (!mMap.TryGetValue(category, out l) && create) mMap[category] = l = new ArrayList();
+            return l;
+        }
+        internal void Remove(OutfitCategories category) { mMap.Remove(category); }
+    }
+
+    /// <summary>The part of a description that holds its special (named) outfits.</summary>
+    public class SimDescriptionCore
+    {
+        internal readonly Dictionary<string, SimOutfit> mSpecialOutfits = new Dictionary<string, SimOutfit>();
+        public SimOutfit GetSpecialOutfit(string name) { SimOutfit o; return name != null && mSpecialOutfits.TryGetValue(name, out o) ? o : null; }
+    }
+
+    /// <summary>Who a sim is: name, age, gender, household, outfits, career, and whether alive, dead (how) or a ghost.</summary>
+    public partial class SimDescription : SimDescriptionCore
     {
         public enum DeathType
         {
@@ -34,10 +59,13 @@ namespace Sims3.Gameplay.CAS
             JellyBeanDeath, Jetpack, BluntForceTrauma, Ranting, Transmuted, HumanStatue, MermaidDehydrated, Robot, Causality
         }
 
+        public enum Repository { None = 0, Local = 1, Household = 2, BinHousehold = 3, Saved = 4 }
+
         internal static readonly List<SimDescription> sAll = new List<SimDescription>();
         private static ulong sNextId = 0x00A0000000000001UL;
 
-        public SimDescription() { SimDescriptionId = sNextId++; sAll.Add(this); }
+        public SimDescription() { SimDescriptionId = sNextId++; sAll.Add(this); CareerManager = new CareerManager(this); }
+        public SimDescription(SimOutfit outfit) : this() { if (outfit != null) AddOutfit(outfit, OutfitCategories.Everyday, false); }
 
         public ulong SimDescriptionId { get; internal set; }
         public string FirstName { get; set; }
@@ -45,10 +73,22 @@ namespace Sims3.Gameplay.CAS
         public string FullName { get { return (FirstName + " " + LastName).Trim(); } }
         public CASAgeGenderFlags Age { get; set; }
         public CASAgeGenderFlags Gender { get; set; }
+        public CASAgeGenderFlags Species { get; set; } = CASAgeGenderFlags.Human;
         public bool IsFemale { get { return Gender == CASAgeGenderFlags.Female; } }
         public bool IsMale { get { return !IsFemale; } }
-        public CASAgeGenderFlags AgeGenderSpecies { get { return Age | Gender | CASAgeGenderFlags.Human; } }
-        public bool IsHuman { get { return true; } }
+        public CASAgeGenderFlags AgeGenderSpecies { get { return Age | Gender | Species; } }
+        public bool IsHuman { get { return Species == CASAgeGenderFlags.Human; } }
+        public bool IsHorse { get; set; }
+        public bool IsEP11Bot { get; set; }
+        public bool IsAlien { get; set; }
+        public bool IsVampire { get { return OccultManager.HasOccultType(OccultTypes.Vampire); } }
+        public bool IsGenie { get { return OccultManager.HasOccultType(OccultTypes.Genie); } }
+        public bool IsWerewolf { get { return OccultManager.HasOccultType(OccultTypes.Werewolf); } }
+        public bool IsSupernaturalForm { get; set; }
+        public bool IsUsingMaternityOutfits { get; set; }
+        public bool CanBeKilledOnJob { get; set; } = true;
+        public float LifetimeHappiness { get; set; }
+        public int CareerOutfitIndex { get; set; }
         public bool Child { get { return Age == CASAgeGenderFlags.Child; } }
         public bool Teen { get { return Age == CASAgeGenderFlags.Teen; } }
         public bool YoungAdult { get { return Age == CASAgeGenderFlags.YoungAdult; } }
@@ -59,9 +99,15 @@ namespace Sims3.Gameplay.CAS
         public bool ChildOrBelow { get { return Age <= CASAgeGenderFlags.Child; } }
         public bool ToddlerOrBelow { get { return Age <= CASAgeGenderFlags.Toddler; } }
         public bool AgingEnabled { get; set; } = true;
+        public AgingState AgingState { get; } = new AgingState();
         public Household Household { get; internal set; }
         public Sim CreatedSim { get; internal set; }
         public bool IsNeverSelectable { get; set; }
+        public bool IsValidDescription { get { return sAll.Contains(this); } }
+        public OccultManager OccultManager { get; } = new OccultManager();
+        public TraitManager TraitManager { get; } = new TraitManager();
+        public CareerManager CareerManager { get; private set; }
+        public Occupation Occupation { get { return CareerManager.Occupation; } }
 
         public DeathType DeathStyle { get; private set; }
         public bool IsDead { get { return DeathStyle != DeathType.None; } }
@@ -75,6 +121,42 @@ namespace Sims3.Gameplay.CAS
             IsGhost = type != DeathType.None && isPlayableGhost;
         }
 
+        public OutfitCategoryMap mOutfits = new OutfitCategoryMap();
+        public OutfitCategoryMap mMaternityOutfits = new OutfitCategoryMap();
+
+        public SimOutfit GetOutfit(OutfitCategories category, int index)
+        {
+            ArrayList list = (IsUsingMaternityOutfits ? mMaternityOutfits : mOutfits).Get(category, false);
+            return list != null && index >= 0 && index < list.Count ? list[index] as SimOutfit : null;
+        }
+
+        public int AddOutfit(SimOutfit outfit, OutfitCategories category, bool unused)
+        {
+            ArrayList list = mOutfits.Get(category, true);
+            list.Add(outfit);
+            return list.Count - 1;
+        }
+
+        public void RemoveOutfits(OutfitCategories category, bool unused) { mOutfits.Remove(category); }
+
+        public int HasOutfit(OutfitCategories category, ResourceKey key)
+        {
+            ArrayList list = mOutfits.Get(category, false);
+            if (list != null) for (int i = 0; i < list.Count; i++) if (list[i] is SimOutfit && ((SimOutfit)list[i]).Key == key) return i;
+            return -1;
+        }
+
+        public int AddSpecialOutfit(SimOutfit outfit, string name)
+        {
+            if (outfit == null || name == null) return -1;
+            mSpecialOutfits[name] = outfit;
+            return mSpecialOutfits.Count - 1;
+        }
+
+        public void RemoveSpecialOutfit(string name) { if (name != null) mSpecialOutfits.Remove(name); }
+
+        public bool AcquireOccupation(AcquireOccupationParameters parameters) { return CareerManager.Acquire(parameters.Occupation); }
+
         /// <summary>Puts the sim into the world at a position (a ghost of a dead sim, or a living one).</summary>
         public Sim Instantiate(Vector3 position)
         {
@@ -86,10 +168,50 @@ namespace Sims3.Gameplay.CAS
             return sim;
         }
 
+        public Sim Instantiate(Vector3 position, ResourceKey outfitKey) { return Instantiate(position); }
+
+        public void Fixup() { }
+        public void PushAgingEnabledToAgingManager() { }
+
+        public void Dispose()
+        {
+            if (CreatedSim != null && !CreatedSim.HasBeenDestroyed) CreatedSim.Destroy();
+            if (Household != null) Household.Remove(this);
+            sAll.Remove(this);
+            EventTracker.SendEvent(new SimDescriptionEvent(EventTypeId.kSimDescriptionDisposed, this));
+        }
+
+        public void Dispose(bool a, bool b, bool c, bool d, bool e) { Dispose(); }
+
         public static SimDescription Find(ulong id) { return sAll.FirstOrDefault(d => d.SimDescriptionId == id); }
+
+        public static SimDescription[] GetAll(Repository repository)
+        {
+            switch (repository)
+            {
+                case Repository.None: return new SimDescription[0];
+                case Repository.Household: return sAll.Where(d => d.Household != null).ToArray();
+                case Repository.BinHousehold: return sAll.Where(d => d.Household != null && d.Household.LotHome == null && d.Household != Household.NpcHousehold).ToArray();
+                default: return sAll.ToArray();
+            }
+        }
+
         public static List<SimDescription> GetAll() { return new List<SimDescription>(sAll); }
 
         public override string ToString() { return FullName; }
+    }
+
+    /// <summary>Makes new sims (townies) of an age: gender and name at random.</summary>
+    public static class Genetics
+    {
+        private static readonly string[] sFemale = { "Anna", "Maria", "Olga", "Vera", "Irina" }, sMale = { "Ivan", "Pavel", "Oleg", "Viktor", "Sergei" }, sLast = { "Smirnov", "Volkov", "Lebedev", "Morozov", "Sokolov" };
+
+        public static SimDescription MakeSim(CASAgeGenderFlags age)
+        {
+            bool female = RandomUtil.RandomChance01(0.5f);
+            string[] first = female ? sFemale : sMale;
+            return new SimDescription { Age = age, Gender = female ? CASAgeGenderFlags.Female : CASAgeGenderFlags.Male, FirstName = first[RandomUtil.GetInt(0, first.Length - 1)], LastName = sLast[RandomUtil.GetInt(0, sLast.Length - 1)] + (female ? "a" : "") };
+        }
     }
 
     /// <summary>A household: members, home lot and funds; the active household is the player's.</summary>
@@ -108,6 +230,7 @@ namespace Sims3.Gameplay.CAS
         public string Name { get; set; }
         public Lot LotHome { get; set; }
         public int FamilyFunds { get; set; }
+        public bool IsSpecialHousehold { get { return this == NpcHousehold; } }
         public List<SimDescription> SimDescriptions { get { return mMembers.ToList(); } }
         public List<SimDescription> AllSimDescriptions { get { return mMembers.ToList(); } }
         public List<Sim> Sims { get { return mMembers.Where(d => d.CreatedSim != null && !d.CreatedSim.HasBeenDestroyed).Select(d => d.CreatedSim).ToList(); } }
@@ -147,6 +270,9 @@ namespace Sims3.Gameplay.Actors
             SimDescription = description;
             description.CreatedSim = this;
             InteractionQueue = new InteractionQueue(this);
+            mInventory = new Inventory(this);
+            Motives = new Motives(this);
+            BuffManager = new BuffManager(this);
         }
 
         public Sim() : this(new SimDescription()) { }
@@ -160,8 +286,11 @@ namespace Sims3.Gameplay.Actors
         public Lot LotHome { get { return Household == null ? null : Household.LotHome; } }
         public bool IsSelectable { get { return Household != null && Household == Household.ActiveHousehold && !SimDescription.IsNeverSelectable; } }
         public bool IsActiveSim { get { return this == ActiveActor; } }
-        public bool IsHuman { get { return true; } }
-        public bool IsDying { get; internal set; }
+        public bool IsHuman { get { return SimDescription.IsHuman; } }
+        public bool IsEP11Bot { get { return SimDescription.IsEP11Bot; } }
+        public bool CanHauntObjects { get { return SimDescription.IsGhost; } }
+        internal bool mDying;
+        public bool IsDying() { return mDying; }
         public InteractionInstance CurrentInteraction { get { return InteractionQueue.RunningInteraction; } }
         public override string CatalogName { get { return FullName; } }
 

@@ -9,6 +9,7 @@ using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
+using Sims3.Gameplay.ObjectComponents;
 using Sims3.SimIFace;
 using Sims3.StandIn;
 
@@ -20,6 +21,11 @@ namespace Sims3.Gameplay.Interfaces
         Vector3 Position { get; }
         bool HasBeenDestroyed { get; }
         Lot LotCurrent { get; }
+        Sims3.Gameplay.Core.Inventory Inventory { get; }
+        bool InUse { get; }
+        IGameObject Parent { get; }
+        bool IsActorUsingMe(Sim actor);
+        void Destroy();
     }
 
     public interface IActor : IGameObject { }
@@ -62,7 +68,7 @@ namespace Sims3.Gameplay.Abstracts
         public int Level { get { return 0; } }
         public int RoomId { get { Lot lot = LotCurrent; return lot == null ? 0 : lot.RoomAt(mPosition); } }
         public virtual string CatalogName { get { return GetType().Name; } }
-        public IGameObject Parent { get; internal set; }
+        public IGameObject Parent { get; set; }
 
         public List<InteractionObjectPair> Interactions { get { return mInteractions; } }
 
@@ -76,12 +82,68 @@ namespace Sims3.Gameplay.Abstracts
         public void SetPosition(Vector3 position) { mPosition = position; }
         public void SetForward(Vector3 forward) { mForward = forward; }
         public void SetPosition(float x, float y, float z) { mPosition = new Vector3(x, y, z); }
-        public virtual bool AddToWorld() { if (HasBeenDestroyed) return false; InWorld = true; InventoryOwner = null; return true; }
+        public virtual bool AddToWorld() { if (HasBeenDestroyed) return false; if (InventoryOwner != null) InventoryOwner.Inventory.TryToRemove(this); InWorld = true; return true; }
         public virtual void RemoveFromWorld() { InWorld = false; }
-        public override void Destroy() { base.Destroy(); InWorld = false; GameWorld.Objects.Remove(this); }
+        public override void Destroy() { if (InventoryOwner != null) InventoryOwner.Inventory.TryToRemove(this); base.Destroy(); InWorld = false; GameWorld.Objects.Remove(this); }
         public Lot GetOwnerLot() { return mOwnerLot ?? LotCurrent; }
         public void SetOwnerLot(Lot lot) { mOwnerLot = lot; }
         private Lot mOwnerLot;
+
+        public Matrix44 Transform
+        {
+            get { Vector3 up = Vector3.UnitY, at = mForward.Normalize(); Vector3 right = new Vector3(at.z, 0f, -at.x); return new Matrix44(new Vector4(right, 0f), new Vector4(up, 0f), new Vector4(at, 0f), new Vector4(mPosition, 1f)); }
+            set { mPosition = new Vector3(value.pos); mForward = new Vector3(value.at); }
+        }
+
+        // Who uses the object, and what it holds.
+        private readonly List<Sim> mUsers = new List<Sim>();
+        internal Inventory mInventory;
+        public Inventory Inventory { get { return mInventory; } }
+        public List<Sim> ActorsUsingMe { get { return new List<Sim>(mUsers); } }
+        public int UseCount { get { return mUsers.Count; } }
+        public bool InUse { get { return mUsers.Count > 0; } }
+        public bool IsActorUsingMe(Sim actor) { return mUsers.Contains(actor); }
+        public void AddToUseList(Sim actor) { if (actor != null && !mUsers.Contains(actor)) mUsers.Add(actor); }
+        public void RemoveFromUseList(Sim actor) { mUsers.Remove(actor); }
+        public List<Sim> GetReferrersUsersAndContainedActors()
+        {
+            List<Sim> all = new List<Sim>(mUsers);
+            foreach (Sim sim in GameWorld.Sims()) if (!all.Contains(sim) && (sim.Posture.Container == this || sim.Parent == this)) all.Add(sim);
+            return all;
+        }
+
+        public RepairableComponent Repairable { get { return mRepairable ?? (mRepairable = new RepairableComponent(this)); } }
+        private RepairableComponent mRepairable;
+        public CleanableComponent Cleanable { get; } = new CleanableComponent();
+
+        public enum FlagField : uint { None = 0 }
+        private FlagField mFlags;
+        public void SetFlags(FlagField flags, bool on) { mFlags = on ? mFlags | flags : mFlags & ~flags; }
+        public bool GetFlags(FlagField flags) { return (mFlags & flags) == flags; }
+
+        /// <summary>How visible the object is (0 hidden, 1 shown).</summary>
+        public float Opacity { get; private set; } = 1f;
+        public void SetOpacity(float opacity, float duration) { Opacity = opacity; }
+        public void FadeIn() { Opacity = 1f; }
+        public void FadeIn(bool unused) { Opacity = 1f; }
+        public void SetHiddenFlags(HiddenFlags flags) { World.ObjectSetHiddenFlags(ObjectId, (uint)flags); }
+        public void OnHandToolMovement() { }
+        public void UnParent() { Parent = null; }
+        public void SetObjectToReset() { foreach (Sim sim in ActorsUsingMe) { sim.InteractionQueue.CancelAllInteractions(); RemoveFromUseList(sim); } }
+        public void RemoveAlarm(Sims3.Gameplay.Utilities.AlarmHandle handle) { Sims3.Gameplay.Utilities.AlarmManager.Global.RemoveAlarm(handle); }
+
+        /// <summary>The key the object was made from, or its class's key in the catalogue.</summary>
+        public ResourceKey GetResourceKey()
+        {
+            return ResourceKeyMadeFrom != ResourceKey.kInvalidResourceKey ? ResourceKeyMadeFrom : new ResourceKey(ResourceUtils.HashString64(GetType().Name), 0x319E4F1DU, 0U);
+        }
+
+        public static GameObject GetObject(ObjectGuid id) { return id.IsValid ? GameWorld.Objects.Find(o => o.ObjectId == id) : null; }
+        public static T GetObject<T>(ObjectGuid id) where T : class { return GetObject(id) as T; }
+        public static GameObject GetObjectForCommonInteraction(GameObject[] candidates, Predicate<GameObject> test)
+        {
+            return candidates == null ? null : candidates.FirstOrDefault(o => o != null && !o.HasBeenDestroyed && (test == null || test(o)));
+        }
 
         public override string ToString() { return CatalogName; }
     }
@@ -92,11 +154,15 @@ namespace Sims3.Gameplay.Core
     /// <summary>A lot of the world: residential or community, with rooms (axis-aligned boxes) and its objects.</summary>
     public partial class Lot : GameObject
     {
-        public ulong LotId { get; internal set; }
+        public ulong LotId { get; set; }
         public string Name { get; set; }
         public string Address { get { return Name; } }
         public string Description { get; set; }
-        public bool IsResidentialLot { get; internal set; }
+        public bool IsResidentialLot { get; set; }
+        /// <summary>The lot of the open world itself (not a lot a household or a venue has).</summary>
+        public bool IsWorldLot { get; set; }
+        public CommercialLotSubType CommercialLotSubType { get; set; }
+        public StreetParking StreetParking { get; } = new StreetParking();
         public bool IsCommunityLot { get { return !IsResidentialLot; } }
         public Vector3 Corner;
         public float Width = 30f, Depth = 30f;
@@ -107,6 +173,7 @@ namespace Sims3.Gameplay.Core
             public int Id;
             public string Name;
             public float X0, Z0, X1, Z1;
+            public bool Hidden, Public;
             public bool Contains(Vector3 p) { return p.x >= X0 && p.x <= X1 && p.z >= Z0 && p.z <= Z1; }
         }
 
@@ -135,6 +202,29 @@ namespace Sims3.Gameplay.Core
         }
 
         public Household Household { get { return Household.sHouseholdList.FirstOrDefault(h => h.LotHome == this); } }
+
+        public bool IsRoomHidden(int roomId) { Room r = Rooms.Find(x => x.Id == roomId); return r != null && r.Hidden; }
+        public bool IsRoomPublic(int roomId) { Room r = Rooms.Find(x => x.Id == roomId); return r == null ? IsCommunityLot : r.Public; }
+
+        public Matrix44 mWorldToLotTransform { get { return new Matrix44(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(-Corner.x, -Corner.y, -Corner.z, 1f)); } }
+
+        /// <summary>A route to the lot ends at its middle.</summary>
+        public RoutePlanResult PlanToLot(Route route) { return route.PlanToPoint(Position); }
+
+        public delegate bool OnAllowedInRoomCheck(int room, Sim sim);
+        private readonly List<KeyValuePair<int, OnAllowedInRoomCheck>> mRoomChecks = new List<KeyValuePair<int, OnAllowedInRoomCheck>>();
+        public void RegisterRoomRestrictionCheckCallback(int room, OnAllowedInRoomCheck check) { mRoomChecks.Add(new KeyValuePair<int, OnAllowedInRoomCheck>(room, check)); }
+        public void UnRegisterRoomRestrictionCheckCallback(int room, OnAllowedInRoomCheck check) { mRoomChecks.RemoveAll(p => p.Key == room && p.Value == check); }
+        /// <summary>Whether the room's restriction checks let the sim in.</summary>
+        internal bool IsAllowedInRoom(int room, Sim sim) { return mRoomChecks.All(p => p.Key != room || p.Value(room, sim)); }
+    }
+
+    public enum CommercialLotSubType { kNone, kGraveyard, kPark, kChapel, kLibrary, kGym, kPool, kBeach }
+
+    /// <summary>The street parking in front of a lot.</summary>
+    public class StreetParking
+    {
+        public void FreeParkingSpotForCar(GameObject car) { }
     }
 
     public static class LotManager
@@ -176,6 +266,20 @@ namespace Sims3.StandIn
         public static readonly HashSet<ulong> InstalledContent = new HashSet<ulong>();
         /// <summary>Object classes that installed resource keys make.</summary>
         public static readonly Dictionary<ulong, Type> ContentClasses = new Dictionary<ulong, Type>();
+
+        /// <summary>The world (town) that is loaded.</summary>
+        public static WorldName CurrentWorld = WorldName.UserCreated;
+
+        /// <summary>The object class a catalogue name makes: as registered, else the class of that name, else the longest class name it starts with.</summary>
+        public static Type ResolveClass(string name)
+        {
+            Type type;
+            if (string.IsNullOrEmpty(name)) return null;
+            if (Classes.TryGetValue(name, out type)) return type;
+            Type[] all = typeof(GameObject).Assembly.GetTypes().Where(t => typeof(GameObject).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToArray();
+            type = all.FirstOrDefault(t => string.Equals(t.FullName, name, StringComparison.Ordinal)) ?? all.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+            return type ?? all.Where(t => t != typeof(GameObject) && name.StartsWith(t.Name, StringComparison.OrdinalIgnoreCase)).OrderByDescending(t => t.Name.Length).FirstOrDefault();
+        }
 
         public static IEnumerable<Sim> Sims() { return Objects.OfType<Sim>().Where(s => !s.HasBeenDestroyed).ToList(); }
 

@@ -15,6 +15,17 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static int sFuneralClothingSerial;
+        private const string FuneralClothingPrefix = "ZenneLorFuneralClothing.";
+        private const int FuneralClothingRevision = 1;
+        private static bool sPlayerCemeteryFull;
+        private static bool sPlayerCemeteryCapacityReady;
+        private static ulong sPlayerCemeteryCapacityStamp;
+        private static ulong sPlayerCemeteryCapacityMain;
+        private static string sPlayerCemeteryCapacityLayouts;
+        private static string sPlayerCemeteryCapacitySectors;
+        private static string sPlayerCemeteryCapacityLots;
+
         private static CASPart ResolveFuneralClothingPart(CeremonyUniformPart reference, SimDescription d)
         {
             CASPart current = new CASPart(reference.Key);

@@ -18,6 +18,14 @@ namespace ZenneLor {
     using Sims3.UI;
 
     public partial class Bootstrap {
+        private static InteractionInstance sAfterlifeHunterNativeAction;
+        private static Sim sAfterlifeHunterNativeActor;
+        private static long sAfterlifeHunterNativeToken;
+        private static int sAfterlifeHunterNativeGeneration;
+        private static long sAfterlifeHunterNativeDeadline;
+        private static bool sAfterlifeHunterAddedCancel;
+        private static long sAfterlifeHunterRunningToken;
+
         internal static bool TravelAfterlifeHunterByCar(Sim hunter, long token, Lot target, bool leaving) {
             if (!HunterTravelAllowed(hunter, token, target, leaving)) return false;
             AfterlifeHunterCase c = ActiveAfterlifeHunterCase();

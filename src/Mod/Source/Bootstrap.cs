@@ -22,7 +22,7 @@ using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects.RealEstate;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Queries;
+using static Sims3.Gameplay.Queries;
 using Sims3.Gameplay.Situations;
 using Sims3.Gameplay.Seasons;
 using Sims3.Gameplay.Services;

@@ -94,7 +94,7 @@ namespace ZenneLor
                     restored_stereo,
                     state.SlowDance ?
                         SpiritSharedKind.SlowDance :
-                        SpiritSharedKind.FastDance);
+                        SpiritSharedKind.Dance);
                 RestoreSpiritSharedTimes(restored, state);
                 restored.LivingAction = together;
                 restored.OwnsLiving = together != null;

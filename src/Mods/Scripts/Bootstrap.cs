@@ -5,7 +5,7 @@ using System.Xml;
 using System.Xml.XPath;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.ModalDialog;
+using static Sims3.UI.ModalDialog;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
@@ -41,10 +41,9 @@ using Sims3.UI.Store;
 using Sims3.Gameplay.ObjectComponents.Decorations;
 using Sims3.Gameplay.Metrics;
 using Talsavel;
-using Talsavel.CareerReturn;
 using Sims3.Gameplay.Careers;
 using Sims3.Gameplay.Utilities;
-using Sims3.UI.ObjectPicker;
+using static Sims3.UI.ObjectPicker;
 
 namespace ZenneLor
 {
@@ -98,6 +97,8 @@ namespace ZenneLor
 
     internal static bool CoffinCalibrationWorldReady { get { return !sAfterlifeWorldClosing; } }
     internal static string CoffinCalibrationToken { get { return sCoffinCalibrationToken; } }
+
+    private static int sCoffinCalibrationEpoch;
 
     static string NewCoffinCalibrationToken() {
         sCoffinCalibrationEpoch++;
@@ -401,7 +402,7 @@ namespace ZenneLor
             CalibrationVectorChanged(left.pos, right.pos);
     }
 
-    static CoffinPoseProfile CaptureCoffinCalibration(Sim sim, GameObject coffin, CoffinPoseProfile previous) {
+    static CoffinPoseProfile CaptureCoffinCalibration(GameObject sim, GameObject coffin, CoffinPoseProfile previous) {
         if (sim == null || sim.HasBeenDestroyed || !IsCalibrationCoffin(coffin)) return null;
         Matrix44 coffinTransform = coffin.Transform;
         Matrix44 simTransform = sim.Transform;

@@ -31,6 +31,9 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Most tiles a fenced burial section may flood-fill: a whole 64 x 64 lot.
+        private const int kBurialFloodMaxCells = 4096;
+
         private static bool TryScanFencedBurialSector(
             int sector,
             Sim routingProbe,

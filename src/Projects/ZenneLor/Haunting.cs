@@ -16,6 +16,10 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // One membership row "subject,family,home,frozen,member,..." confirmed by the author for an old save.
+        // The row itself is recorded nowhere in src/: empty, so ParseActualMembership finds nothing.
+        private const string ConfirmedLegacyMembershipRepair = "";
+
         private static void SaveActualMembership(ActualHouseholdMembership record)
         {
             record.Members.Sort();

@@ -29,6 +29,33 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static uint sLogHandle;
+        private static bool sLogInitialized;
+        // Resource instance of the tall human gravestone model. No file records the real
+        // instance; 0 is the neutral value (TryGetObjectResourceInstance never reports 0,
+        // so no grave is treated as tall until the real instance is filled in).
+        internal const ulong TallHumanGraveInstance = 0UL;
+        // Resource instance of the medium human gravestone model: recorded nowhere either; 0 as for the tall one.
+        internal const ulong MediumHumanGraveInstance = 0UL;
+        // Funeral decorations: the instances the Place Wreath / Vase / Vase №1 interactions use.
+        internal const ulong FuneralWreath = 5950588210745140310UL;
+        internal const ulong FuneralVase1 = 9184971745209832003UL;
+        internal const ulong FuneralVase2 = 4906622784259806755UL;
+        // The pearlescent candle: the instance Haunting.cs falls back to when none was resolved.
+        internal const ulong PearlescentCandleInstance = 1002433UL;
+        // Placement offsets (metres) of decorations at the medium and tall graves. Their tuned values are
+        // recorded nowhere in src/: 0 (no extra offset) until they are tuned again.
+        internal const float GraveDecorMediumCandleSideAdjust = 0f;
+        internal const float GraveDecorMediumVase2ForwardAdjust = 0f;
+        internal const float GraveDecorTallCandleSideAdjust = 0f;
+        internal const float GraveDecorTallSingleVaseExtraSideAdjust = 0f;
+        internal const float GraveDecorTallSingleVaseExtraForwardAdjust = 0f;
+        internal const float GraveDecorTallSingleVaseExtraLeftAdjust = 0f;
+        internal const float GraveDecorTallVase1SideAdjust = 0f;
+        internal const float GraveDecorTallWreathForwardAdjust = 0f;
+        private static Dictionary<ulong, AfterlifeHunterCase> sAfterlifeHunterCases;
+        private static bool sAfterlifeHunterTokenValidated;
+
         private static bool TryPlaceGraveDecorationCore(Sim actor, Urnstone grave, ulong objectInstance, bool resolvePearlescentCandle, int cost, string label, int presetIndex, int replaceGroup, bool automaticFuneral, out string detail)
         {
             detail = "";

@@ -17,6 +17,13 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Bond score cap (status text and the test setter show "/200"), the score left
+        // after a spirit manifests (logged as "reset=100"), and the extended home visit
+        // length ("another 24 hours"), which is also the length of a bond day.
+        internal const int SpiritBondMax = 200;
+        internal const int SpiritBondManifestReset = 100;
+        internal const float SpiritBondHomeVisitHours = 24f;
+
         private static bool TryStartSpiritBondVisit(Sim living, Urnstone grave, SpiritBondRecord bond, out string detail)
         {
             detail = "";

@@ -21,6 +21,18 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sCeremonySpeechControllerPending;
+        private static ulong sCeremonySpeechFamilySpeakerId;
+        private static ulong sCeremonySpeechActiveSpeakerId;
+        private static GameObject sCeremonySpeechPodium;
+        private static bool sCeremonySpeechWaitingForStandClear;
+        private static long sCeremonySpeechExitStartedTicks;
+        private static bool sCeremonyStandPointSet;
+        private static long sCeremonyAudienceWaitLogAt;
+        // Up offset (metres) of the second vase at a medium grave; the same 0.1 serves as the short
+        // delay (minutes) of several alarms, like ScheduleCeremonySpeechController(0.10f) elsewhere.
+        internal const float GraveDecorMediumVase2UpAdjust = 0.1f;
+
         static int CeremonyFamilyAgeRank(SimDescription description)
         {
             if (description == null) { return -1; }

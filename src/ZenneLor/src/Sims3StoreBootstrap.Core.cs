@@ -10,6 +10,100 @@ using Sims3.SimIFace;
 #pragma warning disable 162, 168, 219, 414
 namespace ZenneLor {
     public partial class Bootstrap {
+        private static ulong sCemeteryLotId;
+        private static Dictionary<ulong, bool> sCemeteryMembership;
+        private static ulong sCemeteryMembershipMain;
+        private static string sCemeteryMembershipSource;
+        private static bool sChapelRoomConfigured;
+        private static ulong sChapelRoomLotId;
+        private static int sChapelRoomId;
+        private static bool sChapelMarkerSet;
+        private static ulong sChapelMarkerLotId;
+        private static Vector3 sChapelMarkerPosition;
+        private static Vector3 sChapelMarkerForward;
+        private static int sChapelMarkerRoomId;
+        private static ulong sChapelSceneLotId;
+        // Saved chapel layouts: scene S (1..3 coffins), place P. X/Y/Z/FX/FZ/Room is the table spot,
+        // CX/CY/CZ/CFX/CFZ/Model the coffin snapshot (Model is read by reflection as int).
+        private static bool sChapelS1P1Set;
+        private static float sChapelS1P1X;
+        private static float sChapelS1P1Y;
+        private static float sChapelS1P1Z;
+        private static float sChapelS1P1FX;
+        private static float sChapelS1P1FZ;
+        private static int sChapelS1P1Room;
+        private static float sChapelS1P1CX;
+        private static float sChapelS1P1CY;
+        private static float sChapelS1P1CZ;
+        private static float sChapelS1P1CFX;
+        private static float sChapelS1P1CFZ;
+        private static int sChapelS1P1Model;
+        private static bool sChapelS2P1Set;
+        private static float sChapelS2P1X;
+        private static float sChapelS2P1Y;
+        private static float sChapelS2P1Z;
+        private static float sChapelS2P1FX;
+        private static float sChapelS2P1FZ;
+        private static int sChapelS2P1Room;
+        private static float sChapelS2P1CX;
+        private static float sChapelS2P1CY;
+        private static float sChapelS2P1CZ;
+        private static float sChapelS2P1CFX;
+        private static float sChapelS2P1CFZ;
+        private static int sChapelS2P1Model;
+        private static bool sChapelS2P2Set;
+        private static float sChapelS2P2X;
+        private static float sChapelS2P2Y;
+        private static float sChapelS2P2Z;
+        private static float sChapelS2P2FX;
+        private static float sChapelS2P2FZ;
+        private static int sChapelS2P2Room;
+        private static float sChapelS2P2CX;
+        private static float sChapelS2P2CY;
+        private static float sChapelS2P2CZ;
+        private static float sChapelS2P2CFX;
+        private static float sChapelS2P2CFZ;
+        private static int sChapelS2P2Model;
+        private static bool sChapelS3P1Set;
+        private static float sChapelS3P1X;
+        private static float sChapelS3P1Y;
+        private static float sChapelS3P1Z;
+        private static float sChapelS3P1FX;
+        private static float sChapelS3P1FZ;
+        private static int sChapelS3P1Room;
+        private static float sChapelS3P1CX;
+        private static float sChapelS3P1CY;
+        private static float sChapelS3P1CZ;
+        private static float sChapelS3P1CFX;
+        private static float sChapelS3P1CFZ;
+        private static int sChapelS3P1Model;
+        private static bool sChapelS3P2Set;
+        private static float sChapelS3P2X;
+        private static float sChapelS3P2Y;
+        private static float sChapelS3P2Z;
+        private static float sChapelS3P2FX;
+        private static float sChapelS3P2FZ;
+        private static int sChapelS3P2Room;
+        private static float sChapelS3P2CX;
+        private static float sChapelS3P2CY;
+        private static float sChapelS3P2CZ;
+        private static float sChapelS3P2CFX;
+        private static float sChapelS3P2CFZ;
+        private static int sChapelS3P2Model;
+        private static bool sChapelS3P3Set;
+        private static float sChapelS3P3X;
+        private static float sChapelS3P3Y;
+        private static float sChapelS3P3Z;
+        private static float sChapelS3P3FX;
+        private static float sChapelS3P3FZ;
+        private static int sChapelS3P3Room;
+        private static float sChapelS3P3CX;
+        private static float sChapelS3P3CY;
+        private static float sChapelS3P3CZ;
+        private static float sChapelS3P3CFX;
+        private static float sChapelS3P3CFZ;
+        private static int sChapelS3P3Model;
+
         internal static bool AssignCemeteryKeeper(Sim target, out string detail) {
             detail = "";
             if (target == null || target.SimDescription == null) {
@@ -91,6 +185,83 @@ namespace ZenneLor {
             Log("CHAPEL_SCENE SAVE PASS scene=" + sceneCount.ToString(CultureInfo.InvariantCulture) + " point=" + (pointIndex + 1).ToString(CultureInfo.InvariantCulture) + " lotId=" + currentLot.LotId.ToString(CultureInfo.InvariantCulture) + " room=" + target.RoomId.ToString(CultureInfo.InvariantCulture) + " position=" + FormatVector(target.Position) + " forward=" + FormatVector(forward) + " complete=" + (IsChapelSceneComplete(sceneCount) ? "1" : "0"));
             return true;
         }
+        internal static bool SaveChapelSceneFromRoom(Sim target, int sceneCount, out string detail) {
+            detail = "";
+            if (sceneCount < 1 || sceneCount > 3) {
+                detail = "Поддерживаются сцены на 1–3 гроба.";
+                return false;
+            }
+            Lot currentLot = target == null ? null : target.LotCurrent;
+            if (!sChapelRoomConfigured || sChapelRoomId <= 0 || currentLot == null || currentLot.LotId != sChapelRoomLotId) {
+                detail = "Сначала отметьте комнату собора, затем выберите сохранение, находясь на участке собора.";
+                return false;
+            }
+            if (sChapelSceneLotId != 0UL && sChapelSceneLotId != currentLot.LotId) {
+                detail = "Другие сцены уже сохранены для другого кладбища. Сначала выполните «Сбросить все сцены собора».";
+                Log("CHAPEL_SCENE ROOM_SAVE FAIL reason=other-lot existingLot=" + sChapelSceneLotId.ToString(CultureInfo.InvariantCulture) + " currentLot=" + currentLot.LotId.ToString(CultureInfo.InvariantCulture));
+                return false;
+            }
+            if (HasActualFuneralInChapel()) {
+                detail = "В соборе уже находится гроб с умершим. Сохраните расстановку после завершения прощания.";
+                return false;
+            }
+            // Only the player's own tables and coffins count, never the preview copies.
+            ClearChapelPreview("scene-room-save");
+            List<GameObject> tables = new List<GameObject>();
+            List<GameObject> coffins = new List<GameObject>();
+            List<int> models = new List<int>();
+            GameObject[] objects = currentLot.GetObjects<GameObject>();
+            for (int i = 0; objects != null && i < objects.Length; i++) {
+                GameObject obj = objects[i];
+                if (obj == null || obj.HasBeenDestroyed || obj is Sim || !obj.InWorld || obj.InInventory || obj.RoomId != sChapelRoomId) continue;
+                ulong instance;
+                string keyDetail;
+                bool gotKey = TryGetObjectResourceInstance(obj, out instance, out keyDetail);
+                string catalog = GetObjectCatalogName(obj);
+                if (IsFuneralCoffinTable(instance, gotKey, catalog)) { tables.Add(obj); continue; }
+                int model = GetFuneralCoffinModel(instance, gotKey, catalog);
+                if (model > 0) { coffins.Add(obj); models.Add(model); }
+            }
+            if (tables.Count != sceneCount || coffins.Count != sceneCount) {
+                detail = "В соборе найдено столов: " + tables.Count.ToString(CultureInfo.InvariantCulture) + ", гробов: " + coffins.Count.ToString(CultureInfo.InvariantCulture) + ". Для этой сцены нужно ровно " + sceneCount.ToString(CultureInfo.InvariantCulture) + " стол(а) и " + sceneCount.ToString(CultureInfo.InvariantCulture) + " гроб(а).";
+                Log("CHAPEL_SCENE ROOM_SAVE FAIL reason=count scene=" + sceneCount.ToString(CultureInfo.InvariantCulture) + " tables=" + tables.Count.ToString(CultureInfo.InvariantCulture) + " coffins=" + coffins.Count.ToString(CultureInfo.InvariantCulture) + " room=" + sChapelRoomId.ToString(CultureInfo.InvariantCulture));
+                return false;
+            }
+            // Places run left to right across the tables, as the layout preview numbers them.
+            Vector3 front = NormalizeHorizontalForward(tables[0].ForwardVector);
+            Vector3 right = new Vector3(front.z, 0f, -front.x);
+            tables.Sort(delegate(GameObject a, GameObject b) {
+                return (a.Position.x * right.x + a.Position.z * right.z).CompareTo(b.Position.x * right.x + b.Position.z * right.z);
+            });
+            List<GameObject> paired = new List<GameObject>();
+            for (int i = 0; i < sceneCount; i++) {
+                GameObject best = null;
+                float bestDistance = 0f;
+                for (int c = 0; c < coffins.Count; c++) {
+                    if (paired.Contains(coffins[c])) continue;
+                    float distance = (coffins[c].Position - tables[i].Position).LengthSqr();
+                    if (best == null || distance < bestDistance) { best = coffins[c]; bestDistance = distance; }
+                }
+                if (best == null || bestDistance > 4f) {
+                    detail = "На столе #" + (i + 1).ToString(CultureInfo.InvariantCulture) + " нет гроба. Поставьте каждый гроб на свой стол.";
+                    Log("CHAPEL_SCENE ROOM_SAVE FAIL reason=coffin-off-table scene=" + sceneCount.ToString(CultureInfo.InvariantCulture) + " table=" + tables[i].ObjectId.ToString());
+                    return false;
+                }
+                paired.Add(best);
+            }
+            for (int i = 0; i < sceneCount; i++) {
+                GameObject table = tables[i];
+                GameObject coffin = paired[i];
+                int model = models[coffins.IndexOf(coffin)];
+                SetChapelScenePoint(sceneCount, i, table.Position, NormalizeHorizontalForward(table.ForwardVector), sChapelRoomId);
+                SetChapelSceneCoffinSnapshot(sceneCount, i, coffin.Position, NormalizeHorizontalForward(coffin.ForwardVector), model);
+                Log("CHAPEL_SCENE ROOM_SAVE_ITEM scene=" + sceneCount.ToString(CultureInfo.InvariantCulture) + " point=" + (i + 1).ToString(CultureInfo.InvariantCulture) + " model=" + model.ToString(CultureInfo.InvariantCulture) + " tablePosition=" + FormatVector(table.Position) + " tableForward=" + FormatVector(table.ForwardVector) + " coffinPosition=" + FormatVector(coffin.Position) + " coffinForward=" + FormatVector(coffin.ForwardVector));
+            }
+            sChapelSceneLotId = currentLot.LotId;
+            detail = "Сцена на " + sceneCount.ToString(CultureInfo.InvariantCulture) + " гроб(а) сохранена: столы и гробы записаны вместе.\n\nСохраните игру, чтобы расстановка осталась после перезапуска.";
+            Log("CHAPEL_SCENE ROOM_SAVE PASS scene=" + sceneCount.ToString(CultureInfo.InvariantCulture) + " lotId=" + currentLot.LotId.ToString(CultureInfo.InvariantCulture) + " room=" + sChapelRoomId.ToString(CultureInfo.InvariantCulture) + " complete=" + (IsChapelSceneComplete(sceneCount) ? "1" : "0"));
+            return true;
+        }
         private static void SetChapelScenePoint(int sceneCount, int pointIndex, Vector3 position, Vector3 forward, int roomId) {
             if (sceneCount == 1 && pointIndex == 0) { sChapelS1P1Set = true; sChapelS1P1X = position.x; sChapelS1P1Y = position.y; sChapelS1P1Z = position.z; sChapelS1P1FX = forward.x; sChapelS1P1FZ = forward.z; sChapelS1P1Room = roomId; return; }
             if (sceneCount == 2 && pointIndex == 0) { sChapelS2P1Set = true; sChapelS2P1X = position.x; sChapelS2P1Y = position.y; sChapelS2P1Z = position.z; sChapelS2P1FX = forward.x; sChapelS2P1FZ = forward.z; sChapelS2P1Room = roomId; return; }
@@ -98,6 +269,14 @@ namespace ZenneLor {
             if (sceneCount == 3 && pointIndex == 0) { sChapelS3P1Set = true; sChapelS3P1X = position.x; sChapelS3P1Y = position.y; sChapelS3P1Z = position.z; sChapelS3P1FX = forward.x; sChapelS3P1FZ = forward.z; sChapelS3P1Room = roomId; return; }
             if (sceneCount == 3 && pointIndex == 1) { sChapelS3P2Set = true; sChapelS3P2X = position.x; sChapelS3P2Y = position.y; sChapelS3P2Z = position.z; sChapelS3P2FX = forward.x; sChapelS3P2FZ = forward.z; sChapelS3P2Room = roomId; return; }
             if (sceneCount == 3 && pointIndex == 2) { sChapelS3P3Set = true; sChapelS3P3X = position.x; sChapelS3P3Y = position.y; sChapelS3P3Z = position.z; sChapelS3P3FX = forward.x; sChapelS3P3FZ = forward.z; sChapelS3P3Room = roomId; return; }
+        }
+        private static void SetChapelSceneCoffinSnapshot(int sceneCount, int pointIndex, Vector3 position, Vector3 forward, int model) {
+            if (sceneCount == 1 && pointIndex == 0) { sChapelS1P1Set = true; sChapelS1P1CX = position.x; sChapelS1P1CY = position.y; sChapelS1P1CZ = position.z; sChapelS1P1CFX = forward.x; sChapelS1P1CFZ = forward.z; sChapelS1P1Model = model; return; }
+            if (sceneCount == 2 && pointIndex == 0) { sChapelS2P1Set = true; sChapelS2P1CX = position.x; sChapelS2P1CY = position.y; sChapelS2P1CZ = position.z; sChapelS2P1CFX = forward.x; sChapelS2P1CFZ = forward.z; sChapelS2P1Model = model; return; }
+            if (sceneCount == 2 && pointIndex == 1) { sChapelS2P2Set = true; sChapelS2P2CX = position.x; sChapelS2P2CY = position.y; sChapelS2P2CZ = position.z; sChapelS2P2CFX = forward.x; sChapelS2P2CFZ = forward.z; sChapelS2P2Model = model; return; }
+            if (sceneCount == 3 && pointIndex == 0) { sChapelS3P1Set = true; sChapelS3P1CX = position.x; sChapelS3P1CY = position.y; sChapelS3P1CZ = position.z; sChapelS3P1CFX = forward.x; sChapelS3P1CFZ = forward.z; sChapelS3P1Model = model; return; }
+            if (sceneCount == 3 && pointIndex == 1) { sChapelS3P2Set = true; sChapelS3P2CX = position.x; sChapelS3P2CY = position.y; sChapelS3P2CZ = position.z; sChapelS3P2CFX = forward.x; sChapelS3P2CFZ = forward.z; sChapelS3P2Model = model; return; }
+            if (sceneCount == 3 && pointIndex == 2) { sChapelS3P3Set = true; sChapelS3P3CX = position.x; sChapelS3P3CY = position.y; sChapelS3P3CZ = position.z; sChapelS3P3CFX = forward.x; sChapelS3P3CFZ = forward.z; sChapelS3P3Model = model; return; }
         }
         private static bool TryGetChapelScenePoint(int sceneCount, int pointIndex, out Vector3 position, out Vector3 forward, out int roomId, out string detail) {
             position = new Vector3(0f, 0f, 0f);
@@ -159,6 +338,37 @@ namespace ZenneLor {
             ClearChapelPreview("marker-reset");
             detail = "Центр сохранён. RoomId=" + sChapelMarkerRoomId.ToString(CultureInfo.InvariantCulture);
             Log("CHAPEL_MARKER SET PASS lotId=" + sChapelMarkerLotId.ToString(CultureInfo.InvariantCulture) + " room=" + sChapelMarkerRoomId.ToString(CultureInfo.InvariantCulture) + " position=" + FormatVector(sChapelMarkerPosition) + " forward=" + FormatVector(sChapelMarkerForward));
+            return true;
+        }
+        internal static bool MarkCurrentRoomAsChapel(Sim target, out string detail) {
+            detail = "";
+            if (target == null || target.LotCurrent == null) {
+                detail = "Сим должен находиться на участке.";
+                return false;
+            }
+            Lot currentLot = target.LotCurrent;
+            if (!sCemeteryLotConfigured || sCemeteryLotId == 0UL) {
+                detail = "Сначала отметьте хотя бы одно кладбище. Первое станет главным.";
+                return false;
+            }
+            if (currentLot.LotId != sCemeteryLotId) {
+                detail = "Собор отмечается только на главном кладбище.";
+                Log("CHAPEL_ROOM SET FAIL reason=not-main-cemetery lotId=" + currentLot.LotId.ToString(CultureInfo.InvariantCulture) + " mainLotId=" + sCemeteryLotId.ToString(CultureInfo.InvariantCulture));
+                return false;
+            }
+            if (target.RoomId <= 0) {
+                detail = "Поставьте сима внутри собора/зала прощания, не на улице.";
+                Log("CHAPEL_ROOM SET FAIL reason=outdoor");
+                return false;
+            }
+            // Layouts saved in a cathedral on another lot do not fit this one.
+            if (sChapelSceneLotId != 0UL && sChapelSceneLotId != currentLot.LotId) ClearSavedChapelScenesOnly("chapel-room-moved");
+            sChapelRoomConfigured = true;
+            sChapelRoomLotId = currentLot.LotId;
+            sChapelRoomId = target.RoomId;
+            ClearCeremonyBenchCache();
+            detail = "Собор отмечен. LotId=" + sChapelRoomLotId.ToString(CultureInfo.InvariantCulture) + ", RoomId=" + sChapelRoomId.ToString(CultureInfo.InvariantCulture);
+            Log("CHAPEL_ROOM SET PASS lotId=" + sChapelRoomLotId.ToString(CultureInfo.InvariantCulture) + " room=" + sChapelRoomId.ToString(CultureInfo.InvariantCulture));
             return true;
         }
         internal static bool PreviewChapelLayout(int count, out string detail) {
@@ -319,6 +529,36 @@ namespace ZenneLor {
             if (ids.Contains(lotId)) return false;
             ids.Add(lotId);
             SaveAdditionalCemeteryLotIds(ids);
+            return true;
+        }
+        internal static bool MarkCurrentLotAsCemetery(Sim target, out string detail) {
+            detail = "";
+            Lot currentLot = target == null ? null : target.LotCurrent;
+            if (currentLot == null || currentLot.IsWorldLot) {
+                detail = AfterlifeText.Detail("Сим должен находиться на участке, который станет кладбищем.", "The Sim must be on the lot that will become a cemetery.");
+                return false;
+            }
+            string lotText = currentLot.LotId.ToString(CultureInfo.InvariantCulture);
+            if (!sCemeteryLotConfigured || sCemeteryLotId == 0UL) {
+                // The first cemetery becomes the main one: the cathedral and the ceremony live there.
+                sCemeteryLotConfigured = true;
+                sCemeteryLotId = currentLot.LotId;
+                detail = AfterlifeText.Detail("Этот участок отмечен как ГЛАВНОЕ кладбище.\n\nLotId: ", "This lot is now the MAIN cemetery.\n\nLotId: ") + lotText + AfterlifeText.Detail("\n\nНа главном кладбище находится собор и проходит прощальная церемония. ", "\n\nThe cathedral and farewell ceremony are located at the main cemetery. ") + AfterlifeText.Detail("Теперь зайдите симом в нужную комнату и отметьте её как собор.", "Now take a Sim into the desired room and mark it as the cathedral.");
+                Log("CEMETERY_LOT SET PASS role=main lotId=" + lotText);
+                return true;
+            }
+            if (currentLot.LotId == sCemeteryLotId) {
+                detail = AfterlifeText.Detail("Этот участок уже является ГЛАВНЫМ кладбищем.\n\nLotId: ", "This lot is already the MAIN cemetery.\n\nLotId: ") + lotText + AfterlifeText.Detail("\n\nСобор и прощальная церемония остаются здесь.", "\n\nThe cathedral and farewell ceremony remain here.");
+                return true;
+            }
+            bool added = AddAdditionalCemeteryLotId(currentLot.LotId);
+            string number = AfterlifeText.Detail(" №", " #") + CemeteryLotOrdinal(currentLot.LotId).ToString(CultureInfo.InvariantCulture);
+            if (!added) {
+                detail = AfterlifeText.Detail("Этот участок уже зарегистрирован как дополнительное кладбище", "This lot is already registered as an additional cemetery") + number + ".";
+                return true;
+            }
+            detail = AfterlifeText.Detail("Участок добавлен как ДОПОЛНИТЕЛЬНОЕ кладбище", "Lot added as an ADDITIONAL cemetery") + number + ".\n\nLotId: " + lotText + AfterlifeText.Detail("\n\nСобор остаётся на главном кладбище. Здесь можно размечать следующие ", "\n\nThe cathedral remains at the main cemetery. You can mark out more ") + AfterlifeText.Detail("секторы захоронений с общей сквозной нумерацией.", "burial sections here using the shared numbering sequence.") + AfterlifeText.Detail("\n\nФиксированного лимита по количеству секторов и кладбищ нет.", "\n\nThere is no fixed limit on the number of sections or cemeteries.");
+            Log("CEMETERY_LOT SET PASS role=additional lotId=" + lotText + " number=" + CemeteryLotOrdinal(currentLot.LotId).ToString(CultureInfo.InvariantCulture));
             return true;
         }
         private static bool IsRegisteredCemeteryLotId(ulong lotId) {

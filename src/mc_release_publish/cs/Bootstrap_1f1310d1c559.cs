@@ -31,8 +31,12 @@ using Sims3.UI;
 
 namespace ZenneLor
 {
-    public class Bootstrap
+    public partial class Bootstrap
     {
+        // Period (minutes) between two automatic cries at the home coffin; the same 120 is the progress
+        // window that RefreshSpiritLeisureStartup passes where RefreshSpiritSharedGameStartup passes 120f.
+        internal const float HomeMourningCryMinutes = 120f;
+
         private static void MaintainHomeMourning()
         {
             long profileToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(

@@ -16,6 +16,10 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Name of the mod's buff XML (the mourning buff), hashed with HashString64 to its _XML instance.
+        // The package's name is recorded nowhere in src/: this is the mod's own chosen name.
+        private const string MourningBuffXmlName = "ZenneLorAfterlifeMourningBuffs";
+
         internal static bool TestSummonGhostFromGrave(
     Sims3.Gameplay.Actors.Sim actor,
     Sims3.Gameplay.Objects.Urnstone grave,

@@ -20,6 +20,11 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sCeremonyCallQueued;
+        private static bool sCeremonyCallInProgress;
+        private static ulong sCeremonyBenchCacheLotId;
+        private static long sCeremonyBenchCacheUntil;
+
         private static void FocusCeremonyCaller(Sim actor)
         {
             if (actor == null || actor.HasBeenDestroyed || sAfterlifeWorldClosing)

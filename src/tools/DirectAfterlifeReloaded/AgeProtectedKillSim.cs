@@ -3,7 +3,7 @@ using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Interactions;
-using Sims3.Gameplay.Objects.Urnstone;
+using static Sims3.Gameplay.Objects.Urnstone;
 using Sims3.SimIFace;
 
 namespace ZenneLor

@@ -17,7 +17,7 @@ using Sims3.Gameplay.Objects.HobbiesSkills;
 using Sims3.Gameplay.Roles;
 using Sims3.Gameplay.Objects.Electronics;
 using Sims3.Gameplay.Objects.RabbitHoles;
-using Sims3.Gameplay.Realestate;
+using Sims3.Gameplay.RealEstate;
 using Sims3.Gameplay.Services;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Skills;
@@ -30,23 +30,14 @@ using Sims3.SimIFace;
 using Sims3.SimIFace.CAS;
 using Sims3.SimIFace.Enums;
 using Sims3.UI;
-using ZenneLor.Diagnostics;
-using ZenneLor.Government;
-using ZenneLor.Influence;
-using ZenneLor.Interactions;
-using ZenneLor.Narrative;
-using ZenneLor.Orchestration;
-using ZenneLor.Polish;
-using ZenneLor.Population;
-using ZenneLor.Settlement;
-using ZenneLor.Souls;
-using ZenneLor.Time;
 using CommonKeyPair = System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.Dictionary<string, Sims3.Metadata.Complate>>;
 
 namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static string sCapturedGravePortraitFramePreset;
+
         private static void TryApplyDarkBrownFrameTint(Photograph photo)
         {
             if (photo == null) return;

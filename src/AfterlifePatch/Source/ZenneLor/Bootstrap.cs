@@ -21,6 +21,9 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Price (§) of the pearlescent candle at a grave, as the Place a Candle interaction charges.
+        internal const int GraveDecorCandleCost = 50;
+
         private static void DeleteSmallHumanGravesInSavedSectors()
         {
             Urnstone poorTemplate = null;

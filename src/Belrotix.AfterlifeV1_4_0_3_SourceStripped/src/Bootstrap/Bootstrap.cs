@@ -36,11 +36,6 @@ using Sims3.Gameplay.Persistence;
 using Sims3.Gameplay.Utilities;
 using Sims3.Gameplay.StoryProgression;
 using StoryActions = Sims3.Gameplay.StoryProgression.Actions;
-using ZenneLor.UI;
-using ZenneLor.Graves;
-using ZenneLor.CustomDeath;
-using ZenneLor.Transport;
-using ZenneLor.Audio;
 using Talsavel.Performance;
 using Seasons = Sims3.Gameplay.Seasons;
 using SceneGraph = Sims3.SceneGraph;
@@ -56,6 +51,12 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sPendingRealBurialAlarmScheduled;
+        private static long sPendingRealBurialScheduledTicks;
+        private static ulong sNativeDeathSimId;
+        // Tries (one a sim-minute) before a pending burial is given up; the fallback placement starts at the 6th.
+        private const int kRealBurialMaxAttempts = 30;
+
         private static void ScheduleRealBurialProcessor(float delayMinutes)
         {
             if (sPendingRealBurialAlarmScheduled)
@@ -516,6 +517,70 @@ namespace ZenneLor
                 catch (Exception ex) { sPendingRealBurials.Remove(id); sPendingRealBurialAttempts.Remove(id); LogException("TOWNIE_DEATH FALLBACK", ex); }
             }
             detail = "EA не разрешила умертвить этого горожанина. Будет выбран следующий кандидат.";
+            return false;
+        }
+
+        internal static bool TryKillTownieForRealBurial(Sim actor, out string detail)
+        {
+            detail = "";
+            if (GetSavedCemeterySectorNumbers().Count == 0)
+            {
+                detail = "Сначала сохраните хотя бы один сектор захоронений: горожанина некуда похоронить.";
+                return false;
+            }
+
+            Household active = null;
+            try { active = Household.ActiveHousehold; } catch { }
+            List<SimDescription> candidates = new List<SimDescription>();
+            Dictionary<ulong, bool> seen = new Dictionary<ulong, bool>();
+            try
+            {
+                foreach (SimDescription.Repository repo in Enum.GetValues(typeof(SimDescription.Repository)))
+                {
+                    IEnumerable<SimDescription> all = SimDescription.GetAll(repo);
+                    if (all == null) continue;
+                    foreach (SimDescription sd in all)
+                    {
+                        if (sd == null || sd.SimDescriptionId == 0UL || seen.ContainsKey(sd.SimDescriptionId)) continue;
+                        seen[sd.SimDescriptionId] = true;
+                        if (sd.IsDead || sd.SimDescriptionId == sCemeteryKeeperSimId || !IsHumanTownieDescription(sd)) continue;
+                        if (!AgeAllowsDeathCause(sd, SimDescription.DeathType.Thirst)) continue;
+                        string residentDetail;
+                        if (IsLocalResidentForTownieDeathTest(sd, active, out residentDetail)) candidates.Add(sd);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogException("TOWNIE_DEATH TEST_SEARCH", ex);
+            }
+            Log("TOWNIE_DEATH TEST_BEGIN actor=" + (actor == null ? "null" : SafeName(actor.FullName)) + " candidates=" + candidates.Count.ToString(CultureInfo.InvariantCulture));
+
+            string lastReason = "в городе нет подходящего взрослого горожанина с домом";
+            int tried = 0;
+            for (int i = 0; i < candidates.Count && tried < 3; i++)
+            {
+                SimDescription candidate = candidates[i];
+                Sim liveSim;
+                string instantiateDetail;
+                if (!TryEnsureLocalResidentInstantiatedForTownieDeathTest(candidate, out liveSim, out instantiateDetail))
+                {
+                    lastReason = instantiateDetail;
+                    continue;
+                }
+                tried++;
+                string fullName = candidate.FullName ?? "";
+                string deathDetail;
+                bool killed = TryInvokeTownieDeath(candidate, out deathDetail);
+                Log("TOWNIE_DEATH TEST_RESULT simId=" + candidate.SimDescriptionId.ToString(CultureInfo.InvariantCulture) + " sim=" + SafeName(fullName) + " ok=" + (killed ? "1" : "0") + " detail=" + SafeName(deathDetail));
+                if (killed)
+                {
+                    detail = "Горожанин: " + fullName + " (" + instantiateDetail + ").\n" + deathDetail;
+                    return true;
+                }
+                lastReason = deathDetail;
+            }
+            detail = "Не удалось умертвить горожанина (попыток: " + tried.ToString(CultureInfo.InvariantCulture) + "). Последняя причина: " + lastReason;
             return false;
         }
 

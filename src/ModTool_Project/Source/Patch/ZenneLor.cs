@@ -25,6 +25,9 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Start of the ghost night, minutes after midnight (22:00); it ends at GhostNightEndMinutes.
+        internal const int GhostNightStartMinutes = 1320;
+
         private static void EnforceGhostNonSelectable(Sim sim, string reason)
         {
             if (sim == null || sim.HasBeenDestroyed || sim.SimDescription == null)

@@ -27,19 +27,22 @@ using Sims3.Gameplay.Socializing;
 using Sims3.Gameplay.Situations;
 using Sims3.Gameplay.Store.Objects;
 using Sims3.Gameplay.Visa;
-using Community.Localization;
 using Talsavel.Performance;
 using Sims3.Gameplay.Services;
 using Sims3.Gameplay.Utilities;
 using Sims3.Gameplay.CameraSystem;
 using Sims3.SimIFace;
 using Sims3.SimIFace.CAS;
-using Sims3.SimIFace.Route;
+using static Sims3.SimIFace.Route;
 
 namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private const string AutomaticPortraitMissingSource = "automatic-source-missing";
+        private const int CemeteryMaxRouteSegments = 256;
+        private static bool sAutomaticPortraitWorkBusy;
+
         private static bool TryCaptureStoredAppearancePortrait(SimDescription dead, out ResourceKey pictureKey, out string detail)
         {
             pictureKey = ResourceKey.kInvalidResourceKey;

@@ -331,7 +331,7 @@ namespace ZenneLor
                 || SpiritVisitSimId(living) != state.LivingId
                 || SpiritVisitSimId(ghost) != state.DeadId
                 || state.Kind < (int)SpiritSharedKind.RainWalk
-                || state.Kind > (int)SpiritSharedKind.SnowAngel
+                || state.Kind > (int)SpiritSharedKind.SnowAngels
                 || state.Target == null || state.Target.HasBeenDestroyed
                 || state.Target.InInventory)
             {
@@ -598,8 +598,7 @@ namespace ZenneLor
                 SpiritWeatherFailed(state),
                 state.Together,
                 livingOutstanding && ghostOutstanding,
-                livingFinished,
-                ghostFinished,
+                livingFinished && ghostFinished,
                 livingSucceeded && ghostSucceeded,
                 !snowballsFinished
                     && session.Kind != SpiritSharedKind.IceSkate
@@ -618,7 +617,7 @@ namespace ZenneLor
                 }
                 decision = SpiritWeatherDecision.Stop;
             }
-            if (decision == SpiritWeatherDecision.Continue)
+            if (decision == SpiritWeatherDecision.Protect)
             {
                 return true;
             }

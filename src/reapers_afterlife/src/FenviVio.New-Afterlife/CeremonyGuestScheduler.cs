@@ -22,6 +22,12 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static int sCeremonyGuestFreeSeatCount;
+        private static int sCeremonyGuestBatchCount;
+        private static int sCeremonyGuestNextBatch;
+        private static bool sCeremonyGuestPlanReady;
+        private static bool sCeremonyGuestsFinished;
+
         // Ceremony guest planner. Assigns non-household candidates to the free
         // bench seats and groups them into small arrival batches.
         private static void BuildCeremonyGuestPlan(List<GameObject> benches, List<SimDescription> familyMembers, int familyAssigned, Household family)

@@ -466,7 +466,7 @@ namespace ZenneLor
                 session.Kind == SpiritSharedKind.Darts && participantsValid
                 && !otherParticipants && SpiritGamePairPlaying(session),
                 game.HandoffUntil);
-            if (decision != SpiritSharedDecision.Continue)
+            if (decision != SpiritSharedDecision.Protect)
             {
                 LogSpiritSharedActivitySession(session,
                     playerCancelled ? "PlayerCancelled" : decision.ToString());

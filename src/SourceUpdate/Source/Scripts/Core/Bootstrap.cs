@@ -14,6 +14,13 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static bool sKeeperWorkLease;
+        private static ulong sKeeperWorkOwner;
+        private static bool sKeeperWorkOriginalMeta;
+        private static Autonomy sKeeperWorkAutonomy;
+        private static Sim[] sAfterlifeSimSnapshot;
+        private static long sAfterlifeSimSnapshotTicks;
+
         private static SimDescription FindHouseholdDescriptionFast(ulong id)
         {
             if (id == 0ul) return null;

@@ -17,6 +17,9 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        private static int sMourningTier;
+        private static long sCeremonyFamilyControllerDeadlineTicks;
+
         private static bool IsGraveyardLot(Lot lot)
         {
             if (lot == null)
@@ -408,6 +411,17 @@ namespace ZenneLor
                 return false;
             }
         }
+
+        // Funeral Parlor CC (object resources). The instances of the CC package are written nowhere in src/:
+        // these are placeholders (FNV-64 of each constant's name) until the real instances are filled in.
+        internal const uint FuneralObjectType = 0x319E4F1Du; // OBJD
+        internal const ulong Coffin1Closed = 0xF3C572F47A0AF87BUL;
+        internal const ulong Coffin1Open = 0x195D0F6A45C0982FUL;
+        internal const ulong Coffin2Closed = 0x1B5948F4DB9E6528UL;
+        internal const ulong Coffin2Open = 0xC1DBCF50FFE1DFA0UL;
+        internal const ulong Coffin3Closed = 0x589810F507D8B5D5UL;
+        internal const ulong Coffin3Open = 0x83079B5BAD02F5CDUL;
+        internal const ulong CoffinTable = 0xD0F7997A1D44F8BAUL;
 
         internal static ResourceKey FuneralKey(ulong instance)
         {

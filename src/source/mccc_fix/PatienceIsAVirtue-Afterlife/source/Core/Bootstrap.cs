@@ -15,7 +15,7 @@ using Sims3.Gameplay.Objects.Gardening;
 using Sims3.Gameplay.Objects.Appliances;
 using Sims3.Gameplay.Objects.Fishing;
 using Sims3.Gameplay.Objects.HobbiesSkills;
-using Sims3.Gameplay.Objects.RabbitHoleObjects;
+using Sims3.Gameplay.Objects.RabbitHoles;
 using Sims3.Gameplay.Objects.TombObjects;
 using Sims3.Gameplay.Seasons;
 using Sims3.Gameplay.Utilities;
@@ -26,6 +26,10 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
+        // Side offset (metres) of the second vase at a medium grave; also the smallest radius of a sector
+        // around its grid anchors. The tuned value is recorded nowhere in src/: 0 until it is tuned again.
+        internal const float GraveDecorMediumVase2SideAdjust = 0f;
+
         // Test helper: records the currently active household as the deceased Sim's
         // former family.
         internal static bool LinkGraveFormerFamilyToActive(Urnstone grave, out string detail)
