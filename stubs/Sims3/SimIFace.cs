@@ -140,7 +140,9 @@ namespace Sims3.SimIFace
         public static void AppendToScriptErrorFile(uint handle, char[] text)
         {
             string path;
-            if (text != null && sFiles.TryGetValue(handle, out path)) File.AppendAllText(path, new string(text), Encoding.UTF8);
+            if (text == null || !sFiles.TryGetValue(handle, out path)) return;
+            int end = Array.IndexOf(text, '\0');
+            File.AppendAllText(path, new string(text, 0, end < 0 ? text.Length : end), Encoding.UTF8);
         }
 
         public static void CloseScriptErrorFile(uint handle) { sFiles.Remove(handle); }
