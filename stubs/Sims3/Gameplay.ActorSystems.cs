@@ -103,11 +103,8 @@ namespace Sims3.Gameplay.ActorSystems
         private static bool IsKnown(ulong guid) { return guid != 0 && (Enum.IsDefined(typeof(BuffNames), guid) || sLoadedData.Count > 0); }
 
         public bool AddElement(ulong guid, Origin origin) { if (!IsKnown(guid)) return false; mBuffs[guid] = origin; return true; }
-        public bool AddElement(BuffNames buff, Origin origin) { return AddElement((ulong)buff, origin); }
         public bool HasElement(BuffNames buff) { return mBuffs.ContainsKey((ulong)buff); }
-        public bool HasElement(ulong guid) { return mBuffs.ContainsKey(guid); }
         public bool RemoveElement(BuffNames buff) { return mBuffs.Remove((ulong)buff); }
-        public bool RemoveElement(ulong guid) { return mBuffs.Remove(guid); }
         public override string ToString() { return string.Join(",", mBuffs.Keys.Select(k => Enum.IsDefined(typeof(BuffNames), k) ? ((BuffNames)k).ToString() : "0x" + k.ToString("X16"))); }
     }
 
@@ -119,7 +116,6 @@ namespace Sims3.Gameplay.ActorSystems
         private readonly HashSet<TraitNames> mTraits = new HashSet<TraitNames>();
         public bool HasElement(TraitNames trait) { return mTraits.Contains(trait); }
         public void AddElement(TraitNames trait) { mTraits.Add(trait); }
-        public void RemoveElement(TraitNames trait) { mTraits.Remove(trait); }
     }
 
     public enum ReactionTypes { None, Cringe, Socializing, Shocked, Scared, Cry }
@@ -188,15 +184,12 @@ namespace Sims3.Gameplay.ActorSystems
 
     public class Overlay
     {
-        public ReactionTypes Reaction { get; private set; }
-        public Sim Actor { get; private set; }
-        public Overlay(ReactionTypes reaction, Sim actor, int lookAtPriority) { Reaction = reaction; Actor = actor; }
+        public Overlay(ReactionTypes reaction, Sim actor, int lookAtPriority) { }
     }
 
     public class OverlayInstance
     {
-        public Overlay Overlay { get; private set; }
-        public OverlayInstance(Overlay overlay, Sim actor, object unused) { Overlay = overlay; }
+        public OverlayInstance(Overlay overlay, Sim actor, object unused) { }
     }
 }
 

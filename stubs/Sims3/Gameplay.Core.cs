@@ -69,7 +69,6 @@ namespace Sims3.Gameplay.Core
 
         public static IGameObject CreateObjectOutOfWorld(string name) { return Make(ClassOf(name), name, CreateProductKey(name, ProductVersion.BaseGame)); }
         public static IGameObject CreateObjectOutOfWorld(string name, ProductVersion version) { return GameUtils.IsInstalled(version) ? CreateObjectOutOfWorld(name) : null; }
-        public static IGameObject CreateObjectOutOfWorld(string name, Simulator.ObjectInitParameters init) { return CreateObjectOutOfWorld(name); }
         public static IGameObject CreateObjectOutOfWorld(string name, ProductVersion version, object unused, Simulator.ObjectInitParameters init) { return CreateObjectOutOfWorld(name, version); }
         public static IGameObject CreateObjectOutOfWorld(string name, object unused, Simulator.ObjectInitParameters init) { return CreateObjectOutOfWorld(name); }
 
@@ -168,7 +167,6 @@ namespace Sims3.Gameplay.Core
         private static readonly Dictionary<string, CommandHandler> sCommands = new Dictionary<string, CommandHandler>(StringComparer.OrdinalIgnoreCase);
 
         public static bool Exists() { return true; }
-        public static bool Exists(string name) { return name != null && sCommands.ContainsKey(name); }
 
         public static bool RegisterCommand(string name, string description, CommandHandler handler)
         {

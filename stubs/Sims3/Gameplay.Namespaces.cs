@@ -25,7 +25,6 @@ namespace Sims3.Gameplay.Family { internal static class Ns { } }
 namespace Sims3.Gameplay.GameEffects { internal static class Ns { } }
 namespace Sims3.Gameplay.Insurance { internal static class Ns { } }
 namespace Sims3.Gameplay.Interactions.Rabbithole { internal static class Ns { } }
-namespace Sims3.Gameplay.InteractionsShared { internal static class Ns { } }
 namespace Sims3.Gameplay.Metrics { internal static class Ns { } }
 namespace Sims3.Gameplay.Moodlets { internal static class Ns { } }
 namespace Sims3.Gameplay.ObjectComponents.Decorations { internal static class Ns { } }

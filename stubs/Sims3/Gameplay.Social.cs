@@ -20,8 +20,6 @@ namespace Sims3.Gameplay.Socializing
     public class Relationship
     {
         private static readonly Dictionary<string, Relationship> sAll = new Dictionary<string, Relationship>();
-        public SimDescription SimA { get; private set; }
-        public SimDescription SimB { get; private set; }
         public float LTRLiking { get; set; }
         public float CurrentLTRLiking { get { return LTRLiking; } }
         public bool Met { get; set; }
@@ -34,7 +32,7 @@ namespace Sims3.Gameplay.Socializing
         {
             if (a == null || b == null || a == b) return null;
             Relationship r;
-            if (!sAll.TryGetValue(Key(a, b), out r) && create) sAll[Key(a, b)] = r = new Relationship { SimA = a, SimB = b };
+            if (!sAll.TryGetValue(Key(a, b), out r) && create) sAll[Key(a, b)] = r = new Relationship();
             return r;
         }
 
@@ -269,10 +267,7 @@ namespace Sims3.Gameplay.CelebritySystem
 namespace Sims3.Gameplay.Services
 {
     /// <summary>A service the game sends NPCs for (the sim's Service when it works for one).</summary>
-    public class Service
-    {
-        public string Name { get; set; }
-    }
+    public class Service { }
 }
 
 namespace Sims3.Gameplay.RouteComponents

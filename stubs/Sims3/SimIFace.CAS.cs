@@ -26,8 +26,8 @@ namespace Sims3.SimIFace.CAS
     /// <summary>A CAS part: body type, ages and genders and its parent part, as the world's catalogue defines it.</summary>
     public struct CASPart
     {
-        /// <summary>The part catalogue of the installed content, by key.</summary>
-        public static readonly Dictionary<ResourceKey, CASPart> sCatalogue = new Dictionary<ResourceKey, CASPart>();
+        /// <summary>The part catalogue of the installed content, by instance id.</summary>
+        public static readonly Dictionary<ulong, CASPart> sCatalogue = new Dictionary<ulong, CASPart>();
 
         public ResourceKey Key;
         public BodyTypes BodyType;
@@ -38,7 +38,7 @@ namespace Sims3.SimIFace.CAS
         public CASPart(ResourceKey key)
         {
             CASPart known;
-            if (sCatalogue.TryGetValue(key, out known)) this = known;
+            if (sCatalogue.TryGetValue(key.InstanceId, out known)) { this = known; Key = key; }
             else { Key = key; BodyType = BodyTypes.None; AgeGenderSpecies = CASAgeGenderFlags.None; ParentKey = ResourceKey.kInvalidResourceKey; Name = null; }
         }
 
@@ -157,7 +157,7 @@ namespace Sims3.SimIFace.CAS
         public static string PartDataGetName(ResourceKey key)
         {
             CASPart part;
-            return CASPart.sCatalogue.TryGetValue(key, out part) ? part.Name : null;
+            return CASPart.sCatalogue.TryGetValue(key.InstanceId, out part) ? part.Name : null;
         }
 
         /// <summary>The rig of a body: one per age, gender and species.</summary>

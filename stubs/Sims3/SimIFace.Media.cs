@@ -201,7 +201,7 @@ namespace Sims3.SimIFace
     {
         private static GameObject sDesigning;
         public const uint DefaultPresetId = 0;
-        public static uint NumDesignPresets { get { return sDesigning == null ? 0u : 1u; } }
+        public static uint NumDesignPresets { get { return sDesigning == null || sDesigning.DesignPreset == null ? 0u : 1u; } }
         public static uint GetDesignPresetIndexFromId(uint presetId) { return presetId; }
 
         public static bool SetObject(ObjectGuid id)

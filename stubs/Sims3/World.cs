@@ -119,7 +119,6 @@ namespace Sims3.Gameplay.Abstracts
         public enum FlagField : uint { None = 0 }
         private FlagField mFlags;
         public void SetFlags(FlagField flags, bool on) { mFlags = on ? mFlags | flags : mFlags & ~flags; }
-        public bool GetFlags(FlagField flags) { return (mFlags & flags) == flags; }
 
         /// <summary>How visible the object is (0 hidden, 1 shown).</summary>
         public float Opacity { get; private set; } = 1f;
@@ -290,6 +289,7 @@ namespace Sims3.StandIn
             Household.sHouseholdList.Clear();
             SimDescription.sAll.Clear();
             Household.ActiveHousehold = null;
+            GameTerrain.Clear();
         }
 
         public static GameObject Find(string name)

@@ -14,10 +14,10 @@ public class StartTests
         Play play = new Play();
         Assert.Contains("Belrotix SimsLab... › Afterlife... › Assign as Keeper", play.Menu("Gunther", "Gunther"));
         Assert.Contains(play.Menu("Gunther", play.First<Urnstone>()), e => e.EndsWith("(50 §)"));
-        Assert.True(CommandSystem.Exists("Afterlife"));
+        Assert.NotNull(CommandSystem.ExecuteCommandString("Afterlife"));
         Assert.Contains("WORLD_LOAD READY", play.Log);
         play.Dispose();
-        Assert.False(CommandSystem.Exists("Afterlife"));
+        Assert.Null(CommandSystem.ExecuteCommandString("Afterlife"));
         Assert.Contains("AFTERLIFE LOG CLOSED", play.Log);
     }
 }
