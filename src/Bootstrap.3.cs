@@ -172,14 +172,14 @@ public partial class Bootstrap {
         try {
             Log("HUNTER VEHICLE_CREATE BEGIN token=" + c.Token);
             if (!AfterlifeEctoInstalled()) return null;
-            CarService car = GlobalFunctions.CreateObjectOutOfWorld(AfterlifeEctoKey(), typeof(CarServiceSedan).FullName, null) as CarService;
+            AfterlifeHunterVehicle car = GlobalFunctions.CreateObjectOutOfWorld(AfterlifeEctoKey(), typeof(AfterlifeHunterVehicle).FullName, null) as AfterlifeHunterVehicle;
             if (!IsHunterGenerationCurrent(generation)) return null;
             if (car == null || car.HasBeenDestroyed) return null;
             if (!IsOwnedAfterlifeHunter(hunter, c.HunterId)) { car.Destroy(); return null; }
             bool vehiclePreset = ApplyAfterlifeEctoPreset(car);
             if (!IsHunterGenerationCurrent(generation)) return null;
             if (!vehiclePreset) { car.Destroy(); return null; }
-            car.DestroyOnRelease = false; c.VehicleId = car.ObjectId.mValue; c.VehicleArrived = c.VehicleDeparted = false; SaveAfterlifeHunterCases();
+            car.DestroyOnRelease = false; car.OwnerHunterId = c.HunterId; car.RequestToken = c.Token; c.VehicleId = car.ObjectId.mValue; c.VehicleArrived = c.VehicleDeparted = false; SaveAfterlifeHunterCases();
             Log("HUNTER VEHICLE created=1 token=" + c.Token + " car=" + car.ObjectId);
             return car;
         } catch (ResetException) { throw; }

@@ -233,7 +233,7 @@ namespace ZenneLor
                 return true;
             }
 
-            if (interaction == null)
+            if (interaction == null || interaction is CeremonyLeaveStand)
             {
                 return false;
             }

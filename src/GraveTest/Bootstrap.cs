@@ -169,6 +169,7 @@ namespace ZenneLor
                 ForgottenGraveTestInteraction.NeglectedSingleton
             };
 
+        private static InteractionDefinition[] sGraveVase1Definitions = { PlaceGraveVase1Variant1Interaction.Singleton, PlaceGraveVase1Variant2Interaction.Singleton, PlaceGraveVase1Variant3Interaction.Singleton, PlaceGraveVase1Variant4Interaction.Singleton, PlaceGraveVase1Variant5Interaction.Singleton };
         private static Dictionary<Type, uint> sGraveMenuBits = BuildGraveMenuBits();
         private static string sAfterlifeLivingHouseholdStore = "";
         private static string sAfterlifeFamilyWitnessStore = "";

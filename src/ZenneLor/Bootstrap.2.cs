@@ -476,6 +476,7 @@ namespace ZenneLor
                 if ((present & (1 << i)) != 0) continue;
                 AddGraveInteraction(grave, sGraveMenuDefinitions[i]);
             }
+            if (seasonal) foreach (InteractionDefinition vase1 in sGraveVase1Definitions) AddGraveInteraction(grave, vase1);
         }
 
         private static void AddGraveInteraction(Urnstone grave, InteractionDefinition definition)

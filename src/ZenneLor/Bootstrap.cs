@@ -134,7 +134,7 @@ namespace ZenneLor
                         OnSimDied);
                 if (sSimResurrectedListener == null)
                     sSimResurrectedListener = EventTracker.AddListener(
-                        EventTypeId.kResurrected,
+                        EventTypeId.kResurrectedSim,
                         OnSimResurrected);
                 if (sRestoredGhostListener == null)
                     sRestoredGhostListener = EventTracker.AddListener(

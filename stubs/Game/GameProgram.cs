@@ -65,7 +65,7 @@ namespace Sims3.StandIn
             GameClock.AllowSleep(GameClock.TicksPerDay);
             LoadSaveManager.FirePreLoad();
             if (World.sOnWorldLoadFinishedEventHandler != null) GameHost.Guard("world load", () => World.sOnWorldLoadFinishedEventHandler(null, EventArgs.Empty));
-            foreach (Sim sim in GameWorld.Sims()) EventTracker.SendEvent(EventTypeId.kSimInstantiated, sim);
+            foreach (Sim sim in GameWorld.Sims()) EventTracker.SendEvent(EventTypeId.kSimInstantiated, null, sim);
             mOut.WriteLine("World loaded: " + LotManager.AllLots.Count() + " lots, " + GameWorld.Sims().Count() + " sims, " + SimClock.CurrentTime());
         }
 
@@ -110,6 +110,7 @@ namespace Sims3.StandIn
                         break;
                     case "select":
                         Sim selected = Need<Sim>(words, 1);
+                        if (!selected.IsSelectable) { mOut.WriteLine(selected.FullName + " cannot be selected"); break; }
                         Sim.ActiveActor = selected;
                         EventTracker.SendEvent(EventTypeId.kEventSimSelected, selected);
                         mOut.WriteLine("Selected " + selected.FullName);
@@ -124,25 +125,34 @@ namespace Sims3.StandIn
                         break;
                     case "wait":
                         float minutes = words.Count > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 60f;
-                        GameClock.Advance(SimClock.ConvertToTicks(minutes, TimeUnit.Minutes));
+                        // At a game speed (1, 2, 3) a game minute takes real time, as in the game: 1 s, 1/3 s, 1/10 s.
+                        int speed = words.Count > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 0;
+                        GameClock.RealMillisecondsPerMinute = speed == 1 ? 1000 : speed == 2 ? 333 : speed == 3 ? 100 : 0;
+                        try { GameClock.Advance(SimClock.ConvertToTicks(minutes, TimeUnit.Minutes)); }
+                        finally { GameClock.RealMillisecondsPerMinute = 0; }
                         mOut.WriteLine("Time: " + SimClock.CurrentTime());
                         break;
                     case "kill":
                         Sim dying = Need<Sim>(words, 1);
-                        SimDescription.DeathType type = words.Count > 2 ? (SimDescription.DeathType)Enum.Parse(typeof(SimDescription.DeathType), words[2], true) : SimDescription.DeathType.OldAge;
-                        Urnstone grave = Death.Kill(dying, type);
-                        mOut.WriteLine(dying.SimDescription.FullName + " died (" + type + ")" + (grave != null ? "; grave " + GameWorld.Label(grave) + " at " + Where(grave) : ""));
+                        SimDescription.DeathType type = words.Count > 2 ? (SimDescription.DeathType)Enum.Parse(typeof(SimDescription.DeathType), words[2], true) : dying.SimDescription.Elder ? SimDescription.DeathType.OldAge : SimDescription.DeathType.Burn;
+                        // As the game does it: the kill interaction is pushed on the sim and time passes until it ends.
+                        InteractionInstance killing = dying.Kill(type) ? dying.InteractionQueue.InteractionList.FirstOrDefault(i => i is Urnstone.KillSim) : null;
+                        for (int passed = 0; killing != null && passed < 24 * 60 && (dying.InteractionQueue.InteractionList.Contains(killing) || dying.InteractionQueue.IsRunning(killing, false)); passed++)
+                            GameClock.Advance(GameClock.TicksPerMinute);
+                        Urnstone grave = dying.SimDescription.IsDead ? Urnstone.FindGhostsGrave(dying.SimDescription) : null;
+                        mOut.WriteLine(dying.SimDescription.FullName + (dying.SimDescription.IsDead ? " died (" + type + ")" : " did not die") + (grave != null ? "; grave " + GameWorld.Label(grave) + " at " + Where(grave) : ""));
                         break;
                     case "cheat":
                         mOut.WriteLine("Command result: " + CommandSystem.ExecuteCommandString(Rest(words, 1)));
                         break;
                     case "quit":
                         if (World.sOnWorldQuitEventHandler != null) GameHost.Guard("world quit", () => World.sOnWorldQuitEventHandler(null, EventArgs.Empty));
+                        GameClock.Reset(); EventTracker.Clear(); // the world ends as the game ends it: its alarms, tasks and listeners go with it
                         Quit = true;
                         mOut.WriteLine("World quit.");
                         break;
                     default:
-                        mOut.WriteLine("Commands: lots, sims, objects [lot], select <sim>, menu <sim> <target>, do <sim> <target> <menu entry>, wait <minutes>, kill <sim> [death type], cheat <text>, quit");
+                        mOut.WriteLine("Commands: lots, sims, objects [lot], select <sim>, menu <sim> <target>, do <sim> <target> <menu entry>, wait <minutes> [speed 1|2|3], kill <sim> [death type], cheat <text>, quit");
                         break;
                 }
             }
@@ -180,7 +190,7 @@ namespace Sims3.StandIn
             InteractionInstance instance = choice.Value.InteractionDefinition.CreateInstance(target, actor, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true);
             if (instance == null) { mOut.WriteLine("The entry made no interaction."); return false; }
             actor.InteractionQueue.Add(instance);
-            for (int minutes = 0; minutes < 24 * 60 && (actor.InteractionQueue.InteractionList.Contains(instance) || actor.InteractionQueue.IsRunning(instance, false)); minutes++)
+            for (int minutes = 0; minutes < 24 * 60 && actor.InteractionQueue.IsBusyWith(instance); minutes++)
                 GameClock.Advance(GameClock.TicksPerMinute);
             mOut.WriteLine("Done: " + choice.Key + " (" + SimClock.CurrentTime() + ")");
             return true;

@@ -169,6 +169,8 @@ namespace Sims3.StandIn
         private static ulong sNextTask = 1;
         private static int sDepth;
         private static long sSleepBudget;
+        /// <summary>Real milliseconds a game minute takes (the game's speed); 0: game time passes as fast as it can.</summary>
+        public static int RealMillisecondsPerMinute;
 
         internal static ObjectGuid AddTask(Task task)
         {
@@ -183,7 +185,7 @@ namespace Sims3.StandIn
         /// <summary>How much game time running script may sleep away before it is reset (no run hangs).</summary>
         public static void AllowSleep(long ticks) { sSleepBudget = ticks; }
 
-        public static void Reset() { Now = 0; sTasks.Clear(); AlarmManager.Global.mAlarms.Clear(); sDepth = 0; }
+        public static void Reset() { Fiber.KillAll(); Now = 0; sTasks.Clear(); AlarmManager.Global.mAlarms.Clear(); sDepth = 0; }
 
         /// <summary>Game time passes: what is due runs, minute by minute.</summary>
         public static void Advance(long ticks)
@@ -193,18 +195,24 @@ namespace Sims3.StandIn
             RunDue();
             while (Now < end)
             {
+                long from = Now;
                 Now = Math.Min(end, Now + TicksPerMinute);
+                Pace(Now - from);
                 RunDue();
             }
         }
+
+        private static void Pace(long ticks) { if (RealMillisecondsPerMinute > 0 && ticks > 0) System.Threading.Thread.Sleep((int)(ticks * RealMillisecondsPerMinute / TicksPerMinute)); }
 
         /// <summary>Script sleeping inside a running interaction or task: time passes and other work runs meanwhile.</summary>
         internal static void Sleep(uint ticks)
         {
             long step = Math.Max(1L, ticks);
+            if (Fiber.Current != null) { Fiber.Current.Sleep(step); return; }
             sSleepBudget -= step;
             if (sSleepBudget < 0) throw new ResetException();
             Now += step;
+            Pace(step);
             if (sDepth < 6) RunDue();
         }
 
@@ -226,5 +234,57 @@ namespace Sims3.StandIn
             }
             finally { sDepth--; }
         }
+    }
+
+    /// <summary>The line of script a started interaction runs on (the game's simulator gives each its own): it runs while
+    /// the clock lets it, sleeps until its game time comes, and the clock runs the other sims' ones meanwhile.</summary>
+    internal sealed class Fiber
+    {
+        [ThreadStatic] internal static Fiber Current;
+        private static readonly List<Fiber> sAll = new List<Fiber>();
+        private readonly System.Threading.SemaphoreSlim mGo = new System.Threading.SemaphoreSlim(0), mBack = new System.Threading.SemaphoreSlim(0);
+        private bool mKilled;
+        internal long WakeAt;
+        internal bool Done;
+
+        internal Fiber(Action body)
+        {
+            sAll.Add(this);
+            System.Threading.Thread thread = new System.Threading.Thread(() =>
+            {
+                Current = this;
+                mGo.Wait();
+                try { if (!mKilled) body(); }
+                catch (ResetException) { }
+                catch (Exception e) { GameHost.ScriptError("fiber", e); }
+                finally { Done = true; mBack.Release(); }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        /// <summary>Lets the fiber run until it sleeps or ends.</summary>
+        internal void Resume()
+        {
+            if (Done) return;
+            mGo.Release();
+            if (!mBack.Wait(mKilled ? 5000 : System.Threading.Timeout.Infinite)) Done = true;
+            if (Done) sAll.Remove(this);
+        }
+
+        /// <summary>Inside the fiber: waits until the game time has passed (a stopped fiber unwinds instead).</summary>
+        internal void Sleep(long ticks)
+        {
+            if (mKilled) throw new ResetException();
+            WakeAt = GameClock.Now + ticks;
+            mBack.Release();
+            mGo.Wait();
+            if (mKilled) throw new ResetException();
+        }
+
+        /// <summary>Stops the fiber: its script unwinds as on a reset (cleanups run).</summary>
+        internal void Kill() { mKilled = true; Resume(); }
+
+        internal static void KillAll() { foreach (Fiber f in sAll.ToArray()) f.Kill(); sAll.Clear(); }
     }
 }

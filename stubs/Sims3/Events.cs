@@ -70,6 +70,7 @@ namespace Sims3.Gameplay.EventSystem
             }
         }
 
-        internal static void Clear() { sListeners.Clear(); }
+        /// <summary>The world ends (world quit): its listeners go with it.</summary>
+        public static void Clear() { sListeners.Clear(); }
     }
 }

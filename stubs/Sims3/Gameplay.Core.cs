@@ -288,6 +288,7 @@ namespace Sims3.Gameplay.Core
         public class Definition : InteractionDefinition<Sim, Lot, VisitCommunityLot>
         {
             public override bool Test(Sim actor, Lot target, bool isAutonomous, ref GreyedOutTooltipCallback callback) { return target.IsCommunityLot; }
+            public override string GetInteractionName(Sim actor, Lot target, InteractionObjectPair interaction) { return "Visit Lot"; }
         }
         public static readonly InteractionDefinition Singleton = new Definition();
         public static readonly InteractionDefinition NoAdditionalActionsSingleton = new Definition();
@@ -299,7 +300,12 @@ namespace Sims3.Gameplay.Core
     /// <summary>The sim goes home: to its home lot, or out of the world when it has none.</summary>
     public class GoHome : Interaction<Sim, GameObject>
     {
-        public class Definition : InteractionDefinition<Sim, GameObject, GoHome> { }
+        public class Definition : InteractionDefinition<Sim, GameObject, GoHome>
+        {
+            /// <summary>On the sim's home lot, when it is elsewhere.</summary>
+            public override bool Test(Sim actor, GameObject target, bool isAutonomous, ref GreyedOutTooltipCallback callback) { return !(target is Lot) || (actor.LotHome == target && actor.LotCurrent != target); }
+            public override string GetInteractionName(Sim actor, GameObject target, InteractionObjectPair interaction) { return "Go Home"; }
+        }
         public static readonly InteractionDefinition Singleton = new Definition();
         public override bool Run()
         {

@@ -84,7 +84,24 @@ namespace Sims3.Gameplay.Actors
         public void SwitchToOutfitWithoutSpin(OutfitCategories category, SimOutfit outfit, int index) { CurrentOutfitCategory = category; CurrentOutfitIndex = index; mWornOutfit = outfit; }
 
         public bool HasTrait(TraitNames trait) { return SimDescription.TraitManager.HasElement(trait); }
-        public bool Kill(SimDescription.DeathType deathType) { return Death.Kill(this, deathType) != null; }
+        /// <summary>The game's death: the kill interaction (Urnstone.KillSim.Singleton, a mod may replace it) is pushed on the sim.</summary>
+        public bool Kill(SimDescription.DeathType deathType)
+        {
+            Sims3.Gameplay.Objects.Urnstone.KillSim kill = Sims3.Gameplay.Objects.Urnstone.KillSim.Singleton.CreateInstance(this, this, new InteractionPriority(InteractionPriorityLevel.MaxDeath), false, false) as Sims3.Gameplay.Objects.Urnstone.KillSim;
+            if (kill == null || SimDescription.IsDead) return false;
+            kill.simDeathType = deathType;
+            return InteractionQueue.AddNext(kill);
+        }
+
+        /// <summary>The dead sim lives again where it stands (back in the world); its grave is gone.</summary>
+        public void ResurrectSim()
+        {
+            Sims3.Gameplay.Objects.Urnstone grave = Sims3.Gameplay.Objects.Urnstone.FindGhostsGrave(SimDescription);
+            SimDescription.SetDeathStyle(SimDescription.DeathType.None, false);
+            if (grave != null) grave.Destroy();
+            if (!InWorld) AddToWorld();
+            Sims3.Gameplay.EventSystem.EventTracker.SendEvent(Sims3.Gameplay.EventSystem.EventTypeId.kResurrectedSim, this);
+        }
 
         public static bool MakeSimGoHome(Sim sim, bool forceGoHome)
         {
@@ -99,6 +116,7 @@ namespace Sims3.Gameplay.Actors
             Vector3 away = Position - target;
             away.y = 0f;
             away = away.LengthSqr() < 1e-6f ? Vector3.UnitZ : away.Normalize();
+            Posture = new Posture();
             SetPosition(target + away * radius);
             SetForward(-away);
             return true;
@@ -115,6 +133,7 @@ namespace Sims3.Gameplay.Actors
         {
             if (route == null || !route.PlanResult.Succeeded() || HasBeenDestroyed || !InWorld) return false;
             RouteTurnToFace(route.PlanResult.mDestination);
+            Posture = new Posture();
             SetPosition(route.PlanResult.mDestination);
             return true;
         }
@@ -124,10 +143,14 @@ namespace Sims3.Gameplay.Actors
         {
             if (HasBeenDestroyed || !InWorld) return false;
             Lot lot = LotCurrent;
-            for (int i = 0; i < 16; i++)
+            // A random point between min and max metres away (nearer or further ones preferred) in the rooms allowed.
+            for (int i = 0; i < 64; i++)
             {
-                double a = i * Math.PI / 8;
-                float r = preference == RouteDistancePreference.PreferFurthestFromRouteOrigin ? max : min;
+                double a = RandomUtil.GetFloat(0f, (float)(2 * Math.PI));
+                float t = RandomUtil.GetFloat(0f, 1f);
+                if (preference == RouteDistancePreference.PreferNearestToRouteOrigin) t *= t;
+                else if (preference == RouteDistancePreference.PreferFurthestFromRouteOrigin) t = 1f - t * t;
+                float r = min + (max - min) * t;
                 Vector3 p = Position + new Vector3((float)Math.Sin(a) * r, 0f, (float)Math.Cos(a) * r);
                 if (lot != null && !lot.Contains(p)) continue;
                 if (rooms != null && rooms.Length > 0 && lot != null && Array.IndexOf(rooms, lot.RoomAt(p)) < 0) continue;
@@ -172,7 +195,21 @@ namespace Sims3.Gameplay.Actors
             {
                 public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback callback) { return actor != target && target.InWorld; }
             }
-            public override bool Run() { mFightStarted = true; return base.Run(); }
+            /// <summary>The starting side pushes the other side's fight on the target, linked to it; both fight a while.</summary>
+            public override bool Run()
+            {
+                mFightStarted = true;
+                if (LinkedInteractionInstance == null && Target != null && !Target.HasBeenDestroyed)
+                {
+                    InteractionInstance other = new PillowFightDefinition().CreateInstance(Actor, Target, GetPriority(), false, true);
+                    other.LinkedInteractionInstance = this;
+                    LinkedInteractionInstance = other;
+                    Target.InteractionQueue.AddNext(other);
+                }
+                bool done = base.Run();
+                FinishLinkedInteraction(done);
+                return done;
+            }
         }
 
         public class WatchTheStars : SimJob<GameObject>
@@ -187,9 +224,23 @@ namespace Sims3.Gameplay.Actors
             {
                 mTimeToStopWatching = new DateAndTime(GameClock.Now + SimClock.ConvertToTicks(Minutes, TimeUnit.Minutes));
                 if (Target != null && Target != Actor) Actor.RouteToObjectRadius(Target, 1f);
+                Sim partner = Target as Sim;
+                if (IsMaster && partner != null && partner != Actor && LinkedInteractionInstance == null)
+                {
+                    // Watching with another sim: the two lie on a jig, the other one watches beside it, linked to this one.
+                    SimJig = new SocialJigTwoPerson();
+                    SimJig.SetPosition(Actor.Position);
+                    WatchTheStars other = Singleton.CreateInstance(Actor, partner, GetPriority(), false, true) as WatchTheStars;
+                    other.IsMaster = false;
+                    other.LinkedInteractionInstance = this;
+                    LinkedInteractionInstance = other;
+                    partner.InteractionQueue.AddNext(other);
+                }
                 while (!(SimClock.CurrentTime() > mTimeToStopWatching)) if (!DoTimedLoop(1f)) return false;
                 return true;
             }
+
+            public override void Cleanup() { if (IsMaster && SimJig != null && !SimJig.HasBeenDestroyed) SimJig.Destroy(); }
         }
 
         public class Haunt : SimJob<Sim>

@@ -209,6 +209,8 @@ namespace Sims3.Gameplay.Interactions
         public InteractionInstance LinkedInteractionInstance { get; set; }
         /// <summary>Set when the interaction that linked this one says the pair is done.</summary>
         internal bool LinkedFinished;
+        /// <summary>The interaction this one was pushed to go on with (part of the same action).</summary>
+        internal InteractionInstance ContinuationOf;
 
         public virtual void Init(ref InteractionInstanceParameters parameters)
         {
@@ -366,7 +368,17 @@ namespace Sims3.Gameplay.Interactions
             return true;
         }
 
-        public bool TryPushAsContinuation(InteractionInstance current, InteractionInstance next) { return AddNext(next); }
+        public bool TryPushAsContinuation(InteractionInstance current, InteractionInstance next) { if (next != null) next.ContinuationOf = current; return AddNext(next); }
+
+        /// <summary>The interaction, or one that goes on with it (its continuation), is queued or running.</summary>
+        public bool IsBusyWith(InteractionInstance instance)
+        {
+            List<InteractionInstance> all = new List<InteractionInstance>(InteractionList);
+            all.AddRange(mRunningInteractions);
+            foreach (InteractionInstance i in all)
+                for (InteractionInstance c = i; c != null; c = c.ContinuationOf) if (c == instance) return true;
+            return false;
+        }
 
         public void CancelInteraction(InteractionInstance instance, bool userCanceled)
         {
@@ -401,11 +413,24 @@ namespace Sims3.Gameplay.Interactions
         /// <summary>When time passes: the head of the queue runs, unless the sim is already running one.</summary>
         internal void RunNext()
         {
+            if (mFiber != null)
+            {
+                // The running one goes on when its sleep is over (it is stopped when its sim is gone).
+                if (mSim == null || mSim.HasBeenDestroyed) mFiber.Kill();
+                else if (mFiber.WakeAt <= GameClock.Now) mFiber.Resume();
+                if (!mFiber.Done) return;
+                mFiber = null;
+            }
             if (mRunningInteractions.Count > 0 || InteractionList.Count == 0 || mSim == null || mSim.HasBeenDestroyed) return;
             InteractionInstance next = InteractionList[0];
             InteractionList.RemoveAt(0);
             if (next.Cancelled) return;
-            RunNow(next);
+            // Each started interaction runs on its own line of script, side by side with the other sims' ones.
+            mFiber = new Fiber(() => RunNow(next));
+            mFiber.Resume();
+            if (mFiber.Done) mFiber = null;
         }
+
+        private Fiber mFiber;
     }
 }

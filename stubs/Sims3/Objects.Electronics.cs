@@ -30,6 +30,7 @@ namespace Sims3.Gameplay.Objects.Electronics
 
         public TV()
         {
+            Repairable.ObjectRepairableType = Sims3.Gameplay.ObjectComponents.RepairableComponent.RepairableType.ElectronicsAndComputer;
             foreach (string channel in TVChannelData.sTVChannelDictionary.Keys) AddInteraction(new WatchTV.Definition("Watch " + channel, channel));
         }
 
@@ -69,6 +70,8 @@ namespace Sims3.Gameplay.Objects.Electronics
         private readonly List<Sim> mListeners = new List<Sim>();
         private string mMusic;
 
+        public Stereo() { Repairable.ObjectRepairableType = Sims3.Gameplay.ObjectComponents.RepairableComponent.RepairableType.ElectronicsAndComputer; AddInteraction(new TurnOnInteraction.Definition()); }
+
         public bool IsTurnedOn() { return mMusic != null; }
         public bool AllowsDance { get { return InWorld; } }
         public void AddSimListener(Sim sim) { if (sim != null && !mListeners.Contains(sim)) mListeners.Add(sim); }
@@ -103,6 +106,7 @@ namespace Sims3.Gameplay.Objects.Electronics
                 public string Music;
                 public Definition() : this("Pop", false) { }
                 public Definition(string music, bool isAutonomous) { Music = music; }
+                public override string GetInteractionName(Sim actor, Stereo target, InteractionObjectPair interaction) { return "Turn On"; }
                 public override bool Test(Sim actor, Stereo target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback) { return target.InWorld && !target.IsTurnedOn(); }
             }
 

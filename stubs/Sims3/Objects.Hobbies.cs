@@ -119,6 +119,8 @@ namespace Sims3.Gameplay.Objects.HobbiesSkills
         {
             public static InteractionDefinition Singleton = new Definition();
             public class Definition : InteractionDefinition<Sim, Podium, PracticeSpeech> { }
+            /// <summary>The sim stands at the podium and speaks (its speech state machine runs) for a while.</summary>
+            public override bool Run() { EnterStateMachine("Podium", "Enter", "x"); return Use(Target, Minutes); }
         }
     }
 

@@ -43,13 +43,14 @@ namespace Sims3.Gameplay.Objects.Seating
     public class Sofa : GameObject, ISittable, IHasSeatingGroup
     {
         internal readonly Dictionary<Slot, Sim> mSitters = new Dictionary<Slot, Sim>();
+        public Sofa() { AddInteraction(Sims3.Gameplay.InteractionsShared.Sit.Singleton); }
         public PartComponent PartComponent { get; } = new PartComponent(3);
         public SeatingGroup SeatingGroup { get { return new SeatingGroup { SitDataArray = PartComponent.GetParts().ToArray() }; } }
 
         public object GetContainedObject(Slot slot)
         {
             Sim sim;
-            return mSitters.TryGetValue(slot, out sim) && !sim.HasBeenDestroyed && sim.Posture.Container == this ? sim : null;
+            return mSitters.TryGetValue(slot, out sim) && !sim.HasBeenDestroyed && sim.InWorld && sim.Posture.Container == this ? sim : null;
         }
 
         public Vector3 GetSlotPosition(Slot slot)
@@ -136,7 +137,7 @@ namespace Sims3.Gameplay.Objects.CookingObjects
 
             public override bool Run()
             {
-                if (Target.NumServingsLeft <= 0 || !Use(Target, 2f)) return false;
+                if (Target.NumServingsLeft <= 0 || !Use(Target, 0f)) return false; // a plate is taken at once
                 Target.NumServingsLeft--;
                 ServingContainerSingle plate = new ServingContainerSingle { Key = Target.Key, CookingProcess = Target.CookingProcess, Parent = Actor };
                 plate.SetPosition(Actor.Position);

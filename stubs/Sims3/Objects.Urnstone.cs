@@ -34,6 +34,8 @@ namespace Sims3.Gameplay.Objects
             }
         }
 
+        public void SetDeadSimDescription(SimDescription dead) { DeadSimsDescription = dead; }
+
         public bool IsOutside { get { return RoomId == 0; } }
 
         public static Urnstone FindGhostsGrave(SimDescription description) { return description == null ? null : FindGhostsGrave(description.SimDescriptionId); }

@@ -201,7 +201,9 @@ namespace Sims3.SimIFace
     {
         private static GameObject sDesigning;
         public const uint DefaultPresetId = 0;
-        public static uint NumDesignPresets { get { return sDesigning == null || sDesigning.DesignPreset == null ? 0u : 1u; } }
+        /// <summary>The built-in colour presets of the object's resource (the world's content line), else its own preset if it has one.</summary>
+        public static uint NumDesignPresets { get { return sDesigning == null ? 0u : BuiltInPresets(sDesigning) > 0 ? (uint)BuiltInPresets(sDesigning) : sDesigning.DesignPreset == null ? 0u : 1u; } }
+        private static int BuiltInPresets(GameObject o) { int n; return GameWorld.ContentPresets.TryGetValue(o.ResourceKeyMadeFrom.InstanceId, out n) ? n : 0; }
         public static uint GetDesignPresetIndexFromId(uint presetId) { return presetId; }
 
         public static bool SetObject(ObjectGuid id)
@@ -210,7 +212,12 @@ namespace Sims3.SimIFace
             return sDesigning != null;
         }
 
-        public static string GetDesignPreset(uint index) { return sDesigning == null || index >= NumDesignPresets ? null : sDesigning.DesignPreset; }
+        public static string GetDesignPreset(uint index)
+        {
+            if (sDesigning == null || index >= NumDesignPresets) return null;
+            if (BuiltInPresets(sDesigning) == 0) return sDesigning.DesignPreset;
+            return "<preset><complate name=\"Preset\" reskey=\"0x" + sDesigning.ResourceKeyMadeFrom.InstanceId.ToString("X16") + "\"><value key=\"Index\" value=\"" + index + "\"/></complate></preset>";
+        }
 
         public static string GetObjectDesignPreset(ObjectGuid id)
         {

@@ -164,7 +164,7 @@ namespace Sims3.SimIFace
         public static bool WallExistsBetweenPoints(ulong lotId, Vector3 a, Vector3 b, eRoomDefinition definition)
         {
             Lot lot = LotOf(lotId);
-            return lot != null && lot.RoomAt(a) != lot.RoomAt(b);
+            return lot != null && (lot.RoomAt(a) != lot.RoomAt(b) || lot.Fences.Exists(f => f.Contains(a) != f.Contains(b)));
         }
 
         public static void LotSetDisplayLevel(ulong lotId, int level) { }

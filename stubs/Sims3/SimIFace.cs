@@ -129,7 +129,9 @@ namespace Sims3.SimIFace
 
         public static string CreateExportFile(ref uint handle, string name)
         {
-            string file = name + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".xml";
+            string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
+            string file = name + stamp + ".xml";
+            for (int n = 1; File.Exists(Path.Combine(GameHost.OutputFolder, file)); n++) file = name + stamp + "_" + n + ".xml"; // each export file its own
             string path = Path.Combine(GameHost.OutputFolder, file);
             File.WriteAllText(path, "");
             handle = sNextHandle++;

@@ -64,8 +64,15 @@ namespace Sims3.Gameplay.CAS
         internal static readonly List<SimDescription> sAll = new List<SimDescription>();
         private static ulong sNextId = 0x00A0000000000001UL;
 
-        public SimDescription() { SimDescriptionId = sNextId++; sAll.Add(this); CareerManager = new CareerManager(this); }
-        public SimDescription(SimOutfit outfit) : this() { if (outfit != null) AddOutfit(outfit, OutfitCategories.Everyday, false); }
+        public SimDescription()
+        {
+            SimDescriptionId = sNextId++; sAll.Add(this); CareerManager = new CareerManager(this);
+            // A sim made by the game has an outfit in each of its basic categories.
+            foreach (OutfitCategories c in new[] { OutfitCategories.Everyday, OutfitCategories.Formalwear, OutfitCategories.Sleepwear, OutfitCategories.Swimwear, OutfitCategories.Athletic, OutfitCategories.Naked, OutfitCategories.Outerwear })
+                AddOutfit(new SimOutfit(new ResourceKey(ResourceUtils.HashString64("Outfit" + SimDescriptionId + c), 0x025ED6F4U, 0U),
+                    new[] { new CASPart(new ResourceKey(ResourceUtils.HashString64("Body" + c), 0x034AEECBU, 0U), BodyTypes.FullBody, CASAgeGenderFlags.None, ResourceKey.kInvalidResourceKey, "body") }, ResourceKey.kInvalidResourceKey), c, false);
+        }
+        public SimDescription(SimOutfit outfit) : this() { if (outfit != null) mOutfits.Get(OutfitCategories.Everyday, true)[0] = outfit; }
 
         public ulong SimDescriptionId { get; internal set; }
         public string FirstName { get; set; }
@@ -99,6 +106,13 @@ namespace Sims3.Gameplay.CAS
         public bool ChildOrBelow { get { return Age <= CASAgeGenderFlags.Child; } }
         public bool ToddlerOrBelow { get { return Age <= CASAgeGenderFlags.Toddler; } }
         public bool AgingEnabled { get; set; } = true;
+        /// <summary>The game's age transition when the sim's time in its age is up: the next age, unless aging is off.</summary>
+        public void AgeUp()
+        {
+            if (!AgingEnabled || IsDead || Age == CASAgeGenderFlags.Elder) return;
+            Age = (CASAgeGenderFlags)((uint)Age << 1);
+            EventTracker.SendEvent(new SimDescriptionEvent(EventTypeId.kSimAgeTransition, this));
+        }
         public AgingState AgingState { get; } = new AgingState();
         public Household Household { get; internal set; }
         public Sim CreatedSim { get; internal set; }
@@ -164,7 +178,7 @@ namespace Sims3.Gameplay.CAS
             Sim sim = new Sim(this);
             sim.SetPosition(position);
             sim.AddToWorld();
-            EventTracker.SendEvent(EventTypeId.kSimInstantiated, sim);
+            EventTracker.SendEvent(EventTypeId.kSimInstantiated, null, sim);
             return sim;
         }
 
@@ -219,7 +233,8 @@ namespace Sims3.Gameplay.CAS
     {
         public static readonly List<Household> sHouseholdList = new List<Household>();
         public static Household ActiveHousehold { get; set; }
-        public static Household NpcHousehold { get { return sHouseholdList.FirstOrDefault(h => h.Name == "NPC"); } }
+        /// <summary>The game's household of service sims and other NPCs (always there).</summary>
+        public static Household NpcHousehold { get { return sHouseholdList.FirstOrDefault(h => h.Name == "NPC") ?? new Household { Name = "NPC" }; } }
         private static ulong sNextId = 0x00B0000000000001UL;
 
         private readonly List<SimDescription> mMembers = new List<SimDescription>();
@@ -273,6 +288,8 @@ namespace Sims3.Gameplay.Actors
             mInventory = new Inventory(this);
             Motives = new Motives(this);
             BuffManager = new BuffManager(this);
+            // A living teen or older carries a cell phone, as the game gives one.
+            if (description.TeenOrAbove && !description.IsDead) mInventory.TryToAdd(new Sims3.Gameplay.Objects.Electronics.PhoneCell());
         }
 
         public Sim() : this(new SimDescription()) { }
@@ -288,7 +305,8 @@ namespace Sims3.Gameplay.Actors
         public bool IsActiveSim { get { return this == ActiveActor; } }
         public bool IsHuman { get { return SimDescription.IsHuman; } }
         public bool IsEP11Bot { get { return SimDescription.IsEP11Bot; } }
-        public bool CanHauntObjects { get { return SimDescription.IsGhost; } }
+        /// <summary>A dead sim's spirit in the world (a playable ghost or one let out of its grave) can haunt objects.</summary>
+        public bool CanHauntObjects { get { return SimDescription.IsDead; } }
         internal bool mDying;
         public bool IsDying() { return mDying; }
         public InteractionInstance CurrentInteraction { get { return InteractionQueue.RunningInteraction; } }

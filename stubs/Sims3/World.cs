@@ -91,9 +91,15 @@ namespace Sims3.Gameplay.Abstracts
 
         public Matrix44 Transform
         {
-            get { Vector3 up = Vector3.UnitY, at = mForward.Normalize(); Vector3 right = new Vector3(at.z, 0f, -at.x); return new Matrix44(new Vector4(right, 0f), new Vector4(up, 0f), new Vector4(at, 0f), new Vector4(mPosition, 1f)); }
-            set { mPosition = new Vector3(value.pos); mForward = new Vector3(value.at); }
+            get
+            {
+                // The transform last set (a tilted pose too) while the object has not been moved or turned since.
+                if (mSetTransform.HasValue && new Vector3(mSetTransform.Value.pos) == mPosition && new Vector3(mSetTransform.Value.at) == mForward) return mSetTransform.Value;
+                Vector3 up = Vector3.UnitY, at = mForward.Normalize(); Vector3 right = new Vector3(at.z, 0f, -at.x); return new Matrix44(new Vector4(right, 0f), new Vector4(up, 0f), new Vector4(at, 0f), new Vector4(mPosition, 1f));
+            }
+            set { mPosition = new Vector3(value.pos); mForward = new Vector3(value.at); mSetTransform = value; }
         }
+        private Matrix44? mSetTransform;
 
         // Who uses the object, and what it holds.
         private readonly List<Sim> mUsers = new List<Sim>();
@@ -166,6 +172,8 @@ namespace Sims3.Gameplay.Core
         public Vector3 Corner;
         public float Width = 30f, Depth = 30f;
         public readonly List<Room> Rooms = new List<Room>();
+        /// <summary>Closed fences (boxes): walls between tiles without making a room.</summary>
+        public readonly List<Room> Fences = new List<Room>();
 
         public sealed class Room
         {
@@ -176,7 +184,7 @@ namespace Sims3.Gameplay.Core
             public bool Contains(Vector3 p) { return p.x >= X0 && p.x <= X1 && p.z >= Z0 && p.z <= Z1; }
         }
 
-        public Lot() { GameWorld.Objects.Remove(this); InWorld = true; }
+        public Lot() { GameWorld.Objects.Remove(this); InWorld = true; AddInteraction(VisitCommunityLot.Singleton); AddInteraction(GoHome.Singleton); }
 
         public override Vector3 Position { get { return new Vector3(Corner.x + Width / 2f, Corner.y, Corner.z + Depth / 2f); } }
         public override Lot LotCurrent { get { return this; } }
@@ -265,6 +273,8 @@ namespace Sims3.StandIn
         public static readonly HashSet<ulong> InstalledContent = new HashSet<ulong>();
         /// <summary>Object classes that installed resource keys make.</summary>
         public static readonly Dictionary<ulong, Type> ContentClasses = new Dictionary<ulong, Type>();
+        /// <summary>How many built-in colour presets the objects of installed resource keys have.</summary>
+        public static readonly Dictionary<ulong, int> ContentPresets = new Dictionary<ulong, int>();
 
         /// <summary>The world (town) that is loaded.</summary>
         public static WorldName CurrentWorld = WorldName.UserCreated;
@@ -277,6 +287,8 @@ namespace Sims3.StandIn
             if (Classes.TryGetValue(name, out type)) return type;
             Type[] all = typeof(GameObject).Assembly.GetTypes().Where(t => typeof(GameObject).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToArray();
             type = all.FirstOrDefault(t => string.Equals(t.FullName, name, StringComparison.Ordinal)) ?? all.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+            // A script class of a loaded assembly (a mod's own object class) by its full name.
+            type = type ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).FirstOrDefault(t => t != null && typeof(GameObject).IsAssignableFrom(t) && !t.IsAbstract);
             return type ?? all.Where(t => t != typeof(GameObject) && name.StartsWith(t.Name, StringComparison.OrdinalIgnoreCase)).OrderByDescending(t => t.Name.Length).FirstOrDefault();
         }
 
@@ -287,6 +299,7 @@ namespace Sims3.StandIn
             Objects.Clear();
             LotManager.sLots.Clear();
             Household.sHouseholdList.Clear();
+            new Household { Name = "NPC" };
             SimDescription.sAll.Clear();
             Household.ActiveHousehold = null;
             GameTerrain.Clear();
@@ -296,7 +309,7 @@ namespace Sims3.StandIn
         {
             if (string.IsNullOrEmpty(name)) return null;
             foreach (Sim sim in Sims()) if (string.Equals(sim.FullName, name, StringComparison.OrdinalIgnoreCase) || string.Equals(sim.SimDescription.FirstName, name, StringComparison.OrdinalIgnoreCase)) return sim;
-            foreach (Lot lot in LotManager.AllLots) if (string.Equals(lot.Name, name, StringComparison.OrdinalIgnoreCase)) return lot;
+            foreach (Lot lot in LotManager.AllLots) if (string.Equals(lot.Name, name.Replace('_', ' '), StringComparison.OrdinalIgnoreCase)) return lot;
             ulong id;
             string hex = name.StartsWith("0x") ? name.Substring(2) : name;
             if (ulong.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out id))

@@ -127,9 +127,9 @@ public class CathedralFrameTests
     public void FromAnchorPutsTheSavedAnchorOnItsWorldPlace()
     {
         var a = new CathedralAnchor { Position = P(2, 0.5f, -1), Forward = P(0.6f, 0, 0.8f) };
-        var f = CathedralFrame.FromAnchor(a, P(30, 1, 40), P(0.8f, 0, -0.6f));
+        var f = CathedralFrame.FromAnchor(a, P(30, 1, 40), P(0.6f, 0, -0.8f));
         Near(P(30, 1, 40), f.WorldPoint(a.Position));
-        Near(P(0.8f, 0, -0.6f), f.WorldDirection(a.Forward));
+        Near(P(0.6f, 0, -0.8f), f.WorldDirection(a.Forward));
     }
 
     [Fact]

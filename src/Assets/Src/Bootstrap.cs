@@ -32,7 +32,7 @@ namespace ZenneLor {
             if (!EnsureAfterlifeHunterUniform(hunter, c)) return false;
             int generation = sForgottenRuntimeGeneration; CarService vehicle = null;
             try {
-                vehicle = HunterVehicle(c);
+                vehicle = HunterVehicle(c); AfterlifeHunterVehicle owned = vehicle as AfterlifeHunterVehicle;
                 if (vehicle == null || !HunterTravelAllowed(hunter, token, target, leaving)) return false;
                 if (!leaving) {
                     if (!c.VehicleArrived) {
@@ -41,7 +41,7 @@ namespace ZenneLor {
                         LogSpiritNativeStage("HUNTER_DRIVE", "END result=" + (drive ? "1" : "0"), hunter, vehicle);
                         if (!drive) return false;
                         if (!IsHunterGenerationCurrent(generation) || !HunterTravelAllowed(hunter, token, target, false)) return false;
-                        c.VehicleArrived = true; SaveAfterlifeHunterCases(); Log("HUNTER VEHICLE arrived=1 token=" + token);
+                        c.VehicleArrived = true; if (owned != null) owned.Arrived = true; SaveAfterlifeHunterCases(); Log("HUNTER VEHICLE arrived=1 token=" + token);
                     }
                     if (vehicle.Driver == hunter) vehicle.GetOut(hunter);
                     return IsHunterGenerationCurrent(generation) && HunterTravelAllowed(hunter, token, target, false) && EnsureAfterlifeHunterUniform(hunter, c);
@@ -51,7 +51,7 @@ namespace ZenneLor {
                 if (!c.VehicleArrived) {
                     if (!CarNpcManager.Singleton.DriveToLotInServiceCarWithinTime(vehicle, null, home, 5f, true)) return false;
                     if (!IsHunterGenerationCurrent(generation) || !HunterTravelAllowed(hunter, token, target, true)) return false;
-                    c.VehicleArrived = true;
+                    c.VehicleArrived = true; if (owned != null) owned.Arrived = true;
                 }
                 Vector3 before = vehicle.Position;
                 LogSpiritNativeStage("HUNTER_BOARD", "BEGIN", hunter, vehicle);
@@ -71,7 +71,7 @@ namespace ZenneLor {
                 LogSpiritNativeStage("HUNTER_RETURN_DRIVE", "END result=" + (ok ? "1" : "0"), hunter, vehicle);
                 if (!IsHunterGenerationCurrent(generation) || !HunterTravelAllowed(hunter, token, target, true) || !ok || (vehicle.Position - before).LengthSqr() < 100f || vehicle.LotCurrent == home) return false;
                 if (vehicle.Driver == hunter) vehicle.GetOut(hunter);
-                c.VehicleDeparted = true; SaveAfterlifeHunterCases(); Log("HUNTER VEHICLE departed=1 token=" + token);
+                c.VehicleDeparted = true; if (owned != null) owned.Departed = true; SaveAfterlifeHunterCases(); Log("HUNTER VEHICLE departed=1 token=" + token);
                 return true;
             } catch (ResetException) { throw; } catch (Exception e) { LogException("HUNTER VEHICLE ROUTE", e); return false; } finally {
                 if (IsHunterGenerationCurrent(generation) && vehicle != null && !vehicle.HasBeenDestroyed && vehicle.Driver == hunter) { vehicle.GetOut(hunter, true); if (!vehicle.HasBeenDestroyed) { vehicle.SetOpacity(1f, 0f); vehicle.FadeIn(false); } }

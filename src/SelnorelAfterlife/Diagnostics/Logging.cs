@@ -31,12 +31,11 @@ namespace ZenneLor
     {
         private static uint sLogHandle;
         private static bool sLogInitialized;
-        // Resource instance of the tall human gravestone model. No file records the real
-        // instance; 0 is the neutral value (TryGetObjectResourceInstance never reports 0,
-        // so no grave is treated as tall until the real instance is filled in).
-        internal const ulong TallHumanGraveInstance = 0UL;
-        // Resource instance of the medium human gravestone model: recorded nowhere either; 0 as for the tall one.
-        internal const ulong MediumHumanGraveInstance = 0UL;
+        // Resource instance of the tall human gravestone model ("UrnstoneHumanWealthy", the rebuild's second
+        // variant). No file records the real instance: this is the 64-bit hash of that catalogue name.
+        internal const ulong TallHumanGraveInstance = 0xE8852834B87AB38AUL;
+        // Resource instance of the medium human gravestone model ("UrnstoneHuman"): the hash of its name, as above.
+        internal const ulong MediumHumanGraveInstance = 0x9CC34FB4D64166C2UL;
         // Funeral decorations: the instances the Place Wreath / Vase / Vase №1 interactions use.
         internal const ulong FuneralWreath = 5950588210745140310UL;
         internal const ulong FuneralVase1 = 9184971745209832003UL;
@@ -392,6 +391,14 @@ namespace ZenneLor
             AddInteraction(sim, SaveChapelSceneOneFromRoom.Singleton);
             AddInteraction(sim, SaveChapelSceneTwoFromRoom.Singleton);
             AddInteraction(sim, SaveChapelSceneThreeFromRoom.Singleton);
+            AddInteraction(sim, SaveChapelScene1Point1.Singleton);
+            AddInteraction(sim, SaveChapelScene2Point1.Singleton);
+            AddInteraction(sim, SaveChapelScene2Point2.Singleton);
+            AddInteraction(sim, SaveChapelScene3Point1.Singleton);
+            AddInteraction(sim, SaveChapelScene3Point2.Singleton);
+            AddInteraction(sim, SaveChapelScene3Point3.Singleton);
+            AddInteraction(sim, ShowChapelSceneStatus.Singleton);
+            AddInteraction(sim, TestSetChapelMarker.Singleton);
             AddInteraction(sim, ShowCemeterySetupStatus.Singleton);
             AddInteraction(sim, ResetChapelScenesInteraction.Singleton);
             AddInteraction(sim, AssignCemeteryKeeperInteraction.Singleton);

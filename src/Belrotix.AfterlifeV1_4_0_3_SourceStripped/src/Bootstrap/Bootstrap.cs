@@ -178,6 +178,7 @@ namespace ZenneLor
                             description = resolved;
                             sPendingRealBurials[id] = resolved;
                         }
+                        if (attemptedThisTick >= 1) break;
                         int attempts = 0;
                         sPendingRealBurialAttempts.TryGetValue(id, out attempts);
                         attempts++;
@@ -188,7 +189,6 @@ namespace ZenneLor
                                 " attempt=" + attempts.ToString(CultureInfo.InvariantCulture) +
                                 " " + DescribeRealBurialDeathState(description));
                         }
-                        if (attemptedThisTick >= 1) break;
                         attemptedThisTick++;
                         string reason;
                         if (TryBuryRealUrnstone(description, attempts >= 6, out reason))

@@ -73,7 +73,7 @@ namespace ZenneLor
                 if (kindValue != (int)SpiritSharedKind.RainWalk
                     && kindValue != (int)SpiritSharedKind.Puddles
                     && kindValue != (int)SpiritSharedKind.IceSkate
-                    && SeasonsManager.CurrentSnowLevel != SnowLevel.DeepSnow)
+                    && SeasonsManager.CurrentSnowLevel != SnowLevel.Heavy)
                 {
                     detail = AfterlifeText.Detail(
                         "Для этого действия нужен глубокий снег.",

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Sims3.Gameplay.Abstracts;
+using Sims3.Gameplay.ActiveCareer.ActiveCareers;
+using Sims3.Gameplay.Actors;
+using Sims3.Gameplay.CAS;
+using Sims3.Gameplay.Core;
+using Sims3.Gameplay.Objects;
+using Sims3.Gameplay.Objects.Electronics;
+using Sims3.Gameplay.Objects.Miscellaneous;
+using Sims3.SimIFace.CAS;
+using Sims3.StandIn;
+using Xunit;
+
+namespace ZenneLor.Tests;
+
+// Forgotten graves, their autumn haunting and the afterlife ghost hunter. Cornelia's grave (Old Cemetery) is of the Goths.
+public class HauntingTests
+{
+    private const string Call = "Call a Ghost Hunter", Caught = "The ghost hunter caught the spirit. Your home is peaceful again.",
+        Lost = "The ghost hunter could not catch the spirit. It has calmed down and is leaving the house.";
+
+    // The world with the Old Cemetery made the mod's cemetery (diagnostics on).
+    private static Play Start(Func<string, string> edit = null)
+    {
+        Play play = new Play(edit);
+        play.Run("cheat Afterlife on");
+        play.Do("Gunther", "Olive", "Add This Lot as a Cemetery");
+        play.Wait(2);
+        return play;
+    }
+
+    private static Urnstone Grave() => GameWorld.Objects.OfType<Urnstone>().First(u => u.DeadSimsDescription.FirstName == "Cornelia");
+    private static Sim Ghost(Play p) => p.Sim("Cornelia");
+    private static bool AtHome(Play p) => Ghost(p) != null && Ghost(p).LotCurrent == p.Obj("Goth Home");
+    private static string Id(Play p, string name) => SimDescription.GetAll().First(d => d.FirstName == name).SimDescriptionId.ToString();
+
+    private static void WaitFor(Play p, Func<bool> done, int minutes)
+    {
+        for (int t = 0; t < minutes && !done(); t += 30) p.Wait(30);
+        Assert.True(done());
+    }
+
+    // A visit started through the grave's diagnostics; the spirit reaches the family home.
+    private static Play Haunted(Func<string, string> edit = null)
+    {
+        Play play = Start(edit);
+        play.Do("Gunther", Grave(), "Тест: начать визит сейчас");
+        WaitFor(play, () => AtHome(play), 60);
+        return play;
+    }
+
+    [Fact]
+    public void DeathKeepsTheSimsFormerFamily()
+    {
+        using Play play = Start();
+        play.Run("kill Bella");
+        Assert.Contains("MEMBERSHIP FREEZE dead=" + Id(play, "Bella") + " family=" + Household.ActiveHousehold.HouseholdId, play.Log);
+    }
+
+    [Fact]
+    public void NeglectedGraveSpiritHauntsTheFamilyHomeInAutumnStaysThreeDaysAndComesBackNextYear()
+    {
+        using Play play = Start();
+        play.Run("cheat Afterlife off");
+        play.Wait(6 * 24 * 60 + 14 * 60);
+        Assert.Null(Ghost(play)); // no visit in summer (autumn starts on day 8)
+        WaitFor(play, () => AtHome(play), 8 * 24 * 60);
+        Assert.Contains("Cornelia Goth feels forgotten. The spirit is angry.", play.Shown);
+        play.Wait(60);
+        Lot home = (Lot)play.Obj("Goth Home");
+        Assert.Contains(home.GetObjects<GameObject>(), o => o.Repairable.Broken && (o is TV || o is Stereo));
+        Assert.NotEmpty(home.GetObjects<TrashPile>());
+        Assert.Contains("FORGOTTEN APPEARANCE dead=" + Id(play, "Cornelia") + " red=1", play.Log);
+        play.Wait(24 * 60);
+        Assert.True(AtHome(play)); // the visit keeps her home through the night
+        WaitFor(play, () => Ghost(play) == null, 3 * 24 * 60);
+        Assert.Contains("FORGOTTEN RETURN dead=" + Id(play, "Cornelia"), play.Log);
+        WaitFor(play, () => AtHome(play), 35 * 24 * 60); // next autumn
+    }
+
+    [Fact]
+    public void SummerOfferingOfTheFamilyCalmsTheGrave()
+    {
+        using Play play = Start();
+        play.Do("Gunther", Grave(), "Place a Candle (50 §)");
+        Assert.Contains("FORGOTTEN CARE dead=" + Id(play, "Cornelia") + " cycle=", play.Log);
+        play.Wait(14 * 24 * 60 - 120);
+        Assert.DoesNotContain("Cornelia Goth feels forgotten", play.Shown);
+        Assert.Null(Ghost(play));
+    }
+
+    [Fact]
+    public void SpiritWithNothingToPossessWandersAroundTheHouse()
+    {
+        using Play play = Haunted(w => Regex.Replace(w, @"(?m)^(object \w+) lot=Goth_Home", "$1 lot=Town_Square"));
+        var seen = new HashSet<string>();
+        for (int i = 0; i < 4; i++) { play.Wait(1); seen.Add(Ghost(play).Position.ToString()); }
+        Assert.True(AtHome(play));
+        Assert.True(seen.Count > 1);
+        Assert.DoesNotMatch("FORGOTTEN (DAMAGE|HAUNT) ", play.Log);
+    }
+
+    [Fact]
+    public void GraveAndFamilyDiagnosticsRunTheAutumnVisit()
+    {
+        using Play play = Start();
+        Urnstone grave = Grave();
+        string[] steps =
+        {
+            "Проверить уход и визит", "Осенний визит: ожидание",
+            "Тест: весна и лето с подношением", "Тест: подношение весной/летом отмечено.",
+            "Тест: начать визит сейчас", "Подношение за весну/лето было: дух задобрен, визита не будет.",
+            "Тест: весна и лето без ухода", "Тест: весна и лето заданы без ухода.",
+            "Тест: проверить осень", "Проверка осени: визит назначен через игровой час.",
+            "Тест: навредить сейчас", "Дождитесь прибытия духа в дом.",
+        };
+        for (int i = 0; i < steps.Length; i += 2)
+        {
+            play.Do("Gunther", grave, steps[i]);
+            Assert.Contains(steps[i + 1], play.Shown.Split("осенний визит — ").Last());
+        }
+        Assert.Null(Ghost(play));
+        WaitFor(play, () => AtHome(play), 90);
+        play.Do("Gunther", "Gunther", "Проверить забытые могилы семьи");
+        Assert.Contains("Cornelia Goth\nУход за весну и лето: не отмечен\nМогила активной семьи: да\nОсенний визит: гостит", play.Shown);
+        int damage = Regex.Matches(play.Log, "FORGOTTEN (DAMAGE|HAUNT) ").Count;
+        play.Do("Gunther", grave, "Тест: навредить сейчас");
+        Assert.Contains("Назначена ближайшая проделка духа.", play.Shown);
+        WaitFor(play, () => Regex.Matches(play.Log, "FORGOTTEN (DAMAGE|HAUNT) ").Count > damage, 60);
+        play.Do("Gunther", grave, "Тест: уход через минуту");
+        WaitFor(play, () => Ghost(play) == null, 120);
+        foreach (string stop in new[] { "Тест: завершить визит", "Тест: завершить все осенние визиты" })
+        {
+            play.Do("Gunther", grave, "Тест: начать визит сейчас");
+            WaitFor(play, () => AtHome(play), 60);
+            play.Do("Gunther", stop.Contains("все") ? (GameObject)play.Sim("Gunther") : grave, stop);
+            Assert.Contains(stop.Contains("все") ? "Осенние визиты завершены." : "Дух возвращается в могилу.", play.Shown);
+            WaitFor(play, () => Ghost(play) == null, 120);
+        }
+    }
+
+    private static Phone HomePhone(Play p) => ((Lot)p.Obj("Goth Home")).GetObjects<Phone>().First(x => x.InWorld && !(x is PhoneCell));
+    private static bool HunterGone() => !GameWorld.Objects.OfType<AfterlifeHunterVehicle>().Any(c => !c.HasBeenDestroyed);
+
+    [Fact]
+    public void PhoneCallBringsTheHunterByCarToSearchRoomByRoomAndBanishTheSpiritThenHeDrivesOff()
+    {
+        using Play play = Haunted();
+        play.Run("cheat Afterlife off");
+        Assert.Contains(Call, play.Menu("Gunther", HomePhone(play)));
+        play.Do("Gunther", HomePhone(play), Call);
+        Assert.Contains("Your call has been accepted. A ghost hunter will come to your home.", play.Shown);
+        Assert.DoesNotContain(Call, play.Menu("Gunther", HomePhone(play)));
+        AfterlifeHunterVehicle car = null;
+        WaitFor(play, () => (car = GameWorld.Objects.OfType<AfterlifeHunterVehicle>().FirstOrDefault()) != null && car.Arrived, 120);
+        Sim hunter = SimDescription.Find(car.OwnerHunterId).CreatedSim;
+        Assert.True(car.RequestToken > 0 && car.DesignPreset != null && hunter.Occupation is GhostHunter && hunter.Occupation.Level == 5);
+        Assert.Equal((hunter.SimDescription.GetOutfit(OutfitCategories.Career, 0).Key, play.Obj("Goth Home")), (hunter.CurrentOutfit.Key, (GameObject)hunter.LotCurrent)); // in uniform
+        WaitFor(play, () => play.Shown.Contains(Caught) || play.Shown.Contains(Lost), 6 * 60);
+        Assert.True(Regex.Matches(play.Log, @"HUNTER SEARCH scanned=1 room=(\d+)").Select(m => m.Groups[1].Value).Distinct().Count() > 1);
+        Assert.Contains(" found=1 ", play.Log);
+        WaitFor(play, HunterGone, 3 * 60);
+        Assert.True(car.Departed);
+        Assert.Null(SimDescription.Find(car.OwnerHunterId));
+        WaitFor(play, () => Ghost(play) == null, 120);
+    }
+
+    [Fact]
+    public void ForcedWinningHuntSendsTheSpiritHome()
+    {
+        using Play play = Haunted();
+        play.Do("Gunther", "Gunther", "Тест: охотник победит");
+        WaitFor(play, () => play.Shown.Contains(Caught) && Ghost(play) == null, 6 * 60);
+        Assert.Contains("FORGOTTEN RETURN dead=" + Id(play, "Cornelia") + " reason=hunter-won", play.Log);
+        play.Do("Gunther", "Gunther", "Проверить охотника и зимний повтор");
+        Assert.Contains("Охота: успех\nЗимний повтор: не назначен", play.Shown);
+    }
+
+    [Fact]
+    public void LostHuntBringsAWinterRepeatThatACallAlreadyActiveCancelOrSpringEnds()
+    {
+        using Play play = Haunted();
+        play.Do("Gunther", "Gunther", "Тест: охотник не поймает духа");
+        WaitFor(play, () => play.Shown.Contains(Lost) && Ghost(play) == null && HunterGone(), 6 * 60);
+        play.Do("Gunther", "Gunther", "Проверить охотника и зимний повтор");
+        Assert.Contains("Охота: неудача\nЗимний повтор: ожидается", play.Shown);
+        play.Do("Gunther", "Gunther", "Тест: зимний повтор сейчас");
+        Assert.Contains("Зимний повтор запущен.", play.Shown);
+        WaitFor(play, () => AtHome(play), 120);
+        play.Do("Gunther", "Gunther", "Тест: охотник победит");
+        play.Do("Gunther", "Gunther", "Тест: вызвать охотника");
+        Assert.Contains("Охотник уже выполняет вызов.", play.Shown);
+        play.Do("Gunther", "Gunther", "Тест: отменить вызов");
+        Assert.Contains("Вызов отменён.", play.Shown);
+        WaitFor(play, HunterGone, 3 * 60);
+        play.Do("Gunther", "Gunther", "Тест: наступление весны");
+        Assert.Contains("Cornelia Goth no longer feels forgotten. The spirit has calmed down.", play.Shown);
+        WaitFor(play, () => Ghost(play) == null, 120);
+        Assert.DoesNotContain(Caught, play.Shown);
+    }
+
+    [Theory]
+    [InlineData(null, null, "Сейчас в доме нет буйного духа")] // no spirit visiting
+    [InlineData("content 0x35C6DE574A86FFEC", "#", "MTSGhostGarage-Ecto1-2011.package")] // no Ecto-1 car content
+    [InlineData("expansions EP3 ", "expansions ", "Сейчас в доме нет буйного духа")] // no ghost hunters (EP3)
+    public void HunterCallIsRefusedWithoutAnAngrySpiritAtHomeTheCarOrTheExpansion(string find, string replace, string message)
+    {
+        using Play play = find == null ? Start() : Haunted(w => w.Replace(find, replace));
+        Assert.DoesNotContain(Call, play.Menu("Gunther", HomePhone(play)));
+        play.Do("Gunther", "Gunther", "Тест: вызвать охотника");
+        Assert.Contains(message, play.Shown);
+    }
+}
