@@ -66,6 +66,7 @@ namespace Sims3.StandIn
                     GameClock.Now = (Int(k, "day", 1) - 1) * GameClock.TicksPerDay + (long)(Float(k, "hour", 8f) * 60f * GameClock.TicksPerMinute);
                     if (k.ContainsKey("season")) GameHost.StartSeason = k["season"];
                     GameHost.DaysPerSeason = Int(k, "seasonDays", GameHost.DaysPerSeason);
+                    Sims3.Gameplay.Seasons.SeasonsManager.Rain = (Sims3.Gameplay.Seasons.PrecipitationIntensity)Enum.Parse(typeof(Sims3.Gameplay.Seasons.PrecipitationIntensity), Get(k, "rain", "None"), true);
                     break;
                 case "lot":
                     Lot lot = new Lot { Name = w[1], IsResidentialLot = Get(k, "kind", "residential") == "residential", Width = Float(k, "w", 30f), Depth = Float(k, "d", 30f) };

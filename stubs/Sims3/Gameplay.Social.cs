@@ -54,6 +54,8 @@ namespace Sims3.Gameplay.Socializing
         public Relationship mRelationship;
         public SocialJigTwoPerson SocialJig { get; set; }
         internal virtual float Minutes { get { return 10f; } }
+        /// <summary>The actor goes up to the target to talk.</summary>
+        internal virtual bool Approach() { return Actor.RouteToObjectRadius(Target, 1f); }
 
         /// <summary>Pushes the answering side on the target, linked to this one.</summary>
         public bool BeginSocialInteraction(SocialInteractionB.Definition definition, bool pushAsContinuation, bool unused)
@@ -68,7 +70,7 @@ namespace Sims3.Gameplay.Socializing
 
         public override bool Run()
         {
-            if (Target == null || !Actor.RouteToObjectRadius(Target, 1f)) return false;
+            if (Target == null || !Approach()) return false;
             if (LinkedInteractionInstance == null) BeginSocialInteraction(new SocialInteractionB.Definition(null, GetType().Name, false), false, false);
             mRelationship = Relationship.Get(Actor, Target, true);
             bool done = DoTimedLoop(Minutes);
@@ -80,6 +82,8 @@ namespace Sims3.Gameplay.Socializing
 
     public class SeatedSocialInteractionA : SocialInteractionA
     {
+        /// <summary>Seated sims talk where they sit.</summary>
+        internal override bool Approach() { return true; }
         public class SeatedDefinition : InteractionDefinition<Sim, Sim, SeatedSocialInteractionA>
         {
             public string ActionKey { get; private set; }

@@ -137,7 +137,7 @@ namespace Sims3.Gameplay.Objects.CookingObjects
 
             public override bool Run()
             {
-                if (Target.NumServingsLeft <= 0 || !Use(Target, 0f)) return false; // a plate is taken at once
+                if (Target.NumServingsLeft <= 0 || !Use(Target, 2f)) return false;
                 Target.NumServingsLeft--;
                 ServingContainerSingle plate = new ServingContainerSingle { Key = Target.Key, CookingProcess = Target.CookingProcess, Parent = Actor };
                 plate.SetPosition(Actor.Position);

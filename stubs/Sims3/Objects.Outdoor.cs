@@ -85,7 +85,8 @@ namespace Sims3.Gameplay.Core
 
             public void SetDestination(Vector3 point, DestinationType type) { mSpot = point; mDestinationType = type; }
             public void RequestWalkStyle(Sim.WalkStyle style) { mWalkStyle = style; }
-            public override bool Run() { return GoToSpot(); }
+            /// <summary>The sim walks to the spot: the walk takes a game minute for each 5 m (at least one).</summary>
+            public override bool Run() { Vector3 from = Actor.Position; return GoToSpot() && DoTimedLoop(Math.Max(1f, (Actor.Position - from).Length() / 5f)); }
         }
 
         /// <summary>Splashing in the puddles that rain leaves on the ground.</summary>
@@ -442,7 +443,7 @@ namespace Sims3.Gameplay.Objects
                 public Definition(BallFightType type) { Type = type; }
                 public bool CanPlay(Sim actor, Sim target)
                 {
-                    return actor != null && target != null && actor != target && actor.SimDescription.ChildOrAbove && target.SimDescription.ChildOrAbove && (Type != BallFightType.Snow || SpotJob.Snowy(actor.Position));
+                    return actor != null && target != null && actor != target && actor.SimDescription.ChildOrAbove && target.SimDescription.ChildOrAbove && (Type != BallFightType.Snow || SeasonsManager.CurrentSnowLevel != SnowLevel.None);
                 }
                 public override InteractionTestResult Test(ref InteractionInstanceParameters parameters, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
                 {

@@ -170,7 +170,7 @@ public class GraveTests
         Urnstone grave = Grave("Edgar");
         ulong lot = grave.LotCurrent.LotId;
         Assert.Equal(12, World.GetLeavesTiles(lot, LotLocation.Invalid).Length);
-        Assert.DoesNotContain("Rake Leaves", play.Menu("Gunther", Grave("Cornelia"))); // no leaves there
+        Assert.DoesNotContain("Rake Leaves", play.Menu("Gunther", Grave("Cornelia"))); // a plain gravestone, no leaves
         Assert.True(play.Do("Gunther", grave, "Rake Leaves"));
         Assert.Empty(World.GetLeavesTiles(lot, LotLocation.Invalid));
         Assert.Contains("GRAVE_CARE NATIVE_RAKE PASS", play.Log);

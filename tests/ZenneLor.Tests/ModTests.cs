@@ -121,8 +121,6 @@ public class ModTests
         string alarms; int listeners;
         using (Play first = new Play(w => w.Replace("household=Smith lot=Smith_House at=5,5", "household=Smith lot=Town_Square at=5,5")))
         {
-            alarms = AlarmNames();
-            listeners = Listeners();
             first.Run("cheat Afterlife on");
             first.Answers.Enqueue("СБРОСИТЬ");
             first.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
@@ -134,12 +132,17 @@ public class ModTests
         {
             Assert.Contains("AFTERLIFE LOG READY version=0.1.93", second.Log);
             Assert.Contains("NOTIFICATION: The cemetery settings belonged to another world. Assign a cemetery and cathedral for this world.", second.Shown);
-            Assert.Equal(alarms, AlarmNames());
-            Assert.Equal(listeners, Listeners());
+            alarms = AlarmNames();
+            listeners = Listeners();
             Assert.DoesNotContain(second.Menu("Gunther", "Gunther"), e => e.StartsWith(Diagnostics));
             Assert.Equal(second.Menu("Gunther", "Gunther").Distinct().Count(), second.Menu("Gunther", "Gunther").Count);
             second.Run("kill Tom");
             Assert.Single(second.Log.Split('\n'), l => l.Contains("DEATH_EVENT simId=") && l.Contains("name=Tom Smith"));
+        }
+        using (Play third = new Play())
+        {
+            Assert.Equal(alarms, AlarmNames());
+            Assert.Equal(listeners, Listeners());
         }
     }
 
