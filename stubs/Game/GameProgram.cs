@@ -38,10 +38,13 @@ namespace Sims3.StandIn
             };
         }
 
-        /// <summary>The game's tuning loader: runs the class constructor of each class with a [Tunable] static field.</summary>
+        /// <summary>The game installs the mod package (its XML resources), then its tuning loader runs the class constructor of each class with a [Tunable] static field.</summary>
         public static int LoadMod(Assembly mod)
         {
             int count = 0;
+            foreach (string name in mod.GetManifestResourceNames())
+                using (StreamReader reader = new StreamReader(mod.GetManifestResourceStream(name)))
+                    GameWorld.PackageXml[ResourceUtils.HashString64(name)] = reader.ReadToEnd();
             foreach (Type type in mod.GetTypes())
             {
                 if (type.IsGenericTypeDefinition) continue;

@@ -92,15 +92,19 @@ namespace Sims3.Gameplay.ActorSystems
     /// <summary>The buffs (moodlets) a sim has: the game's own and those of loaded buff data.</summary>
     public class BuffManager
     {
-        private static readonly List<Sims3.Gameplay.Utilities.XmlDbData> sLoadedData = new List<Sims3.Gameplay.Utilities.XmlDbData>();
+        private static readonly HashSet<ulong> sLoadedBuffs = new HashSet<ulong>();
         private readonly Sim mSim;
         private readonly Dictionary<ulong, Origin> mBuffs = new Dictionary<ulong, Origin>();
         public BuffManager(Sim sim) { mSim = sim; }
 
         /// <summary>Reads buff definitions of an installed XML resource; their buffs can be added from then on.</summary>
-        public static void ParseBuffData(Sims3.Gameplay.Utilities.XmlDbData data, bool custom) { if (data != null) sLoadedData.Add(data); }
+        public static void ParseBuffData(Sims3.Gameplay.Utilities.XmlDbData data, bool custom)
+        {
+            if (data == null) return;
+            foreach (System.Xml.Linq.XElement buff in data.Document.Descendants("Buff")) sLoadedBuffs.Add(ulong.Parse((string)buff.Attribute("Guid")));
+        }
 
-        private static bool IsKnown(ulong guid) { return guid != 0 && (Enum.IsDefined(typeof(BuffNames), guid) || sLoadedData.Count > 0); }
+        private static bool IsKnown(ulong guid) { return guid != 0 && (Enum.IsDefined(typeof(BuffNames), guid) || sLoadedBuffs.Contains(guid)); }
 
         public bool AddElement(ulong guid, Origin origin) { if (!IsKnown(guid)) return false; mBuffs[guid] = origin; return true; }
         public bool HasElement(BuffNames buff) { return mBuffs.ContainsKey((ulong)buff); }

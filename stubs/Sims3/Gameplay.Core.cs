@@ -346,6 +346,11 @@ namespace Sims3.Gameplay.Utilities
     public class XmlDbData
     {
         public ResourceKey Key { get; private set; }
-        public static XmlDbData ReadData(ResourceKey key, bool unused) { return GameWorld.InstalledContent.Contains(key.InstanceId) ? new XmlDbData { Key = key } : null; }
+        public System.Xml.Linq.XDocument Document { get; private set; }
+        public static XmlDbData ReadData(ResourceKey key, bool unused)
+        {
+            string xml;
+            return GameWorld.PackageXml.TryGetValue(key.InstanceId, out xml) ? new XmlDbData { Key = key, Document = System.Xml.Linq.XDocument.Parse(xml) } : null;
+        }
     }
 }

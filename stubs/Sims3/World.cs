@@ -271,6 +271,8 @@ namespace Sims3.StandIn
         public static readonly Dictionary<string, Type> Classes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Custom content and game resources installed (instance ids of resource keys).</summary>
         public static readonly HashSet<ulong> InstalledContent = new HashSet<ulong>();
+        /// <summary>The XML resources of the installed mod packages, by the instance of their name.</summary>
+        public static readonly Dictionary<ulong, string> PackageXml = new Dictionary<ulong, string>();
         /// <summary>Object classes that installed resource keys make.</summary>
         public static readonly Dictionary<ulong, Type> ContentClasses = new Dictionary<ulong, Type>();
         /// <summary>How many built-in colour presets the objects of installed resource keys have.</summary>
