@@ -98,7 +98,7 @@ namespace Sims3.StandIn
                     case "lots":
                         foreach (Lot lot in LotManager.AllLots)
                             mOut.WriteLine("  " + lot.Name + " (" + (lot.IsResidentialLot ? "residential" : "community") + ", id " + lot.LotId + ")" +
-                                (lot.Household != null ? " home of " + lot.Household.Name : ""));
+                                (lot.Household != null ? " home of " + lot.Household.Name + " (funds " + lot.Household.FamilyFunds + " §)" : ""));
                         break;
                     case "sims":
                         foreach (SimDescription d in SimDescription.GetAll())
