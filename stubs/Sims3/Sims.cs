@@ -288,6 +288,8 @@ namespace Sims3.Gameplay.Actors
             mInventory = new Inventory(this);
             Motives = new Motives(this);
             BuffManager = new BuffManager(this);
+            // The game's sims can be chatted with.
+            AddInteraction(new Sims3.Gameplay.Socializing.SocialInteractionA.Definition("Chat", new string[0], null, false));
             // A living teen or older carries a cell phone, as the game gives one.
             if (description.TeenOrAbove && !description.IsDead) mInventory.TryToAdd(new Sims3.Gameplay.Objects.Electronics.PhoneCell());
         }
