@@ -109,7 +109,7 @@ namespace Sims3.StandIn
                     case "objects":
                         Lot only = words.Count > 1 ? GameWorld.Find(Rest(words, 1)) as Lot : null;
                         foreach (GameObject o in GameWorld.Objects.Where(o => o.InWorld && !(o is Sim) && (only == null || o.LotCurrent == only)))
-                            mOut.WriteLine("  " + GameWorld.Label(o) + " at " + Where(o) + (o.DesignPreset != null ? " preset " + o.DesignPreset : ""));
+                            mOut.WriteLine("  " + GameWorld.Label(o) + " at " + Where(o) + Preset(o.DesignPreset));
                         break;
                     case "select":
                         Sim selected = Need<Sim>(words, 1);
@@ -197,6 +197,14 @@ namespace Sims3.StandIn
                 GameClock.Advance(GameClock.TicksPerMinute);
             mOut.WriteLine("Done: " + choice.Key + " (" + SimClock.CurrentTime() + ")");
             return true;
+        }
+
+        /// <summary>An object's design: the index of its resource's colour preset, or that it has another design.</summary>
+        private static string Preset(string preset)
+        {
+            if (preset == null) return "";
+            System.Text.RegularExpressions.Match index = System.Text.RegularExpressions.Regex.Match(preset, "key=\"Index\" value=\"(\\d+)\"");
+            return index.Success ? " preset " + index.Groups[1].Value : " (designed)";
         }
 
         private static string Where(GameObject o)
