@@ -35,8 +35,6 @@ namespace Sims3.Gameplay.Utilities
         public int CompareTo(DateAndTime other) { return Ticks.CompareTo(other.Ticks); }
         public static bool operator >(DateAndTime a, DateAndTime b) { return a.Ticks > b.Ticks; }
         public static bool operator <(DateAndTime a, DateAndTime b) { return a.Ticks < b.Ticks; }
-        public static bool operator >=(DateAndTime a, DateAndTime b) { return a.Ticks >= b.Ticks; }
-        public static bool operator <=(DateAndTime a, DateAndTime b) { return a.Ticks <= b.Ticks; }
         public override string ToString() { return "day " + (Day + 1) + " " + Hour.ToString("00") + ":" + Minute.ToString("00"); }
     }
 
@@ -45,7 +43,6 @@ namespace Sims3.Gameplay.Utilities
         public static long CurrentTicks { get { return GameClock.Now; } }
         public static DateAndTime CurrentTime() { return new DateAndTime(GameClock.Now); }
         public static float HoursPassedOfDay { get { return (float)(GameClock.Now % GameClock.TicksPerDay) / (GameClock.TicksPerMinute * 60f); } }
-        public static float Hours24 { get { return HoursPassedOfDay; } }
         public static int ElapsedCalendarDays() { return (int)(GameClock.Now / GameClock.TicksPerDay); }
 
         public static long ConvertToTicks(float amount, TimeUnit unit)
@@ -57,8 +54,6 @@ namespace Sims3.Gameplay.Utilities
         {
             return ticks / (float)GameClock.TicksPerMinute / MinutesPer(unit);
         }
-
-        public static float ElapsedTime(TimeUnit unit) { return ConvertFromTicks(GameClock.Now, unit); }
 
         public static bool IsNightTime()
         {
@@ -103,14 +98,6 @@ namespace Sims3.Gameplay.Utilities
             return Add(SimClock.ConvertToTicks(time, unit), Math.Max(1L, SimClock.ConvertToTicks(repeat, repeatUnit)), callback, name);
         }
 
-        public AlarmHandle AddAlarmDay(float hourOfDay, DaysOfTheWeek days, AlarmTimerCallback callback, string name, AlarmType type, object owner)
-        {
-            long dayStart = GameClock.Now - GameClock.Now % GameClock.TicksPerDay;
-            long due = dayStart + SimClock.ConvertToTicks(hourOfDay, TimeUnit.Hours);
-            if (due <= GameClock.Now) due += GameClock.TicksPerDay;
-            return Add(due - GameClock.Now, GameClock.TicksPerDay, callback, name);
-        }
-
         private AlarmHandle Add(long delay, long repeat, AlarmTimerCallback callback, string name)
         {
             Alarm alarm = new Alarm { Id = mNextId++, Due = GameClock.Now + Math.Max(0L, delay), Repeat = repeat, Callback = callback, Name = name };
@@ -119,14 +106,6 @@ namespace Sims3.Gameplay.Utilities
         }
 
         public void RemoveAlarm(AlarmHandle handle) { mAlarms.RemoveAll(a => a.Id == handle.mId); }
-
-        public bool IsAlarmWaiting(AlarmHandle handle) { return mAlarms.Exists(a => a.Id == handle.mId); }
-
-        public float GetTimeLeft(AlarmHandle handle, TimeUnit unit)
-        {
-            Alarm alarm = mAlarms.Find(a => a.Id == handle.mId);
-            return alarm == null ? 0f : SimClock.ConvertFromTicks(alarm.Due - GameClock.Now, unit);
-        }
 
         /// <summary>The names of the alarms that are waiting (the game program and tests read them).</summary>
         public List<string> AlarmNames() { return mAlarms.ConvertAll(a => a.Name); }
@@ -139,13 +118,6 @@ namespace Sims3.Gameplay.Utilities
             if (due.Repeat > 0) due.Due += due.Repeat; else mAlarms.Remove(due);
             GameHost.Guard("alarm " + due.Name, () => due.Callback());
             return true;
-        }
-
-        internal long NextDue()
-        {
-            long next = long.MaxValue;
-            foreach (Alarm a in mAlarms) if (a.Due < next) next = a.Due;
-            return next;
         }
     }
 

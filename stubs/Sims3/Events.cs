@@ -55,7 +55,6 @@ namespace Sims3.Gameplay.EventSystem
 
         public static int ListenerCount(EventTypeId id) { return sListeners.FindAll(l => l.mId == id).Count; }
 
-        public static void SendEvent(EventTypeId id) { SendEvent(new Event(id, null, null)); }
         public static void SendEvent(EventTypeId id, IActor actor) { SendEvent(new Event(id, actor, null)); }
         public static void SendEvent(EventTypeId id, IActor actor, IGameObject target) { SendEvent(new Event(id, actor, target)); }
 

@@ -119,7 +119,6 @@ namespace Sims3.Gameplay.ActorSystems
     {
         private readonly HashSet<TraitNames> mTraits = new HashSet<TraitNames>();
         public bool HasElement(TraitNames trait) { return mTraits.Contains(trait); }
-        public void AddElement(TraitNames trait) { mTraits.Add(trait); }
     }
 
     public enum ReactionTypes { None, Cringe, Socializing, Shocked, Scared, Cry }
@@ -154,7 +153,6 @@ namespace Sims3.Gameplay.ActorSystems
     public class OccultBaseClass
     {
         public OccultTypes ClassOccultType { get; private set; }
-        public OccultBaseClass(OccultTypes type) { ClassOccultType = type; }
     }
 
     /// <summary>The occult kinds a sim is (vampire, genie, ...), as the world gives them.</summary>
@@ -163,7 +161,6 @@ namespace Sims3.Gameplay.ActorSystems
         public readonly List<OccultBaseClass> mOccultList = new List<OccultBaseClass>();
         public OccultTypes CurrentOccultTypes { get { OccultTypes all = OccultTypes.None; foreach (OccultBaseClass o in mOccultList) all |= o.ClassOccultType; return all; } }
         public bool HasOccultType(OccultTypes type) { return (CurrentOccultTypes & type) != 0; }
-        public void AddOccultType(OccultTypes type) { if (!HasOccultType(type)) mOccultList.Add(new OccultBaseClass(type)); }
     }
 
     public class AgingState

@@ -69,8 +69,10 @@ namespace Sims3.Gameplay.Core
 
         public static IGameObject CreateObjectOutOfWorld(string name) { return Make(ClassOf(name), name, CreateProductKey(name, ProductVersion.BaseGame)); }
         public static IGameObject CreateObjectOutOfWorld(string name, ProductVersion version) { return GameUtils.IsInstalled(version) ? CreateObjectOutOfWorld(name) : null; }
-        public static IGameObject CreateObjectOutOfWorld(string name, ProductVersion version, object unused, Simulator.ObjectInitParameters init) { return CreateObjectOutOfWorld(name, version); }
-        public static IGameObject CreateObjectOutOfWorld(string name, object unused, Simulator.ObjectInitParameters init) { return CreateObjectOutOfWorld(name); }
+        public static IGameObject CreateObjectOutOfWorld(string name, ProductVersion version, object unused, Simulator.ObjectInitParameters init) { return Init(CreateObjectOutOfWorld(name, version), init); }
+        public static IGameObject CreateObjectOutOfWorld(string name, object unused, Simulator.ObjectInitParameters init) { return Init(CreateObjectOutOfWorld(name), init); }
+        /// <summary>A photograph takes the picture of its init parameters.</summary>
+        private static IGameObject Init(IGameObject o, Simulator.ObjectInitParameters init) { Sims3.Gameplay.Objects.HobbiesSkills.Photograph p = o as Sims3.Gameplay.Objects.HobbiesSkills.Photograph; if (p != null) p.ApplyInit(init as Sims3.Gameplay.Objects.HobbiesSkills.PhotographInitParameters); return o; }
 
         /// <summary>An object from installed content: of the class the content makes (or the class named), else a plain object.</summary>
         public static IGameObject CreateObjectOutOfWorld(ResourceKey key) { return CreateObjectOutOfWorld(key, null, null); }

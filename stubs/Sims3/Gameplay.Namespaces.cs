@@ -33,7 +33,6 @@ namespace Sims3.Gameplay.Pathfinding { internal static class Ns { } }
 namespace Sims3.Gameplay.Persistence { internal static class Ns { } }
 namespace Sims3.Gameplay.Promises { internal static class Ns { } }
 namespace Sims3.Gameplay.RealEstate { internal static class Ns { } }
-namespace Sims3.Gameplay.Realestate { internal static class Ns { } }
 namespace Sims3.Gameplay.Relationships { internal static class Ns { } }
 namespace Sims3.Gameplay.Reservation { internal static class Ns { } }
 namespace Sims3.Gameplay.Rewards { internal static class Ns { } }

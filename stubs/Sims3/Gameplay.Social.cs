@@ -45,7 +45,6 @@ namespace Sims3.Gameplay.Socializing
         public class Definition : InteractionDefinition<Sim, Sim, SocialInteractionA>
         {
             public string ActionKey { get; private set; }
-            public Definition() { }
             public Definition(string socialName, string[] path, ActiveTopic topic, bool unused) { ActionKey = socialName; }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return ActionKey ?? base.GetInteractionName(actor, target, interaction); }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback callback) { return actor != target && target.InWorld && (!target.SimDescription.IsDead || target.SimDescription.IsGhost); }
@@ -87,7 +86,6 @@ namespace Sims3.Gameplay.Socializing
         public class SeatedDefinition : InteractionDefinition<Sim, Sim, SeatedSocialInteractionA>
         {
             public string ActionKey { get; private set; }
-            public SeatedDefinition() { }
             public SeatedDefinition(string socialName, string[] path, ActiveTopic topic, bool a, bool b) { ActionKey = socialName; }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return ActionKey ?? base.GetInteractionName(actor, target, interaction); }
         }

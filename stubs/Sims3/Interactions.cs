@@ -306,8 +306,6 @@ namespace Sims3.Gameplay.Interactions
             return true;
         }
 
-        public bool DoLoop(ExitReason exitReason) { return DoLoop(exitReason, null, null); }
-
         /// <summary>Calls the loop function each minute until the actor has one of the exit reasons (or the minutes are over).</summary>
         public bool DoLoop(ExitReason exitReason, InsideLoopFunction function, StateMachineClient smc, float maxMinutes = float.MaxValue)
         {

@@ -471,7 +471,6 @@ namespace Sims3.Gameplay.Objects.Town { internal static class Ns { } }
 namespace Sims3.Gameplay.Objects.Summoning { internal static class Ns { } }
 namespace Sims3.Gameplay.Objects.Sports { internal static class Ns { } }
 namespace Sims3.Gameplay.Objects.SocialObjects { internal static class Ns { } }
-namespace Sims3.Gameplay.Objects.RabbitHoleObjects { internal static class Ns { } }
 namespace Sims3.Gameplay.Objects.Pools { internal static class Ns { } }
 namespace Sims3.Gameplay.Objects.Pets { internal static class Ns { } }
 namespace Sims3.Gameplay.Objects.Outdoor { internal static class Ns { } }

@@ -56,7 +56,6 @@ namespace Sims3.StandIn
     public sealed class SpotDefinition<TJob> : InteractionDefinition<Sim, GameObject, TJob> where TJob : InteractionInstance, new()
     {
         private readonly Func<Sim, GameObject, Vector3, bool> mTest;
-        public SpotDefinition() : this(null) { }
         public SpotDefinition(Func<Sim, GameObject, Vector3, bool> test) { mTest = test; }
 
         public override InteractionTestResult Test(ref InteractionInstanceParameters parameters, ref GreyedOutTooltipCallback greyedOutTooltipCallback)

@@ -93,7 +93,6 @@ namespace Sims3.SimIFace.CAS
 
         public SimBuilder() { SimBuilderHandle = sNextHandle++; }
 
-        public CASPart[] Parts { get { return mParts.ToArray(); } }
         public void Clear() { mParts.Clear(); mPresets.Clear(); ModelHandle = 0; }
 
         public bool AddPart(CASPart part)

@@ -26,20 +26,14 @@ namespace Sims3.SimIFace
     {
         public Vector4 right, up, at, pos;
         public Matrix44(Vector4 right, Vector4 up, Vector4 at, Vector4 pos) { this.right = right; this.up = up; this.at = at; this.pos = pos; }
-        public static readonly Matrix44 Identity = new Matrix44(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
         private static float Dot(Vector4 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
         public Vector3 TransformVector(Vector3 v) { return new Vector3(right) * v.x + new Vector3(up) * v.y + new Vector3(at) * v.z; }
-        public Vector3 TransformPoint(Vector3 p) { return TransformVector(p) + new Vector3(pos); }
         public Vector3 InverseTransformVector(Vector3 v) { return new Vector3(Dot(right, v), Dot(up, v), Dot(at, v)); }
         public Vector3 InverseTransformPoint(Vector3 p) { return InverseTransformVector(p - new Vector3(pos)); }
     }
 
     public struct Color
     {
-        public byte Red, Green, Blue, Alpha;
-        public Color(byte red, byte green, byte blue, byte alpha) { Red = red; Green = green; Blue = blue; Alpha = alpha; }
-        public Color(float red, float green, float blue) : this(ToByte(red), ToByte(green), ToByte(blue), 255) { }
-        private static byte ToByte(float f) { return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(f * 255f))); }
     }
 
     public enum Slot : uint { None = 0 }
@@ -65,13 +59,11 @@ namespace Sims3.SimIFace
         private static Vector3 sPosition, sTarget;
         private static bool sMapView;
         public static bool IsMapViewModeEnabled() { return sMapView; }
-        public static void EnableMapViewMode() { sMapView = true; }
         public static void DisableMapViewMode() { sMapView = false; }
         public static void Unlock() { }
         public static void Untether() { }
         public static void FinishTimeLerp() { }
         public static void SetPositionAndTarget(Vector3 position, Vector3 target) { sPosition = position; sTarget = target; }
-        public static Vector3 GetPosition() { return sPosition; }
         public static Vector3 GetTarget() { return sTarget; }
     }
 
@@ -88,7 +80,6 @@ namespace Sims3.SimIFace
         public void SetNeverHide(bool neverHide) { }
         public void SetEffectLifeScale(float scale) { }
         public void SetFloatParams(int index, float[] values) { }
-        public void Start() { Playing = true; }
         public void SubmitOneShotEffect(TransitionType transition) { Playing = true; }
         public void Stop(TransitionType transition) { Playing = false; }
         public void Stop() { Playing = false; }
@@ -105,7 +96,6 @@ namespace Sims3.SimIFace
         public static void SetSoundProperty(uint handle, uint property, float value) { }
         public static void StartSoundById(uint handle) { if (sSounds.ContainsKey(handle)) sPlaying.Add(handle); }
         public static void StopSound(uint handle) { sPlaying.Remove(handle); }
-        public static bool IsPlaying(uint handle) { return sPlaying.Contains(handle); }
     }
 
     public class Sound
@@ -114,7 +104,6 @@ namespace Sims3.SimIFace
         protected Sound(string name) { mHandle = Audio.CreateSound(name); }
         public void Start() { Audio.StartSoundById(mHandle); }
         public void Stop() { Audio.StopSound(mHandle); }
-        public bool IsPlaying { get { return Audio.IsPlaying(mHandle); } }
         public void Dispose() { Audio.StopSound(mHandle); Audio.sSounds.Remove(mHandle); }
     }
 

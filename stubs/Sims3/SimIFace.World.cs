@@ -56,7 +56,6 @@ namespace Sims3.SimIFace
         {
             public ObjectGuid ObjectId;
             public ulong LotId;
-            public OnObjectPlacedInLotEventArgs(ObjectGuid objectId, ulong lotId) { ObjectId = objectId; LotId = lotId; }
         }
 
         public delegate bool PlacementCheck(float x, float y, float z, float angle);
@@ -261,7 +260,6 @@ namespace Sims3.SimIFace
         public RoutePlanResult PlanResult { get; set; }
 
         public void SetOption(RouteOption option, bool value) { mOptions[option] = value; }
-        public bool GetOption(RouteOption option) { bool v; return mOptions.TryGetValue(option, out v) && v; }
         public void ClearPaths() { mHasPath = false; PlanResult = new RoutePlanResult(); }
 
         public RoutePlanResult PlanToPointFromPoint(Vector3 from, Vector3 to) { return Plan("PlanToPointFromPoint", from, to); }

@@ -18,12 +18,6 @@ namespace Sims3.SimIFace
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
     public sealed class TunableAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class TunableCommentAttribute : Attribute
-    {
-        public TunableCommentAttribute(string comment) { }
-    }
-
     public delegate string GreyedOutTooltipCallback();
 
     public class ResetException : Exception
@@ -37,7 +31,6 @@ namespace Sims3.SimIFace
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(Vector4 v) { x = v.x; y = v.y; z = v.z; }
         public static readonly Vector3 Zero = new Vector3(0f, 0f, 0f);
-        public static readonly Vector3 UnitX = new Vector3(1f, 0f, 0f);
         public static readonly Vector3 UnitY = new Vector3(0f, 1f, 0f);
         public static readonly Vector3 UnitZ = new Vector3(0f, 0f, 1f);
         public static readonly Vector3 OutOfWorld = new Vector3(-1000f, -1000f, -1000f);
@@ -49,8 +42,6 @@ namespace Sims3.SimIFace
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
         public static Vector3 operator *(Vector3 a, float f) { return new Vector3(a.x * f, a.y * f, a.z * f); }
-        public static Vector3 operator *(float f, Vector3 a) { return a * f; }
-        public static Vector3 operator /(Vector3 a, float f) { return new Vector3(a.x / f, a.y / f, a.z / f); }
         public static bool operator ==(Vector3 a, Vector3 b) { return a.x == b.x && a.y == b.y && a.z == b.z; }
         public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
         public override bool Equals(object o) { return o is Vector3 && (Vector3)o == this; }
@@ -111,7 +102,6 @@ namespace Sims3.SimIFace
     {
         public ObjectGuid ObjectId;
         public abstract void Simulate();
-        public virtual void Dispose() { }
     }
 
     public static class Simulator

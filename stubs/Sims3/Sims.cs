@@ -82,7 +82,6 @@ namespace Sims3.Gameplay.CAS
         public CASAgeGenderFlags Gender { get; set; }
         public CASAgeGenderFlags Species { get; set; } = CASAgeGenderFlags.Human;
         public bool IsFemale { get { return Gender == CASAgeGenderFlags.Female; } }
-        public bool IsMale { get { return !IsFemale; } }
         public CASAgeGenderFlags AgeGenderSpecies { get { return Age | Gender | Species; } }
         public bool IsHuman { get { return Species == CASAgeGenderFlags.Human; } }
         public bool IsHorse { get; set; }
@@ -127,7 +126,6 @@ namespace Sims3.Gameplay.CAS
         public bool IsDead { get { return DeathStyle != DeathType.None; } }
         /// <summary>A dead sim whose spirit walks the world.</summary>
         public bool IsGhost { get; set; }
-        public bool IsPlayableGhost { get { return IsGhost; } }
 
         public void SetDeathStyle(DeathType type, bool isPlayableGhost)
         {
@@ -249,11 +247,8 @@ namespace Sims3.Gameplay.CAS
         public List<SimDescription> SimDescriptions { get { return mMembers.ToList(); } }
         public List<SimDescription> AllSimDescriptions { get { return mMembers.ToList(); } }
         public List<Sim> Sims { get { return mMembers.Where(d => d.CreatedSim != null && !d.CreatedSim.HasBeenDestroyed).Select(d => d.CreatedSim).ToList(); } }
-        public List<Sim> AllActors { get { return Sims; } }
-        public int NumMembers { get { return mMembers.Count; } }
 
         public void ModifyFamilyFunds(int delta) { FamilyFunds += delta; }
-        public bool Contains(SimDescription desc) { return mMembers.Contains(desc); }
 
         public void Add(SimDescription desc)
         {
@@ -299,12 +294,10 @@ namespace Sims3.Gameplay.Actors
         public SimDescription SimDescription { get; private set; }
         public InteractionQueue InteractionQueue { get; private set; }
         public string FullName { get { return SimDescription.FullName; } }
-        public string Name { get { return SimDescription.FirstName; } }
         public ulong SimDescriptionId { get { return SimDescription.SimDescriptionId; } }
         public Household Household { get { return SimDescription.Household; } }
         public Lot LotHome { get { return Household == null ? null : Household.LotHome; } }
         public bool IsSelectable { get { return Household != null && Household == Household.ActiveHousehold && !SimDescription.IsNeverSelectable; } }
-        public bool IsActiveSim { get { return this == ActiveActor; } }
         public bool IsHuman { get { return SimDescription.IsHuman; } }
         public bool IsEP11Bot { get { return SimDescription.IsEP11Bot; } }
         /// <summary>A dead sim's spirit in the world (a playable ghost or one let out of its grave) can haunt objects.</summary>
@@ -321,7 +314,6 @@ namespace Sims3.Gameplay.Actors
         public void AddExitReason(ExitReason reason) { mExitReasons |= reason; }
         public void RemoveExitReason(ExitReason reason) { mExitReasons &= ~reason; }
         public bool HasExitReason(ExitReason reason) { return (mExitReasons & reason) != 0; }
-        public bool HasExitReason() { return mExitReasons != ExitReason.None; }
         internal void ClearExitReasons() { mExitReasons = ExitReason.None; }
         public bool WaitForExitReason(float minutes, ExitReason reason)
         {

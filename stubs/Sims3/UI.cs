@@ -154,6 +154,5 @@ namespace Sims3.Gameplay.Localization
 {
     public static class StringTable
     {
-        public static string GetLocale() { return GameHost.Locale; }
     }
 }

@@ -20,7 +20,6 @@ namespace Sims3.Gameplay.Interfaces
         ObjectGuid ObjectId { get; }
         Vector3 Position { get; }
         bool HasBeenDestroyed { get; }
-        Lot LotCurrent { get; }
         Sims3.Gameplay.Core.Inventory Inventory { get; }
         bool InUse { get; }
         IGameObject Parent { get; }
@@ -81,7 +80,6 @@ namespace Sims3.Gameplay.Abstracts
 
         public void SetPosition(Vector3 position) { mPosition = position; }
         public void SetForward(Vector3 forward) { mForward = forward; }
-        public void SetPosition(float x, float y, float z) { mPosition = new Vector3(x, y, z); }
         public virtual bool AddToWorld() { if (HasBeenDestroyed) return false; if (InventoryOwner != null) InventoryOwner.Inventory.TryToRemove(this); InWorld = true; return true; }
         public virtual void RemoveFromWorld() { InWorld = false; }
         public override void Destroy() { if (InventoryOwner != null) InventoryOwner.Inventory.TryToRemove(this); base.Destroy(); InWorld = false; GameWorld.Objects.Remove(this); }
@@ -161,7 +159,6 @@ namespace Sims3.Gameplay.Core
     {
         public ulong LotId { get; set; }
         public string Name { get; set; }
-        public string Address { get { return Name; } }
         public string Description { get; set; }
         public bool IsResidentialLot { get; set; }
         /// <summary>The lot of the open world itself (not a lot a household or a venue has).</summary>
@@ -203,11 +200,6 @@ namespace Sims3.Gameplay.Core
             return GameWorld.Objects.Where(o => o.InWorld && !o.HasBeenDestroyed && o.LotCurrent == this).OfType<T>().ToArray();
         }
 
-        public List<T> GetObjectsInRoom<T>(int roomId) where T : class
-        {
-            return GameWorld.Objects.Where(o => o.InWorld && !o.HasBeenDestroyed && o.LotCurrent == this && o.RoomId == roomId).OfType<T>().ToList();
-        }
-
         public Household Household { get { return Household.sHouseholdList.FirstOrDefault(h => h.LotHome == this); } }
 
         public bool IsRoomHidden(int roomId) { Room r = Rooms.Find(x => x.Id == roomId); return r != null && r.Hidden; }
@@ -238,7 +230,6 @@ namespace Sims3.Gameplay.Core
     {
         public static readonly Dictionary<ulong, Lot> sLots = new Dictionary<ulong, Lot>();
         public static IEnumerable<Lot> AllLots { get { return sLots.Values; } }
-        public static Lot ActiveLot { get { Household h = Household.ActiveHousehold; return h == null ? null : h.LotHome; } }
         public static Lot GetLot(ulong lotId) { Lot lot; return sLots.TryGetValue(lotId, out lot) ? lot : null; }
         public static Lot GetLotAtPoint(Vector3 p) { return sLots.Values.FirstOrDefault(l => l.Contains(p)); }
     }
@@ -254,10 +245,6 @@ namespace Sims3.Gameplay
         }
 
         public static T[] GetObjects<T>(Lot lot) where T : class { return lot == null ? new T[0] : lot.GetObjects<T>(); }
-
-        public static T GetObject<T>() where T : class { return GetObjects<T>().FirstOrDefault(); }
-
-        public static int CountObjects<T>() where T : class { return GetObjects<T>().Length; }
     }
 }
 

@@ -17,9 +17,7 @@ public class CemeteryTests
     private static Play Fresh(Func<string, string> edit = null)
     {
         Play play = new Play(edit);
-        play.Run("cheat Afterlife on");
-        play.Answers.Enqueue("СБРОСИТЬ");
-        play.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
+        play.ResetTown();
         play.Run("cheat Afterlife off");
         GameHost.Shown.Clear();
         return play;

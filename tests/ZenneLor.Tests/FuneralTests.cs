@@ -23,9 +23,7 @@ public class FuneralTests
     private static Play Fresh(Func<string, string> edit = null)
     {
         Play play = new Play(edit);
-        play.Run("cheat Afterlife on");
-        play.Answers.Enqueue("СБРОСИТЬ");
-        play.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
+        play.ResetTown();
         GameHost.Shown.Clear();
         return play;
     }
@@ -332,8 +330,7 @@ public class FuneralTests
             Assert.Contains("PORTABLE_CATHEDRAL SAVE lot=3 scenes=6 sectors=1", three.Log);
             tag = ((Sims3.Gameplay.Core.Lot)three.Obj("Old_Cemetery")).Description.Trim();
             Assert.StartsWith("[ALCH1:", tag);
-            three.Answers.Enqueue("СБРОСИТЬ");
-            three.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
+            three.ResetTown();
             three.Do("Gunther", "Gunther", "Восстановить сохранённые настройки");
             Assert.Contains("Настройки собора восстановлены.", three.Shown);
             three.Do("Gunther", "Gunther", "Показать сохранённые сцены");

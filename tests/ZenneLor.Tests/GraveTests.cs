@@ -34,19 +34,12 @@ public class GraveTests
     private static Play Cemetery(Func<string, string> edit = null)
     {
         Play play = new Play(edit);
-        play.Run("cheat Afterlife on");
-        Reset(play);
+        play.ResetTown();
         play.Do("Gunther", "Old_Cemetery", "Visit Lot");
         Assert.True(play.Do("Gunther", "Gunther", "Add This Lot as a Cemetery"));
         return play;
     }
 
-    /// <summary>The cemetery setup cleared (also at the end, so that no later world starts with it).</summary>
-    private static void Reset(Play play)
-    {
-        play.Answers.Enqueue("СБРОСИТЬ");
-        play.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
-    }
 
     [Theory]
     [InlineData("Place a Candle (50 §)", 0xF4BC1UL, 50, null)]
@@ -160,7 +153,7 @@ public class GraveTests
         Assert.Empty(weedy().Intersect(grown));
         play.Wait(3 * 24 * 60);
         Assert.NotEmpty(weedy());
-        Reset(play);
+        play.ResetTown(); // also at the end, so that no later world starts with the setup
     }
 
     [Fact]
@@ -223,15 +216,14 @@ public class GraveTests
         play.Do("Gunther", grave, "Place a Candle (50 §)");
         play.Do("Gunther", grave, status);
         Assert.Contains("Уход за весну и лето: был — дух задобрен\nМогила активной семьи: да", play.Shown);
-        Reset(play);
+        play.ResetTown(); // also at the end, so that no later world starts with the setup
     }
 
     [Fact]
     public void AGhostIsSummonedOnlyFromACemeteryGrave()
     {
         using Play play = new Play();
-        play.Run("cheat Afterlife on");
-        Reset(play);
+        play.ResetTown();
         play.Do("Gunther", Grave("Edgar"), Diag + "Призраки... › Вызвать призрака");
         Assert.Contains("Обычный дух может появиться только из могилы на кладбище.", play.Shown);
         play.Do("Gunther", "Old_Cemetery", "Visit Lot");
@@ -241,7 +233,7 @@ public class GraveTests
         Sim ghost = play.Sim("Edgar");
         Assert.True(ghost.InWorld && ghost.SimDescription.IsDead);
         Assert.True(Distance(ghost, Grave("Edgar")) < 3f);
-        Reset(play);
+        play.ResetTown(); // also at the end, so that no later world starts with the setup
     }
 
     [Fact]

@@ -121,9 +121,7 @@ public class ModTests
         string alarms; int listeners;
         using (Play first = new Play(w => w.Replace("household=Smith lot=Smith_House at=5,5", "household=Smith lot=Town_Square at=5,5")))
         {
-            first.Run("cheat Afterlife on");
-            first.Answers.Enqueue("СБРОСИТЬ");
-            first.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
+            first.ResetTown();
             first.Do("Gunther", "Tom", "Add This Lot as a Cemetery");
             Assert.Contains("DIALOG: Кладбище — Участок назначен кладбищем.", first.Shown);
             Assert.Contains("SETUP_RESULT title=", first.Log);

@@ -44,6 +44,14 @@ public sealed class Play : IDisposable
     public bool Do(string actor, GameObject target, string entry) { return Game.Do(Sim(actor), target, entry); }
     public bool Do(string actor, string target, string entry) { return Do(actor, Obj(target), entry); }
     public void Run(string command) { Game.Execute(command); }
+
+    /// <summary>The town's cemetery setup (which the mod keeps across worlds) cleared through the mod's own menu; diagnostics on.</summary>
+    public void ResetTown()
+    {
+        Run("cheat Afterlife on");
+        Answers.Enqueue("СБРОСИТЬ");
+        Do("Gunther", "Gunther", "Начать настройку города с нуля...");
+    }
     public void Wait(float minutes) { Game.Execute("wait " + minutes.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
 
     /// <summary>The mod's log file, as written so far.</summary>

@@ -39,13 +39,6 @@ public class SpiritTests
         return play;
     }
 
-    /// <summary>The cemetery setup of the town cleared (the mod keeps it across worlds), diagnostics on.</summary>
-    private static void Reset(Play play)
-    {
-        play.Run("cheat Afterlife on");
-        play.Answers.Enqueue("СБРОСИТЬ");
-        play.Do("Gunther", "Gunther", "Начать настройку города с нуля...");
-    }
 
     [Fact]
     public void GraveCareAtTheBondsMaximumBringsTheSpiritWhoFollowsHerSimHomeThenSaysGoodbyeAndReturnsToHerGrave()
@@ -205,7 +198,7 @@ public class SpiritTests
     public void OnTheCemeteryTheKeeperSummonsAGhostAndGhostsGoOutAtNight()
     {
         using Play play = new Play();
-        Reset(play);
+        play.ResetTown();
         play.Do("Gunther", "Tom", "Assign as Keeper");
         play.Do("Tom", "Old_Cemetery", "Visit Lot");
         play.Do("Tom", "Tom", "Add This Lot as a Cemetery");
@@ -221,6 +214,6 @@ public class SpiritTests
         play.Wait(15 * 60);
         Assert.True(play.Log.Split("GHOST_NIGHT QUEUE").Length > queued);
         play.Do("Gunther", "Tom", "Stop Being the Keeper");
-        Reset(play);
+        play.ResetTown();
     }
 }
