@@ -234,14 +234,15 @@ namespace Sims3.Gameplay.Interactions
             try { result = Run(); if (!result && !Cancelled) CancelledReason |= CancelReason.Failed; }
             catch (ResetException) { }
             catch (Exception e) { CancelledReason |= CancelReason.GameError; GameHost.ScriptError("interaction " + GetType().Name, e); }
-            finally { GameHost.Guard("cleanup " + GetType().Name, Cleanup); }
+            finally { GameHost.Guard("cleanup " + GetType().Name, Cleanup); StandardExit(true, true); }
             return result;
         }
 
-        public bool StandardEntry() { return true; }
-        public bool StandardEntry(bool addToUseList) { return true; }
-        public void StandardExit() { }
-        public void StandardExit(bool removeFromUseList, bool enableAllBalloons) { }
+        /// <summary>The actor starts using the target (it joins the target's use list), until the standard exit.</summary>
+        public bool StandardEntry() { return StandardEntry(true); }
+        public bool StandardEntry(bool addToUseList) { GameObject target = Target as GameObject; if (addToUseList && target != null) target.AddToUseList(ActorSim); return true; }
+        public void StandardExit() { StandardExit(true, true); }
+        public void StandardExit(bool removeFromUseList, bool enableAllBalloons) { GameObject target = Target as GameObject; if (removeFromUseList && target != null) target.RemoveFromUseList(ActorSim); }
         public void BeginCommodityUpdates() { }
         public void EndCommodityUpdates(bool succeeded) { }
         public bool EnterStateMachine(string machine, string entryState, string actorName) { mCurrentStateMachine = new StateMachineClient(); return true; }
