@@ -66,7 +66,8 @@ namespace Sims3.Gameplay.CAS
 
         public SimDescription()
         {
-            SimDescriptionId = sNextId++; sAll.Add(this); CareerManager = new CareerManager(this);
+            // Ids look random, as the game's do (the mod derives per-sim rolls from them).
+            SimDescriptionId = unchecked(sNextId++ * 0x9E3779B97F4A7C15UL) >> 4 | 1UL; sAll.Add(this); CareerManager = new CareerManager(this);
             // A sim made by the game has an outfit in each of its basic categories.
             foreach (OutfitCategories c in new[] { OutfitCategories.Everyday, OutfitCategories.Formalwear, OutfitCategories.Sleepwear, OutfitCategories.Swimwear, OutfitCategories.Athletic, OutfitCategories.Naked, OutfitCategories.Outerwear })
                 AddOutfit(new SimOutfit(new ResourceKey(ResourceUtils.HashString64("Outfit" + SimDescriptionId + c), 0x025ED6F4U, 0U),
