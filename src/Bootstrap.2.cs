@@ -5,7 +5,6 @@ using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.CAS;
-using Sims3.Gameplay.Controllers;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
@@ -13,8 +12,6 @@ using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Gardening;
 using Sims3.Gameplay.Objects.HobbiesSkills;
-using Sims3.Gameplay.Objects.RabbitHoles;
-using Sims3.Gameplay.Skills;
 using Sims3.SimIFace;
 
 namespace ZenneLor

@@ -16,10 +16,8 @@ using static Sims3.Gameplay.Objects.SkatingRink;
 using static Sims3.Gameplay.Objects.SnowWaterFight;
 using Sims3.Gameplay.Pools;
 using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.UI;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.Dialogs;
 
 namespace ZenneLor
 {

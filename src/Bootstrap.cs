@@ -10,7 +10,6 @@ using Sims3.Gameplay.Core;
 using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.Gameplay.Objects.HobbiesSkills;
 using Sims3.UI;

@@ -11,15 +11,11 @@ using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.Plumbing;
 using Sims3.Gameplay.Objects.Electronics;
 using Sims3.Gameplay.Objects.Lighting;
 using Sims3.Gameplay.Objects.Miscellaneous;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Socializing;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Objects.RabbitHoles;
-using Sims3.Gameplay.Objects.Register;
 using Sims3.Gameplay.Roles;
 using Sims3.Gameplay.Services;
 using Sims3.Gameplay.Utilities;
@@ -29,7 +25,6 @@ using Sims3.Gameplay.Objects.CookingObjects;
 using Sims3.SimIFace;
 using Sims3.SimIFace.CAS;
 using Sims3.UI;
-using Sims3.UI.CAS;
 
 namespace ZenneLor
 {

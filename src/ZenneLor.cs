@@ -14,7 +14,6 @@ using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Objects.Miscellaneous;
 using Sims3.Gameplay.Socializing;
 using Sims3.Gameplay.Interfaces;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Situations;
 using Sims3.Gameplay.Utilities;

@@ -5,7 +5,6 @@ using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Objects.Decorations;
-using Sims3.Gameplay.Objects.Decorations.Clocks;
 using Sims3.SimIFace;
 using Sims3.UI;
 

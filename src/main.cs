@@ -10,17 +10,13 @@ using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.Plumbing;
-using Sims3.Gameplay.Objects.FoodObjects;
 using Sims3.Gameplay.Services;
 using Sims3.Gameplay.Situations;
 using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.UI;
 using Sims3.SimIFace;
 using Sims3.SimIFace.CAS;
 using Sims3.SimIFace.Enums;
 using Sims3.UI;
-using Sims3.UI.CAS;
 using Urnstone=Sims3.Gameplay.Objects.Urnstone;
 using Vector3=Sims3.SimIFace.Vector3;
 

@@ -5,16 +5,13 @@ using Sims3.Gameplay.ActiveCareer;
 using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
-using Sims3.Gameplay.Family;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.CookingObjects;
 using Sims3.Gameplay.Objects.Decorations;
-using Sims3.Gameplay.Objects.Plumbing;
 using Sims3.SimIFace;
 using Sims3.UI;
 using Sims3.UI.Hud;
-using Sims3.Gameplay.Objects.RabbitHoles;
 using static Sims3.Gameplay.Queries;
 
 namespace ZenneLor

@@ -14,8 +14,6 @@ using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Decorations;
 using Sims3.Gameplay.Services;
-using Sims3.Gameplay.Skills;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;

@@ -6,27 +6,17 @@ using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.Core;
-using Sims3.Gameplay.Controllers;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects.Electronics;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.FoodObjects;
-using Sims3.Gameplay.Objects.Appliances;
-using Sims3.Gameplay.RealEstate;
 using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.Settlements;
 using Sims3.Gameplay.Situations;
 using Sims3.Gameplay.Services;
-using Sims3.Gameplay.TouristEvents;
-using Sims3.Gameplay.UI;
-using Sims3.Gameplay.Relationships;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
-using Sims3.SimIFace.RouteDests;
 using Sims3.UI;
-using Sims3.UI.CAS;
 using WatchTV = Sims3.Gameplay.Objects.Electronics.TV.WatchTV;
 
 namespace ZenneLor

@@ -90,11 +90,7 @@ namespace Sims3.Metadata
     }
 }
 
-namespace Sims3.SceneGraph.Graphics { internal static class Ns { } }
-
 namespace Sims3.SystemObjects
 {
     public static class ResourceKeys { }
 }
-
-namespace Sims3.Pathfinding { internal static class Ns { } }

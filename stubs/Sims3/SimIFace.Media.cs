@@ -239,11 +239,3 @@ namespace Sims3.SimIFace.Enums
 {
     public enum HauntedObjectType { Default, RockingChair, RockingRiderHorse, Bed }
 }
-
-namespace Sims3.SimIFace.BuildBuy { internal static class Ns { } }
-
-namespace Sims3.SimIFace.MapTags { internal static class Ns { } }
-
-namespace Sims3.SimIFace.RouteDests { internal static class Ns { } }
-
-namespace Sims3.SimIFace.RouteDestinations { internal static class Ns { } }

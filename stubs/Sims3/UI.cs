@@ -135,24 +135,4 @@ namespace Sims3.UI.Hud
         None = 0, Mummy = 1, Frankenstein = 2, Vampire = 4, ImaginaryFriend = 8, Unicorn = 16, Genie = 32, Werewolf = 64,
         PlayableGhost = 128, Witch = 256, Fairy = 512, Robot = 1024, Mermaid = 2048, TimeTraveler = 4096, Alien = 8192
     }
-
-    public static class Html32 { }
-}
-
-namespace Sims3.UI.CAS { internal static class Ns { } }
-namespace Sims3.UI.Dialogs { internal static class Ns { } }
-namespace Sims3.UI.Store { internal static class Ns { } }
-namespace Sims3.UI.Efficiency { internal static class Ns { } }
-namespace Sims3.UI.Controller { internal static class Ns { } }
-
-namespace Sims3.Gameplay.Utilities
-{
-    public static class Localization { }
-}
-
-namespace Sims3.Gameplay.Localization
-{
-    public static class StringTable
-    {
-    }
 }

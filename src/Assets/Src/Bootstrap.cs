@@ -10,7 +10,6 @@ namespace ZenneLor {
     using Sims3.Gameplay.EventSystem;
     using Sims3.Gameplay.Interactions;
     using Sims3.Gameplay.Objects;
-    using Sims3.Gameplay.Objects.TombObjects;
     using Sims3.Gameplay.Objects.Vehicles;
     using Sims3.Gameplay.Socializing;
     using Sims3.Gameplay.Utilities;

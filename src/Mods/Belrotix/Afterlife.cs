@@ -13,7 +13,6 @@ using Sims3.Gameplay.Objects.Electronics;
 using Sims3.Gameplay.Objects.Toys;
 using Sims3.Gameplay.Objects.HobbiesSkills;
 using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.Metadata;
 using Sims3.SimIFace;

@@ -9,12 +9,7 @@ using Sims3.Gameplay.Core;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Decorations;
-using Sims3.Gameplay.Objects.Fishing;
-using Sims3.Gameplay.Objects.FoodObjects;
-using Sims3.Gameplay.Objects.RabbitHoles;
-using Sims3.Gameplay.Objects.Appliances;
 using Sims3.Gameplay.Objects.CookingObjects;
-using Sims3.Gameplay.Objects.TombObjects;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.Interactions;
@@ -25,7 +20,6 @@ using Sims3.Gameplay.Socializing;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.CAS;
 
 namespace ZenneLor
 {

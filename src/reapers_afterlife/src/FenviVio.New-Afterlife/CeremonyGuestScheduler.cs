@@ -12,9 +12,7 @@ using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Objects.Gardening;
-using Sims3.Gameplay.RealEstate;
 using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.Spawners;
 using Sims3.SimIFace;
 using Sims3.Gameplay.Utilities;
 

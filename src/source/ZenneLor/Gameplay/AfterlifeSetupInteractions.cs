@@ -8,13 +8,10 @@ using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.LotMarkers;
-using Sims3.Gameplay.Objects.RabbitHoles;
 using Sims3.Gameplay.ObjectComponents;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.Objects.Miscellaneous;
-using Sims3.Pathfinding;
 using Sims3.Gameplay.Objects.Gardening;
 using System.Resources;
 

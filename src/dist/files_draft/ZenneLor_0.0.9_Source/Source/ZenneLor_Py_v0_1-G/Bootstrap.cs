@@ -5,7 +5,6 @@ using Sims3.SimIFace.CAS;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.Core;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.Metadata;
 using Sims3.Gameplay.CAS;
