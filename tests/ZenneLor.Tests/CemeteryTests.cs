@@ -5,6 +5,7 @@ using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Objects;
 using Sims3.StandIn;
 using Xunit;
+using static ZenneLor.Tests.Play;
 
 namespace ZenneLor.Tests;
 
@@ -37,8 +38,6 @@ public class CemeteryTests
         return play;
     }
 
-    private static Urnstone Grave(string firstName) =>
-        GameWorld.Objects.OfType<Urnstone>().FirstOrDefault(u => u.InWorld && !u.HasBeenDestroyed && u.DeadSimsDescription != null && u.DeadSimsDescription.FirstName == firstName);
 
     private static string Where(GameObject o) => o == null ? "none" : o.LotCurrent.Name + " " + o.Position.x + "," + o.Position.z;
 

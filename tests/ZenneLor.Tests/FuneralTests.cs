@@ -8,6 +8,7 @@ using Sims3.Gameplay.Objects.Misc;
 using Sims3.Gameplay.Objects.Seating;
 using Sims3.StandIn;
 using Xunit;
+using static ZenneLor.Tests.Play;
 
 namespace ZenneLor.Tests;
 
@@ -49,8 +50,6 @@ public class FuneralTests
         return play;
     }
 
-    private static Urnstone Grave(string firstName) =>
-        GameWorld.Objects.OfType<Urnstone>().FirstOrDefault(u => u.InWorld && !u.HasBeenDestroyed && u.DeadSimsDescription != null && u.DeadSimsDescription.FirstName == firstName);
 
     private static Sofa[] Sofas() => GameWorld.Objects.OfType<Sofa>().Where(s => s.LotCurrent != null && s.LotCurrent.Name == "Old Cemetery").ToArray();
 

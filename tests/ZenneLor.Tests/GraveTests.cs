@@ -8,6 +8,7 @@ using Sims3.Gameplay.Objects.Gardening;
 using Sims3.SimIFace;
 using Sims3.StandIn;
 using Xunit;
+using static ZenneLor.Tests.Play;
 
 namespace ZenneLor.Tests;
 
@@ -16,8 +17,6 @@ public class GraveTests
 {
     private const string Diag = "Belrotix SimsLab... › Afterlife... › Диагностика... › ";
 
-    private static Urnstone Grave(string firstName) =>
-        GameWorld.Objects.OfType<Urnstone>().First(u => u.InWorld && !u.HasBeenDestroyed && u.DeadSimsDescription.FirstName == firstName);
 
     private static float Distance(GameObject a, GameObject b) =>
         (float)Math.Sqrt((a.Position.x - b.Position.x) * (a.Position.x - b.Position.x) + (a.Position.z - b.Position.z) * (a.Position.z - b.Position.z));

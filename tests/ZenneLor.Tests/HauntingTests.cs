@@ -13,6 +13,7 @@ using Sims3.Gameplay.Objects.Miscellaneous;
 using Sims3.SimIFace.CAS;
 using Sims3.StandIn;
 using Xunit;
+using static ZenneLor.Tests.Play;
 
 namespace ZenneLor.Tests;
 
@@ -32,7 +33,6 @@ public class HauntingTests
         return play;
     }
 
-    private static Urnstone Grave() => GameWorld.Objects.OfType<Urnstone>().First(u => u.DeadSimsDescription.FirstName == "Cornelia");
     private static Sim Ghost(Play p) => p.Sim("Cornelia");
     private static bool AtHome(Play p) => Ghost(p) != null && Ghost(p).LotCurrent == p.Obj("Goth Home");
     private static string Id(Play p, string name) => SimDescription.GetAll().First(d => d.FirstName == name).SimDescriptionId.ToString();

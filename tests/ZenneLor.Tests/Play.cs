@@ -36,6 +36,12 @@ public sealed class Play : IDisposable
     }
 
     public Sim Sim(string name) { return (Sim)GameWorld.Find(name); }
+
+    /// <summary>The grave of a dead sim, by first name (Cornelia's is of the Goth household).</summary>
+    public static Sims3.Gameplay.Objects.Urnstone Grave(string firstName = "Cornelia")
+    {
+        return GameWorld.Objects.OfType<Sims3.Gameplay.Objects.Urnstone>().FirstOrDefault(u => u.InWorld && !u.HasBeenDestroyed && u.DeadSimsDescription != null && u.DeadSimsDescription.FirstName == firstName);
+    }
     public GameObject Obj(string name) { return GameWorld.Find(name); }
     public T First<T>() where T : GameObject { return GameWorld.Objects.OfType<T>().First(o => o.InWorld && !o.HasBeenDestroyed); }
 

@@ -5,6 +5,7 @@ using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Electronics;
 using Sims3.StandIn;
 using Xunit;
+using static ZenneLor.Tests.Play;
 
 namespace ZenneLor.Tests;
 
@@ -13,8 +14,6 @@ public class SpiritTests
 {
     private const string Visited = "Cornelia Goth has responded to your care.", Goodbye = "It is time to say goodbye.";
 
-    private static Urnstone Grave(string name = "Cornelia") =>
-        GameWorld.Objects.OfType<Urnstone>().First(u => u.InWorld && !u.HasBeenDestroyed && u.DeadSimsDescription.FirstName == name);
 
     private static string Id(string name) => SimDescription.GetAll().First(d => d.FirstName == name).SimDescriptionId.ToString();
 
