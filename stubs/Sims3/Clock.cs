@@ -110,12 +110,16 @@ namespace Sims3.Gameplay.Utilities
         /// <summary>The names of the alarms that are waiting (the game program and tests read them).</summary>
         public List<string> AlarmNames() { return mAlarms.ConvertAll(a => a.Name); }
 
-        internal bool FireDue()
+        /// <summary>Fires the earliest alarm due by the given time, with the clock at its own due time; alarms due at the
+        /// same time fire in the order they were set for it (a repeating one is set again each time it fires).</summary>
+        internal bool FireDue(long until)
         {
             Alarm due = null;
-            foreach (Alarm a in mAlarms) if (a.Due <= GameClock.Now && (due == null || a.Due < due.Due)) due = a;
+            foreach (Alarm a in mAlarms) if (a.Due <= until && (due == null || a.Due < due.Due)) due = a;
             if (due == null) return false;
-            if (due.Repeat > 0) due.Due += due.Repeat; else mAlarms.Remove(due);
+            if (due.Due > GameClock.Now) GameClock.Now = due.Due;
+            mAlarms.Remove(due);
+            if (due.Repeat > 0) { due.Due += due.Repeat; mAlarms.Add(due); }
             GameHost.Guard("alarm " + due.Name, () => due.Callback());
             return true;
         }
@@ -159,18 +163,18 @@ namespace Sims3.StandIn
 
         public static void Reset() { Fiber.KillAll(); Now = 0; sTasks.Clear(); AlarmManager.Global.mAlarms.Clear(); sDepth = 0; }
 
-        /// <summary>Game time passes: what is due runs, minute by minute.</summary>
+        /// <summary>Game time passes: each alarm runs at its own due time, tasks and the sims' interactions minute by
+        /// minute.</summary>
         public static void Advance(long ticks)
         {
             long end = Now + ticks;
             sSleepBudget = ticks + 3 * TicksPerDay;
-            RunDue();
+            RunDue(Now);
             while (Now < end)
             {
-                long from = Now;
-                Now = Math.Min(end, Now + TicksPerMinute);
-                Pace(Now - from);
-                RunDue();
+                long to = Math.Min(end, Now + TicksPerMinute);
+                Pace(to - Now);
+                RunDue(to);
             }
         }
 
@@ -183,18 +187,19 @@ namespace Sims3.StandIn
             if (Fiber.Current != null) { Fiber.Current.Sleep(step); return; }
             sSleepBudget -= step;
             if (sSleepBudget < 0) throw new ResetException();
-            Now += step;
             Pace(step);
-            if (sDepth < 6) RunDue();
+            if (sDepth < 6) RunDue(Now + step); else Now += step;
         }
 
-        private static void RunDue()
+        /// <summary>Time passes up to <paramref name="until"/>: the alarms due by then, then the tasks and the queues.</summary>
+        private static void RunDue(long until)
         {
             sDepth++;
             try
             {
                 int guard = 0;
-                while (AlarmManager.Global.FireDue() && guard++ < 10000) { }
+                while (AlarmManager.Global.FireDue(until) && guard++ < 10000) { }
+                if (Now < until) Now = until;
                 if (sTasks.Count > 0)
                 {
                     KeyValuePair<ObjectGuid, Task>[] tasks = sTasks.ToArray();

@@ -50,10 +50,24 @@ public class SpiritTests
         Assert.Contains("SPIRIT_SUPPLY BOUGHT", play.Log); // a ball and a frisbee for the games, as the home had none
         Assert.Equal(funds - 25, Household.ActiveHousehold.FamilyFunds);
         Assert.DoesNotContain(Goodbye, play.Shown);
-        play.Wait(200);
+        SimDescription gunther = play.Sim("Gunther").SimDescription, cornelia = play.Sim("Cornelia").SimDescription;
+        float liking = Sims3.Gameplay.Socializing.Relationship.Get(gunther, cornelia, false).LTRLiking;
+        play.Wait(240); // the visit ends at 12:03; the goodbye chat and hug take some 25 minutes
         Assert.Contains(Goodbye, play.Shown);
-        Assert.Contains("SPIRIT_BOND FAREWELL_RETURN", play.Log);
+        // The visit's end begins the farewell before the ghost upkeep takes her for an ordinary ghost; the goodbye chat
+        // (which raises their liking when it runs to its end) and hug are not cancelled.
+        string log = play.Log, id = cornelia.SimDescriptionId.ToString();
+        int manifest = log.IndexOf("SPIRIT_BOND MANIFEST "), farewell = log.IndexOf("SPIRIT_BOND FAREWELL_BEGIN");
+        Assert.InRange(farewell, manifest, int.MaxValue);
+        Assert.DoesNotContain("CEMETERY_GHOST RECOVER dead=" + id, log.Substring(manifest, farewell - manifest));
+        Assert.DoesNotContain("GHOST_SCREEN HIDE ghost=" + id, log.Substring(manifest, farewell - manifest));
+        Assert.Contains("SPIRIT_BOND FAREWELL stage=2 detail=queued exact=Chat", log);
+        Assert.Contains("SPIRIT_BOND FAREWELL stage=3 detail=queued exact=Friendly Hug", log);
+        Assert.DoesNotContain("GHOST_PERCEPTION CANCEL", log);
+        Assert.True(Sims3.Gameplay.Socializing.Relationship.Get(gunther, cornelia, false).LTRLiking > liking);
+        Assert.Contains("SPIRIT_BOND FAREWELL_RETURN", log);
         Assert.Null(play.Sim("Cornelia"));
+        Assert.Empty(GameHost.ScriptErrors);
     }
 
     [Fact]

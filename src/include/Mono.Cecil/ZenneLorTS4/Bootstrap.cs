@@ -501,8 +501,8 @@ namespace ZenneLor
             try { livingId = living.SimDescription.SimDescriptionId; deadId = ghost.SimDescription.SimDescriptionId; }
             catch { return false; }
             SpiritVisitRecord visit = FindSpiritVisitRecord(livingId, deadId);
-            if (visit == null || visit.FarewellStage != 0) return false;
-            return visit.EndsAtTicks > SimClock.CurrentTicks;
+            if (visit == null || visit.FarewellStage >= 4) return false;
+            return visit.FarewellStage > 0 || visit.EndsAtTicks > SimClock.CurrentTicks;
         }
         private static Sim CreateSpiritVisitGhostNow(Sim living, Urnstone grave, SimDescription dead, out string detail)
         {
