@@ -193,8 +193,9 @@ namespace Sims3.StandIn
             InteractionInstance instance = choice.Value.InteractionDefinition.CreateInstance(target, actor, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true);
             if (instance == null) { mOut.WriteLine("The entry made no interaction."); return false; }
             actor.InteractionQueue.Add(instance);
-            for (int minutes = 0; minutes < 24 * 60 && actor.InteractionQueue.IsBusyWith(instance); minutes++)
-                GameClock.Advance(GameClock.TicksPerMinute);
+            // Time passes until the interaction ends, not to the end of that game minute: the player may act at once.
+            if (actor.InteractionQueue.IsBusyWith(instance))
+                GameClock.Advance(24 * 60 * GameClock.TicksPerMinute, () => !actor.InteractionQueue.IsBusyWith(instance));
             mOut.WriteLine("Done: " + choice.Key + " (" + SimClock.CurrentTime() + ")");
             return true;
         }

@@ -164,13 +164,13 @@ namespace Sims3.StandIn
         public static void Reset() { Fiber.KillAll(); Now = 0; sTasks.Clear(); AlarmManager.Global.mAlarms.Clear(); sDepth = 0; }
 
         /// <summary>Game time passes: each alarm runs at its own due time, tasks and the sims' interactions minute by
-        /// minute.</summary>
-        public static void Advance(long ticks)
+        /// minute; it stops early once <paramref name="done"/> holds after a step.</summary>
+        public static void Advance(long ticks, Func<bool> done = null)
         {
             long end = Now + ticks;
             sSleepBudget = ticks + 3 * TicksPerDay;
             RunDue(Now);
-            while (Now < end)
+            while (Now < end && (done == null || !done()))
             {
                 long to = Math.Min(end, Now + TicksPerMinute);
                 Pace(to - Now);

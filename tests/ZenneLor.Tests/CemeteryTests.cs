@@ -98,9 +98,12 @@ public class CemeteryTests
     }
 
     [Fact]
-    public void WhenTheLastPlaceIsTakenTheKeeperIsToldToExpand()
+    public void WhenTheLastPlaceIsTakenTheKeeperIsToldToExpandAndAddsASecondCemetery()
     {
-        using Play play = Cemetery(w => w.Replace("fence Old_Cemetery box=2,2,14,10", "fence Old_Cemetery box=4,4,8,7"));
+        // Town Square has an old grave inside a fence too, and the Smiths a third member.
+        using Play play = Cemetery(w => w.Replace("fence Old_Cemetery box=2,2,14,10", "fence Old_Cemetery box=4,4,8,7") +
+            "\nfence Town_Square box=4,4,8,7\nsim Ada Vane age=Elder gender=Female dead=OldAge lot=Town_Square at=5,5" +
+            "\nsim Ann Smith age=Adult gender=Female household=Smith lot=Smith_House at=7,5\n");
         Assert.Contains("CEMETERY_SECTOR FAST_LAYOUT PASS sector=1 candidates=2", play.Log);
         play.Run("kill Tom");
         play.Wait(5);
@@ -109,6 +112,18 @@ public class CemeteryTests
         play.Wait(40);
         Assert.Contains("NOTIFICATION: Could not prepare a burial place for Jane Smith.", play.Shown);
         Assert.Equal("Smith House 6,105", Where(Grave("Jane")));
+        // The keeper's visit to Town Square ends with him there: the player adds it before he is sent back to work.
+        play.Do("Gunther", "Town_Square", "Visit Lot");
+        play.Do("Gunther", "Gunther", "Add This Lot as a Cemetery");
+        Assert.Contains("CEMETERY_LOT SET PASS role=additional lotId=4 number=2", play.Log);
+        Assert.Contains("detail=Lot added as an ADDITIONAL cemetery #2.", play.Log);
+        play.Do("Gunther", Grave("Ada"), "Remember");
+        play.Answers.Enqueue("2");
+        play.Do("Gunther", "Gunther", "Save Section from a Gravestone...");
+        play.Run("kill Ann");
+        play.Wait(40);
+        Assert.Equal("Town Square 207,5", Where(Grave("Ann")));
+        Assert.Empty(GameHost.ScriptErrors);
     }
 
     [Fact]
@@ -247,12 +262,15 @@ public class CemeteryTests
     [Fact]
     public void BuriedGhostsComeOutAtNightButCannotLeaveTheCemetery()
     {
-        using Play play = Cemetery();
-        Assert.Contains("CEMETERY_GHOST SPAWNER_RESTORE grave=", play.Log); // blocked while no cemetery was set
+        using Play play = Fresh();
+        play.Wait(1); // a minute with no cemetery set: the graves' ghost spawners are blocked
+        SetUp(play);
+        Assert.Contains("CEMETERY_GHOST SPAWNER_RESTORE grave=", play.Log);
         play.Wait(960);
         Assert.Equal("Old Cemetery", play.Sim("Edgar").LotCurrent.Name);
         play.Do("Edgar", "Town_Square", "Visit Lot");
         Assert.Equal("Old Cemetery", play.Sim("Edgar").LotCurrent.Name);
         Assert.Contains("CEMETERY_GHOST ROUTE_BLOCK dead=" + play.Sim("Edgar").SimDescription.SimDescriptionId + " cemetery=3", play.Log);
+        Assert.Empty(GameHost.ScriptErrors);
     }
 }
