@@ -98,7 +98,8 @@ namespace Sims3.StandIn
                     case "lots":
                         foreach (Lot lot in LotManager.AllLots)
                             mOut.WriteLine("  " + lot.Name + " (" + (lot.IsResidentialLot ? "residential" : "community") + ", id " + lot.LotId + ")" +
-                                (lot.Household != null ? " home of " + lot.Household.Name + " (funds " + lot.Household.FamilyFunds + " §)" : ""));
+                                (lot.Household != null ? " home of " + lot.Household.Name + " (funds " + lot.Household.FamilyFunds + " §)" : "") +
+                                (string.IsNullOrEmpty(lot.Description) ? "" : "\n    description: " + lot.Description.Replace("\n", "\n    ")));
                         break;
                     case "sims":
                         foreach (SimDescription d in SimDescription.GetAll())

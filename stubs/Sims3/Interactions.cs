@@ -61,7 +61,7 @@ namespace Sims3.Gameplay.Interactions
     public enum ExitReason
     {
         None = 0, Finished = 1, FinishedNormally = 1, Canceled = 2, CanceledByScript = 4, HigherPriorityNext = 8,
-        UserCanceled = 16, StageComplete = 32, Default = 0x2E, SuspensionRequested = 64, MoodFailure = 128, MotiveFailed = 256,
+        UserCanceled = 16, StageComplete = 32, Default = 0x42E, SuspensionRequested = 64, MoodFailure = 128, MotiveFailed = 256,
         DefaultActionComplete = 512, MaxTimeReached = 1024
     }
 
@@ -185,7 +185,7 @@ namespace Sims3.Gameplay.Interactions
     public abstract class InteractionInstance
     {
         public delegate void InsideLoopFunction(StateMachineClient smc, LoopData loopData);
-        public class LoopData { public float mLifeTime; public int mLoopCount; }
+        public class LoopData { public float mLifeTime; }
 
         [Flags]
         public enum CancelReason { None = 0, PlayerCancelled = 1, ScriptCancelled = 2, Failed = 4, GameError = 8, HigherPriority = 16 }
@@ -307,8 +307,8 @@ namespace Sims3.Gameplay.Interactions
             return true;
         }
 
-        /// <summary>Calls the loop function each minute until the actor has one of the exit reasons (or the minutes are over).</summary>
-        public bool DoLoop(ExitReason exitReason, InsideLoopFunction function, StateMachineClient smc, float maxMinutes = float.MaxValue)
+        /// <summary>Calls the loop function every interval minutes (by default each minute) until the actor has one of the exit reasons.</summary>
+        public bool DoLoop(ExitReason exitReason, InsideLoopFunction function, StateMachineClient smc, float interval = 1f)
         {
             LoopData data = new LoopData();
             long start = GameClock.Now;
@@ -316,9 +316,7 @@ namespace Sims3.Gameplay.Interactions
             {
                 if (function != null) function(smc, data);
                 if (Cancelled || (ActorSim != null && ActorSim.HasExitReason(exitReason))) break;
-                if (data.mLifeTime >= maxMinutes) { if (ActorSim != null) ActorSim.AddExitReason(ExitReason.MaxTimeReached); break; }
-                Simulator.Sleep((uint)GameClock.TicksPerMinute);
-                data.mLoopCount++;
+                Simulator.Sleep((uint)Math.Max(1L, SimClock.ConvertToTicks(interval, TimeUnit.Minutes)));
                 data.mLifeTime = SimClock.ConvertFromTicks(GameClock.Now - start, TimeUnit.Minutes);
             }
             return !Cancelled;

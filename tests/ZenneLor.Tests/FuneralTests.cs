@@ -107,7 +107,8 @@ public class FuneralTests
         Assert.Contains("NOTIFICATION: The farewell ceremony is beginning.", play.Shown);
         foreach (string mourner in new[] { "Gunther", "Jane" })
             Assert.Contains("CEREMONY_CLOTHES APPLIED simId=" + Id(mourner), play.Log);
-        Assert.Contains("CEREMONY_OWNER SEATED simId=" + Id("Jane"), play.Log);
+        // Seated once: her seat hold lasts the ceremony, it does not end and start again each minute.
+        Assert.Single(play.Log.Split('\n'), l => l.TrimEnd().EndsWith("CEREMONY_OWNER SEATED simId=" + Id("Jane")));
         Assert.Contains("CEREMONY_SPEECH STAGE_BEGIN stage=2 speakerId=" + Id("Gunther"), play.Log);
         Assert.Contains("CHAPEL_LIGHTS SWITCH", play.Log);
         Assert.Contains("CEREMONY_GUEST NATIVE_HOME_BEGIN simId=" + Id("Olive") + " reason=closed-ceremony-except-press", play.Log);
