@@ -217,9 +217,14 @@ public class CemeteryTests
         using Play play = Cemetery(w => w.Replace("grave=UrnstoneHumanWealthy", "grave=UrnstoneHumanPoor"));
         play.Run("cheat Afterlife on");
         Urnstone cornelia = Grave("Cornelia");
+        string edgarSpot = Where(Grave("Edgar"));
+        play.Do("Gunther", "Gunther", "Поставить портреты всем могилам на участке");
+        Func<int> photosThere = () => GameWorld.Objects.Count(o => o.InWorld && !o.HasBeenDestroyed && o.GetType().Name == "Photograph" && Where(o) == edgarSpot);
+        Assert.Equal(1, photosThere());
         play.Do("Gunther", "Gunther", "УДАЛИТЬ маленькие человеческие могилы");
         Assert.Contains("Маленьких: 1.\nУдалено: 1.", play.Shown);
         Assert.Null(Grave("Edgar"));
+        Assert.Equal(0, photosThere());
         play.Do("Gunther", "Gunther", "Пересобрать человеческие могилы 50/50");
         Assert.Contains("Пересобрано: 1. Ошибок: 0.", play.Shown);
         Assert.NotSame(cornelia, Grave("Cornelia"));

@@ -206,6 +206,7 @@ namespace ZenneLor
                     try { simId = description.SimDescriptionId; } catch { }
                     try
                     {
+                        RemoveTrackedPortraitForDeletedGrave(urn);
                         string transferDetail;
                         TryRemoveRealUrnFromInventory(urn, out transferDetail);
                         try { ((GameObject)urn).RemoveFromWorld(); } catch { }
