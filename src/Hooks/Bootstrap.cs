@@ -71,6 +71,7 @@ namespace ZenneLor
             {
                 return false;
             }
+            if (cap < 1) return false;
 
             position = new Vector3(x, y, z);
             forward = NormalizeHorizontalForward(new Vector3(fx, 0f, fz));

@@ -30,8 +30,8 @@ public class FuneralTests
     }
 
     /// <summary>Tom keeps the Old Cemetery (section 1 by Cornelia's grave); Gunther marks the chapel and saves its
-    /// one-coffin scene from the display pair, or from the test coffin the mod places.</summary>
-    private static Play Chapel(bool display = false, Func<string, string> edit = null)
+    /// one-coffin scene from the display pair, or from the test coffin the mod places, or only the place where he sits.</summary>
+    private static Play Chapel(bool display = false, Func<string, string> edit = null, bool point = false)
     {
         Play play = Fresh(w => (edit == null ? w : edit(w)) + (display ? DisplayPair : ""));
         play.Do("Gunther", "Tom", "Assign as Keeper");
@@ -43,6 +43,7 @@ public class FuneralTests
         play.Do("Gunther", "Tom", "Save Section from a Gravestone...");
         play.Do("Gunther", Sofas().First(), "Sit");
         play.Do("Gunther", "Gunther", "Отметить эту комнату как собор");
+        if (point) { play.Do("Gunther", "Gunther", "Сохранить место здесь"); GameHost.Shown.Clear(); return play; }
         if (!display) play.Do("Gunther", "Gunther", "Тест: поставить стол + выбранный гроб");
         play.Do("Gunther", "Gunther", "Сохранить сцену: 1 гроб");
         if (!display) play.Do("Gunther", "Gunther", "Тест: убрать гроб после прощания");
@@ -156,6 +157,21 @@ public class FuneralTests
         Assert.Contains("NOTIFICATION: The farewell period at home has ended. A cathedral must be assigned before the ceremony can take place.", play.Shown);
         Assert.Contains("CEREMONY SKIPPED NO_CHAPEL deceased=Bella Goth detail=cemetery-lot-not-configured", play.Log);
         Assert.Single(Made(Closed1, "Goth Home"));
+    }
+
+    [Fact]
+    public void AChapelSceneSavedOnlyByItsPlaceIsRefusedAndTheCoffinStaysHome()
+    {
+        using Play play = Chapel(point: true);
+        play.Do("Gunther", "Gunther", "Проверить сцену: 1 гроб");
+        Assert.Contains("Не найдена сохранённая позиция гроба #1", play.Shown);
+        Assert.Empty(Made(Table, "Old Cemetery"));
+        MournAndBook(play);
+        Assert.Contains("DIALOG: Farewell Ceremony — Could not deliver the coffin to the cathedral yet. It will remain at home.", play.Shown);
+        Assert.Contains("CEREMONY_TRANSFER FAIL detail=" + new string(ZenneLor.AfterlifeRuntimeHelpers.NativeTextBuffer("Не найдена сохранённая позиция гроба.")).TrimEnd('\0'), play.Log);
+        play.Wait(6 * 60);
+        Assert.Single(Made(Closed1, "Goth Home"));
+        Assert.DoesNotContain(GameWorld.Objects, o => o.InWorld && !o.HasBeenDestroyed && (o.GetResourceKey().InstanceId == Open1 || (o.Position.x == 0f && o.Position.z == 0f)));
     }
 
     [Fact]

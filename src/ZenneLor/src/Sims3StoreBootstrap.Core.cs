@@ -179,6 +179,7 @@ namespace ZenneLor {
             }
             Vector3 forward = NormalizeHorizontalForward(target.ForwardVector);
             SetChapelScenePoint(sceneCount, pointIndex, target.Position, forward, target.RoomId);
+            SetChapelSceneCoffinSnapshot(sceneCount, pointIndex, new Vector3(0f, 0f, 0f), forward, 0);
             sChapelSceneLotId = currentLot.LotId;
             ClearChapelPreview("scene-point-saved");
             detail = "Сцена " + sceneCount.ToString(CultureInfo.InvariantCulture) + ", место " + (pointIndex + 1).ToString(CultureInfo.InvariantCulture) + " сохранено.\n\nПозиция: " + FormatVector(target.Position) + "\nНаправление: " + FormatVector(forward) + "\n\nСохраните игру, чтобы калибровка осталась после перезапуска.";
