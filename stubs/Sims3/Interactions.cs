@@ -299,12 +299,13 @@ namespace Sims3.Gameplay.Interactions
         public bool DoTimedLoop(float minutes)
         {
             long end = GameClock.Now + SimClock.ConvertToTicks(minutes, TimeUnit.Minutes);
-            while (GameClock.Now < end)
+            while (true)
             {
+                // A cancel that comes while the actor sleeps stops it too, in the last minute as well.
                 if (Cancelled || (ActorSim != null && ActorSim.HasExitReason(ExitReason.Canceled))) return false;
+                if (GameClock.Now >= end) return true;
                 Simulator.Sleep((uint)Math.Min(GameClock.TicksPerMinute, end - GameClock.Now));
             }
-            return true;
         }
 
         /// <summary>Calls the loop function each minute until the actor has one of the exit reasons (or the minutes are over).</summary>

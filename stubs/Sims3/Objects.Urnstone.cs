@@ -156,7 +156,9 @@ namespace Sims3.Gameplay.Objects
             }
             public override bool Run()
             {
-                if (!Use(Target, 1f)) return false;
+                // The walk back takes a while: cancelled on the way, the ghost stays where it is.
+                if (!DoTimedLoop(1f)) return false;
+                Actor.RouteToObjectRadius(Target, 1f);
                 Target.ReturnToGraveCleanup(Actor);
                 return true;
             }

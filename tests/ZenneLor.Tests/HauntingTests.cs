@@ -10,6 +10,7 @@ using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Electronics;
 using Sims3.Gameplay.Objects.Miscellaneous;
+using Sims3.Gameplay.Seasons;
 using Sims3.SimIFace.CAS;
 using Sims3.StandIn;
 using Xunit;
@@ -78,7 +79,12 @@ public class HauntingTests
         Assert.True(AtHome(play)); // the visit keeps her home through the night
         WaitFor(play, () => Ghost(play) == null, 3 * 24 * 60);
         Assert.Contains("FORGOTTEN RETURN dead=" + Id(play, "Cornelia"), play.Log);
-        WaitFor(play, () => AtHome(play), 35 * 24 * 60); // next autumn
+        WaitFor(play, () => SeasonsManager.CurrentSeason == Season.Fall && AtHome(play), 35 * 24 * 60); // next autumn
+        int returns = Regex.Matches(play.Log, "FORGOTTEN RETURN dead=").Count;
+        play.Wait(71 * 60);
+        Assert.True(AtHome(play)); // this visit too lasts its hours (the grave's call back at 05:00 is cancelled)
+        WaitFor(play, () => Ghost(play) == null, 2 * 60);
+        Assert.Equal(returns + 1, Regex.Matches(play.Log, "FORGOTTEN RETURN dead=").Count);
     }
 
     [Fact]
