@@ -292,6 +292,7 @@ namespace Sims3.StandIn
             SimDescription.sAll.Clear();
             Household.ActiveHousehold = null;
             GameTerrain.Clear();
+            RandomUtil.sRandom = new Random(3); // each world plays out alike, as each start of the game program
         }
 
         public static GameObject Find(string name)

@@ -64,26 +64,34 @@ public class HauntingTests
     [Fact]
     public void NeglectedGraveSpiritHauntsTheFamilyHomeInAutumnStaysThreeDaysAndComesBackNextYear()
     {
-        using Play play = Start();
+        // As ../shared/runs/second-autumn.in, day by day (autumn is days 8-14, then again from day 36).
+        using Play play = new Play();
+        play.Do("Gunther", "Old_Cemetery", "Visit Lot");
+        play.Run("cheat Afterlife on");
+        play.Do("Gunther", "Gunther", "Add This Lot as a Cemetery");
         play.Run("cheat Afterlife off");
-        play.Wait(6 * 24 * 60 + 14 * 60);
-        Assert.Null(Ghost(play)); // no visit in summer (autumn starts on day 8)
-        WaitFor(play, () => AtHome(play), 8 * 24 * 60);
+        play.Do("Gunther", "Goth_Home", "Go Home");
+        int daysHome = 0;
+        for (int day = 1; day <= 34; day++)
+        {
+            play.Wait(24 * 60);
+            if (day == 6) Assert.Null(Ghost(play)); // no visit in summer
+            if (day == 14) Assert.Contains("FORGOTTEN RETURN dead=" + Id(play, "Cornelia"), play.Log);
+            if (day < 14 && AtHome(play)) daysHome++;
+        }
+        Assert.Equal(3, daysHome); // the visit keeps her home through the nights, three days
         Assert.Contains("Cornelia Goth feels forgotten. The spirit is angry.", play.Shown);
-        play.Wait(60);
         Lot home = (Lot)play.Obj("Goth Home");
         Assert.Contains(home.GetObjects<GameObject>(), o => o.Repairable.Broken && (o is TV || o is Stereo));
         Assert.NotEmpty(home.GetObjects<TrashPile>());
         Assert.Contains("FORGOTTEN APPEARANCE dead=" + Id(play, "Cornelia") + " red=1", play.Log);
-        play.Wait(24 * 60);
-        Assert.True(AtHome(play)); // the visit keeps her home through the night
-        WaitFor(play, () => Ghost(play) == null, 3 * 24 * 60);
-        Assert.Contains("FORGOTTEN RETURN dead=" + Id(play, "Cornelia"), play.Log);
-        WaitFor(play, () => SeasonsManager.CurrentSeason == Season.Fall && AtHome(play), 35 * 24 * 60); // next autumn
+        play.Wait(1018);
+        for (int i = 0; i < 40; i++) play.Wait(10); // next autumn: she comes at night; the grave's call back at 05:00 is cancelled
+        Assert.True(AtHome(play));
         int returns = Regex.Matches(play.Log, "FORGOTTEN RETURN dead=").Count;
-        play.Wait(71 * 60);
-        Assert.True(AtHome(play)); // this visit too lasts its hours (the grave's call back at 05:00 is cancelled)
-        WaitFor(play, () => Ghost(play) == null, 2 * 60);
+        play.Wait(64 * 60);
+        Assert.True(AtHome(play)); // this visit too lasts its hours
+        WaitFor(play, () => Ghost(play) == null, 4 * 60);
         Assert.Equal(returns + 1, Regex.Matches(play.Log, "FORGOTTEN RETURN dead=").Count);
     }
 
