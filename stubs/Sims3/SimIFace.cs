@@ -81,10 +81,11 @@ namespace Sims3.SimIFace
 
     public static class ResourceUtils
     {
+        /// <summary>The game's FNV-64 of the lower-cased name (FNV-1: multiply, then xor each byte), as resource instances are named.</summary>
         public static ulong HashString64(string text)
         {
             ulong hash = 14695981039346656037UL;
-            foreach (char c in text ?? "") { hash ^= (byte)char.ToLowerInvariant(c); hash *= 1099511628211UL; }
+            foreach (char c in text ?? "") { hash *= 1099511628211UL; hash ^= (byte)char.ToLowerInvariant(c); }
             return hash;
         }
         public static uint HashString32(string text) { ulong h = HashString64(text); return (uint)(h ^ (h >> 32)); }

@@ -30,9 +30,9 @@ namespace ZenneLor
         private static bool sLogInitialized;
         // Resource instance of the tall human gravestone model ("UrnstoneHumanWealthy", the rebuild's second
         // variant). No file records the real instance: this is the 64-bit hash of that catalogue name.
-        internal const ulong TallHumanGraveInstance = 0xE8852834B87AB38AUL;
+        internal const ulong TallHumanGraveInstance = 0xD1D813426A7CAA88UL;
         // Resource instance of the medium human gravestone model ("UrnstoneHuman"): the hash of its name, as above.
-        internal const ulong MediumHumanGraveInstance = 0x9CC34FB4D64166C2UL;
+        internal const ulong MediumHumanGraveInstance = 0x9FBC1595D0497128UL;
         // Funeral decorations: the instances the Place Wreath / Vase / Vase №1 interactions use.
         internal const ulong FuneralWreath = 5950588210745140310UL;
         internal const ulong FuneralVase1 = 9184971745209832003UL;
