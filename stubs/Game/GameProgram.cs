@@ -6,7 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.CAS;
@@ -38,7 +38,8 @@ namespace Sims3.StandIn
             };
         }
 
-        /// <summary>The game installs the mod package (its XML resources), then its tuning loader runs the class constructor of each class with a [Tunable] static field.</summary>
+        /// <summary>The game installs the mod package (its XML resources), then its tuning loader applies each tuning resource the package holds
+        /// to the class whose full name hashes to its instance: setting the class's [Tunable] static fields runs its class constructor.</summary>
         public static int LoadMod(Assembly mod)
         {
             int count = 0;
@@ -47,14 +48,18 @@ namespace Sims3.StandIn
                     GameWorld.PackageXml[ResourceUtils.HashString64(name)] = reader.ReadToEnd();
             foreach (Type type in mod.GetTypes())
             {
-                if (type.IsGenericTypeDefinition) continue;
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                string xml;
+                if (type.IsGenericTypeDefinition || !GameWorld.PackageXml.TryGetValue(ResourceUtils.HashString64(type.FullName), out xml)) continue;
+                XElement tuning = XDocument.Parse(xml).Root.Element("Current_Tuning");
+                bool applied = false;
+                foreach (XElement entry in tuning == null ? Enumerable.Empty<XElement>() : tuning.Elements())
                 {
-                    if (!field.IsDefined(typeof(TunableAttribute), false)) continue;
-                    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-                    count++;
-                    break;
+                    FieldInfo field = type.GetField(entry.Name.LocalName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                    if (field == null || !field.IsDefined(typeof(TunableAttribute), false) || entry.Attribute("value") == null) continue;
+                    field.SetValue(null, Convert.ChangeType(entry.Attribute("value").Value, field.FieldType, CultureInfo.InvariantCulture));
+                    applied = true;
                 }
+                if (applied) count++;
             }
             return count;
         }
