@@ -167,7 +167,10 @@ namespace Sims3.StandIn
             catch (ArgumentException e) { mOut.WriteLine(e.Message); }
         }
 
-        /// <summary>The pie menu a player sees: path and name of each entry whose Test passes.</summary>
+        /// <summary>The mark after a greyed-out entry's name, before its tooltip: "name [greyed: tooltip]".</summary>
+        public const string Greyed = " [greyed: ";
+
+        /// <summary>The pie menu a player sees: path and name of each entry whose Test passes, and greyed, with its tooltip, each whose Test fails but gives one.</summary>
         public static List<KeyValuePair<string, InteractionObjectPair>> Menu(Sim actor, GameObject target)
         {
             List<KeyValuePair<string, InteractionObjectPair>> menu = new List<KeyValuePair<string, InteractionObjectPair>>();
@@ -179,10 +182,11 @@ namespace Sims3.StandIn
                 GreyedOutTooltipCallback tooltip = null;
                 try
                 {
-                    if (definition.Test(ref parameters, ref tooltip) != InteractionTestResult.Pass) continue;
+                    bool passed = definition.Test(ref parameters, ref tooltip) == InteractionTestResult.Pass;
+                    if (!passed && tooltip == null) continue;
                     List<string> path = new List<string>(definition.GetPathFor(actor));
                     path.Add(definition.GetNameFor(actor, target, pair));
-                    menu.Add(new KeyValuePair<string, InteractionObjectPair>(string.Join(" › ", path), pair));
+                    menu.Add(new KeyValuePair<string, InteractionObjectPair>(string.Join(" › ", path) + (passed ? "" : Greyed + tooltip() + "]"), pair));
                 }
                 catch (Exception e) { GameHost.ScriptError("menu " + definition.GetType().FullName, e); }
             }
@@ -192,6 +196,13 @@ namespace Sims3.StandIn
         /// <summary>Runs a menu entry (its name, or its whole path) as the player's choice, letting time pass until it ends.</summary>
         public bool Do(Sim actor, GameObject target, string entry)
         {
+            // A greyed-out entry is refused with its tooltip, as the game does not run it.
+            foreach (string greyed in Menu(actor, target).Select(e => e.Key).Where(k => k.Contains(Greyed)))
+            {
+                string name = greyed.Substring(0, greyed.IndexOf(Greyed));
+                if (string.Equals(name, entry, StringComparison.OrdinalIgnoreCase) || name.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(name.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase))
+                { mOut.WriteLine("Greyed out: " + greyed.Substring(name.Length + Greyed.Length, greyed.Length - name.Length - Greyed.Length - 1)); return false; }
+            }
             KeyValuePair<string, InteractionObjectPair> choice = Menu(actor, target).FirstOrDefault(e =>
                 string.Equals(e.Key, entry, StringComparison.OrdinalIgnoreCase) || e.Key.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(e.Key.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase));
             if (choice.Value == null) { mOut.WriteLine("No such menu entry: " + entry); return false; }

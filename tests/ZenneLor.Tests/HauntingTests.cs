@@ -203,13 +203,15 @@ public class HauntingTests
     }
 
     [Theory]
-    [InlineData(null, null, "Сейчас в доме нет буйного духа")] // no spirit visiting
-    [InlineData("content 0x35C6DE574A86FFEC", "#", "MTSGhostGarage-Ecto1-2011.package")] // no Ecto-1 car content
-    [InlineData("expansions EP3 ", "expansions ", "Сейчас в доме нет буйного духа")] // no ghost hunters (EP3)
-    public void HunterCallIsRefusedWithoutAnAngrySpiritAtHomeTheCarOrTheExpansion(string find, string replace, string message)
+    [InlineData(null, null, "Сейчас в доме нет буйного духа", null)] // no spirit visiting
+    [InlineData("content 0x35C6DE574A86FFEC", "#", "MTSGhostGarage-Ecto1-2011.package", "Install MTSModAuthor-Ecto1-2011.package separately for the ghost hunter's vehicle.")] // no Ecto-1 car content: greyed
+    [InlineData("expansions EP3 ", "expansions ", "Сейчас в доме нет буйного духа", null)] // no ghost hunters (EP3): the spirit is at home, only the EP3 check refuses
+    public void HunterCallIsRefusedWithoutAnAngrySpiritAtHomeTheCarOrTheExpansion(string find, string replace, string message, string greyed)
     {
         using Play play = find == null ? Start() : Haunted(w => w.Replace(find, replace));
-        Assert.DoesNotContain(Call, play.Menu("Gunther", HomePhone(play)));
+        Assert.Equal(greyed == null ? null : Call + GameProgram.Greyed + greyed + "]", play.Menu("Gunther", HomePhone(play)).FirstOrDefault(e => e.StartsWith(Call)));
+        Assert.False(play.Do("Gunther", HomePhone(play), Call));
+        Assert.Equal(greyed != null, play.Output.ToString().Contains("Greyed out: " + greyed));
         play.Do("Gunther", "Gunther", "Тест: вызвать охотника");
         Assert.Contains(message, play.Shown);
     }
