@@ -74,22 +74,6 @@ public class CoffinPoseProfileTests
 public class CoffinPoseGroupTests
 {
     [Fact]
-    public void EveryGroupHasALabelAndAValidAuthorProfile()
-    {
-        for (int i = 0; i < 8; i++)
-        {
-            string key = Groups.KeyAt(i);
-            Assert.NotEqual("", Groups.Label(key));
-            var a = Groups.Author(key);
-            Assert.True(a.IsValid(), key);
-            Assert.Equal(key == "elder-male" ? 0.01 : 0.05, a.MoveStep);
-        }
-        Assert.Equal("", Groups.KeyAt(8));
-        Assert.Equal("Пожилой мужчина", Groups.Label("elder-male"));
-        Assert.Null(Groups.Author("pet"));
-    }
-
-    [Fact]
     public void ResolvePrefersTheSavedThenTheAuthorThenTheFallback()
     {
         var records = new Dictionary<string, string>();

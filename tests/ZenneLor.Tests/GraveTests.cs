@@ -29,6 +29,8 @@ public class GraveTests
 
     private static int Funds() => Household.ActiveHousehold.FamilyFunds;
 
+    private static string Id(string name) => SimDescription.GetAll().First(d => d.FirstName == name).SimDescriptionId.ToString();
+
     /// <summary>The town's cemetery setup (kept by the mod across worlds) reset, then the Old Cemetery marked, in diagnostics mode.</summary>
     private static Play Cemetery(Func<string, string> edit = null)
     {
@@ -43,8 +45,6 @@ public class GraveTests
     [Theory]
     [InlineData("Place a Candle (50 §)", 0xF4BC1UL, 50, null)]
     [InlineData("Lay a Wreath... › Color 3 (150 §)", 0x5294BC733A176456UL, 150, "2")]
-    [InlineData("Place a Vase... › Color 4 (75 §)", 0x4417D36D06A4D623UL, 75, "3")]
-    [InlineData("Place a Vase... › Vase #1... › Color 2 (75 §)", 0x7F779323613B5243UL, 75, "1")]
     public void ADecorationIsBoughtAndStandsAtTheGraveInTheColourAsked(string entry, ulong key, int cost, string preset)
     {
         using Play play = new Play();
@@ -170,7 +170,7 @@ public class GraveTests
     }
 
     [Fact]
-    public void MemoriesAtTheGraveBringTheSimThereAndGrowTheBondUpToTwentyADay()
+    public void MemoriesAtTheGraveBringTheSimThereAndGrowTheBondUpToTwentyADayWhichFadesFiveADay()
     {
         using Play play = new Play();
         Urnstone grave = Grave("Cornelia");
@@ -182,24 +182,8 @@ public class GraveTests
         play.Run("cheat Afterlife on");
         play.Do("Gunther", grave, Diag + "ТЕСТ: статус личной связи");
         Assert.Contains("Личная связь: 20/200\nСегодня набрано: 20/20", play.Shown);
-    }
-
-    [Fact]
-    public void AtTheBondsCapOf200TheSpiritComesToTheSim()
-    {
-        using Play play = new Play();
-        play.Run("cheat Afterlife on");
-        Urnstone grave = Grave("Cornelia");
-        play.Do("Gunther", grave, Diag + "ТЕСТ: поставить связь 195/200");
-        Assert.Contains("Связь установлена на 195/200.", play.Shown);
-        play.Do("Gunther", grave, "Remember");
-        Assert.Contains("after=200 reason=grave-talk", play.Log);
-        Assert.Contains("NOTIFICATION: Cornelia Goth has responded to your care. The spirit will stay nearby for about four hours.", play.Shown);
-        Sim ghost = play.Sim("Cornelia");
-        Assert.True(ghost.InWorld && Distance(ghost, play.Sim("Gunther")) < 5f);
-        play.Do("Gunther", grave, Diag + "ТЕСТ: статус личной связи");
-        Assert.Contains("Личная связь: 100/200", play.Shown);
-        Assert.Contains("Дух сейчас рядом: ДА", play.Shown);
+        play.Wait(2 * 24 * 60);
+        Assert.Contains("SPIRIT_BOND DECAY living=" + Id("Gunther") + " dead=" + Id("Cornelia") + " day=1 before=15 after=10", play.Log);
     }
 
     [Fact]

@@ -78,8 +78,10 @@ public sealed class Play : IDisposable
 
     public string Shown { get { return string.Join("\n", GameHost.Shown); } }
 
+    /// <summary>Quits the world; a script error that the game caught meanwhile (in an alarm, a task, an interaction, ...) fails the test.</summary>
     public void Dispose()
     {
         if (!Game.Quit) Game.Execute("quit");
+        Assert.True(GameHost.ScriptErrors.Count == 0, "script errors:\n" + string.Join("\n", GameHost.ScriptErrors));
     }
 }

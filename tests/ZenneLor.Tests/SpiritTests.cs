@@ -139,17 +139,6 @@ public class SpiritTests
     }
 
     [Fact]
-    public void TheBondGrowsAtMost20ADayAndFades5ADay()
-    {
-        using Play play = new Play();
-        for (int i = 0; i < 5; i++) play.Do("Gunther", Grave(), "Remember");
-        Assert.Contains("before=15 requested=5 applied=5 today=20 after=20", play.Log);
-        Assert.Contains("before=20 requested=5 applied=0 today=20 after=20", play.Log);
-        play.Wait(2 * 24 * 60);
-        Assert.Contains("SPIRIT_BOND DECAY living=" + Id("Gunther") + " dead=" + Id("Cornelia") + " day=1 before=15 after=10", play.Log);
-    }
-
-    [Fact]
     public void ASpiritAlreadyVisitingDoesNotComeToASecondSim()
     {
         using Play play = Bonded();
