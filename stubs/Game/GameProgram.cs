@@ -6,7 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.CAS;
@@ -38,7 +38,8 @@ namespace Sims3.StandIn
             };
         }
 
-        /// <summary>The game installs the mod package (its XML resources), then its tuning loader runs the class constructor of each class with a [Tunable] static field.</summary>
+        /// <summary>The game installs the mod package (its XML resources), then its tuning loader applies each tuning resource the package holds
+        /// to the class whose full name hashes to its instance: setting the class's [Tunable] static fields runs its class constructor.</summary>
         public static int LoadMod(Assembly mod)
         {
             int count = 0;
@@ -47,14 +48,18 @@ namespace Sims3.StandIn
                     GameWorld.PackageXml[ResourceUtils.HashString64(name)] = reader.ReadToEnd();
             foreach (Type type in mod.GetTypes())
             {
-                if (type.IsGenericTypeDefinition) continue;
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                string xml;
+                if (type.IsGenericTypeDefinition || !GameWorld.PackageXml.TryGetValue(ResourceUtils.HashString64(type.FullName), out xml)) continue;
+                XElement tuning = XDocument.Parse(xml).Root.Element("Current_Tuning");
+                bool applied = false;
+                foreach (XElement entry in tuning == null ? Enumerable.Empty<XElement>() : tuning.Elements())
                 {
-                    if (!field.IsDefined(typeof(TunableAttribute), false)) continue;
-                    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-                    count++;
-                    break;
+                    FieldInfo field = type.GetField(entry.Name.LocalName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                    if (field == null || !field.IsDefined(typeof(TunableAttribute), false) || entry.Attribute("value") == null) continue;
+                    field.SetValue(null, Convert.ChangeType(entry.Attribute("value").Value, field.FieldType, CultureInfo.InvariantCulture));
+                    applied = true;
                 }
+                if (applied) count++;
             }
             return count;
         }
@@ -98,7 +103,8 @@ namespace Sims3.StandIn
                     case "lots":
                         foreach (Lot lot in LotManager.AllLots)
                             mOut.WriteLine("  " + lot.Name + " (" + (lot.IsResidentialLot ? "residential" : "community") + ", id " + lot.LotId + ")" +
-                                (lot.Household != null ? " home of " + lot.Household.Name + " (funds " + lot.Household.FamilyFunds + " §)" : ""));
+                                (lot.Household != null ? " home of " + lot.Household.Name + " (funds " + lot.Household.FamilyFunds + " §)" : "") +
+                                (string.IsNullOrEmpty(lot.Description) ? "" : "\n    description: " + lot.Description.Replace("\n", "\n    ")));
                         break;
                     case "sims":
                         foreach (SimDescription d in SimDescription.GetAll())
@@ -162,7 +168,10 @@ namespace Sims3.StandIn
             catch (ArgumentException e) { mOut.WriteLine(e.Message); }
         }
 
-        /// <summary>The pie menu a player sees: path and name of each entry whose Test passes.</summary>
+        /// <summary>The mark after a greyed-out entry's name, before its tooltip: "name [greyed: tooltip]".</summary>
+        public const string Greyed = " [greyed: ";
+
+        /// <summary>The pie menu a player sees: path and name of each entry whose Test passes, and greyed, with its tooltip, each whose Test fails but gives one.</summary>
         public static List<KeyValuePair<string, InteractionObjectPair>> Menu(Sim actor, GameObject target)
         {
             List<KeyValuePair<string, InteractionObjectPair>> menu = new List<KeyValuePair<string, InteractionObjectPair>>();
@@ -174,10 +183,11 @@ namespace Sims3.StandIn
                 GreyedOutTooltipCallback tooltip = null;
                 try
                 {
-                    if (definition.Test(ref parameters, ref tooltip) != InteractionTestResult.Pass) continue;
+                    bool passed = definition.Test(ref parameters, ref tooltip) == InteractionTestResult.Pass;
+                    if (!passed && tooltip == null) continue;
                     List<string> path = new List<string>(definition.GetPathFor(actor));
                     path.Add(definition.GetNameFor(actor, target, pair));
-                    menu.Add(new KeyValuePair<string, InteractionObjectPair>(string.Join(" › ", path), pair));
+                    menu.Add(new KeyValuePair<string, InteractionObjectPair>(string.Join(" › ", path) + (passed ? "" : Greyed + tooltip() + "]"), pair));
                 }
                 catch (Exception e) { GameHost.ScriptError("menu " + definition.GetType().FullName, e); }
             }
@@ -187,6 +197,13 @@ namespace Sims3.StandIn
         /// <summary>Runs a menu entry (its name, or its whole path) as the player's choice, letting time pass until it ends.</summary>
         public bool Do(Sim actor, GameObject target, string entry)
         {
+            // A greyed-out entry is refused with its tooltip, as the game does not run it.
+            foreach (string greyed in Menu(actor, target).Select(e => e.Key).Where(k => k.Contains(Greyed)))
+            {
+                string name = greyed.Substring(0, greyed.IndexOf(Greyed));
+                if (string.Equals(name, entry, StringComparison.OrdinalIgnoreCase) || name.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(name.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase))
+                { mOut.WriteLine("Greyed out: " + greyed.Substring(name.Length + Greyed.Length, greyed.Length - name.Length - Greyed.Length - 1)); return false; }
+            }
             KeyValuePair<string, InteractionObjectPair> choice = Menu(actor, target).FirstOrDefault(e =>
                 string.Equals(e.Key, entry, StringComparison.OrdinalIgnoreCase) || e.Key.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(e.Key.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase));
             if (choice.Value == null) { mOut.WriteLine("No such menu entry: " + entry); return false; }
