@@ -86,12 +86,12 @@ public class HauntingTests
         Assert.NotEmpty(home.GetObjects<TrashPile>());
         Assert.Contains("FORGOTTEN APPEARANCE dead=" + Id(play, "Cornelia") + " red=1", play.Log);
         play.Wait(1018);
-        for (int i = 0; i < 40; i++) play.Wait(10); // next autumn: she comes at night; the grave's call back at 05:00 is cancelled
-        Assert.True(AtHome(play));
+        // Next autumn (days 36-42) she comes on the night its random draw gives; the grave's call back at 05:00 is cancelled.
+        WaitFor(play, () => AtHome(play), 7 * 24 * 60);
         int returns = Regex.Matches(play.Log, "FORGOTTEN RETURN dead=").Count;
         play.Wait(64 * 60);
         Assert.True(AtHome(play)); // this visit too lasts its hours
-        WaitFor(play, () => Ghost(play) == null, 4 * 60);
+        WaitFor(play, () => Ghost(play) == null, 9 * 60); // the visit's 72 hours end, then she goes back
         Assert.Equal(returns + 1, Regex.Matches(play.Log, "FORGOTTEN RETURN dead=").Count);
     }
 

@@ -42,13 +42,12 @@ public class SpiritTests
     [Fact]
     public void GraveCareAtTheBondsMaximumBringsTheSpiritWhoFollowsHerSimHomeThenSaysGoodbyeAndReturnsToHerGrave()
     {
-        int funds = Household.ActiveHousehold.FamilyFunds;
         using Play play = Visit();
         Assert.Contains(Visited, play.Shown);
         Assert.Equal(play.Obj("Goth Home"), play.Sim("Cornelia").LotCurrent);
         Assert.Contains("SPIRIT_BOND TRAVEL_QUEUE dead=" + Id("Cornelia"), play.Log);
         Assert.Contains("SPIRIT_SUPPLY BOUGHT", play.Log); // a ball and a frisbee for the games, as the home had none
-        Assert.Equal(funds - 25, Household.ActiveHousehold.FamilyFunds);
+        Assert.Equal(20000 - 25, Household.ActiveHousehold.FamilyFunds); // the Goths' funds in the world file
         Assert.DoesNotContain(Goodbye, play.Shown);
         SimDescription gunther = play.Sim("Gunther").SimDescription, cornelia = play.Sim("Cornelia").SimDescription;
         float liking = Sims3.Gameplay.Socializing.Relationship.Get(gunther, cornelia, false).LTRLiking;
