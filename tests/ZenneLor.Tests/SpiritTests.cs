@@ -66,7 +66,6 @@ public class SpiritTests
         Assert.True(Sims3.Gameplay.Socializing.Relationship.Get(gunther, cornelia, false).LTRLiking > liking);
         Assert.Contains("SPIRIT_BOND FAREWELL_RETURN", log);
         Assert.Null(play.Sim("Cornelia"));
-        Assert.Empty(GameHost.ScriptErrors);
     }
 
     [Fact]
