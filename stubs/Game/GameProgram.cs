@@ -197,15 +197,14 @@ namespace Sims3.StandIn
         /// <summary>Runs a menu entry (its name, or its whole path) as the player's choice, letting time pass until it ends.</summary>
         public bool Do(Sim actor, GameObject target, string entry)
         {
-            // A greyed-out entry is refused with its tooltip, as the game does not run it.
-            foreach (string greyed in Menu(actor, target).Select(e => e.Key).Where(k => k.Contains(Greyed)))
+            // The entry by its name (a greyed-out one only where no other of that name runs): a greyed-out one is refused with its tooltip.
+            KeyValuePair<string, InteractionObjectPair> choice = Menu(actor, target).Where(e =>
             {
-                string name = greyed.Substring(0, greyed.IndexOf(Greyed));
-                if (string.Equals(name, entry, StringComparison.OrdinalIgnoreCase) || name.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(name.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase))
-                { mOut.WriteLine("Greyed out: " + greyed.Substring(name.Length + Greyed.Length, greyed.Length - name.Length - Greyed.Length - 1)); return false; }
-            }
-            KeyValuePair<string, InteractionObjectPair> choice = Menu(actor, target).FirstOrDefault(e =>
-                string.Equals(e.Key, entry, StringComparison.OrdinalIgnoreCase) || e.Key.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(e.Key.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase));
+                string name = e.Key.Contains(Greyed) ? e.Key.Substring(0, e.Key.IndexOf(Greyed)) : e.Key;
+                return string.Equals(name, entry, StringComparison.OrdinalIgnoreCase) || name.EndsWith("› " + entry, StringComparison.OrdinalIgnoreCase) || string.Equals(name.Split('›').Last().Trim(), entry, StringComparison.OrdinalIgnoreCase);
+            }).OrderBy(e => e.Key.Contains(Greyed)).FirstOrDefault();
+            if (choice.Value != null && choice.Key.Contains(Greyed))
+            { int from = choice.Key.IndexOf(Greyed) + Greyed.Length; mOut.WriteLine("Greyed out: " + choice.Key.Substring(from, choice.Key.Length - from - 1)); return false; }
             if (choice.Value == null) { mOut.WriteLine("No such menu entry: " + entry); return false; }
             InteractionInstance instance = choice.Value.InteractionDefinition.CreateInstance(target, actor, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true);
             if (instance == null) { mOut.WriteLine("The entry made no interaction."); return false; }
