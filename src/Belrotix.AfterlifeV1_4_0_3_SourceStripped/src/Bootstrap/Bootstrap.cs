@@ -192,6 +192,11 @@ namespace ZenneLor
                     catch (Exception ex)
                     {
                         LogException("REAL_BURIAL ITEM simId=" + id.ToString(CultureInfo.InvariantCulture), ex);
+                        int failedAttempts;
+                        if (sPendingRealBurialAttempts.TryGetValue(id, out failedAttempts) && failedAttempts >= kRealBurialMaxAttempts)
+                        {
+                            sPendingRealBurials.Remove(id); sPendingRealBurialAttempts.Remove(id);
+                        }
                     }
                 }
             }
