@@ -283,6 +283,7 @@ namespace ZenneLor
                             "Could not clear the weeds. Check that the grave is accessible."));
                 return returnedForReset && weedCleared;
             }
+            catch (ResetException) { throw; }
             catch (Exception ex) { Bootstrap.LogException("GRAVE_CARE NATIVE_WEED_ANIM", ex); return false; }
             finally
             {
