@@ -67,7 +67,7 @@ namespace ZenneLor
             try
             {
                 AlarmManager.Global.AddAlarm(GraveDecorMediumVase2UpAdjust, TimeUnit.Minutes, AuditLoadedGravePortraitPersistence,
-                    "Afterlife portrait load audit", AlarmType.AlwaysPersisted, null);
+                    "Afterlife portrait load audit", AlarmType.NeverPersisted, null);
             }
             catch (Exception ex)
             {
@@ -113,7 +113,7 @@ namespace ZenneLor
                     5f,
                     TimeUnit.Minutes,
                     "Afterlife grave decoration interactions",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 AlarmManager.Global.AddAlarmRepeating(
                     3f,
@@ -122,7 +122,7 @@ namespace ZenneLor
                     GhostNightMinRestMinutes,
                     TimeUnit.Hours,
                     "Afterlife summer grave weeds",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 if (sSimInstantiatedListener == null)
                     sSimInstantiatedListener = EventTracker.AddListener(
@@ -149,7 +149,7 @@ namespace ZenneLor
                     1f,
                     TimeUnit.Minutes,
                     "Afterlife ghost lock",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 InitializeDeathCemeteryRuntime();
                 if (sGhostViewerSelectedListener == null)
@@ -164,7 +164,7 @@ namespace ZenneLor
                     GraveDecorMediumVase2UpAdjust,
                     TimeUnit.Minutes,
                     "Afterlife ghost perception rules",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 AlarmManager.Global.AddAlarmRepeating(
                     2f,
@@ -173,7 +173,7 @@ namespace ZenneLor
                     5f,
                     TimeUnit.Minutes,
                     "Afterlife cemetery ghost nightlife",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 InitializeForgottenHaunts();
                 UpdateGraveMemorySeason();
@@ -184,7 +184,7 @@ namespace ZenneLor
                     1f,
                     TimeUnit.Hours,
                     "Afterlife grave memory",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 SpiritBondVisitUpdate();
                 AlarmManager.Global.AddAlarmRepeating(
@@ -194,7 +194,7 @@ namespace ZenneLor
                     1f,
                     TimeUnit.Hours,
                     "Afterlife personal spirit bonds",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 if (sCemeteryKeeperAgeListener == null)
                     sCemeteryKeeperAgeListener = EventTracker.AddListener(
@@ -207,7 +207,7 @@ namespace ZenneLor
                     10f,
                     TimeUnit.Minutes,
                     "Afterlife cemetery keeper protection",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 AlarmManager.Global.AddAlarmRepeating(
                     0.5f,
@@ -216,7 +216,7 @@ namespace ZenneLor
                     1f,
                     TimeUnit.Minutes,
                     "Afterlife cemetery keeper work",
-                    AlarmType.AlwaysPersisted,
+                    AlarmType.NeverPersisted,
                     null);
                 MaintainCemeteryKeeper();
                 CemeteryKeeperWorkUpdate();

@@ -316,12 +316,12 @@ namespace ZenneLor {
                     sCeremonyStartTicks-SimClock.CurrentTicks,TimeUnit.Minutes));
                 AlarmManager.Global.AddAlarm(remaining,TimeUnit.Minutes,
                     new AlarmTimerCallback(OnCeremonyStartAlarm),
-                    "Afterlife restored farewell",AlarmType.AlwaysPersisted,null);
+                    "Afterlife restored farewell",AlarmType.NeverPersisted,null);
                 AlarmManager.Global.AddAlarm(Math.Max(1f,remaining-360f),
                     TimeUnit.Minutes,
                     new AlarmTimerCallback(OnCeremonyFamilyGatherAlarm),
                     "Afterlife restored family gathering",
-                    AlarmType.AlwaysPersisted,null);
+                    AlarmType.NeverPersisted,null);
             } else if(sCoffinAtCeremonyLot && sCeremonyStarted) {
                 BeginCeremonyFamilyGathering("coffin-funeral-loaded");
                 ScheduleCeremonySpeechSequence();
@@ -504,7 +504,7 @@ namespace ZenneLor {
                 sMourningEndTicks-SimClock.CurrentTicks,TimeUnit.Minutes));
             sHomeMourningEndAlarm=AlarmManager.Global.AddAlarm(remaining,
                 TimeUnit.Minutes,new AlarmTimerCallback(OnMourningPeriodEnded),
-                "Afterlife home mourning",AlarmType.AlwaysPersisted,null);
+                "Afterlife home mourning",AlarmType.NeverPersisted,null);
         }
 
         private static void BeginHomeMourning(Household family) {

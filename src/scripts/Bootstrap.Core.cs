@@ -387,7 +387,7 @@ namespace ZenneLor
                 0.2f, TimeUnit.Minutes,
                 MaintainDeathCemeteryGraves, 1f, TimeUnit.Minutes,
                 "Afterlife natural portraits and cemetery spawners",
-                AlarmType.AlwaysPersisted, null);
+                AlarmType.NeverPersisted, null);
             Log("DEATH_CEMETERY READY naturalPortraits=cached-or-stored-outfit backgroundSimRendering=0 storedOutfitRendering=1 ordinaryGhostBoundary=1 personalVisitPreserved=1");
         }
         private static void ResetDeathCemeteryRuntime()
