@@ -77,7 +77,8 @@ namespace ZenneLor
         {
             if (c == null || c.Stage != Ready || c.Outcome != Undetermined) return;
             if (c.SearchScans < 64) c.SearchScans++;
-            if (!RoomSearched(c, room))
+            if (!RoomSearched(c, room) &&
+                (c.SearchedRooms.Length == 0 || c.SearchedRooms.Split(':').Length < 64))
                 c.SearchedRooms += (c.SearchedRooms.Length == 0 ? "" : ":") +
                     room.ToString(CultureInfo.InvariantCulture);
             if (found && c.SearchScans >= 3) c.SearchComplete = true;
