@@ -364,7 +364,7 @@ namespace ZenneLor
             if (occupied == null || occupied.Count == 0) return false;
 
             float radius = gridCellSize * 0.8f;
-            if (radius < GraveDecorMediumVase2SideAdjust) radius = GraveDecorMediumVase2SideAdjust;
+            if (radius < 0f) radius = 0f;
             float radiusSq = radius * radius;
             for (int i = 0; i < occupied.Count; i++)
             {

@@ -283,7 +283,7 @@ namespace ZenneLor
                 sCeremonyFinaleSound = Audio.CreateSound(
                     "sting_magic_imagination");
                 Audio.SetSoundProperty(sCeremonyFinaleSound,
-                    635371784, GraveDecorMediumVase2UpAdjust);
+                    635371784, 0.1f);
                 Audio.SetSoundProperty(sCeremonyFinaleSound,
                     2561444246, 0.8f);
                 Audio.SetSoundProperty(sCeremonyFinaleSound,

@@ -28,7 +28,7 @@ namespace ZenneLor
         private static bool sCeremonyOneHourGoalLogged;
         private static bool sCeremonyFamilyAllSeatedNoticeShown;
         private static bool sCeremonyFamilyControllerRunning;
-        // End of the ghost night, minutes after midnight (06:00); also "6 h before the 12:00 ceremony".
+        // End of the ghost night, minutes after midnight (06:00).
         internal const int GhostNightEndMinutes = 360;
 
         private static void OnCeremonyFollowWatchAlarm()
@@ -312,13 +312,13 @@ namespace ZenneLor
 
                 // The family gathering begins at the 06:00 boundary before the ceremony;
                 // the 12:00 alarm still starts the ceremony itself.
-                int gatherDelayMinutes = delayMinutes - GhostNightEndMinutes;
+                int gatherDelayMinutes = delayMinutes - 360;
                 if (gatherDelayMinutes < 1) gatherDelayMinutes = 1;
                 AlarmManager.Global.AddAlarm((float)gatherDelayMinutes, TimeUnit.Minutes,
                     new AlarmTimerCallback(OnCeremonyFamilyGatherAlarm),
                     "Afterlife family gathering 06:00", AlarmType.NeverPersisted, null);
                 Log("CEREMONY_FAMILY SCHEDULED delayMinutes=" + gatherDelayMinutes
-                    + " target=" + (delayMinutes > GhostNightEndMinutes ? "06:00" : "immediate-within-6h"));
+                    + " target=" + (delayMinutes > 360 ? "06:00" : "immediate-within-6h"));
                 ArmCeremonyFollowWatch();
                 Log("CEREMONY_SCHEDULE PASS now="
                     + h.ToString("00", CultureInfo.InvariantCulture) + ":"

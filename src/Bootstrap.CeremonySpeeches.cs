@@ -27,8 +27,7 @@ namespace ZenneLor
         private static long sCeremonySpeechExitStartedTicks;
         private static bool sCeremonyStandPointSet;
         private static long sCeremonyAudienceWaitLogAt;
-        // Up offset (metres) of the second vase at a medium grave; the same 0.1 serves as the short
-        // delay (minutes) of several alarms, like ScheduleCeremonySpeechController(0.10f) elsewhere.
+        // Up offset (metres) of the second vase at a medium grave.
         internal const float GraveDecorMediumVase2UpAdjust = 0.1f;
 
         static int CeremonyFamilyAgeRank(SimDescription description)
@@ -293,13 +292,13 @@ namespace ZenneLor
             if (sCeremonyEveningPending) { ArmCeremonyEveningFarewell(); return; }
             if (sCeremonySpeechStage == 4 && sCeremonyFinalePhase == 3)
             {
-                AlarmManager.Global.AddAlarm(GraveDecorMediumVase2UpAdjust, TimeUnit.Minutes, new AlarmTimerCallback(CompleteCeremonyFinale), "Afterlife farewell message", AlarmType.DeleteOnReset, null);
+                AlarmManager.Global.AddAlarm(0.1f, TimeUnit.Minutes, new AlarmTimerCallback(CompleteCeremonyFinale), "Afterlife farewell message", AlarmType.DeleteOnReset, null);
                 return;
             }
             if (sCeremonySpeechStage == 4 && sMourningActive && sCoffinAtCeremonyLot) { sCeremonySpeechStage = 3; sCeremonySpeechStageEndTicks = 0L; sCeremonySpeechWaitingForStandClear = false; sCeremonyResumeClosingOnly = false; ResetCeremonySpeakingClock(); }
             if (sCeremonySpeechStage > 0)
             {
-                if (sCeremonySpeechStage <= 3) { ScheduleCeremonySpeechController(GraveDecorMediumVase2UpAdjust); }
+                if (sCeremonySpeechStage <= 3) { ScheduleCeremonySpeechController(0.1f); }
                 return;
             }
             OnCeremonySpeechStartAlarm();
@@ -412,7 +411,7 @@ namespace ZenneLor
             sCeremonySpeechExitStartedTicks = SimClock.CurrentTicks;
             if (exitingStage == 2) { ReturnCeremonyFamilyMemberAfterScript(exitingSpeakerId); }
             Log("CEREMONY_SPEECH EXIT_BEGIN stage=" + exitingStage.ToString(CultureInfo.InvariantCulture) + " speakerId=" + exitingSpeakerId.ToString(CultureInfo.InvariantCulture) + " cancelled=" + cancelled.ToString(CultureInfo.InvariantCulture) + " waitForStandClear=1");
-            ScheduleCeremonySpeechController(GraveDecorMediumVase2UpAdjust);
+            ScheduleCeremonySpeechController(0.1f);
         }
 
         static bool CeremonySpeechPreviousSpeakerClearedStand(Sim speaker)
@@ -470,7 +469,7 @@ namespace ZenneLor
                 return;
             }
             sCeremonySpeechStage = (exitedStage == 1 && sCeremonySpeechFamilySpeakerId == 0UL) ? 3 : exitedStage + 1;
-            ScheduleCeremonySpeechController(GraveDecorMediumVase2UpAdjust);
+            ScheduleCeremonySpeechController(0.1f);
         }
     }
 }

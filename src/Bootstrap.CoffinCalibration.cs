@@ -323,10 +323,10 @@ namespace ZenneLor
             return true;
         }
         CoffinPoseProfile preview = active.Profile.Copy();
-        int axis = command < kCeremonyFamilyCapacity ? command - 10 : command - kCeremonyFamilyCapacity;
+        int axis = command < 16 ? command - 10 : command - 16;
         int direction = axis % 2 == 0 ? 1 : -1;
         int group = axis / 2;
-        bool changed = command < kCeremonyFamilyCapacity
+        bool changed = command < 16
             ? preview.Move(group, direction)
             : preview.Rotate(group, direction);
         if (!changed) return false;

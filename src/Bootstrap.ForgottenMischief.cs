@@ -45,7 +45,7 @@ namespace ZenneLor
             float days = SeasonsManager.ExpectedDaysUntilEndOfSeason;
             if (float.IsNaN(days) || float.IsInfinity(days)) days = 0.0f;
             days = Math.Max(0.0f, Math.Min(365.0f, days));
-            long total = SimClock.ConvertToTicks(days * SpiritBondHomeVisitHours, TimeUnit.Hours);
+            long total = SimClock.ConvertToTicks(days * 24f, TimeUnit.Hours);
             long offset = total <= 0L ? 0L : (long)((double)total * (double)RandomUtil.GetFloat(0.0f, 1.0f));
             return ForgottenGravePolicy.AutumnDue(now, total, offset);
         }

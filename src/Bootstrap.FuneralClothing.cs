@@ -493,7 +493,7 @@ namespace ZenneLor
             CoffinPoseProfile current = CoffinBodyProfile(binding);
             if (command >= 10 && command <= 21)
             {
-                string delta = command < kCeremonyFamilyCapacity
+                string delta = command < 16
                     ? (current.MoveStep * 100D).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture) + " см"
                     : current.TurnStep.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture) + "°";
                 return label + " (" + delta + ")";

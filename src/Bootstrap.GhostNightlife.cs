@@ -16,8 +16,7 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
-        // Shortest rest of a ghost between two night activities (plus 0-12 min per ghost); the same 6
-        // is the repeat (hours) of the summer grave weeds alarm, whose roll changes every 6 hours.
+        // Shortest rest of a ghost between two night activities (plus 0-12 min per ghost).
         internal const float GhostNightMinRestMinutes = 6f;
 
         internal static bool IsCemeteryKeeperTestTarget(Sim sim)

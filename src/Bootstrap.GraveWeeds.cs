@@ -87,7 +87,7 @@ namespace ZenneLor
             ulong key = GraveCareKey(grave);
             if (key != 0UL)
             {
-                try { sGraveWeedNextEligibleTicks[key] = SimClock.CurrentTicks + SimClock.ConvertToTicks(SpiritBondHomeVisitHours, TimeUnit.Hours); }
+                try { sGraveWeedNextEligibleTicks[key] = SimClock.CurrentTicks + SimClock.ConvertToTicks(24f, TimeUnit.Hours); }
                 catch {}
             }
 
@@ -215,7 +215,7 @@ namespace ZenneLor
             if (grave == null) return;
             ulong key = GraveCareKey(grave);
             if (key == 0UL) return;
-            try { sGraveWeedNextEligibleTicks[key] = SimClock.CurrentTicks + SimClock.ConvertToTicks(SpiritBondHomeVisitHours, TimeUnit.Hours); }
+            try { sGraveWeedNextEligibleTicks[key] = SimClock.CurrentTicks + SimClock.ConvertToTicks(24f, TimeUnit.Hours); }
             catch {}
         }
 

@@ -31,8 +31,7 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
-        // Period (minutes) between two automatic cries at the home coffin; the same 120 is the progress
-        // window that RefreshSpiritLeisureStartup passes where RefreshSpiritSharedGameStartup passes 120f.
+        // Period (minutes) between two automatic cries at the home coffin.
         internal const float HomeMourningCryMinutes = 120f;
 
         private static void MaintainHomeMourning()
@@ -224,7 +223,7 @@ namespace ZenneLor
             try
             {
                 sHomeCoffinIntroAlarm =
-                    AlarmManager.Global.AddAlarm(GraveDecorMediumVase2UpAdjust,
+                    AlarmManager.Global.AddAlarm(0.1f,
                     TimeUnit.Minutes, ShowHomeCoffinIntroduction,
                     "Afterlife home coffin introduction",
                     AlarmType.NeverPersisted, null);

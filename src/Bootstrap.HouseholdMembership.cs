@@ -369,7 +369,7 @@ namespace ZenneLor
         {
             try
             {
-                long ticksPerDay = SimClock.ConvertToTicks(SpiritBondHomeVisitHours, TimeUnit.Hours);
+                long ticksPerDay = SimClock.ConvertToTicks(24f, TimeUnit.Hours);
                 if (ticksPerDay <= 0L) return 0L;
                 return SimClock.CurrentTicks / ticksPerDay;
             }

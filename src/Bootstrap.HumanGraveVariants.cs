@@ -358,7 +358,7 @@ namespace ZenneLor
             key ^= key >> 33;
             key *= 0xff51afd7ed558ccdul;
             key ^= key >> 33;
-            int bucket = key % 100ul < (ulong)GraveDecorCandleCost ? 0 : 1;
+            int bucket = key % 100ul < 50ul ? 0 : 1;
             return bucket == 0 ? "UrnstoneHuman" : "UrnstoneHumanWealthy";
         }
 

@@ -178,7 +178,7 @@ namespace ZenneLor {
             sAfterlifeHunterNativeAction = action; sAfterlifeHunterNativeActor = actor;
             sAfterlifeHunterNativeToken = token; sAfterlifeHunterNativeGeneration = generation;
             sAfterlifeHunterAddedCancel = false;
-            sAfterlifeHunterNativeDeadline = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(GravePortraitTiltUpDegrees, TimeUnit.Minutes));
+            sAfterlifeHunterNativeDeadline = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(30f, TimeUnit.Minutes));
             return generation;
         }
 

@@ -88,7 +88,7 @@ public partial class Bootstrap {
 
     static void SyncAfterlifeHunterPhones(bool force) {
         if (sAfterlifeWorldClosing || (!force && SimClock.CurrentTicks < sAfterlifeHunterPhoneScan)) return;
-        sAfterlifeHunterPhoneScan = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(GravePortraitTiltUpDegrees, TimeUnit.Minutes));
+        sAfterlifeHunterPhoneScan = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(30f, TimeUnit.Minutes));
         Household household = Household.ActiveHousehold; if (household == null) return;
         if (household.LotHome != null) foreach (Phone phone in household.LotHome.GetObjects<Phone>()) AddAfterlifeHunterPhone(phone);
         foreach (SimDescription description in household.SimDescriptions) { Sim sim = description == null ? null : description.CreatedSim; if (sim != null && !sim.HasBeenDestroyed && sim.Inventory != null) { AddAfterlifeHunterTestInteractions(sim); PhoneCell cell = sim.Inventory.Find<PhoneCell>(); if (cell != null) AddAfterlifeHunterPhone(cell); } }

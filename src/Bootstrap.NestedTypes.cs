@@ -1,7 +1,6 @@
 namespace ZenneLor {
     public partial class Bootstrap {
-        // Most family members seated at the funeral (two per bench); the same 16 splits the coffin
-        // calibration commands 10-21 into move (10-15) and turn (16-21).
+        // Most family members seated at the funeral (two per bench).
         private const int kCeremonyFamilyCapacity = 16;
 
         private static void ApplyFuneralAlignment(
@@ -167,9 +166,9 @@ namespace ZenneLor {
                 profile.MoveStep = command == 25 ? 0.01 :
                     command == 26 ? 0.05 : 0.9;
             } else if (command >= 10 && command <= 21) {
-                int relation = command < kCeremonyFamilyCapacity
-                    ? command - 10 : command - kCeremonyFamilyCapacity;
-                bool adjusted = command < kCeremonyFamilyCapacity
+                int relation = command < 16
+                    ? command - 10 : command - 16;
+                bool adjusted = command < 16
                     ? profile.Move(relation / 2, relation % 2 == 0 ? 1 : -1)
                     : profile.Rotate(relation / 2, relation % 2 == 0 ? 1 : -1);
                 if (!adjusted) {

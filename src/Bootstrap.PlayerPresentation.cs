@@ -132,7 +132,7 @@ namespace ZenneLor
             record.KeeperWardrobeKey=keeperOutfit.Key;
             OutfitCategories[] shells=new OutfitCategories[]{OutfitCategories.Formalwear,
                 OutfitCategories.Sleepwear,OutfitCategories.Swimwear,OutfitCategories.Athletic,
-                OutfitCategories.Career,(OutfitCategories)CemeteryMaxRouteSegments,OutfitCategories.Outerwear};
+                OutfitCategories.Career,(OutfitCategories)256,OutfitCategories.Outerwear};
             for (int s=0;s<shells.Length;s++)
             {
                 OutfitCategories category=shells[s];
@@ -337,7 +337,7 @@ namespace ZenneLor
             if(type.IndexOf("Jig",StringComparison.OrdinalIgnoreCase)>=0||type.IndexOf("Door",StringComparison.OrdinalIgnoreCase)>=0||type.IndexOf("Window",StringComparison.OrdinalIgnoreCase)>=0||type.IndexOf("Plant",StringComparison.OrdinalIgnoreCase)>=0||type.IndexOf("Tree",StringComparison.OrdinalIgnoreCase)>=0||type.IndexOf("Photo",StringComparison.OrdinalIgnoreCase)>=0||type.IndexOf("Light",StringComparison.OrdinalIgnoreCase)>=0)return false;
             ResourceKey key=obj.GetResourceKey();if(key.InstanceId==0||key.TypeId==0)return false;
             if(key.InstanceId==Coffin1Closed||key.InstanceId==Coffin1Open||key.InstanceId==Coffin2Closed||key.InstanceId==Coffin2Open||key.InstanceId==Coffin3Closed||key.InstanceId==Coffin3Open||key.InstanceId==CoffinTable)return false;
-            Vector3 f=obj.ForwardVector;return f.x*f.x+f.z*f.z>GraveDecorMediumVase2UpAdjust;
+            Vector3 f=obj.ForwardVector;return f.x*f.x+f.z*f.z>0.1f;
         }
         private static CathedralAnchor CathedralObjectKind(GameObject obj)
         {

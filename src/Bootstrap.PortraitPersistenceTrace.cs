@@ -30,8 +30,7 @@ namespace ZenneLor
         internal const float GravePortraitStandingForwardOffset = 0f;
         internal const float GravePortraitTallForwardOffset = 0f;
         internal const float GravePortraitTallHeightOffset = 0f;
-        // Upward tilt of a medium grave's portrait; the same 30 is the startup window (minutes) that
-        // RefreshSpiritLeisureStartup passes where RefreshSpiritSharedGameStartup passes 30f.
+        // Upward tilt of a medium grave's portrait.
         internal const float GravePortraitTiltUpDegrees = 30f;
 
         private static void TryAddRealUrnToScene(Urnstone grave)

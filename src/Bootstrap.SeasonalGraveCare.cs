@@ -21,8 +21,8 @@ namespace ZenneLor
 {
     public partial class Bootstrap
     {
-        // Side offset (metres) of the second vase at a medium grave; also the smallest radius of a sector
-        // around its grid anchors. The tuned value is recorded nowhere in src/: 0 until it is tuned again.
+        // Side offset (metres) of the second vase at a medium grave. The tuned value is recorded nowhere
+        // in src/: 0 until it is tuned again.
         internal const float GraveDecorMediumVase2SideAdjust = 0f;
 
         // Test helper: records the currently active household as the deceased Sim's
@@ -298,7 +298,7 @@ namespace ZenneLor
                 if (lot == null || lot.LotId != anchorLot.LotId || anchors == null || anchors.Count == 0) continue;
 
                 float ownRadius = spacing * 0.8f;
-                if (ownRadius < GraveDecorMediumVase2SideAdjust) ownRadius = GraveDecorMediumVase2SideAdjust;
+                if (ownRadius < 0f) ownRadius = 0f;
                 float ownRadiusSq = ownRadius * ownRadius;
                 float anchorMinSq = float.MaxValue;
                 for (int a = 0; a < anchors.Count; a++)
@@ -321,7 +321,7 @@ namespace ZenneLor
             if (sector <= 0 || chosenLot == null || chosenAnchors == null || chosenAnchors.Count == 0) return false;
 
             float collectRadius = chosenSpacing * 0.8f;
-            if (collectRadius < GraveDecorMediumVase2SideAdjust) collectRadius = GraveDecorMediumVase2SideAdjust;
+            if (collectRadius < 0f) collectRadius = 0f;
             float collectRadiusSq = collectRadius * collectRadius;
             try
             {

@@ -19,7 +19,7 @@ namespace ZenneLor
     {
         // Bond score cap (status text and the test setter show "/200"), the score left
         // after a spirit manifests (logged as "reset=100"), and the extended home visit
-        // length ("another 24 hours"), which is also the length of a bond day.
+        // length ("another 24 hours").
         internal const int SpiritBondMax = 200;
         internal const int SpiritBondManifestReset = 100;
         internal const float SpiritBondHomeVisitHours = 24f;

@@ -459,9 +459,9 @@ namespace ZenneLor {
                 state.StartupUntil,
                 state.EndsAt,
                 SimClock.ConvertToTicks(
-                    GravePortraitTiltUpDegrees, TimeUnit.Minutes),
+                    30f, TimeUnit.Minutes),
                 SimClock.ConvertToTicks(
-                    HomeMourningCryMinutes, TimeUnit.Minutes),
+                    120f, TimeUnit.Minutes),
                 false,
                 false);
             state.StartupUntil = session.StartupUntil = replacement;

@@ -45,7 +45,7 @@ namespace ZenneLor {
 			try {
 				sSpiritNativeTrace.Add(DateTime.Now.ToString(
 					"yyyy-MM-dd HH:mm:ss.fff") + " " + line);
-				while (sSpiritNativeTrace.Count > kCeremonyFamilyCapacity) {
+				while (sSpiritNativeTrace.Count > 16) {
 					sSpiritNativeTrace.RemoveAt(0);
 				}
 				int now = Environment.TickCount;
@@ -173,7 +173,7 @@ namespace ZenneLor {
 			session.Target = target;
 			session.StartedAt = SimClock.CurrentTicks;
 			session.StartupUntil = session.StartedAt
-				+ SimClock.ConvertToTicks(GravePortraitTiltUpDegrees, TimeUnit.Minutes);
+				+ SimClock.ConvertToTicks(30f, TimeUnit.Minutes);
 			session.EndsAt = kind == SpiritSharedKind.SlowDance
 				? visit.EndsAtTicks
 				: Math.Min(visit.EndsAtTicks, session.StartedAt

@@ -122,7 +122,7 @@ namespace ZenneLor
             session.Ghost = ghost;
             session.Television = tv;
             session.StartedAt = SimClock.CurrentTicks;
-            session.StartupUntil = session.StartedAt + SimClock.ConvertToTicks(GravePortraitTiltUpDegrees, TimeUnit.Minutes);
+            session.StartupUntil = session.StartedAt + SimClock.ConvertToTicks(30f, TimeUnit.Minutes);
             session.EndsAt = Math.Min(visit.EndsAtTicks, session.StartedAt + SimClock.ConvertToTicks(4f, TimeUnit.Hours));
             return session;
         }

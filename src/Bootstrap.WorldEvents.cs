@@ -66,7 +66,7 @@ namespace ZenneLor
             LogPortraitPersistence("PORTRAIT_WORLD_LOAD_FINISHED");
             try
             {
-                AlarmManager.Global.AddAlarm(GraveDecorMediumVase2UpAdjust, TimeUnit.Minutes, AuditLoadedGravePortraitPersistence,
+                AlarmManager.Global.AddAlarm(0.1f, TimeUnit.Minutes, AuditLoadedGravePortraitPersistence,
                     "Afterlife portrait load audit", AlarmType.NeverPersisted, null);
             }
             catch (Exception ex)
@@ -119,7 +119,7 @@ namespace ZenneLor
                     3f,
                     TimeUnit.Hours,
                     UpdateSummerGraveWeeds,
-                    GhostNightMinRestMinutes,
+                    6f,
                     TimeUnit.Hours,
                     "Afterlife summer grave weeds",
                     AlarmType.NeverPersisted,
@@ -158,10 +158,10 @@ namespace ZenneLor
                         OnGhostViewerSelected);
                 UpdateGhostScreenVisibility(GetAfterlifeSimSnapshot());
                 AlarmManager.Global.AddAlarmRepeating(
-                    GraveDecorMediumVase2UpAdjust,
+                    0.1f,
                     TimeUnit.Minutes,
                     EnforceGhostPerceptionRules,
-                    GraveDecorMediumVase2UpAdjust,
+                    0.1f,
                     TimeUnit.Minutes,
                     "Afterlife ghost perception rules",
                     AlarmType.NeverPersisted,

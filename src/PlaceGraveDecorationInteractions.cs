@@ -38,7 +38,7 @@ namespace ZenneLor
                 return AfterlifeText.Player(
                     "Поставить свечу (",
                     "Place a Candle ("
-                ) + 50.ToString(CultureInfo.InvariantCulture) + " §)";
+                ) + Bootstrap.GraveDecorCandleCost.ToString(CultureInfo.InvariantCulture) + " §)";
             }
 
             public override bool Test(Sim actor, Urnstone target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -51,7 +51,7 @@ namespace ZenneLor
 
         protected override ulong DecorationInstance { get { return 0; } }
         protected override bool ResolvePearlescentCandle { get { return true; } }
-        protected override int DecorationCost { get { return 50; } }
+        protected override int DecorationCost { get { return Bootstrap.GraveDecorCandleCost; } }
         protected override string DecorationLabel { get { return "Свеча «Жемчужина»"; } }
         protected override int DecorationReplaceGroup { get { return 1; } }
     }
