@@ -1,4 +1,3 @@
-// ===== BEGIN FILE: Belrotix.ModernAfterlife/src/Afterlife_Main.cs =====
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -626,4 +625,3 @@ namespace ZenneLor
         }
     }
 }
-// ===== END FILE: Belrotix.ModernAfterlife/src/Afterlife_Main.cs =====

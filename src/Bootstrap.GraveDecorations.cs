@@ -37,7 +37,7 @@ namespace ZenneLor
         internal const ulong FuneralWreath = 5950588210745140310UL;
         internal const ulong FuneralVase1 = 9184971745209832003UL;
         internal const ulong FuneralVase2 = 4906622784259806755UL;
-        // The pearlescent candle: the instance Haunting.cs falls back to when none was resolved.
+        // The pearlescent candle: the instance Bootstrap.HouseholdMembership.cs falls back to when none was resolved.
         internal const ulong PearlescentCandleInstance = 1002433UL;
         // Placement offsets (metres) of decorations at the medium and tall graves. Their tuned values are
         // recorded nowhere in src/: 0 (no extra offset) until they are tuned again.
