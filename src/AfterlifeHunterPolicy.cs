@@ -26,7 +26,7 @@ namespace ZenneLor
         {
             return c != null && grave != null && c.DeadId == grave.DeadId &&
                 c.FamilyId == grave.FamilyId && c.HomeLotId == grave.HomeLotId &&
-                c.Cycle == grave.ScheduledCycle && grave.Phase == 2 &&
+                c.Cycle == grave.ScheduledCycle && grave.Phase == ForgottenGravePolicy.Visiting &&
                 (c.Stage == Hunting || c.Stage == Resolved ||
                     (c.Stage == Ready && c.SearchComplete));
         }
@@ -34,7 +34,7 @@ namespace ZenneLor
         internal static bool CanCall(ForgottenGraveState grave, ulong family, ulong home, long now)
         {
             return ForgottenGravePolicy.Protects(grave, family, home) &&
-                grave.Phase == 2 && now < grave.Ends;
+                grave.Phase == ForgottenGravePolicy.Visiting && now < grave.Ends;
         }
 
         internal static void Call(AfterlifeHunterCase c, ForgottenGraveState grave,
@@ -131,7 +131,7 @@ namespace ZenneLor
             c.WinterPending = false;
             c.WinterDue = now;
             c.Test = test;
-            grave.Phase = 0;
+            grave.Phase = ForgottenGravePolicy.Waiting;
             grave.Due = now;
             grave.Test = test;
             grave.Started = grave.Ends = grave.NextAction = grave.ReturnStarted = 0;

@@ -46,18 +46,18 @@ namespace ZenneLor
                 for (int i = 0; i < states.Count && !sAfterlifeWorldClosing && generation == sForgottenRuntimeGeneration; i++)
                 {
                     ForgottenGraveState state = states[i];
-                    if (state.Phase == 4 || state.ScheduledCycle == 0) continue;
+                    if (state.Phase == ForgottenGravePolicy.Finished || state.ScheduledCycle == 0) continue;
                     Urnstone grave = FindCemeteryGhostGrave(state.DeadId);
                     Sim ghost = ForgottenGhost(state, grave);
-                    if (state.Phase == 3) { BeginForgottenReturn(state, grave, ghost, "return-retry"); continue; }
-                    if (state.Phase == 2 && now >= state.Ends && state.FamilyId == familyId && state.HomeLotId == homeId && grave != null && ForgottenFormerFamily(state.DeadId) == state.FamilyId) OnForgottenVisitExpired(state);
+                    if (state.Phase == ForgottenGravePolicy.Returning) { BeginForgottenReturn(state, grave, ghost, "return-retry"); continue; }
+                    if (state.Phase == ForgottenGravePolicy.Visiting && now >= state.Ends && state.FamilyId == familyId && state.HomeLotId == homeId && grave != null && ForgottenFormerFamily(state.DeadId) == state.FamilyId) OnForgottenVisitExpired(state);
                     if (ForgottenGravePolicy.MustEnd(state, familyId, homeId, now) || grave == null || !CanOrdinaryGhostSpawnFromGrave(grave) || ForgottenFormerFamily(state.DeadId) != state.FamilyId)
                     {
                         BeginForgottenReturn(state, grave, ghost, "expired-or-family-changed"); continue;
                     }
-                    if (state.Phase == 0)
+                    if (state.Phase == ForgottenGravePolicy.Waiting)
                     {
-                        if (!state.Test && !IsCurrentSeason("Fall") && (!IsCurrentSeason("Winter") || !IsHunterWinterRepeat(state))) { state.Phase = 4; SaveForgottenHaunts(); continue; }
+                        if (!state.Test && !IsCurrentSeason("Fall") && (!IsCurrentSeason("Winter") || !IsHunterWinterRepeat(state))) { state.Phase = ForgottenGravePolicy.Finished; SaveForgottenHaunts(); continue; }
                         if (now >= state.Due && FindActiveSpiritVisitForDead(state.DeadId) == null)
                         {
                             bool wait = false; if (!attempted) TryManifestForgotten(state, grave, out wait); attempted |= wait;
@@ -70,7 +70,7 @@ namespace ZenneLor
                         if (sForgottenGhostSeen.ContainsKey(state.DeadId))
                         {
                             UnlockSpiritVisitGhost(state.DeadId, null);
-                            state.Phase = 4;
+                            state.Phase = ForgottenGravePolicy.Finished;
                             SaveForgottenHaunts();
                         }
                         else if (!attempted) { bool wait; TryManifestForgotten(state, grave, out wait); attempted |= wait; }
@@ -86,11 +86,11 @@ namespace ZenneLor
                     CancelForgottenOtherActions(ghost, state);
                     if (ghost.LotCurrent != home)
                     {
-                        if (state.Phase == 1 && now - state.Started >= SimClock.ConvertToTicks(6f, TimeUnit.Hours)) BeginForgottenReturn(state, grave, ghost, "home-unreachable");
+                        if (state.Phase == ForgottenGravePolicy.Arriving && now - state.Started >= SimClock.ConvertToTicks(6f, TimeUnit.Hours)) BeginForgottenReturn(state, grave, ghost, "home-unreachable");
                         else QueueForgottenTravel(ghost, state, home);
                         continue;
                     }
-                    if (state.Phase == 1)
+                    if (state.Phase == ForgottenGravePolicy.Arriving)
                     {
                         ForgottenGravePolicy.Arrive(state, now, SimClock.ConvertToTicks(72f, TimeUnit.Hours));
                         SyncAfterlifeHunterPhones(true);
@@ -122,9 +122,9 @@ namespace ZenneLor
             string current = sb.Append("Осенний визит: ").Append(names[state.Phase]).Append('\n')
                 .Append("Тёплый сезон наблюдался: ").Append(state.WarmCycle == sForgottenHauntCycle ? "да" : "нет")
                 .ToString();
-            if (state.Phase == 0 && state.ScheduledCycle == sForgottenHauntCycle)
+            if (state.Phase == ForgottenGravePolicy.Waiting && state.ScheduledCycle == sForgottenHauntCycle)
                 current += "\nДо прихода игровых часов: " + Math.Max(0, (state.Due - SimClock.CurrentTicks) / (double)SimClock.ConvertToTicks(1, TimeUnit.Hours)).ToString("0.0", CultureInfo.InvariantCulture);
-            if (state.Phase == 2) current += "\nОсталось игровых часов: " + Math.Max(0, (state.Ends - SimClock.CurrentTicks) / (double)SimClock.ConvertToTicks(1, TimeUnit.Hours)).ToString("0.0", CultureInfo.InvariantCulture);
+            if (state.Phase == ForgottenGravePolicy.Visiting) current += "\nОсталось игровых часов: " + Math.Max(0, (state.Ends - SimClock.CurrentTicks) / (double)SimClock.ConvertToTicks(1, TimeUnit.Hours)).ToString("0.0", CultureInfo.InvariantCulture);
             return current;
         }
         internal static string ForgottenFamilyTest(bool stop)
@@ -133,7 +133,7 @@ namespace ZenneLor
             if (stop)
             {
                 foreach (ForgottenGraveState state in new List<ForgottenGraveState>(sForgottenHaunts.Values))
-                    if (ForgottenGravePolicy.Active(state) || (state.Phase == 0 && state.ScheduledCycle != 0)) { Urnstone g = FindCemeteryGhostGrave(state.DeadId); BeginForgottenReturn(state, g, ForgottenGhost(state, g), "test-stop-all"); }
+                    if (ForgottenGravePolicy.Active(state) || (state.Phase == ForgottenGravePolicy.Waiting && state.ScheduledCycle != 0)) { Urnstone g = FindCemeteryGhostGrave(state.DeadId); BeginForgottenReturn(state, g, ForgottenGhost(state, g), "test-stop-all"); }
                 return "Осенние визиты завершены. Духам назначено возвращение в могилы.";
             }
             Urnstone[] graves = GetCemeteryGraveSnapshot(); int count = 0;
@@ -163,10 +163,10 @@ namespace ZenneLor
             if (state.FamilyId != family.HouseholdId && !ForgottenGravePolicy.Active(state)) { state.FamilyId = family.HouseholdId; state.CareCycle = state.WarmCycle = state.ScheduledCycle = state.VisitedCycle = 0; }
             if (mode == 5) { BeginForgottenReturn(state, grave, ForgottenGhost(state, grave), "test-stop"); return "Дух возвращается в могилу."; }
             if (mode == 6) { state.WarmCycle = state.CareCycle = sForgottenHauntCycle; SaveForgottenHaunts(); SetSpiritAngry(grave, false, "test-warm-care"); ForgottenHauntUpdate(); return "Тест: подношение весной/летом отмечено.\n" + ForgottenGraveStatus(grave); }
-            if (mode == 7) { if (ForgottenGravePolicy.Active(state)) return "Сначала завершите текущий визит."; if (!ResetHunterHistoryForTest(state.DeadId)) return "Сначала дождитесь завершения вызова охотника."; state.CareCycle = state.ScheduledCycle = state.VisitedCycle = 0; state.WarmCycle = sForgottenHauntCycle; state.Phase = 0; state.Test = true; SaveForgottenHaunts(); return "Тест: весна и лето заданы без ухода. Физические подношения не изменены. Теперь можно проверить осень или начать визит."; }
+            if (mode == 7) { if (ForgottenGravePolicy.Active(state)) return "Сначала завершите текущий визит."; if (!ResetHunterHistoryForTest(state.DeadId)) return "Сначала дождитесь завершения вызова охотника."; state.CareCycle = state.ScheduledCycle = state.VisitedCycle = 0; state.WarmCycle = sForgottenHauntCycle; state.Phase = ForgottenGravePolicy.Waiting; state.Test = true; SaveForgottenHaunts(); return "Тест: весна и лето заданы без ухода. Физические подношения не изменены. Теперь можно проверить осень или начать визит."; }
             if (mode == 3 || mode == 4)
             {
-                if (state.Phase != 2) return "Дождитесь прибытия духа в дом.";
+                if (state.Phase != ForgottenGravePolicy.Visiting) return "Дождитесь прибытия духа в дом.";
                 if (mode == 3) state.NextAction = SimClock.CurrentTicks; else state.Ends = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(1f, TimeUnit.Minutes));
                 SaveForgottenHaunts(); ForgottenHauntUpdate(); return mode == 3 ? "Назначена ближайшая проделка духа. Снимите игру с паузы." : "Дух уйдёт через одну игровую минуту. Снимите игру с паузы.";
             }

@@ -79,7 +79,7 @@ namespace ZenneLor
                     if (ForgottenGravePolicy.Active(record)) continue;
                     record.FamilyId = husehold.HouseholdId;
                     record.WarmCycle = record.CareCycle = record.ScheduledCycle = record.VisitedCycle = 0L;
-                    record.Phase = 0;
+                    record.Phase = ForgottenGravePolicy.Waiting;
                     changed = true;
                 }
                 if (warm && record.WarmCycle != sForgottenHauntCycle) {
@@ -144,10 +144,10 @@ namespace ZenneLor
             ForgottenGhostTravel travel = action as ForgottenGhostTravel;
             ForgottenGhostPossession possession = action as ForgottenGhostPossession;
             ForgottenGhostWander wander = action as ForgottenGhostWander;
-            if (wander != null && wander.DeadId == r.DeadId && r.Phase == 2) return true;
+            if (wander != null && wander.DeadId == r.DeadId && r.Phase == ForgottenGravePolicy.Visiting) return true;
             if (travel != null && travel.DeadId == r.DeadId
-                && (r.Phase == 1 || r.Phase == 2)) return true;
-            return possession != null && possession.DeadId == r.DeadId && r.Phase == 2;
+                && (r.Phase == ForgottenGravePolicy.Arriving || r.Phase == ForgottenGravePolicy.Visiting)) return true;
+            return possession != null && possession.DeadId == r.DeadId && r.Phase == ForgottenGravePolicy.Visiting;
         }
 
         private static void CancelForgottenOtherActions(Sim ghost, ForgottenGraveState r)
@@ -160,7 +160,7 @@ namespace ZenneLor
                 if (action == null || action.InstanceActor != ghost || action.Cancelled
                     || ForgottenActionOwned(action, r)
                     || HunterOwnsGhostAction(action, r.DeadId)
-                    || (r.Phase == 3 && IsCemeteryReturnAction(action))) continue;
+                    || (r.Phase == ForgottenGravePolicy.Returning && IsCemeteryReturnAction(action))) continue;
                 action.MustRun = false;
                 action.CancellableByPlayer = true;
                 ghost.InteractionQueue.CancelInteraction(action, false);
@@ -209,7 +209,7 @@ namespace ZenneLor
                 || HunterControlsGhost(id)) return false;
             ForgottenGraveState r = sForgottenHaunts[id];
             Urnstone grave = FindCemeteryGhostGrave(id);
-            return r.Phase == 2 && SimClock.CurrentTicks < r.Ends && grave != null
+            return r.Phase == ForgottenGravePolicy.Visiting && SimClock.CurrentTicks < r.Ends && grave != null
                 && CanOrdinaryGhostSpawnFromGrave(grave)
                 && grave.DeadSimsDescription == ghost.SimDescription
                 && Household.ActiveHousehold != null && ghost.LotCurrent == Household.ActiveHousehold.LotHome
@@ -308,7 +308,7 @@ namespace ZenneLor
             ForgottenGraveState r;
             return home != null && ghost != null && !ghost.HasBeenDestroyed && ghost.LotCurrent == home
                 && sForgottenHaunts != null && sForgottenHaunts.TryGetValue(id, out r)
-                && r.Phase == 2 && SimClock.CurrentTicks < r.Ends && !HunterControlsGhost(id)
+                && r.Phase == ForgottenGravePolicy.Visiting && SimClock.CurrentTicks < r.Ends && !HunterControlsGhost(id)
                 && ForgottenTravelAllowed(ghost, id, home);
         }
 
@@ -377,19 +377,19 @@ namespace ZenneLor
         private static void BeginForgottenReturn(ForgottenGraveState r, Urnstone grave, Sim ghost, string reason)
         {
             SetForgottenAngryAppearance(ghost, false);
-            if (r.Phase == 0 || FindActiveSpiritVisitForDead(r.DeadId) != null) {
-                r.Phase = 4; r.VisitedCycle = r.ScheduledCycle; SaveForgottenHaunts(); return;
+            if (r.Phase == ForgottenGravePolicy.Waiting || FindActiveSpiritVisitForDead(r.DeadId) != null) {
+                r.Phase = ForgottenGravePolicy.Finished; r.VisitedCycle = r.ScheduledCycle; SaveForgottenHaunts(); return;
             }
-            if (r.Phase != 3) {
-                r.Phase = 3; r.ReturnStarted = SimClock.CurrentTicks; r.VisitedCycle = r.ScheduledCycle;
+            if (r.Phase != ForgottenGravePolicy.Returning) {
+                r.Phase = ForgottenGravePolicy.Returning; r.ReturnStarted = SimClock.CurrentTicks; r.VisitedCycle = r.ScheduledCycle;
                 SaveForgottenHaunts();
                 Log("FORGOTTEN RETURN dead=" + r.DeadId + " reason=" + SafeName(reason));
             }
             CancelForgottenOtherActions(ghost, r);
             UnlockSpiritVisitGhost(r.DeadId, ghost);
-            if (ghost == null) { r.Phase = 4; SaveForgottenHaunts(); return; }
+            if (ghost == null) { r.Phase = ForgottenGravePolicy.Finished; SaveForgottenHaunts(); return; }
             if (grave != null && GraveMemorySimId(grave) == r.DeadId && SimClock.CurrentTicks - r.ReturnStarted >= SimClock.ConvertToTicks(1.0f, TimeUnit.Hours)) {
-                grave.ReturnToGraveCleanup(ghost); r.Phase = 4; SaveForgottenHaunts(); return;
+                grave.ReturnToGraveCleanup(ghost); r.Phase = ForgottenGravePolicy.Finished; SaveForgottenHaunts(); return;
             }
             string detail;
             TryReturnSpiritToGrave(r.DeadId, ghost, out detail);
@@ -406,19 +406,19 @@ namespace ZenneLor
             if (sForgottenSpawnRetry.TryGetValue(r.DeadId, out retry) && now < retry) return false;
             int attempts;
             sForgottenSpawnAttempts.TryGetValue(r.DeadId, out attempts);
-            if (attempts >= 3) { r.Phase = 4; SaveForgottenHaunts(); return false; }
+            if (attempts >= 3) { r.Phase = ForgottenGravePolicy.Finished; SaveForgottenHaunts(); return false; }
             attempted = true;
             sForgottenSpawnAttempts[r.DeadId] = attempts + 1;
             sForgottenSpawnRetry[r.DeadId] = ForgottenGravePolicy.AddTime(
                 now, SimClock.ConvertToTicks(1.0f, TimeUnit.Hours));
             int old = r.Phase;
-            if (old == 0) { r.Phase = 1; r.Started = now; }
+            if (old == ForgottenGravePolicy.Waiting) { r.Phase = ForgottenGravePolicy.Arriving; r.Started = now; }
             r.VisitedCycle = r.ScheduledCycle; SaveForgottenHaunts();
             string detail;
             int generation = sForgottenRuntimeGeneration;
             Sim ghost = CreateSpiritVisitGhostCemeteryProtected(null, grave, grave.DeadSimsDescription, out detail);
             if (sAfterlifeWorldClosing || generation != sForgottenRuntimeGeneration) return false;
-            if (ghost == null) { r.Phase = attempts + 1 >= 3 ? 4 : old; if (old == 0 && r.Phase != 4) r.VisitedCycle = 0L; SaveForgottenHaunts(); Log("FORGOTTEN SPAWN_RETRY dead=" + r.DeadId + " detail=" + detail); return false; }
+            if (ghost == null) { r.Phase = attempts + 1 >= 3 ? ForgottenGravePolicy.Finished : old; if (old == ForgottenGravePolicy.Waiting && r.Phase != ForgottenGravePolicy.Finished) r.VisitedCycle = 0L; SaveForgottenHaunts(); Log("FORGOTTEN SPAWN_RETRY dead=" + r.DeadId + " detail=" + detail); return false; }
             sForgottenGhostSeen[r.DeadId] = true;
             EnforceGhostNonSelectable(ghost, "forgotten-visit");
             LockSpiritVisitGhost(ghost);

@@ -636,7 +636,7 @@ namespace ZenneLor
                 current.HomeLotId = result.HomeLotId;
                 current.Cycle = result.ScheduledCycle;
                 current.Token = NewAfterlifeHunterToken();
-                current.Stage = 7;
+                current.Stage = AfterlifeHunterPolicy.Done;
                 current.Test = result.Test;
                 sAfterlifeHunterCases[result.DeadId] = current;
             }

@@ -105,8 +105,8 @@ namespace ZenneLor {
         internal static bool HunterTravelAllowed(Sim hunter, long token, Lot destination, bool leaving) {
             AfterlifeHunterCase c = ActiveAfterlifeHunterCase();
             if (c == null || c.Token != token || destination == null || !IsOwnedAfterlifeHunter(hunter, c.HunterId)) return false;
-            return leaving ? (c.Stage == 6 && destination.LotId == c.ReturnLotId)
-                : (c.Stage == 2 && destination.LotId == c.HomeLotId && Household.ActiveHousehold != null
+            return leaving ? (c.Stage == AfterlifeHunterPolicy.Leaving && destination.LotId == c.ReturnLotId)
+                : (c.Stage == AfterlifeHunterPolicy.Travelling && destination.LotId == c.HomeLotId && Household.ActiveHousehold != null
                    && Household.ActiveHousehold.HouseholdId == c.FamilyId && destination == Household.ActiveHousehold.LotHome);
         }
 
@@ -118,9 +118,9 @@ namespace ZenneLor {
                 AfterlifeHunterTravel travel = action as AfterlifeHunterTravel;
                 AfterlifeHunterBanish banish = action as AfterlifeHunterBanish;
                 AfterlifeHunterSearch search = action as AfterlifeHunterSearch;
-                bool current = search != null && search.RequestToken == c.Token && c.Stage == 3
-                    || travel != null && travel.RequestToken == c.Token && travel.Leaving == (c.Stage == 6)
-                    || banish != null && banish.RequestToken == c.Token && (c.Stage == 4 || c.Stage == 5);
+                bool current = search != null && search.RequestToken == c.Token && c.Stage == AfterlifeHunterPolicy.Ready
+                    || travel != null && travel.RequestToken == c.Token && travel.Leaving == (c.Stage == AfterlifeHunterPolicy.Leaving)
+                    || banish != null && banish.RequestToken == c.Token && (c.Stage == AfterlifeHunterPolicy.Hunting || c.Stage == AfterlifeHunterPolicy.Resolved);
                 if (action != null && !action.Cancelled && action.InstanceActor == hunter && !current) {
                     action.MustRun = false; action.CancellableByPlayer = true; hunter.InteractionQueue.CancelInteraction(action, false);
                 }
@@ -143,7 +143,7 @@ namespace ZenneLor {
 
         internal static bool HunterBanishAllowed(Sim hunter, Sim ghost, long token) {
             AfterlifeHunterCase c = ActiveAfterlifeHunterCase();
-            if (c == null || c.Token != token || !c.SearchComplete || c.Stage != 4 || c.Outcome != 0
+            if (c == null || c.Token != token || !c.SearchComplete || c.Stage != AfterlifeHunterPolicy.Hunting || c.Outcome != AfterlifeHunterPolicy.Undetermined
                 || !IsOwnedAfterlifeHunter(hunter, c.HunterId) || SpiritVisitSimId(ghost) != c.DeadId || !HunterControlsGhost(c.DeadId)
                 || hunter.LotCurrent == null || hunter.LotCurrent != ghost.LotCurrent
                 || Household.ActiveHousehold == null || hunter.LotCurrent != Household.ActiveHousehold.LotHome) return false;
@@ -163,7 +163,7 @@ namespace ZenneLor {
         internal static bool CommitHunterBanish(Sim hunter, Sim ghost, long token, int generation, bool nativeWon) {
             if (generation != sForgottenRuntimeGeneration || !HunterBanishAllowed(hunter, ghost, token)) return false;
             AfterlifeHunterCase c = ActiveAfterlifeHunterCase();
-            bool won = c.ForcedOutcome == 1 || c.ForcedOutcome != 2 && nativeWon;
+            bool won = c.ForcedOutcome == AfterlifeHunterPolicy.Won || c.ForcedOutcome != AfterlifeHunterPolicy.Lost && nativeWon;
             if (!AfterlifeHunterPolicy.Commit(c, won)) return false;
             SaveAfterlifeHunterCases(); return true;
         }
@@ -206,7 +206,7 @@ namespace ZenneLor {
         }
 
         internal static bool HunterBanishWon(long token) {
-            AfterlifeHunterCase c = ActiveAfterlifeHunterCase(); return c != null && c.Token == token && c.Outcome == 1;
+            AfterlifeHunterCase c = ActiveAfterlifeHunterCase(); return c != null && c.Token == token && c.Outcome == AfterlifeHunterPolicy.Won;
         }
 
         internal static void EndHunterBanish(long token, int generation) {
@@ -214,14 +214,14 @@ namespace ZenneLor {
             if (sAfterlifeHunterRunningToken == token) sAfterlifeHunterRunningToken = 0;
             AfterlifeHunterCase c = ActiveAfterlifeHunterCase();
             if (c == null || c.Token != token) return;
-            if (c.Outcome != 0) FinalizeHunterOutcome(c);
-            else if (c.Stage == 4) { c.Stage = 3; c.NextAttempt = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(1f, TimeUnit.Minutes)); SaveAfterlifeHunterCases(); }
+            if (c.Outcome != AfterlifeHunterPolicy.Undetermined) FinalizeHunterOutcome(c);
+            else if (c.Stage == AfterlifeHunterPolicy.Hunting) { c.Stage = AfterlifeHunterPolicy.Ready; c.NextAttempt = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(1f, TimeUnit.Minutes)); SaveAfterlifeHunterCases(); }
         }
 
         internal static bool HunterSearchAllowed(Sim hunter, long token, Lot home) {
             AfterlifeHunterCase c = ActiveAfterlifeHunterCase();
             ForgottenGraveState g;
-            return c != null && c.Token == token && c.Stage == 3 && !c.SearchComplete && c.Outcome == 0
+            return c != null && c.Token == token && c.Stage == AfterlifeHunterPolicy.Ready && !c.SearchComplete && c.Outcome == AfterlifeHunterPolicy.Undetermined
                 && IsOwnedAfterlifeHunter(hunter, c.HunterId) && hunter.LotCurrent == home && home != null && home.LotId == c.HomeLotId
                 && Household.ActiveHousehold != null && Household.ActiveHousehold.HouseholdId == c.FamilyId
                 && Household.ActiveHousehold.LotHome == home && sForgottenHaunts != null && sForgottenHaunts.TryGetValue(c.DeadId, out g)

@@ -103,7 +103,7 @@ public partial class Bootstrap {
             if (description == null) {
                 description = Genetics.MakeSim(CASAgeGenderFlags.YoungAdult); if (description == null) return null;
                 if (sAfterlifeWorldClosing || generation != sForgottenRuntimeGeneration) return null;
-                if (c.Stage == 6) { description.Dispose(); return null; }
+                if (c.Stage == AfterlifeHunterPolicy.Leaving) { description.Dispose(); return null; }
                 Household.NpcHousehold.Add(description); description.IsNeverSelectable = true; description.AgingEnabled = false; c.HunterId = description.SimDescriptionId; SaveAfterlifeHunterCases();
                 AcquireOccupationParameters parameters = new AcquireOccupationParameters(OccupationNames.GhostHunter, false, false); if (!description.AcquireOccupation(parameters)) return null;
                 Occupation career = description.CareerManager.Occupation;
@@ -111,7 +111,7 @@ public partial class Bootstrap {
             }
             Sim created = description.CreatedSim;
             if (created == null || created.HasBeenDestroyed) { if (!PrepareAfterlifeHunterUniform(description, c)) return null; SimOutfit uniform = description.GetOutfit(OutfitCategories.Career, 0); Log("HUNTER INSTANTIATE BEGIN token=" + c.Token); created = description.Instantiate(grave.Position + (grave.ForwardVector * 3f), uniform.Key); Log("HUNTER INSTANTIATE END token=" + c.Token); }
-            if (sAfterlifeWorldClosing || generation != sForgottenRuntimeGeneration || c.Stage == 6 || created == null || created.HasBeenDestroyed || !(created.Occupation is GhostHunter)) return null;
+            if (sAfterlifeWorldClosing || generation != sForgottenRuntimeGeneration || c.Stage == AfterlifeHunterPolicy.Leaving || created == null || created.HasBeenDestroyed || !(created.Occupation is GhostHunter)) return null;
             description.IsNeverSelectable = true; if (!EnsureAfterlifeHunterUniform(created, c)) return null; LockSpiritVisitGhost(created);
             MaintainSpiritVisitNeeds(created, c.HunterId);
             return created;
@@ -198,7 +198,7 @@ public partial class Bootstrap {
             return false;
         }
         if (now < c.NextAttempt || sPortraitNativeCaptureBusy || World.sIsCompositing) return false;
-        if (c.Attempts >= 3) { if (c.Stage == 6) ReleaseAfterlifeHunterActor(c); else BeginHunterLeave(c, "native-creation-unavailable"); return false; }
+        if (c.Attempts >= 3) { if (c.Stage == AfterlifeHunterPolicy.Leaving) ReleaseAfterlifeHunterActor(c); else BeginHunterLeave(c, "native-creation-unavailable"); return false; }
         c.Attempts++; c.NextAttempt = ForgottenGravePolicy.AddTime(now, SimClock.ConvertToTicks(10f, TimeUnit.Minutes)); SaveAfterlifeHunterCases();
         CarService car = CreateAfterlifeHunterVehicle(hunter, c);
         if (car != null) { c.Attempts = 0; c.NextAttempt = now; SaveAfterlifeHunterCases(); }
