@@ -218,7 +218,7 @@ namespace ZenneLor
         if (!CanCoffinCalibrationCommand(sim, command)) return false;
         CoffinCalibrationHold active = FindCoffinCalibration(sim);
         if (command == CoffinCalibrationCommand.Start) {
-            if (!Animation.ClipExists(3674770306775362297UL, 0U)) {
+            if (!Animation.ClipExists(CoffinPoseProfile.PoseInstance, 0U)) {
                 CoffinCalibrationNotice("Не удалось загрузить встроенную позу. Закрой игру и переустанови Afterlife через прежний батник.");
                 return false;
             }

@@ -216,7 +216,7 @@ namespace ZenneLor
                 detail = "Для этого возраста ещё нет подходящей позы в гробу.";
                 return false;
             }
-            if (!Sims3.SimIFace.Animation.ClipExists(3674770306775362297UL, 0))
+            if (!Sims3.SimIFace.Animation.ClipExists(CoffinPoseProfile.PoseInstance, 0))
             {
                 detail = "Не найдена встроенная поза в гробу.";
                 return false;

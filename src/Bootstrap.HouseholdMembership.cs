@@ -339,7 +339,7 @@ namespace ZenneLor
             if (objects == null) return 0;
             int mask = 0;
             float maxDistanceSquared = 0.5625f;
-            ulong candleInstance = sPearlescentCandleInstance != 0ul ? sPearlescentCandleInstance : 1002433ul;
+            ulong candleInstance = sPearlescentCandleInstance != 0ul ? sPearlescentCandleInstance : PearlescentCandleInstance;
             for (int i = 0; i < objects.Length && mask != 7; i++)
             {
                 GameObject obj = objects[i];

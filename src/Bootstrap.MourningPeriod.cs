@@ -42,7 +42,7 @@ namespace ZenneLor
                     if (simHousehold != household) continue;
                     try
                     {
-                        BuffNames buff = (BuffNames)4030742146378833045L;
+                        BuffNames buff = (BuffNames)MourningDaysBuffGuid;
                         if (sim.BuffManager.HasElement(buff)) sim.BuffManager.RemoveElement(buff);
                         sim.BuffManager.AddElement(MourningDaysBuffGuid, Origin.None);
                         if (sim.BuffManager.HasElement(buff)) { applied++; Log("MOURNING_BUFF ADD PASS simId=" + sim.SimDescription.SimDescriptionId.ToString(CultureInfo.InvariantCulture) + " sim=" + SafeName(sim.FullName)); }
@@ -62,7 +62,7 @@ namespace ZenneLor
             {
                 Sim[] sims = Queries.GetObjects<Sim>();
                 if (sims == null) return 0;
-                BuffNames buff = (BuffNames)4030742146378833045L;
+                BuffNames buff = (BuffNames)MourningDaysBuffGuid;
                 for (int i = 0; i < sims.Length; i++)
                 {
                     Sim sim = sims[i];

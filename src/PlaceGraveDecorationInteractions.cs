@@ -96,7 +96,7 @@ namespace ZenneLor
 
         public static readonly InteractionDefinition Singleton = new Definition();
 
-        protected override ulong DecorationInstance { get { return 5950588210745140310UL; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralWreath; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 150; } }
         protected override string DecorationLabel { get { return "Венок — цвет 1"; } }
@@ -144,7 +144,7 @@ namespace ZenneLor
 
         public static readonly InteractionDefinition Singleton = new Definition();
 
-        protected override ulong DecorationInstance { get { return 5950588210745140310UL; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralWreath; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 150; } }
         protected override string DecorationLabel { get { return "Венок — цвет 2"; } }

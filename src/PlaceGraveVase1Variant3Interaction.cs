@@ -11,7 +11,7 @@ namespace ZenneLor
 {
     public class PlaceGraveVase1Variant3Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance => 9184971745209832003UL;
+        protected override ulong DecorationInstance => Bootstrap.FuneralVase1;
 
         protected override bool ResolvePearlescentCandle => false;
 

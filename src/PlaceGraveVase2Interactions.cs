@@ -18,7 +18,7 @@ namespace ZenneLor
 {
     public class PlaceGraveVase2Variant1Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance { get { return 4906622784259806755ul; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralVase2; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 75; } }
         protected override string DecorationLabel { get { return "Ваза — цвет 1"; } }
@@ -42,7 +42,7 @@ namespace ZenneLor
 
     public class PlaceGraveVase2Variant2Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance { get { return 4906622784259806755ul; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralVase2; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 75; } }
         protected override string DecorationLabel { get { return "Ваза — цвет 2"; } }
@@ -66,7 +66,7 @@ namespace ZenneLor
 
     public class PlaceGraveVase2Variant3Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance { get { return 4906622784259806755ul; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralVase2; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 75; } }
         protected override string DecorationLabel { get { return "Ваза — цвет 3"; } }
@@ -90,7 +90,7 @@ namespace ZenneLor
 
     public class PlaceGraveVase2Variant4Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance { get { return 4906622784259806755ul; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralVase2; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 75; } }
         protected override string DecorationLabel { get { return "Ваза — цвет 4"; } }
@@ -114,7 +114,7 @@ namespace ZenneLor
 
     public class PlaceGraveVase2Variant5Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance { get { return 4906622784259806755ul; } }
+        protected override ulong DecorationInstance { get { return Bootstrap.FuneralVase2; } }
         protected override bool ResolvePearlescentCandle { get { return false; } }
         protected override int DecorationCost { get { return 75; } }
         protected override string DecorationLabel { get { return "Ваза — цвет 5"; } }

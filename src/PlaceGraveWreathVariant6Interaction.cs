@@ -11,7 +11,7 @@ namespace ZenneLor
 {
     public class PlaceGraveWreathVariant6Interaction : GraveDecorationInteractionBase
     {
-        protected override ulong DecorationInstance => 5950588210745140310UL;
+        protected override ulong DecorationInstance => Bootstrap.FuneralWreath;
 
         protected override bool ResolvePearlescentCandle => false;
 
