@@ -123,7 +123,7 @@ namespace ZenneLor
                 return false;
             }
 
-            if (!Animation.ClipExists(3674770306775362297UL, 0))
+            if (!Animation.ClipExists(CoffinPoseProfile.PoseInstance, 0))
             {
                 detail = "Не найдена встроенная поза в гробу.";
                 return false;
@@ -479,7 +479,7 @@ namespace ZenneLor
         {
             if (!CanPreviewFuneralClothing(keeper)) return false;
             if (command == 28) return true;
-            return command >= 3 && command <= 27 && command != 6
+            return command >= CoffinCalibrationCommand.ShowValues && command <= CoffinCalibrationCommand.MoveStep90Cm && command != CoffinCalibrationCommand.ApplyAll
                 && !World.sIsCompositing && FuneralAlignmentPreview() != null;
         }
 
@@ -488,8 +488,8 @@ namespace ZenneLor
             CoffinBodyBinding binding = FuneralAlignmentPreview();
             if (binding == null) return label;
             string profile = CoffinPoseGroups.Label(binding.CalibrationGroup);
-            if (command == 3) return "Текущая группа: " + profile;
-            if (command == 4) return "Сохранить: " + profile;
+            if (command == CoffinCalibrationCommand.ShowValues) return "Текущая группа: " + profile;
+            if (command == CoffinCalibrationCommand.Save) return "Сохранить: " + profile;
             CoffinPoseProfile current = CoffinBodyProfile(binding);
             if (command >= 10 && command <= 21)
             {

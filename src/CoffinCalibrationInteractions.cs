@@ -190,14 +190,14 @@ namespace ZenneLor
             internal Definition(int command, string label) { Command = command; Label = label; }
             public override string[] GetPath(bool female)
             {
-                if (Command == 8 || (Command >= 25 && Command <= 27))
+                if (Command == CoffinCalibrationCommand.SetMoveStep || (Command >= CoffinCalibrationCommand.MoveStep1Cm && Command <= CoffinCalibrationCommand.MoveStep90Cm))
                     return Bootstrap.MenuPath(new string[] { "Диагностика...", "Поза в гробу...", "Перемещение...", "Шаг перемещения..." });
-                if (Command == 9 ||
-                    (Command >= 22 && Command <= 24))
+                if (Command == CoffinCalibrationCommand.SetTurnStep ||
+                    (Command >= CoffinCalibrationCommand.Step1 && Command <= CoffinCalibrationCommand.Step90))
                     return Bootstrap.MenuPath(new string[] { "Диагностика...", "Поза в гробу...", "Повороты и наклоны...", "Шаг поворота..." });
-                if (Command == 8 || (Command >= 10 && Command <= 15))
+                if (Command == CoffinCalibrationCommand.SetMoveStep || (Command >= 10 && Command <= 15))
                     return Bootstrap.MenuPath(new string[] { "Диагностика...", "Поза в гробу...", "Перемещение..." });
-                if (Command == 9 || Command >= 16)
+                if (Command == CoffinCalibrationCommand.SetTurnStep || Command >= 16)
                     return Bootstrap.MenuPath(new string[] { "Диагностика...", "Поза в гробу...", "Повороты и наклоны..." });
                 return Bootstrap.MenuPath(new string[] { "Диагностика...", "Поза в гробу..." });
             }
@@ -222,97 +222,97 @@ namespace ZenneLor
         [DoesntRequireTuning]
         private sealed class StartDefinition : Definition
         {
-            internal StartDefinition() : base(0, "Положить в гроб: примерка") { }
+            internal StartDefinition() : base(CoffinCalibrationCommand.Start, "Положить в гроб: примерка") { }
         }
 
         [DoesntRequireTuning]
         private sealed class StopDefinition : Definition
         {
-            internal StopDefinition() : base(1, "Закончить примерку") { }
+            internal StopDefinition() : base(CoffinCalibrationCommand.Cancel, "Закончить примерку") { }
         }
 
         [DoesntRequireTuning]
         private sealed class StopAllDefinition : Definition
         {
-            internal StopAllDefinition() : base(2, "Закончить все примерки") { }
+            internal StopAllDefinition() : base(CoffinCalibrationCommand.CancelAll, "Закончить все примерки") { }
         }
 
         [DoesntRequireTuning]
         private sealed class StatusDefinition : Definition
         {
-            internal StatusDefinition() : base(3, "Показать подгонку") { }
+            internal StatusDefinition() : base(CoffinCalibrationCommand.ShowValues, "Показать подгонку") { }
         }
 
         [DoesntRequireTuning]
         private sealed class SaveDefinition : Definition
         {
-            internal SaveDefinition() : base(4, "Сохранить эталон") { }
+            internal SaveDefinition() : base(CoffinCalibrationCommand.Save, "Сохранить эталон") { }
         }
 
         [DoesntRequireTuning]
         private sealed class ApplyDefinition : Definition
         {
-            internal ApplyDefinition() : base(5, "Применить эталон") { }
+            internal ApplyDefinition() : base(CoffinCalibrationCommand.Recall, "Применить эталон") { }
         }
 
         [DoesntRequireTuning]
         private sealed class ApplyAllDefinition : Definition
         {
-            internal ApplyAllDefinition() : base(6, "Применить эталон всем") { }
+            internal ApplyAllDefinition() : base(CoffinCalibrationCommand.ApplyAll, "Применить эталон всем") { }
         }
 
         [DoesntRequireTuning]
         private sealed class ResetDefinition : Definition
         {
-            internal ResetDefinition() : base(7, "Сбросить текущую подгонку") { }
+            internal ResetDefinition() : base(CoffinCalibrationCommand.Reset, "Сбросить текущую подгонку") { }
         }
 
         [DoesntRequireTuning]
         private sealed class MoveStepDefinition : Definition
         {
-            internal MoveStepDefinition() : base(8, "Другой шаг...") { }
+            internal MoveStepDefinition() : base(CoffinCalibrationCommand.SetMoveStep, "Другой шаг...") { }
         }
 
         [DoesntRequireTuning]
         private sealed class TurnStepDefinition : Definition
         {
-            internal TurnStepDefinition() : base(9, "Другой шаг...") { }
+            internal TurnStepDefinition() : base(CoffinCalibrationCommand.SetTurnStep, "Другой шаг...") { }
         }
 
         [DoesntRequireTuning]
         private sealed class TurnOneDefinition : Definition
         {
-            internal TurnOneDefinition() : base(22, "1°") { }
+            internal TurnOneDefinition() : base(CoffinCalibrationCommand.Step1, "1°") { }
         }
 
         [DoesntRequireTuning]
         private sealed class TurnFiveDefinition : Definition
         {
-            internal TurnFiveDefinition() : base(23, "5°") { }
+            internal TurnFiveDefinition() : base(CoffinCalibrationCommand.Step5, "5°") { }
         }
 
         [DoesntRequireTuning]
         private sealed class TurnNinetyDefinition : Definition
         {
-            internal TurnNinetyDefinition() : base(24, "90°") { }
+            internal TurnNinetyDefinition() : base(CoffinCalibrationCommand.Step90, "90°") { }
         }
 
         [DoesntRequireTuning]
         private sealed class MoveOneDefinition : Definition
         {
-            internal MoveOneDefinition() : base(25, "1 см") { }
+            internal MoveOneDefinition() : base(CoffinCalibrationCommand.MoveStep1Cm, "1 см") { }
         }
 
         [DoesntRequireTuning]
         private sealed class MoveFiveDefinition : Definition
         {
-            internal MoveFiveDefinition() : base(26, "5 см") { }
+            internal MoveFiveDefinition() : base(CoffinCalibrationCommand.MoveStep5Cm, "5 см") { }
         }
 
         [DoesntRequireTuning]
         private sealed class MoveNinetyDefinition : Definition
         {
-            internal MoveNinetyDefinition() : base(27, "90 см") { }
+            internal MoveNinetyDefinition() : base(CoffinCalibrationCommand.MoveStep90Cm, "90 см") { }
         }
 
         [DoesntRequireTuning]
