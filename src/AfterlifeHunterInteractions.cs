@@ -111,9 +111,9 @@ namespace ZenneLor
             float failureChance = GhostHunter.BanishWithGhostGun.kFailureChanceAtMin +
                 (GhostHunter.BanishWithGhostGun.kFailureChanceAtMax - GhostHunter.BanishWithGhostGun.kFailureChanceAtMin) *
                 levelProgress;
-            if (Actor.HasTrait((TraitNames)344525470744996608L))
+            if (Actor.HasTrait(TraitNames.Unlucky))
                 failureChance *= GhostHunter.BanishWithGhostGun.kFailureChanceUnluckyMultiplier;
-            if (Actor.HasTrait(unchecked((TraitNames)(-5175480303478029248L))))
+            if (Actor.HasTrait(TraitNames.Loser))
                 failureChance *= GhostHunter.BanishWithGhostGun.kFailureChanceLoserMultiplier;
             return !RandomUtil.RandomChance01(Math.Max(0f,
                 Math.Min(1f, failureChance)));
@@ -137,7 +137,7 @@ namespace ZenneLor
             try
             {
                 mHunterSyncDeadline = ForgottenGravePolicy.AddTime(
-                    SimClock.CurrentTicks, SimClock.ConvertToTicks(3f, (TimeUnit)1));
+                    SimClock.CurrentTicks, SimClock.ConvertToTicks(3f, TimeUnit.Minutes));
 
                 Target.InteractionQueue.CancelAllInteractions();
                 while (Target.CurrentInteraction is ForgottenGhostPossession ||
@@ -164,7 +164,7 @@ namespace ZenneLor
                 }
                 linkedInteractionStarted = true;
                 mHunterSyncDeadline = ForgottenGravePolicy.AddTime(
-                    SimClock.CurrentTicks, SimClock.ConvertToTicks(3f, (TimeUnit)1));
+                    SimClock.CurrentTicks, SimClock.ConvertToTicks(3f, TimeUnit.Minutes));
 
                 Bootstrap.LogSpiritNativeStage("HUNTER_PAIR", "SYNC_BEGIN", Actor, Target);
                 if (!StartSync(true, false, KeepHunterPairSync, .1f))
@@ -193,7 +193,7 @@ namespace ZenneLor
 
                 bool superGhostGun = true;
                 mHunterGun = GlobalFunctions.CreateProp(
-                    superGhostGun ? "ghostGunSuper" : "ghostGun", (ProductVersion)8,
+                    superGhostGun ? "ghostGunSuper" : "ghostGun", ProductVersion.EP3,
                     Vector3.OutOfWorld, 0, Vector3.UnitZ);
                 if (mHunterGun == ObjectGuid.InvalidObjectGuid)
                 {
@@ -333,7 +333,7 @@ namespace ZenneLor
             public static readonly InteractionDefinition Singleton = new Definition();
             ResourceKey IHasTraitIcon.GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Spirit; }
             ResourceKey IHasMenuPathIcon.GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Spirit; }
-            InteractionVisualTypes IOverridesVisualType.GetVisualType { get { return (InteractionVisualTypes)3; } }
+            InteractionVisualTypes IOverridesVisualType.GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair pair)
             {
                 return AfterlifeText.Player(
@@ -367,7 +367,7 @@ namespace ZenneLor
         {
             ResourceKey IHasTraitIcon.GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Spirit; }
             ResourceKey IHasMenuPathIcon.GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Spirit; }
-            InteractionVisualTypes IOverridesVisualType.GetVisualType { get { return (InteractionVisualTypes)3; } }
+            InteractionVisualTypes IOverridesVisualType.GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string GetInteractionName(ref InteractionInstanceParameters parameters)
             {
                 return AfterlifeText.Player(

@@ -306,7 +306,7 @@ public partial class Bootstrap
             {
                 OnCeremonyEveningFarewellAlarm();
             }
-        }, "Afterlife evening farewell", (AlarmType)2, null);
+        }, "Afterlife evening farewell", AlarmType.NeverPersisted, null);
     }
 
     private static void OnCeremonyEveningFarewellAlarm()

@@ -1452,7 +1452,7 @@ private static bool TryQueueEaGhostSummonInteraction(
                     ulong u = (ulong)value;
 
                     number = u > 9223372036854775807UL
-                        ? 9223372036854775807L
+                        ? long.MaxValue
                         : (long)u;
 
                     return true;

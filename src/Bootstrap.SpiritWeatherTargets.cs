@@ -109,7 +109,7 @@ namespace ZenneLor
 
         internal static bool CanOfferSpiritWeather(Sim living, Sim ghost, int kind)
         {
-            if (kind < 15 || kind > 21 || !GameUtils.IsInstalled(ProductVersion.EP8)) return false;
+            if (kind < (int)SpiritSharedKind.RainWalk || kind > (int)SpiritSharedKind.SnowAngels || !GameUtils.IsInstalled(ProductVersion.EP8)) return false;
             if (!CanOfferSpiritSharedActivity(living, ghost) || living == ghost) return false;
             if (!living.SimDescription.IsHuman || !ghost.SimDescription.IsHuman) return false;
             if (!living.SimDescription.ChildOrAbove || !ghost.SimDescription.ChildOrAbove) return false;

@@ -19,7 +19,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: поставить стол + выбранный гроб"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -66,7 +66,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: открыть выбранный гроб"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -99,7 +99,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: убрать гроб после прощания"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -131,7 +131,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: закончить 48 часов траура сейчас"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -162,7 +162,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: состояние траура"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -191,7 +191,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: начать назначенную церемонию сейчас"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
@@ -219,7 +219,7 @@ namespace ZenneLor
         {
             public ResourceKey GetTraitIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
             public ResourceKey GetPathIcon(Sim actor, GameObject target) { return AfterlifeMenuIcons.Funeral; }
-            public InteractionVisualTypes GetVisualType { get { return (InteractionVisualTypes)3; } }
+            public InteractionVisualTypes GetVisualType { get { return InteractionVisualTypes.Trait; } }
             public override string[] GetPath(bool isFemale) { return Bootstrap.MenuPath("Диагностика..."); }
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair interaction) { return "Тест: закончить церемонию и отпустить семью"; }
             public override bool Test(Sim actor, Sim target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback)
