@@ -107,7 +107,7 @@ namespace ZenneLor
             float levelProgress = native.HighestLevel <= 0
                 ? 0f
                 : Math.Max(0f, Math.Min(1f,
-                    (float)native.Level / (float)native.HighestLevel));
+                    (float)native.Level / native.HighestLevel));
             float failureChance = GhostHunter.BanishWithGhostGun.kFailureChanceAtMin +
                 (GhostHunter.BanishWithGhostGun.kFailureChanceAtMax - GhostHunter.BanishWithGhostGun.kFailureChanceAtMin) *
                 levelProgress;

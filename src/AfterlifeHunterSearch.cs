@@ -83,7 +83,7 @@ namespace ZenneLor
                 standardEntered = true;
                 BeginCommodityUpdates();
                 commodityUpdatesBegan = true;
-                Bootstrap.LogSpiritNativeStage("HUNTER_SCAN", "BEGIN", Actor, SearchAnchor == null ? (GameObject)Actor : (GameObject)SearchAnchor);
+                Bootstrap.LogSpiritNativeStage("HUNTER_SCAN", "BEGIN", Actor, SearchAnchor == null ? Actor : SearchAnchor);
                 EnterStateMachine("GhostHunter", "Enter Scan", "x");
                 AnimateSim("Scan");
                 bool sharedScanCompleted = DoTimedLoop(Math.Max(5f, GhostHunter.ScanForGhosts.kTimeToScan));
@@ -96,7 +96,7 @@ namespace ZenneLor
                 commodityUpdatesBegan = false;
                 StandardExit();
                 standardEntered = false;
-                Bootstrap.LogSpiritNativeStage("HUNTER_SCAN", "END", Actor, SearchAnchor == null ? (GameObject)Actor : (GameObject)SearchAnchor);
+                Bootstrap.LogSpiritNativeStage("HUNTER_SCAN", "END", Actor, SearchAnchor == null ? Actor : SearchAnchor);
                 scanResult = sharedScanCompleted && !Cancelled && Bootstrap.HunterSearchAllowed(Actor, RequestToken, Target);
                 return scanResult;
             }

@@ -136,8 +136,7 @@ namespace ZenneLor
                     {
                         sPortraitNativeCaptureBusy = true;
                         prepared.Install();
-                        ObjectGuid objectId = proxyActor.ObjectId;
-                        captured = ThumbnailManager.GeneratePhotoBoothPicture(objectId.Value, 0u, ThumbnailSizeMask.ExtraLarge, out pictureKey);
+                        captured = ThumbnailManager.GeneratePhotoBoothPicture(proxyActor.ObjectId.Value, 0u, ThumbnailSizeMask.ExtraLarge, out pictureKey);
                     }
                     finally
                     {

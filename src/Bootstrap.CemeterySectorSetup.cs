@@ -84,7 +84,7 @@ namespace ZenneLor
             string scanProblem;
             if (!TryScanFencedBurialSector(sector, target, out burialLot, out gridOrigin, out gridSpacing, out activeCandidates, out scanProblem))
             {
-                SetCemeterySectorLayout(sector, false, 0UL, 1f, new Vector3(0f, 0f, 1f), null);
+                SetCemeterySectorLayout(sector, false, 0UL, 1f, Vector3.UnitZ, null);
                 detail = AfterlifeText.Detail("Сектор сохранён, но быструю сетку построить не удалось: ", "The section was saved, but its cached burial grid could not be built: ") +
                          scanProblem +
                          AfterlifeText.Detail("\n\nИсправьте ограду/точку смотрителя и сохраните сектор ещё раз. ",
@@ -206,7 +206,7 @@ namespace ZenneLor
                     Sims3.Gameplay.Abstracts.GameObject obj = objects[i];
                     if (obj == null || obj.HasBeenDestroyed) continue;
                     string typeName = "";
-                    try { typeName = ((object)obj).GetType().FullName ?? ""; }
+                    try { typeName = obj.GetType().FullName ?? ""; }
                     catch { }
                     if (typeName.IndexOf("Gate", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     Vector3 pos;
@@ -225,7 +225,7 @@ namespace ZenneLor
         }
 
         static bool IsBurialBoundaryBetween(Lot lot, LotLocation a, LotLocation b,
-            Vector3 aWorld, Vector3 bWorld, Route routingProbeRoute,
+            Vector3 aWorld, Vector3 bWorld, Route routingProbe,
             out bool blockedByRoutingProbe)
         {
             blockedByRoutingProbe = false;
@@ -247,7 +247,6 @@ namespace ZenneLor
 
             if (IsGateBetweenCells(lot, aWorld, bWorld)) return true;
 
-            Route routingProbe = routingProbeRoute;
             if (routingProbe != null)
             {
                 try

@@ -109,7 +109,7 @@ namespace ZenneLor
                 Log("CEREMONY_GUEST SEAT_ROUTE_RETRY simId="
                     + simId.ToString(CultureInfo.InvariantCulture)
                     + " failCount=" + fails.ToString(CultureInfo.InvariantCulture)
-                    + " limit=" + ((int)3).ToString(CultureInfo.InvariantCulture));
+                    + " limit=" + 3.ToString(CultureInfo.InvariantCulture));
                 return false;
             }
 

@@ -184,13 +184,11 @@ namespace ZenneLor
             }
 
             sCeremonyGuestNextBatch++;
-            int batchNumber = sCeremonyGuestNextBatch;
-            int batchCount = sCeremonyGuestBatchCount;
             // A later arrival invalidates the previous all-seated notice.
             sCeremonyFamilyAllSeatedNoticeShown = false;
             Log("CEREMONY_GUEST BATCH_START batch=" + batch.ToString(CultureInfo.InvariantCulture) +
                 " activated=" + activated.ToString(CultureInfo.InvariantCulture) +
-                " nextBatch=" + batchNumber.ToString(CultureInfo.InvariantCulture) + "/" + batchCount.ToString(CultureInfo.InvariantCulture));
+                " nextBatch=" + sCeremonyGuestNextBatch.ToString(CultureInfo.InvariantCulture) + "/" + sCeremonyGuestBatchCount.ToString(CultureInfo.InvariantCulture));
             if (activated > 0)
             {
                 ShowAfterlifeDiagnosticNotice("CEREMONY_GUEST_BATCH count=" + activated.ToString(CultureInfo.InvariantCulture), true);
@@ -375,10 +373,9 @@ namespace ZenneLor
                 if (sCeremonyGuestEverInvitedIds.Contains(sd.SimDescriptionId)) continue; // one invitation per guest
 
                 GameObject bench = null;
-                List<GameObject> allBenches = benches;
-                for (int b = 0; b < allBenches.Count; b++)
+                for (int b = 0; b < benches.Count; b++)
                 {
-                    GameObject candidateBench = allBenches[b];
+                    GameObject candidateBench = benches[b];
                     if (candidateBench == null || candidateBench.HasBeenDestroyed) continue;
                     if (CountCeremonyAssignmentsForBench(candidateBench) >= 2) continue;
                     bench = candidateBench;

@@ -209,10 +209,10 @@ namespace ZenneLor
                 if (description.IsUsingMaternityOutfits != record.Maternity)
                     return;
                 Sim sim = description.CreatedSim;
-                if (sim != null && !((ScriptObject)sim).HasBeenDestroyed &&
+                if (sim != null && !sim.HasBeenDestroyed &&
                     (IsNativeDeathInProgress(sim) ||
                      CeremonyWardrobeInVehicle(sim))) return;
-                if (sim != null && !((ScriptObject)sim).HasBeenDestroyed &&
+                if (sim != null && !sim.HasBeenDestroyed &&
                     (CASUtils.GetOutfitInGameObject(sim.ObjectId) ==
                          record.TemporaryKey ||
                      CASUtils.GetOutfitInGameObject(sim.ObjectId) ==
@@ -351,7 +351,7 @@ namespace ZenneLor
                 Dictionary<ulong, Urnstone> byDead =
                     new Dictionary<ulong, Urnstone>();
                 foreach (Urnstone grave in graves) {
-                    if (grave == null || ((ScriptObject)grave).HasBeenDestroyed ||
+                    if (grave == null || grave.HasBeenDestroyed ||
                         grave.DeadSimsDescription == null)
                         continue;
                     ulong dead = grave.DeadSimsDescription.SimDescriptionId;
@@ -370,7 +370,7 @@ namespace ZenneLor
             GetCemeteryGraveSnapshot();
             Urnstone owner;
             if (!sCemeteryGravesByDead.TryGetValue(id, out owner) || owner == null ||
-                ((ScriptObject)owner).HasBeenDestroyed ||
+                owner.HasBeenDestroyed ||
                 owner.DeadSimsDescription == null ||
                 owner.DeadSimsDescription.SimDescriptionId != id) {
                 return null;
@@ -415,7 +415,7 @@ namespace ZenneLor
             if (!sAfterlifeWorldClosing) {
                 foreach (Urnstone grave in sBlockedCemeterySpawners.Values) {
                     try {
-                        if (grave != null && !((ScriptObject)grave).HasBeenDestroyed &&
+                        if (grave != null && !grave.HasBeenDestroyed &&
                             grave.DeadSimsDescription != null &&
                             grave.mGhostAlarm == AlarmHandle.kInvalidHandle) {
                             grave.CreateAlarmSpawnGhost();
@@ -441,17 +441,17 @@ namespace ZenneLor
         }
         private static bool CanOrdinaryGhostSpawnFromGrave(Urnstone grave)
         {
-            return !sAfterlifeWorldClosing && grave != null && !((ScriptObject)grave).HasBeenDestroyed &&
-                grave.DeadSimsDescription != null && !((GameObject)grave).InInventory &&
-                ((GameObject)grave).InWorld && IsAllowedAfterlifeCemeteryLot(((GameObject)grave).LotCurrent);
+            return !sAfterlifeWorldClosing && grave != null && !grave.HasBeenDestroyed &&
+                grave.DeadSimsDescription != null && !grave.InInventory &&
+                grave.InWorld && IsAllowedAfterlifeCemeteryLot(grave.LotCurrent);
         }
         private static bool IsAutomaticPortraitGraveValid(Urnstone grave,
             ulong expectedId)
         {
             if (sAfterlifeWorldClosing || grave == null ||
-                ((ScriptObject)grave).HasBeenDestroyed ||
-                ((GameObject)grave).InInventory || !((GameObject)grave).InWorld ||
-                !IsAllowedAfterlifeCemeteryLot(((GameObject)grave).LotCurrent)) {
+                grave.HasBeenDestroyed ||
+                grave.InInventory || !grave.InWorld ||
+                !IsAllowedAfterlifeCemeteryLot(grave.LotCurrent)) {
                 return false;
             }
             SimDescription d = grave.DeadSimsDescription;

@@ -305,8 +305,8 @@ namespace ZenneLor
                 sCeremonyStarted = false;
                 sCeremonyScheduledDayText = dayText;
                 sCeremonyStartTicks = SimClock.CurrentTicks
-                    + SimClock.ConvertToTicks((float)delayMinutes, TimeUnit.Minutes);
-                AlarmManager.Global.AddAlarm((float)delayMinutes, TimeUnit.Minutes,
+                    + SimClock.ConvertToTicks(delayMinutes, TimeUnit.Minutes);
+                AlarmManager.Global.AddAlarm(delayMinutes, TimeUnit.Minutes,
                     new AlarmTimerCallback(OnCeremonyStartAlarm),
                     "Afterlife farewell ceremony 12:00", AlarmType.NeverPersisted, null);
 
@@ -314,7 +314,7 @@ namespace ZenneLor
                 // the 12:00 alarm still starts the ceremony itself.
                 int gatherDelayMinutes = delayMinutes - 360;
                 if (gatherDelayMinutes < 1) gatherDelayMinutes = 1;
-                AlarmManager.Global.AddAlarm((float)gatherDelayMinutes, TimeUnit.Minutes,
+                AlarmManager.Global.AddAlarm(gatherDelayMinutes, TimeUnit.Minutes,
                     new AlarmTimerCallback(OnCeremonyFamilyGatherAlarm),
                     "Afterlife family gathering 06:00", AlarmType.NeverPersisted, null);
                 Log("CEREMONY_FAMILY SCHEDULED delayMinutes=" + gatherDelayMinutes
@@ -351,7 +351,7 @@ namespace ZenneLor
                     <= SimClock.ConvertToTicks(1440f, TimeUnit.Minutes))
                 return;
 
-            sCeremonyStartTicks = nowTicks + SimClock.ConvertToTicks((float)delayMinutes, TimeUnit.Minutes);
+            sCeremonyStartTicks = nowTicks + SimClock.ConvertToTicks(delayMinutes, TimeUnit.Minutes);
             sCeremonyScheduledDayText = "сегодня";
             Log("CEREMONY_SCHEDULE REPAIRED source=0.1.56-morning-booking target=today-12:00 delayMinutes="
                 + delayMinutes);

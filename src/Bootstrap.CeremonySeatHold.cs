@@ -481,7 +481,7 @@ namespace ZenneLor
         internal static string CeremonySeatHoldGriefAnimation(Sim sim, int count)
         {
             ulong simId = sim == null || sim.SimDescription == null ? 0UL : sim.SimDescription.SimDescriptionId;
-            int index = (int)(((ulong)(simId + (ulong)count)) % 4UL);
+            int index = (int)((simId + (ulong)count) % 4UL);
             if (index == 1) return "a-react-sad-loopsnuffle-sitting";
             if (index == 2) return "a-react-cry-loopwail-sitting";
             if (index == 3) return "a-react-pining-loopwhimper-sitting";
@@ -491,7 +491,7 @@ namespace ZenneLor
         internal static int CeremonySeatHoldNextGriefMinutes(Sim sim, int count)
         {
             ulong simId = sim == null || sim.SimDescription == null ? 0UL : sim.SimDescription.SimDescriptionId;
-            return 3 + (int)(((ulong)(simId + (ulong)count)) % 4UL);
+            return 3 + (int)((simId + (ulong)count) % 4UL);
         }
 
         private static string CeremonyInteractionDiagnostic(InteractionInstance interaction)
@@ -578,7 +578,7 @@ namespace ZenneLor
             if (!sCeremonyFamilyNextGriefTicks.TryGetValue(simId, out nextGrief) || nextGrief == 0L)
             {
                 int delayMinutes = 1 + (int)(simId % 3UL);
-                sCeremonyFamilyNextGriefTicks[simId] = now + SimClock.ConvertToTicks((float)delayMinutes, TimeUnit.Minutes);
+                sCeremonyFamilyNextGriefTicks[simId] = now + SimClock.ConvertToTicks(delayMinutes, TimeUnit.Minutes);
                 Log("CEREMONY_SEATED GRIEF_ARM simId=" + simId.ToString(CultureInfo.InvariantCulture)
                     + " delay=" + delayMinutes.ToString(CultureInfo.InvariantCulture) + "min "
                     + CeremonyPostureDiagnostic(sim));
@@ -619,7 +619,7 @@ namespace ZenneLor
             count += 1;
             sCeremonyFamilyGriefCount[simId] = count;
             int nextMinutes = CeremonySeatHoldNextGriefMinutes(sim, count);
-            sCeremonyFamilyNextGriefTicks[simId] = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)nextMinutes, TimeUnit.Minutes);
+            sCeremonyFamilyNextGriefTicks[simId] = SimClock.CurrentTicks + SimClock.ConvertToTicks(nextMinutes, TimeUnit.Minutes);
             if (!IsCeremonyFamilySeatedOn(sim, seat))
             {
                 sCeremonyFamilySeatStage[simId] = 0;

@@ -80,7 +80,7 @@ namespace ZenneLor
                 if (better) { bestId = id; bestRank = rank; bestProgress = progress; }
             }
             SimDescription selected = FindCeremonyDescription(bestId);
-            Log("CEREMONY_SPEECH OLDEST_FAMILY simId=" + bestId.ToString(CultureInfo.InvariantCulture) + " name=" + SafeName(((object)selected == null) ? "" : selected.FullName) + " rank=" + bestRank.ToString(CultureInfo.InvariantCulture) + " progress=" + bestProgress.ToString(CultureInfo.InvariantCulture));
+            Log("CEREMONY_SPEECH OLDEST_FAMILY simId=" + bestId.ToString(CultureInfo.InvariantCulture) + " name=" + SafeName((selected == null) ? "" : selected.FullName) + " rank=" + bestRank.ToString(CultureInfo.InvariantCulture) + " progress=" + bestProgress.ToString(CultureInfo.InvariantCulture));
             return bestId;
         }
 

@@ -64,7 +64,7 @@ public partial class Bootstrap
         {
             CaptureSpiritWeatherContinuations(owner);
         }
-        Log("SPIRIT_WEATHER RUN_END kind=" + ((owner == null) ? (-1) : owner.Kind) + " dead=" + ((owner != null) ? owner.DeadId : 0) + " actor=" + SpiritVisitSimId(action.InstanceActor) + " type=" + ((object)action).GetType().FullName + " result=" + result + " reset=" + reset + " cancel=" + action.CancelledReason);
+        Log("SPIRIT_WEATHER RUN_END kind=" + ((owner == null) ? (-1) : owner.Kind) + " dead=" + ((owner != null) ? owner.DeadId : 0) + " actor=" + SpiritVisitSimId(action.InstanceActor) + " type=" + action.GetType().FullName + " result=" + result + " reset=" + reset + " cancel=" + action.CancelledReason);
         if (reset)
         {
             ReleaseSpiritVisitEnergyOnReset(owner?.EnergyHold);
@@ -157,11 +157,11 @@ public partial class Bootstrap
             return true;
         }
         SimDescription simDescription = FindCeremonyDescription(sCeremonySpeechFamilySpeakerId);
-        if (simDescription == null || simDescription.IsDead || simDescription.CreatedSim == null || ((ScriptObject)simDescription.CreatedSim).HasBeenDestroyed)
+        if (simDescription == null || simDescription.IsDead || simDescription.CreatedSim == null || simDescription.CreatedSim.HasBeenDestroyed)
         {
             return true;
         }
-        if (!sCeremonyFamilySeats.TryGetValue(sCeremonySpeechFamilySpeakerId, out var value) || value == null || ((ScriptObject)value).HasBeenDestroyed)
+        if (!sCeremonyFamilySeats.TryGetValue(sCeremonySpeechFamilySpeakerId, out var value) || value == null || value.HasBeenDestroyed)
         {
             return true;
         }
@@ -259,7 +259,7 @@ public partial class Bootstrap
         {
             SimDescription simDescription = FindCeremonyDescription(item);
             Sim createdSim = simDescription?.CreatedSim;
-            if (createdSim != null && !((ScriptObject)createdSim).HasBeenDestroyed && item != sCemeteryKeeperSimId && !IsCeremonyPress(createdSim) && ((GameObject)createdSim).LotCurrent == CeremonyAttendanceLot())
+            if (createdSim != null && !createdSim.HasBeenDestroyed && item != sCemeteryKeeperSimId && !IsCeremonyPress(createdSim) && createdSim.LotCurrent == CeremonyAttendanceLot())
             {
                 SendCeremonyGuestHome(createdSim, "speeches-complete");
             }
@@ -282,7 +282,7 @@ public partial class Bootstrap
                 {
                     num2 += 1440;
                 }
-                sCeremonyEveningDueTicks = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)num2, TimeUnit.Minutes);
+                sCeremonyEveningDueTicks = SimClock.CurrentTicks + SimClock.ConvertToTicks(num2, TimeUnit.Minutes);
                 sCeremonyEveningPending = true;
                 ReleaseCeremonyAudienceAfterSpeeches();
                 RemoveMourningDaysBuff("speeches-complete");
@@ -364,12 +364,12 @@ public partial class Bootstrap
 
     private static bool IsCeremonyMourningOutfitParticipant(Sim sim)
     {
-        if (sAfterlifeWorldClosing || sim == null || ((ScriptObject)sim).HasBeenDestroyed || sim.SimDescription == null)
+        if (sAfterlifeWorldClosing || sim == null || sim.HasBeenDestroyed || sim.SimDescription == null)
         {
             return false;
         }
         ulong simDescriptionId = sim.SimDescription.SimDescriptionId;
-        if (sim != null && !((ScriptObject)sim).HasBeenDestroyed && sim.IsHuman && !sim.IsEP11Bot && sim.SimDescription != null && !sim.SimDescription.IsDead && IsCeremonyFamilyAge(sim.SimDescription) && !sim.SimDescription.IsSupernaturalForm && !IsNativeDeathInProgress(sim))
+        if (sim != null && !sim.HasBeenDestroyed && sim.IsHuman && !sim.IsEP11Bot && sim.SimDescription != null && !sim.SimDescription.IsDead && IsCeremonyFamilyAge(sim.SimDescription) && !sim.SimDescription.IsSupernaturalForm && !IsNativeDeathInProgress(sim))
         {
             if ((!sMourningActive || !sCeremonyFamilyGatherStarted || (simDescriptionId != sCemeteryKeeperSimId && !sCeremonyFamilyIds.Contains(simDescriptionId))) && (simDescriptionId != sCemeteryKeeperSimId || !IsCemeteryKeeperCeremonyDay()))
             {
@@ -391,7 +391,7 @@ public partial class Bootstrap
         {
             return false;
         }
-        long num2 = SimClock.CurrentTicks - SimClock.ConvertToTicks((float)num, TimeUnit.Minutes);
+        long num2 = SimClock.CurrentTicks - SimClock.ConvertToTicks(num, TimeUnit.Minutes);
         long num3 = num2 + SimClock.ConvertToTicks(1440f, TimeUnit.Minutes);
         if (sCeremonyStartTicks < num2)
         {
@@ -417,10 +417,10 @@ public partial class Bootstrap
             num = 0;
         }
         long num2 = SimClock.ConvertToTicks(1440f, TimeUnit.Minutes);
-        long num3 = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)(1440 - num), TimeUnit.Minutes);
+        long num3 = SimClock.CurrentTicks + SimClock.ConvertToTicks(1440 - num, TimeUnit.Minutes);
         if (num2 > 0 && sCeremonyScheduled && sCeremonyStartTicks >= num3)
         {
-            num3 += (sCeremonyStartTicks - num3) / num2 * (long)num2 + num2;
+            num3 += (sCeremonyStartTicks - num3) / num2 * num2 + num2;
         }
         if (num3 > record.KeeperUntilTicks)
         {
@@ -467,15 +467,14 @@ public partial class Bootstrap
         ulong simDescriptionId = sim.SimDescription.SimDescriptionId;
         RequestCeremonyMourningOutfit(sim);
         CeremonyMourningOutfitRecord record = null;
-        bool num = sCeremonyMourningOutfits != null && sCeremonyMourningOutfits.TryGetValue(simDescriptionId, out record);
-        if (!num)
+        if (sCeremonyMourningOutfits == null || !sCeremonyMourningOutfits.TryGetValue(simDescriptionId, out record))
         {
             record = null;
         }
         if (record != null && record.Ready && !record.Restoring && !World.sIsCompositing && !sPortraitNativeCaptureBusy && GameStates.IsLiveState)
         {
-            SimOutfit specialOutfit = ((SimDescriptionCore)sim.SimDescription).GetSpecialOutfit(CeremonyMourningOutfitName);
-            if (specialOutfit != null && specialOutfit.IsValid && specialOutfit.Key == record.TemporaryKey && CASUtils.GetOutfitInGameObject(((ScriptObject)sim).ObjectId) == record.TemporaryKey)
+            SimOutfit specialOutfit = sim.SimDescription.GetSpecialOutfit(CeremonyMourningOutfitName);
+            if (specialOutfit != null && specialOutfit.IsValid && specialOutfit.Key == record.TemporaryKey && CASUtils.GetOutfitInGameObject(sim.ObjectId) == record.TemporaryKey)
             {
                 if (sCeremonyDepartureOutfitWait.Remove(simDescriptionId))
                 {

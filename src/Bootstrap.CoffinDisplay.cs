@@ -99,8 +99,8 @@ namespace ZenneLor
 
         private static bool TryFindLotIndoorAnchor(Lot lot, out Vector3 position, out Vector3 forward, out int roomId, out string detail)
         {
-            position = new Vector3(0f, 0f, 0f);
-            forward = new Vector3(0f, 0f, 1f);
+            position = Vector3.Zero;
+            forward = Vector3.UnitZ;
             roomId = 0;
             detail = "";
             if (lot == null)

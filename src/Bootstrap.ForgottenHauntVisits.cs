@@ -191,7 +191,7 @@ namespace ZenneLor
         }
         private static bool IsCeremonySpeechProp(GameObject obj)
         {
-            string text = (((object)obj).GetType().FullName ?? "") + " " + GetObjectCatalogName(obj);
+            string text = (obj.GetType().FullName ?? "") + " " + GetObjectCatalogName(obj);
             text = text.ToLowerInvariant();
             return text.IndexOf("podium") >= 0 || text.IndexOf("pulpit") >= 0 || text.IndexOf("lectern") >= 0 ||
                 text.IndexOf("кафедр") >= 0 || text.IndexOf("трибун") >= 0 || text.IndexOf("амвон") >= 0;
@@ -344,7 +344,7 @@ namespace ZenneLor
         {
             if (sim == null || sim.HasBeenDestroyed || !sCeremonyStandPointSet) return;
             Vector3 target = sCeremonyStandPoint + sCeremonyStandForward * 5f;
-            Vector3 average = new Vector3(0f, 0f, 0f); int count = 0;
+            Vector3 average = Vector3.Zero; int count = 0;
             List<GameObject> faced = new List<GameObject>();
             foreach (GameObject seat in sCeremonyFamilySeats.Values)
                 if (seat != null && !seat.HasBeenDestroyed && !faced.Contains(seat))

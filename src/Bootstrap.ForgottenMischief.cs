@@ -46,7 +46,7 @@ namespace ZenneLor
             if (float.IsNaN(days) || float.IsInfinity(days)) days = 0.0f;
             days = Math.Max(0.0f, Math.Min(365.0f, days));
             long total = SimClock.ConvertToTicks(days * 24f, TimeUnit.Hours);
-            long offset = total <= 0L ? 0L : (long)((double)total * (double)RandomUtil.GetFloat(0.0f, 1.0f));
+            long offset = total <= 0L ? 0L : (long)((double)total * RandomUtil.GetFloat(0.0f, 1.0f));
             return ForgottenGravePolicy.AutumnDue(now, total, offset);
         }
 

@@ -671,8 +671,7 @@ namespace ZenneLor
             ulong owner, out string detail)
         {
             detail = "";
-            System.DateTime start = System.DateTime.UtcNow;
-            long deadline = start.Ticks;
+            long deadline = System.DateTime.UtcNow.Ticks;
             for (int attempt = 0; attempt < 1800; attempt++)
             {
                 if (generation != sCeremonyDeliveryGeneration
@@ -695,8 +694,7 @@ namespace ZenneLor
                     }
                     return true;
                 }
-                System.DateTime now = System.DateTime.UtcNow;
-                long nowTicks = now.Ticks;
+                long nowTicks = System.DateTime.UtcNow.Ticks;
                 if (nowTicks < deadline || nowTicks - deadline >= 30000
                     * System.TimeSpan.TicksPerMillisecond)
                 {

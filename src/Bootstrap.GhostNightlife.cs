@@ -58,7 +58,7 @@ namespace ZenneLor
             }
             try
             {
-                InteractionInstance instance = definition.CreateInstance(target as Sims3.Gameplay.Interfaces.IGameObject, ghost, new InteractionPriority(InteractionPriorityLevel.High), false, true);
+                InteractionInstance instance = definition.CreateInstance(target, ghost, new InteractionPriority(InteractionPriorityLevel.High), false, true);
                 if (instance == null) { detail = "create-null"; return false; }
                 try { instance.MustRun = false; } catch { }
                 try { instance.CancellableByPlayer = true; } catch { }
@@ -524,7 +524,7 @@ namespace ZenneLor
             }
             try
             {
-                InteractionInstance instance = definition.CreateInstance(grave as Sims3.Gameplay.Interfaces.IGameObject, actor as Sims3.Gameplay.Interfaces.IActor, new InteractionPriority(InteractionPriorityLevel.High), false, true);
+                InteractionInstance instance = definition.CreateInstance(grave, actor, new InteractionPriority(InteractionPriorityLevel.High), false, true);
                 if (instance == null)
                 {
                     detail = "CreateInstance returned null for " + definitionName;

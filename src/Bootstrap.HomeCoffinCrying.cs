@@ -102,7 +102,7 @@ namespace ZenneLor
                 }
 
                 InteractionInstance auto = HomeCoffinMourn.Singleton.CreateInstance(
-                    (IGameObject)sMourningCoffin, (IActor)sim,
+                    sMourningCoffin, sim,
                     new InteractionPriority(InteractionPriorityLevel.Autonomous),
                     true, true);
                 bool queued = auto != null && sim.InteractionQueue.Add(auto);
@@ -733,8 +733,7 @@ namespace ZenneLor
                 {
                     return false;
                 }
-                long realNow = DateTime.UtcNow.Ticks;
-                sCeremonyFinaleViewAt = realNow;
+                sCeremonyFinaleViewAt = DateTime.UtcNow.Ticks;
                 Log("CEREMONY_FINALE VIEW_SETTLE kind=" + (graveView ? "grave" : "coffin") +
                     " minimumRealMs=" +
                     (graveView ? "2500" : "4000"));

@@ -353,7 +353,7 @@ namespace ZenneLor {
         private static bool TryFindHomeMourningPlacement(Household family,
             GameObject table,out Vector3 position,out Vector3 forward,out string detail) {
             position=new Vector3();
-            forward=new Vector3(0f,0f,1f);
+            forward=Vector3.UnitZ;
             detail="";
             Lot home=family==null ? null : family.LotHome;
             if(home==null || table==null) {
@@ -406,7 +406,7 @@ namespace ZenneLor {
                 Vector3 r=new Vector3(home.mWorldToLotTransform.right.z,0f,
                     home.mWorldToLotTransform.at.z);
                 float rLength=(float)Math.Sqrt(r.x*r.x+r.z*r.z);
-                r=rLength>0.001f ? r*(1f/rLength) : new Vector3(0f,0f,1f);
+                r=rLength>0.001f ? r*(1f/rLength) : Vector3.UnitZ;
                 Vector3 u=new Vector3(r.z,0f,-r.x);
                 int searches=0;
                 foreach(HomeMourningRoom room in candidates) {

@@ -82,7 +82,7 @@ namespace ZenneLor
                     for (int oi = 0; oi < objects.Length; oi++)
                     {
                         Urnstone urn = objects[oi];
-                        if (urn == null || ((ScriptObject)urn).HasBeenDestroyed) continue;
+                        if (urn == null || urn.HasBeenDestroyed) continue;
                         if (sTestBurialGraves != null && sTestBurialGraves.Contains(urn)) continue;
                         if (!IsNearSavedAfterlifeBurialSlot(urn)) continue;
                         SimDescription description = null;
@@ -108,7 +108,7 @@ namespace ZenneLor
                             string detail;
                             TryRemoveRealUrnFromInventory(urn, out detail);
                             try { InvokeKeeperNoArg(urn, new[] { "RemoveFromWorld" }); } catch { }
-                            ((ScriptObject)urn).Destroy();
+                            urn.Destroy();
                             deleted++;
                             Log("GRAVE_DELETE_SMALL PASS simId=" + simId.ToString(CultureInfo.InvariantCulture) +
                                 " sim=" + SafeName(description.FullName));
@@ -130,9 +130,9 @@ namespace ZenneLor
             }
             finally
             {
-                if (poorTemplate != null) { try { ((ScriptObject)poorTemplate).Destroy(); } catch { } }
-                if (mediumTemplate != null) { try { ((ScriptObject)mediumTemplate).Destroy(); } catch { } }
-                if (wealthyTemplate != null) { try { ((ScriptObject)wealthyTemplate).Destroy(); } catch { } }
+                if (poorTemplate != null) { try { poorTemplate.Destroy(); } catch { } }
+                if (mediumTemplate != null) { try { mediumTemplate.Destroy(); } catch { } }
+                if (wealthyTemplate != null) { try { wealthyTemplate.Destroy(); } catch { } }
             }
         }
 
@@ -187,7 +187,7 @@ namespace ZenneLor
                 for (int oi = 0; oi < everyUrn.Length; oi++)
                 {
                     Urnstone urn = everyUrn[oi];
-                    if (urn == null || ((ScriptObject)urn).HasBeenDestroyed) continue;
+                    if (urn == null || urn.HasBeenDestroyed) continue;
                     SimDescription description = null;
                     try { description = urn.DeadSimsDescription; } catch { description = null; }
                     if (description == null || !IsHumanTownieDescription(description)) continue;
@@ -209,8 +209,8 @@ namespace ZenneLor
                         RemoveTrackedPortraitForDeletedGrave(urn);
                         string transferDetail;
                         TryRemoveRealUrnFromInventory(urn, out transferDetail);
-                        try { ((GameObject)urn).RemoveFromWorld(); } catch { }
-                        ((ScriptObject)urn).Destroy();
+                        try { urn.RemoveFromWorld(); } catch { }
+                        urn.Destroy();
                         deleted++;
                         Log("GRAVE_DELETE_BUTTON PASS simId=" + simId.ToString(CultureInfo.InvariantCulture) +
                             " sim=" + SafeName(description.FullName));
@@ -239,9 +239,9 @@ namespace ZenneLor
             }
             finally
             {
-                if (poorTemplate != null) { try { ((ScriptObject)poorTemplate).Destroy(); } catch { } }
-                if (mediumTemplate != null) { try { ((ScriptObject)mediumTemplate).Destroy(); } catch { } }
-                if (wealthyTemplate != null) { try { ((ScriptObject)wealthyTemplate).Destroy(); } catch { } }
+                if (poorTemplate != null) { try { poorTemplate.Destroy(); } catch { } }
+                if (mediumTemplate != null) { try { mediumTemplate.Destroy(); } catch { } }
+                if (wealthyTemplate != null) { try { wealthyTemplate.Destroy(); } catch { } }
             }
         }
 
@@ -269,7 +269,7 @@ namespace ZenneLor
                     for (int oi = 0; oi < objects.Length; oi++)
                     {
                         Urnstone original = objects[oi];
-                        if (original == null || ((ScriptObject)original).HasBeenDestroyed) continue;
+                        if (original == null || original.HasBeenDestroyed) continue;
                         if (sTestBurialGraves != null && sTestBurialGraves.Contains(original)) continue;
                         if (!IsNearSavedAfterlifeBurialSlot(original)) continue;
 
@@ -325,10 +325,10 @@ namespace ZenneLor
                         {
                             try
                             {
-                                if (replacement != null && !((ScriptObject)replacement).HasBeenDestroyed)
+                                if (replacement != null && !replacement.HasBeenDestroyed)
                                     DiscardDuplicateUrnstone(replacement, original, simId, "rebuild-rollback");
                             } catch { }
-                            if (originalRemoved && original != null && !((ScriptObject)original).HasBeenDestroyed)
+                            if (originalRemoved && original != null && !original.HasBeenDestroyed)
                                 RestoreMigrationOriginalGrave(original, lot, oldPosition, oldForward);
                             failed++;
                             LogException("GRAVE_REBUILD_50_50 simId=" + simId.ToString(CultureInfo.InvariantCulture), ex);
@@ -421,8 +421,8 @@ namespace ZenneLor
 
         private static bool DiscardDuplicateUrnstone(Urnstone discard, Urnstone keep, ulong simId, string reason)
         {
-            if (discard == null || ((ScriptObject)discard).HasBeenDestroyed) return true;
-            if (sAfterlifeWorldClosing || keep == null || ((ScriptObject)keep).HasBeenDestroyed
+            if (discard == null || discard.HasBeenDestroyed) return true;
+            if (sAfterlifeWorldClosing || keep == null || keep.HasBeenDestroyed
                 || object.ReferenceEquals(discard, keep) || simId == 0)
             {
                 Log("GRAVE_VARIANT DISCARD_SKIPPED reason="
@@ -444,9 +444,9 @@ namespace ZenneLor
             try {
                 string transferDetail;
                 TryRemoveRealUrnFromInventory(discard, out transferDetail);
-                if (((ScriptObject)keep).HasBeenDestroyed
+                if (keep.HasBeenDestroyed
                     || keep.DeadSimsDescription != keepDescription) {
-                    if (!((ScriptObject)discard).HasBeenDestroyed
+                    if (!discard.HasBeenDestroyed
                         && discard.DeadSimsDescription == null)
                         discard.DeadSimsDescription = discardDescription;
                     Log("GRAVE_VARIANT DISCARD_ABORT simId="
@@ -454,11 +454,11 @@ namespace ZenneLor
                         + " keeper-changed=1");
                     return false;
                 }
-                if (!((ScriptObject)discard).HasBeenDestroyed) {
+                if (!discard.HasBeenDestroyed) {
                     InvokeKeeperNoArg(discard, new[] { "RemoveFromWorld" });
-                    ((ScriptObject)discard).Destroy();
+                    discard.Destroy();
                 }
-                bool destroyed = ((ScriptObject)discard).HasBeenDestroyed;
+                bool destroyed = discard.HasBeenDestroyed;
                 Log("GRAVE_VARIANT DISCARD_RESULT simId="
                     + simId.ToString(CultureInfo.InvariantCulture) +
                     " removed=" + (destroyed ? "1" : "0") +
@@ -481,13 +481,13 @@ namespace ZenneLor
 
         private static void QueueCommittedRealBurialPortrait(Urnstone grave, Urnstone original, ulong simId)
         {
-            if (sAfterlifeWorldClosing || grave == null || ((ScriptObject)grave).HasBeenDestroyed
-                || simId == 0 || !((GameObject)grave).InWorld
+            if (sAfterlifeWorldClosing || grave == null || grave.HasBeenDestroyed
+                || simId == 0 || !grave.InWorld
                 || grave.DeadSimsDescription == null
                 || grave.DeadSimsDescription.SimDescriptionId != simId)
                 return;
             if (original != null && !object.ReferenceEquals(original, grave)
-                && !((ScriptObject)original).HasBeenDestroyed
+                && !original.HasBeenDestroyed
                 && original.DeadSimsDescription != null
                 && original.DeadSimsDescription.SimDescriptionId == simId)
             {
@@ -497,7 +497,7 @@ namespace ZenneLor
             }
             Log("REAL_BURIAL PLACEMENT_COMMITTED simId="
                 + simId.ToString(CultureInfo.InvariantCulture)
-                + " objectId=" + ((ScriptObject)grave).ObjectId
+                + " objectId=" + grave.ObjectId
                 + " portrait=queued-after-commit");
             QueueAutomaticGravePortrait(
                 grave, "real-burial-committed");

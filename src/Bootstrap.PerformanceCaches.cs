@@ -116,8 +116,7 @@ namespace ZenneLor
             if (sAfterlifeSimSnapshot == null || now < sAfterlifeSimSnapshotTicks ||
                 now - sAfterlifeSimSnapshotTicks >= SimClock.ConvertToTicks(1f, TimeUnit.Minutes))
             {
-                Sim[] simsObj = Queries.GetObjects<Sim>();
-                sAfterlifeSimSnapshot = simsObj ?? new Sim[0];
+                sAfterlifeSimSnapshot = Queries.GetObjects<Sim>() ?? new Sim[0];
                 sAfterlifeSimSnapshotTicks = now;
             }
             return sAfterlifeSimSnapshot;

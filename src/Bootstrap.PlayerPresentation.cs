@@ -264,7 +264,7 @@ namespace ZenneLor
             if (string.IsNullOrEmpty(detail)) return fallback;
             string text=AfterlifeText.ErrorOriginal(detail.Trim());
             string[] hints=new string[]{"Подробности записаны в лог.","Причина записана в лог.","Подробности в логе.","Соберите логи."};
-            for (int i=0;i<hints.Length;i++) { string hint=hints[i]; text=text.Replace(hint,"").Trim(); }
+            for (int i=0;i<hints.Length;i++) { text=text.Replace(hints[i],"").Trim(); }
             bool human=false;
             foreach (char c in text) if ((c>='А'&&c<='я')||c=='ё'||c=='Ё') { human=true;break; }
             if (!human||text.Length==0||text.Length>700) return fallback;

@@ -198,7 +198,7 @@ namespace ZenneLor
                 if (sPortraitPersistenceTraceHandle == 0U)
                 {
                     const string header = "PORTRAIT_TRACE version=0.1.93 imageSource=native-single q29qArchive=abandoned\r\n";
-                    Simulator.CreateExportFile(ref sPortraitPersistenceTraceHandle, "Afterlife_" + "_");
+                    Simulator.CreateExportFile(ref sPortraitPersistenceTraceHandle, "Afterlife__");
                     if (sPortraitPersistenceTraceHandle == 0U) return;
                     Simulator.AppendToScriptErrorFile(sPortraitPersistenceTraceHandle, (header + "\0").ToCharArray());
                 }

@@ -79,7 +79,7 @@ namespace ZenneLor
                 detail = AfterlifeText.Detail("Сначала закончите текущее совместное действие.", "Finish your current shared activity first.");
                 return false;
             }
-            if (living.InteractionQueue == null || ghost.InteractionQueue == null || (kind == SpiritSharedKind.Swim ? (((GameObject)living).Position - ((GameObject)ghost).Position).LengthSqr() > 40000f : SpiritSharedPhysicalLot(living) == null || SpiritSharedPhysicalLot(living) != SpiritSharedPhysicalLot(ghost)))
+            if (living.InteractionQueue == null || ghost.InteractionQueue == null || (kind == SpiritSharedKind.Swim ? (living.Position - ghost.Position).LengthSqr() > 40000f : SpiritSharedPhysicalLot(living) == null || SpiritSharedPhysicalLot(living) != SpiritSharedPhysicalLot(ghost)))
             {
                 detail = AfterlifeText.Detail("Подождите, пока привидение подойдёт к симу.", "Wait for the spirit to reach the Sim.");
                 return false;
@@ -206,7 +206,7 @@ namespace ZenneLor
             bool available = !(action is SpiritLeisureSwimEntry) ? TestSpiritSharedNativeAction(definition, target, actor, InteractionPriorityLevel.UserDirected, out nativeDetail) : TestSpiritLeisureSwim(actor, state.SwimPoint, state.SwimHitType);
             if (!available)
             {
-                Log("SPIRIT_LEISURE " + session.Kind + " QUEUE_REJECTED phase=" + state.Phase + " type=" + ((object)action).GetType().FullName);
+                Log("SPIRIT_LEISURE " + session.Kind + " QUEUE_REJECTED phase=" + state.Phase + " type=" + action.GetType().FullName);
                 return false;
             }
             leisureAction.Owner = state;
@@ -215,7 +215,7 @@ namespace ZenneLor
             {
                 GameObjectHit gameObjectHit = new GameObjectHit(state.SwimHitType);
                 gameObjectHit.mPoint = state.SwimPoint;
-                InteractionInstanceParameters parameters = new InteractionInstanceParameters(new InteractionObjectPair(definition, target), (IActor)actor, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true, gameObjectHit);
+                InteractionInstanceParameters parameters = new InteractionInstanceParameters(new InteractionObjectPair(definition, target), actor, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true, gameObjectHit);
                 action.Init(ref parameters);
                 SwimHere.Definition swimDefinition = definition as SwimHere.Definition;
                 if (swimDefinition != null)
@@ -287,7 +287,7 @@ namespace ZenneLor
             }
             else
                 accepted = actor.InteractionQueue.AddNext(action);
-            Log("SPIRIT_LEISURE " + session.Kind + " QUEUE phase=" + state.Phase + " role=" + (ghostRole ? "ghost" : "living") + " accepted=" + (accepted ? "1" : "0") + " type=" + ((object)action).GetType().FullName);
+            Log("SPIRIT_LEISURE " + session.Kind + " QUEUE phase=" + state.Phase + " role=" + (ghostRole ? "ghost" : "living") + " accepted=" + (accepted ? "1" : "0") + " type=" + action.GetType().FullName);
             return accepted;
         }
 
@@ -326,7 +326,7 @@ namespace ZenneLor
             ClearSpiritLeisurePhase(leisure);
             leisure.Phase = session.Kind == SpiritSharedKind.Stars || session.Kind == SpiritSharedKind.Meal ? 2 : 1;
             if (session.Kind == SpiritSharedKind.Stars)
-                return QueueSpiritLeisureAction(session, new SpiritLeisureStars(), Sim.WatchTheStars.Singleton, (IGameObject)session.Ghost, false);
+                return QueueSpiritLeisureAction(session, new SpiritLeisureStars(), Sim.WatchTheStars.Singleton, session.Ghost, false);
             for (int index = 0; index < 2; ++index)
             {
                 Sim actor = index == 0 ? session.Living : session.Ghost;
@@ -358,18 +358,17 @@ namespace ZenneLor
                             action = new SpiritLeisureSwimEntry();
                             break;
                     }
-                    InteractionDefinition definition = session.Kind == SpiritSharedKind.FirePit ? (InteractionDefinition)SpiritLeisureFireSeat.Singleton : SpiritLeisurePreparationDefinition(session.Kind);
-                    IGameObject iGameObject;
+                    InteractionDefinition definition = session.Kind == SpiritSharedKind.FirePit ? SpiritLeisureFireSeat.Singleton : SpiritLeisurePreparationDefinition(session.Kind);
+                    IGameObject target;
                     switch (session.Kind)
                     {
                         case SpiritSharedKind.Swim:
-                            iGameObject = (IGameObject)Terrain.Singleton;
+                            target = (IGameObject)Terrain.Singleton;
                             break;
                         default:
-                            iGameObject = (IGameObject)session.Target;
+                            target = (IGameObject)session.Target;
                             break;
                     }
-                    IGameObject target = iGameObject;
                     if (!QueueSpiritLeisureAction(session, action, definition, target, index == 1))
                         return false;
                 }
@@ -390,13 +389,13 @@ namespace ZenneLor
             ClearSpiritLeisurePhase(leisure);
             leisure.Phase = 2;
             if (session.Kind == SpiritSharedKind.SeatChat)
-                return QueueSpiritLeisureAction(session, new SpiritLeisureSeatedChat(), (InteractionDefinition)new SeatedSocialInteractionA.SeatedDefinition("Chat", (string[])null, (ActiveTopic)null, false, false), (IGameObject)session.Ghost, false);
+                return QueueSpiritLeisureAction(session, new SpiritLeisureSeatedChat(), new SeatedSocialInteractionA.SeatedDefinition("Chat", (string[])null, (ActiveTopic)null, false, false), session.Ghost, false);
             for (int index = 0; index < 2; ++index)
             {
                 Sim sim = index == 0 ? session.Living : session.Ghost;
                 InteractionInstance action;
                 InteractionDefinition definition;
-                IGameObject target = (IGameObject)session.Target;
+                IGameObject target = session.Target;
                 switch (session.Kind)
                 {
                     case SpiritSharedKind.Meal:
@@ -416,8 +415,8 @@ namespace ZenneLor
                         if (leisure.OpenWater)
                         {
                             action = new SpiritLeisureOpenSwim();
-                            definition = (InteractionDefinition)new SwimAroundInOcean.Definition();
-                            target = (IGameObject)sim;
+                            definition = new SwimAroundInOcean.Definition();
+                            target = sim;
                             break;
                         }
                         action = new SpiritLeisureSwimAround();
@@ -449,7 +448,7 @@ namespace ZenneLor
             if (!state.Owned.Contains(interactionInstance))
                 state.Owned.Add(interactionInstance);
             ApplySpiritSharedGameTuning(interactionInstance, true);
-            Log("SPIRIT_LEISURE " + (SpiritSharedKind)state.Kind + " RECEIVER_LINKED dead=" + state.DeadId + " type=" + ((object)interactionInstance).GetType().FullName);
+            Log("SPIRIT_LEISURE " + (SpiritSharedKind)state.Kind + " RECEIVER_LINKED dead=" + state.DeadId + " type=" + interactionInstance.GetType().FullName);
         }
 
         private static bool SpiritLeisureFinished(

@@ -168,7 +168,7 @@ namespace ZenneLor {
                 bool targetLit = state.Phase != 0
                     || (session.Kind == SpiritSharedKind.Picnic
                         ? ((PicnicBasket)state.Target).Served
-                        : ((Fireplace)(FirePit)state.Target).IsLit);
+                        : ((FirePit)state.Target).IsLit);
                 bool accepted = targetLit
                     && (state.Phase == 0
                         ? QueueSpiritLeisurePreparation(session)

@@ -62,7 +62,7 @@ namespace ZenneLor
                 restored.GhostAction = action;
                 restored.OwnsLiving = living_action is SpiritVisitPlayChess &&
                     SpiritSharedStateMatches(
-                        ((SpiritVisitPlayChess)(object)living_action).Shared,
+                        ((SpiritVisitPlayChess)living_action).Shared,
                         visit);
                 restored.OwnsGhost = true;
                 sSpiritSharedSessions[visit.DeadId] = restored;

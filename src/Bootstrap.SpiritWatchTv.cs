@@ -473,7 +473,7 @@ namespace ZenneLor
                 session = NewSpiritTvSession(visit, living, ghost, tv);
                 session.OwnsLivingInteraction = existingLiving == null;
                 session.LivingInteraction = existingLiving != null
-                    ? (InteractionInstance)existingLiving
+                    ? existingLiving
                     : CreateSpiritTvInteraction(livingDefinition, tv, living, visit, InteractionPriorityLevel.UserDirected);
                 session.GhostInteraction = CreateSpiritTvInteraction(
                     ghostDefinition, tv, ghost, visit, InteractionPriorityLevel.CriticalNPCBehavior);

@@ -23,7 +23,7 @@ namespace ZenneLor
 
         protected override int DecorationReplaceGroup => 2;
 
-        public static readonly InteractionDefinition Singleton = (InteractionDefinition) new Definition();
+        public static readonly InteractionDefinition Singleton = new Definition();
 
         [DoesntRequireTuning]
         private sealed class Definition : ImmediateInteractionDefinition<Sim, Urnstone, PlaceGraveWreathVariant4Interaction>,
@@ -50,7 +50,7 @@ namespace ZenneLor
 
             public override string GetInteractionName(Sim actor, Urnstone target, InteractionObjectPair interaction)
             {
-                return AfterlifeText.Player("Цвет 4 (", "Color 4 (") + 150.ToString((IFormatProvider) CultureInfo.InvariantCulture) + " §)";
+                return AfterlifeText.Player("Цвет 4 (", "Color 4 (") + 150.ToString(CultureInfo.InvariantCulture) + " §)";
             }
 
             public override bool Test(Sim actor, Urnstone target, bool isAutonomous, ref Sims3.SimIFace.GreyedOutTooltipCallback greyedOutTooltipCallback)
