@@ -11,25 +11,25 @@ namespace ZenneLor
             for (int i = 0; i < text.Length; i++)
                 count += (text[i] >= ' ' && text[i] <= '~') ||
                     (text[i] == '\r' || text[i] == '\n' || text[i] == '\t') ? 1 : 6;
-            char[] bytes = new char[count + 1];
+            char[] buffer = new char[count + 1];
             int p = 0;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
                 if ((c >= ' ' && c <= '~') || c == '\r' || c == '\n' || c == '\t')
-                    bytes[p++] = c;
+                    buffer[p++] = c;
                 else
                 {
-                    bytes[p++] = '\\';
-                    bytes[p++] = 'u';
-                    bytes[p++] = "0123456789ABCDEF"[(c >> 12) & 15];
-                    bytes[p++] = "0123456789ABCDEF"[(c >> 8) & 15];
-                    bytes[p++] = "0123456789ABCDEF"[(c >> 4) & 15];
-                    bytes[p++] = "0123456789ABCDEF"[c & 15];
+                    buffer[p++] = '\\';
+                    buffer[p++] = 'u';
+                    buffer[p++] = "0123456789ABCDEF"[(c >> 12) & 15];
+                    buffer[p++] = "0123456789ABCDEF"[(c >> 8) & 15];
+                    buffer[p++] = "0123456789ABCDEF"[(c >> 4) & 15];
+                    buffer[p++] = "0123456789ABCDEF"[c & 15];
                 }
             }
-            bytes[p] = '\0';
-            return bytes;
+            buffer[p] = '\0';
+            return buffer;
         }
 
         internal static List<T> InteractionSnapshot<T>(IEnumerable<T> pending,

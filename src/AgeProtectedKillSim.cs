@@ -13,11 +13,11 @@ namespace ZenneLor
     {
         public override bool Run()
         {
-            SimDescription target = (this.Actor == null) ? null : this.Actor.SimDescription;
-            if (!Bootstrap.AgeAllowsDeathCause(target, simDeathType))
+            SimDescription dying = (this.Actor == null) ? null : this.Actor.SimDescription;
+            if (!Bootstrap.AgeAllowsDeathCause(dying, simDeathType))
             {
                 CancelDeath = false;
-                Bootstrap.ReportBlockedAgeDeath(target, simDeathType, "native-before-run");
+                Bootstrap.ReportBlockedAgeDeath(dying, simDeathType, "native-before-run");
                 return false;
             }
             return base.Run();

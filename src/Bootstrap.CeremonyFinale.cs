@@ -317,43 +317,43 @@ namespace ZenneLor
                 in sCeremonyFinaleGraves)
             {
                 if (grave == null || grave.HasBeenDestroyed) continue;
-                VisualEffect create = null;
+                VisualEffect effect = null;
                 try
                 {
                     Vector3 anchor, anchorForward;
-                    string route;
+                    string anchorDetail;
                     if (!TryGetGraveDecorationAnchor(grave, out anchor,
-                            out anchorForward, out route))
+                            out anchorForward, out anchorDetail))
                     {
                         anchor = grave.Position;
                         anchorForward = grave.ForwardVector;
                     }
                     Vector3 side = new Vector3(
                         anchorForward.z, 0f, -anchorForward.x);
-                    create = VisualEffect.Create(
+                    effect = VisualEffect.Create(
                         "ep6GenieLotSparks_main");
-                    if (create == null) continue;
-                    create.SetPosAndOrient(anchor
+                    if (effect == null) continue;
+                    effect.SetPosAndOrient(anchor
                             + side * GraveDecorTallCandleSideAdjust
                             + new Vector3(0f, 0.25f, 0f),
                         new Vector3(1f, 0f, 0f),
                         new Vector3(0f, 0f, 1f));
-                    create.SetAutoDestroy(true);
-                    create.SetNeverHide(true);
-                    create.SetEffectLifeScale(2.5f);
-                    create.SetFloatParams(2, new float[] { 0.75f });
-                    create.SubmitOneShotEffect(
+                    effect.SetAutoDestroy(true);
+                    effect.SetNeverHide(true);
+                    effect.SetEffectLifeScale(2.5f);
+                    effect.SetFloatParams(2, new float[] { 0.75f });
+                    effect.SubmitOneShotEffect(
                         VisualEffect.TransitionType.SoftTransition);
-                    sCeremonyGraveEffects.Add(create);
+                    sCeremonyGraveEffects.Add(effect);
                 }
                 catch (ResetException)
                 {
-                    if (create != null) create.Dispose();
+                    if (effect != null) effect.Dispose();
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    if (create != null) create.Dispose();
+                    if (effect != null) effect.Dispose();
                     LogException("CEREMONY_FINALE GRAVE_SPARKLES", ex);
                 }
             }
@@ -363,12 +363,12 @@ namespace ZenneLor
 
         private static void MaintainCeremonyGraveEffects()
         {
-            long _pc = AfterlifeCallbackTiming.Begin("MaintainCeremonyGraveEffects");
+            long timingToken = AfterlifeCallbackTiming.Begin("MaintainCeremonyGraveEffects");
             try {
             if (sCeremonyGraveEffects.Count == 0) return;
             if (DateTime.UtcNow.Ticks >= sCeremonyGraveEffectsUntil)
                 StopCeremonyGraveEffects(false);
-            } finally { AfterlifeCallbackTiming.End(_pc); }
+            } finally { AfterlifeCallbackTiming.End(timingToken); }
         }
 
         private static void StopCeremonyGraveEffects(bool immediate)
@@ -582,7 +582,7 @@ namespace ZenneLor
 
         private static void MaintainAgeMortalityProtection()
         {
-            long _pc = AfterlifeCallbackTiming.Begin("MaintainAgeMortalityProtection");
+            long timingToken = AfterlifeCallbackTiming.Begin("MaintainAgeMortalityProtection");
             try {
             if (sAfterlifeWorldClosing) return;
             foreach (ulong id
@@ -598,7 +598,7 @@ namespace ZenneLor
                 }
                 ApplyAgeMortalityProtection(d);
             }
-            } finally { AfterlifeCallbackTiming.End(_pc); }
+            } finally { AfterlifeCallbackTiming.End(timingToken); }
         }
 
         private static ListenerAction OnAgeMortalityChanged(Event e)

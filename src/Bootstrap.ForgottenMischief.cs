@@ -58,9 +58,9 @@ namespace ZenneLor
                     && !string.IsNullOrEmpty(sForgottenHauntSeason)) sForgottenHauntCycle++;
                 sForgottenHauntSeason = season;
             }
-            Household husehold = Household.ActiveHousehold;
-            Lot lot = husehold == null ? null : husehold.LotHome;
-            if (husehold == null || lot == null || graves == null) return;
+            Household household = Household.ActiveHousehold;
+            Lot lot = household == null ? null : household.LotHome;
+            if (household == null || lot == null || graves == null) return;
             bool warm = string.Equals(season, "Spring", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(season, "Summer", StringComparison.OrdinalIgnoreCase);
             bool autumn = string.Equals(season, "Fall", StringComparison.OrdinalIgnoreCase);
@@ -75,9 +75,9 @@ namespace ZenneLor
                 ForgottenGraveState existing = ForgottenRecord(grave, false);
                 ForgottenGraveState record = existing ?? ForgottenRecord(grave, true);
                 if (record == null) continue;
-                if (record.FamilyId != husehold.HouseholdId) {
+                if (record.FamilyId != household.HouseholdId) {
                     if (ForgottenGravePolicy.Active(record)) continue;
-                    record.FamilyId = husehold.HouseholdId;
+                    record.FamilyId = household.HouseholdId;
                     record.WarmCycle = record.CareCycle = record.ScheduledCycle = record.VisitedCycle = 0L;
                     record.Phase = 0;
                     changed = true;
@@ -90,9 +90,9 @@ namespace ZenneLor
                     record.CareCycle = sForgottenHauntCycle;
                     changed = true;
                 }
-                if (autumn && ForgottenGravePolicy.Eligible(record, husehold.HouseholdId, sForgottenHauntCycle)
+                if (autumn && ForgottenGravePolicy.Eligible(record, household.HouseholdId, sForgottenHauntCycle)
                     && record.ScheduledCycle != sForgottenHauntCycle
-                    && ForgottenGravePolicy.Schedule(record, husehold.HouseholdId, sForgottenHauntCycle,
+                    && ForgottenGravePolicy.Schedule(record, household.HouseholdId, sForgottenHauntCycle,
                         ForgottenAutumnDue(SimClock.CurrentTicks), lot.LotId)) {
                     sForgottenSpawnRetry.Remove(record.DeadId);
                     sForgottenSpawnAttempts.Remove(record.DeadId);
@@ -303,8 +303,8 @@ namespace ZenneLor
 
         internal static bool ForgottenWanderAllowed(Sim ghost, ulong id)
         {
-            Household married = Household.ActiveHousehold;
-            Lot home = married == null ? null : married.LotHome;
+            Household household = Household.ActiveHousehold;
+            Lot home = household == null ? null : household.LotHome;
             ForgottenGraveState r;
             return home != null && ghost != null && !ghost.HasBeenDestroyed && ghost.LotCurrent == home
                 && sForgottenHaunts != null && sForgottenHaunts.TryGetValue(id, out r)
@@ -411,14 +411,14 @@ namespace ZenneLor
             sForgottenSpawnAttempts[r.DeadId] = attempts + 1;
             sForgottenSpawnRetry[r.DeadId] = ForgottenGravePolicy.AddTime(
                 now, SimClock.ConvertToTicks(1.0f, TimeUnit.Hours));
-            int old = r.Phase;
-            if (old == 0) { r.Phase = 1; r.Started = now; }
+            int previousPhase = r.Phase;
+            if (previousPhase == 0) { r.Phase = 1; r.Started = now; }
             r.VisitedCycle = r.ScheduledCycle; SaveForgottenHaunts();
             string detail;
             int generation = sForgottenRuntimeGeneration;
             Sim ghost = CreateSpiritVisitGhostCemeteryProtected(null, grave, grave.DeadSimsDescription, out detail);
             if (sAfterlifeWorldClosing || generation != sForgottenRuntimeGeneration) return false;
-            if (ghost == null) { r.Phase = attempts + 1 >= 3 ? 4 : old; if (old == 0 && r.Phase != 4) r.VisitedCycle = 0L; SaveForgottenHaunts(); Log("FORGOTTEN SPAWN_RETRY dead=" + r.DeadId + " detail=" + detail); return false; }
+            if (ghost == null) { r.Phase = attempts + 1 >= 3 ? 4 : previousPhase; if (previousPhase == 0 && r.Phase != 4) r.VisitedCycle = 0L; SaveForgottenHaunts(); Log("FORGOTTEN SPAWN_RETRY dead=" + r.DeadId + " detail=" + detail); return false; }
             sForgottenGhostSeen[r.DeadId] = true;
             EnforceGhostNonSelectable(ghost, "forgotten-visit");
             LockSpiritVisitGhost(ghost);

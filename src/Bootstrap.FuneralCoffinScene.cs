@@ -21,14 +21,14 @@ namespace ZenneLor
             target.LoadXml(targetPreset);
             sourceDocument.LoadXml(sourcePreset);
 
-            System.Xml.XmlElement targetPreview = target.DocumentElement;
-            System.Xml.XmlElement sourcePreview = sourceDocument.DocumentElement;
-            System.Xml.XmlElement targetComplate = targetPreview != null
-                && targetPreview.Name == "preset"
-                ? targetPreview["complate"] : null;
-            System.Xml.XmlElement sourceComplate = sourcePreview != null
-                && sourcePreview.Name == "preset"
-                ? sourcePreview["complate"] : null;
+            System.Xml.XmlElement targetRoot = target.DocumentElement;
+            System.Xml.XmlElement sourceRoot = sourceDocument.DocumentElement;
+            System.Xml.XmlElement targetComplate = targetRoot != null
+                && targetRoot.Name == "preset"
+                ? targetRoot["complate"] : null;
+            System.Xml.XmlElement sourceComplate = sourceRoot != null
+                && sourceRoot.Name == "preset"
+                ? sourceRoot["complate"] : null;
             if (targetComplate == null || sourceComplate == null)
             {
                 throw new System.InvalidOperationException(
@@ -123,15 +123,15 @@ namespace ZenneLor
                     .NumDesignPresets;
                 if (designPresetCount > 0)
                 {
-                    uint placementIndex = Sims3.SimIFace.ObjectDesigner
+                    uint defaultPresetIndex = Sims3.SimIFace.ObjectDesigner
                         .GetDesignPresetIndexFromId(Sims3.SimIFace.ObjectDesigner
                             .DefaultPresetId);
-                    if (placementIndex >= designPresetCount)
+                    if (defaultPresetIndex >= designPresetCount)
                     {
-                        placementIndex = 0;
+                        defaultPresetIndex = 0;
                     }
                     string defaultPreset = Sims3.SimIFace.ObjectDesigner
-                        .GetDesignPreset(placementIndex);
+                        .GetDesignPreset(defaultPresetIndex);
                     if (!string.IsNullOrEmpty(defaultPreset))
                     {
                         baseline = defaultPreset;
@@ -312,13 +312,13 @@ namespace ZenneLor
                     }
                 }
                 StartCoffinBodyPose(binding);
-                Sims3.SimIFace.Matrix44 cohortTransform =
+                Sims3.SimIFace.Matrix44 bodyTransform =
                     CoffinCalibrationTransform(binding.Coffin,
                         CoffinBodyProfile(binding));
                 if (CoffinCalibrationTransformChanged(
-                    binding.Body.Transform, cohortTransform))
+                    binding.Body.Transform, bodyTransform))
                 {
-                    binding.Body.Transform = cohortTransform;
+                    binding.Body.Transform = bodyTransform;
                 }
                 binding.Attempts = 0;
                 return true;
@@ -514,10 +514,10 @@ namespace ZenneLor
                         }
                         ulong keeperInstance =
                             keeper.GetResourceKey().InstanceId;
-                        bool sameQuality = table
+                        bool sameKind = table
                             ? keeperInstance == CoffinTable
                             : IsChapelCoffinResource(keeperInstance);
-                        if (!sameQuality)
+                        if (!sameKind)
                         {
                             continue;
                         }
@@ -672,7 +672,7 @@ namespace ZenneLor
         {
             detail = "";
             System.DateTime start = System.DateTime.UtcNow;
-            long deadline = start.Ticks;
+            long startTicks = start.Ticks;
             for (int attempt = 0; attempt < 1800; attempt++)
             {
                 if (generation != sCeremonyDeliveryGeneration
@@ -697,7 +697,7 @@ namespace ZenneLor
                 }
                 System.DateTime now = System.DateTime.UtcNow;
                 long nowTicks = now.Ticks;
-                if (nowTicks < deadline || nowTicks - deadline >= 30000
+                if (nowTicks < startTicks || nowTicks - startTicks >= 30000
                     * System.TimeSpan.TicksPerMillisecond)
                 {
                     detail = "Игра пока занята подготовкой материалов. "

@@ -177,16 +177,16 @@ private static bool TryQueueEaGhostSummonInteraction(
 
             if (hidden != null)
             {
-                string sub;
+                string definitionDetail;
 
-                if (QueueGhostDefinition(hidden, hiddenName, grave, actor, out sub))
+                if (QueueGhostDefinition(hidden, hiddenName, grave, actor, out definitionDetail))
                 {
-                    detail = hiddenDetail + "; " + sub;
+                    detail = hiddenDetail + "; " + definitionDetail;
                     Log("GHOST_TEST SPAWN HIDDEN_PASS definition=" + SafeName(hiddenName));
                     return true;
                 }
 
-                Log("GHOST_TEST SPAWN HIDDEN_QUEUE_FAIL definition=" + SafeName(hiddenName) + " detail=" + SafeName(sub));
+                Log("GHOST_TEST SPAWN HIDDEN_QUEUE_FAIL definition=" + SafeName(hiddenName) + " detail=" + SafeName(definitionDetail));
             }
             InteractionDefinition definition = null;
             string chosenName = "";
@@ -281,18 +281,18 @@ private static bool TryQueueEaGhostSummonInteraction(
 
             if (definition != null)
             {
-                string sub;
+                string definitionDetail;
 
                 if (QueueGhostDefinition(
                         definition,
                         chosenName,
                         grave,
                         actor,
-                        out sub))
+                        out definitionDetail))
                 {
                     detail =
                         "normal interaction fallback; " +
-                        sub;
+                        definitionDetail;
 
                     return true;
                 }
@@ -884,25 +884,25 @@ private static bool TryQueueEaGhostSummonInteraction(
                     ? "test-ambrosia"
                     : "test-resurrect-api");
 
-            Sims3.Gameplay.CAS.SimDescription.DeathType dt;
+            Sims3.Gameplay.CAS.SimDescription.DeathType deathType;
 
             TryGetPermanentDeathType(
                 desc.SimDescriptionId,
-                out dt);
+                out deathType);
 
-            if (dt == Sims3.Gameplay.CAS.SimDescription.DeathType.None)
+            if (deathType == Sims3.Gameplay.CAS.SimDescription.DeathType.None)
             {
                 try
                 {
-                    dt = desc.DeathStyle;
+                    deathType = desc.DeathStyle;
                 }
                 catch
                 {
                 }
 
-                if (dt == Sims3.Gameplay.CAS.SimDescription.DeathType.None)
+                if (deathType == Sims3.Gameplay.CAS.SimDescription.DeathType.None)
                 {
-                    dt =
+                    deathType =
                         Sims3.Gameplay.CAS.SimDescription.DeathType.Drown;
                 }
             }
@@ -1091,7 +1091,7 @@ private static bool TryQueueEaGhostSummonInteraction(
                     {
                         ForcePermanentDeath(
                             desc,
-                            dt,
+                            deathType,
                             "test-resurrection-safety");
                     }
                     catch

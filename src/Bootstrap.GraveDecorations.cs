@@ -623,22 +623,22 @@ namespace ZenneLor
             return sAfterlifeHunterCases.TryGetValue(deadId, out found) ? found : null;
         }
 
-        private static AfterlifeHunterCase EnsureHunterHistory(ForgottenGraveState result)
+        private static AfterlifeHunterCase EnsureHunterHistory(ForgottenGraveState grave)
         {
-            AfterlifeHunterCase current = HunterCaseFor(result.DeadId);
+            AfterlifeHunterCase current = HunterCaseFor(grave.DeadId);
             if (current == null || (!AfterlifeHunterPolicy.Active(current) &&
-                (current.Cycle != result.ScheduledCycle ||
-                 current.FamilyId != result.FamilyId || current.HomeLotId != result.HomeLotId)))
+                (current.Cycle != grave.ScheduledCycle ||
+                 current.FamilyId != grave.FamilyId || current.HomeLotId != grave.HomeLotId)))
             {
                 current = new AfterlifeHunterCase();
-                current.DeadId = result.DeadId;
-                current.FamilyId = result.FamilyId;
-                current.HomeLotId = result.HomeLotId;
-                current.Cycle = result.ScheduledCycle;
+                current.DeadId = grave.DeadId;
+                current.FamilyId = grave.FamilyId;
+                current.HomeLotId = grave.HomeLotId;
+                current.Cycle = grave.ScheduledCycle;
                 current.Token = NewAfterlifeHunterToken();
                 current.Stage = 7;
-                current.Test = result.Test;
-                sAfterlifeHunterCases[result.DeadId] = current;
+                current.Test = grave.Test;
+                sAfterlifeHunterCases[grave.DeadId] = current;
             }
             return current;
         }

@@ -61,7 +61,7 @@ namespace ZenneLor
                     return false;
                 }
 
-                float bestDistance = 0.09f;
+                float matchDistanceSqr = 0.09f;
 
                 for (int i = 0; i < objects.Length; i++)
                 {
@@ -86,7 +86,7 @@ namespace ZenneLor
                     float dz = position.z - expected.z;
                     float distance = (dx * dx) + (dy * dy) + (dz * dz);
 
-                    if (distance <= bestDistance)
+                    if (distance <= matchDistanceSqr)
                     {
                         detail = "existing photo objectId=" + frame.ObjectId.ToString() + "; distance=" + Math.Sqrt(distance).ToString("F3", CultureInfo.InvariantCulture);
                         return true;

@@ -73,22 +73,22 @@ namespace ZenneLor
             bool fromInventory = TryRemoveRealUrnFromInventory(grave, out inventory);
             try
             {
-                bool bad = false;
-                ulong badLotId = 0UL;
+                bool placedOnLot = false;
+                ulong currentLotId = 0UL;
                 try
                 {
-                    bad = grave.LotCurrent != null;
-                    if (bad) badLotId = grave.LotCurrent.LotId;
+                    placedOnLot = grave.LotCurrent != null;
+                    if (placedOnLot) currentLotId = grave.LotCurrent.LotId;
                 }
                 catch { }
-                if (bad && badLotId != lot.LotId)
+                if (placedOnLot && currentLotId != lot.LotId)
                 {
                     InvokeKeeperNoArg(grave, new string[] { "RemoveFromWorld" });
-                    bad = false;
+                    placedOnLot = false;
                 }
                 grave.SetPosition(position);
                 grave.SetForward(forward);
-                if (!bad)
+                if (!placedOnLot)
                 {
                     if (fromInventory) TryAddRealUrnToScene(grave);
                     try { grave.AddToWorld(); }
@@ -104,11 +104,11 @@ namespace ZenneLor
                 WriteKeeperMember(grave, true, new string[] { "PlacedInGraveyard", "mPlacedInGraveyard" });
                 try { grave.OnHandToolMovement(); }
                 catch (Exception ex) { LogException("REAL_BURIAL VISUAL_STATE", ex); }
-                bool insideModel = false;
+                bool isOutside = false;
                 bool hasParent = false;
-                try { insideModel = grave.IsOutside; } catch { }
+                try { isOutside = grave.IsOutside; } catch { }
                 try { hasParent = ReadKeeperMember(grave, new string[] { "Parent", "mParent" }) != null; } catch { }
-                Log("REAL_BURIAL VISUAL isOutside=" + (insideModel ? "1" : "0") + " hasParent=" + (hasParent ? "1" : "0") +
+                Log("REAL_BURIAL VISUAL isOutside=" + (isOutside ? "1" : "0") + " hasParent=" + (hasParent ? "1" : "0") +
                     " fromInventory=" + (fromInventory ? "1" : "0") + " objectId=" + grave.ObjectId);
                 Vector3 actual = grave.Position;
                 float dx = actual.x - position.x;
@@ -393,9 +393,9 @@ namespace ZenneLor
                 SimDescription d = null;
                 try { d = u.DeadSimsDescription; } catch { }
                 if (d == null) continue;
-                Lot lu = null; try { lu = u.LotCurrent; } catch { }
-                if (lot != null && lu != lot) continue;
-                if (lu == null) continue;
+                Lot urnLot = null; try { urnLot = u.LotCurrent; } catch { }
+                if (lot != null && urnLot != lot) continue;
+                if (urnLot == null) continue;
                 Vector3 p = u.Position;
                 float dx = p.x - center.x, dz = p.z - center.z;
                 float d2 = dx * dx + dz * dz;

@@ -231,14 +231,14 @@ namespace ZenneLor
                 {
                     continue;
                 }
-                bool physicalPair = stereo.mSimsWithinStereoBroadcast != null &&
+                bool bothInBroadcast = stereo.mSimsWithinStereoBroadcast != null &&
                                     stereo.mSimsWithinStereoBroadcast.Contains(living) &&
                                     stereo.mSimsWithinStereoBroadcast.Contains(ghost);
-                bool broadcastRange = stereo.RoomId == living.RoomId &&
+                bool sameRoomAndLevel = stereo.RoomId == living.RoomId &&
                                       stereo.RoomId == ghost.RoomId &&
                                       stereo.Level == living.Level &&
                                       stereo.Level == ghost.Level;
-                if (!physicalPair && !broadcastRange)
+                if (!bothInBroadcast && !sameRoomAndLevel)
                 {
                     continue;
                 }

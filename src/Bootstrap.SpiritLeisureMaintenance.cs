@@ -95,7 +95,7 @@ namespace ZenneLor {
             }
 
             bool awaitingSeats = state.Phase == 0;
-            bool awaitingMealSlot = state.Phase == 2 &&
+            bool ghostSharesLivingAction = state.Phase == 2 &&
                 (session.Kind == SpiritSharedKind.Stars
                  || session.Kind == SpiritSharedKind.SeatChat);
             bool livingDone = SpiritLeisureFinished(
@@ -111,13 +111,13 @@ namespace ZenneLor {
             bool livingOwned = SpiritSharedActionOutstanding(living, state.LivingAction);
             bool ghostOwned = awaitingSeats || SpiritSharedActionOutstanding(
                 ghost, state.GhostAction);
-            if (awaitingMealSlot && state.GhostAction == null)
+            if (ghostSharesLivingAction && state.GhostAction == null)
             {
                 ghostOwned = livingOwned;
                 ghostDone = livingDone;
                 ghostOk = livingOk;
             }
-            bool owningFailure = (state.LivingAction != null && state.LivingAction.Cancelled)
+            bool ownedActionCancelled = (state.LivingAction != null && state.LivingAction.Cancelled)
                 || (state.GhostAction != null && state.GhostAction.Cancelled);
             bool incompleteEnd = (livingDone && !livingOk) || (ghostDone && !ghostOk);
             Sim.WatchTheStars stargazerLiving = state.LivingAction as Sim.WatchTheStars;
@@ -136,7 +136,7 @@ namespace ZenneLor {
                 && (state.GhostState != null
                     ? state.GhostState.RunEntered
                     : ghost.CurrentInteraction == state.GhostAction)
-                && (awaitingMealSlot || (SpiritLeisureOnTarget(living, state)
+                && (ghostSharesLivingAction || (SpiritLeisureOnTarget(living, state)
                     && SpiritLeisureOnTarget(ghost, state))))
             {
                 if (!state.Together)
@@ -151,7 +151,7 @@ namespace ZenneLor {
                 state.EndsAt,
                 valid,
                 normal,
-                owningFailure,
+                ownedActionCancelled,
                 state.Phase < 2,
                 livingDone && ghostDone,
                 livingOk && ghostOk,
@@ -193,7 +193,7 @@ namespace ZenneLor {
                 LogSpiritSharedActivitySession(session,
                     "LEISURE_END phase=" + state.Phase
                     + " decision=" + decision
-                    + " cancelled=" + owningFailure
+                    + " cancelled=" + ownedActionCancelled
                     + " livingOk=" + livingOk
                     + " ghostOk=" + ghostOk
                     + " valid=" + valid

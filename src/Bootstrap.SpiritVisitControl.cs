@@ -35,7 +35,7 @@ namespace ZenneLor
             EnsureSpiritBondStores();
             if (sSpiritVisitRecords == null || sSpiritVisitRecords.Count == 0) return;
 
-            long baseNow = SimClock.CurrentTicks;
+            long now = SimClock.CurrentTicks;
             for (int i = 0; i < sSpiritVisitRecords.Count; i++)
             {
                 SpiritVisitRecord record = sSpiritVisitRecords[i];
@@ -84,7 +84,7 @@ namespace ZenneLor
 
                 if (record.GreetingStage < 4 && record.FarewellStage == 0)
                 {
-                    if (record.NextScriptedSocialAttemptTicks <= baseNow && GhostNightQueueIsFree(ghost))
+                    if (record.NextScriptedSocialAttemptTicks <= now && GhostNightQueueIsFree(ghost))
                     {
                         string scriptedDetail = "";
                         bool queuedScripted = false;
@@ -95,7 +95,7 @@ namespace ZenneLor
                             if (queuedScripted)
                             {
                                 record.GreetingStage = 1;
-                                record.NextScriptedSocialAttemptTicks = SpiritHugLoyalUntil(baseNow);
+                                record.NextScriptedSocialAttemptTicks = SpiritHugLoyalUntil(now);
                                 Log("SPIRIT_BOND HUG_LOYAL_WINDOW arrival until=" + record.NextScriptedSocialAttemptTicks.ToString(CultureInfo.InvariantCulture));
                             }
                             else EndSpiritHugAcceptanceOverride(record, living, ghost, "arrival-queue-failed");
@@ -113,7 +113,7 @@ namespace ZenneLor
                         }
                         else
                         {
-                            if (record.NextGroupAttemptTicks > baseNow) continue;
+                            if (record.NextGroupAttemptTicks > now) continue;
                             UnlockSpiritVisitGhost(record.DeadId, ghost);
                             BeginSpiritHugAcceptanceOverride(record, living, ghost);
                             record.GroupAttemptCount++;
@@ -142,14 +142,14 @@ namespace ZenneLor
                                 }
                                 else
                                 {
-                                    record.NextGroupAttemptTicks = baseNow + SimClock.ConvertToTicks(2f, TimeUnit.Hours);
+                                    record.NextGroupAttemptTicks = now + SimClock.ConvertToTicks(2f, TimeUnit.Hours);
                                 }
                             }
                             Log("SPIRIT_BOND GROUP_ATTEMPT started=" + (record.GroupStarted ? "1" : "0") + " try=" + record.GroupAttemptCount.ToString(CultureInfo.InvariantCulture) + " detail=" + SafeName(groupDetail));
                             continue;
                         }
                         if (!queuedScripted && record.GreetingStage < 3)
-                            record.NextScriptedSocialAttemptTicks = baseNow + SimClock.ConvertToTicks(2f, TimeUnit.Hours);
+                            record.NextScriptedSocialAttemptTicks = now + SimClock.ConvertToTicks(2f, TimeUnit.Hours);
                         else if (!queuedScripted || record.GreetingStage != 1)
                             record.NextScriptedSocialAttemptTicks = 0L;
                         Log("SPIRIT_BOND GREETING stage=" + record.GreetingStage.ToString(CultureInfo.InvariantCulture) + " detail=" + SafeName(scriptedDetail));
@@ -157,11 +157,11 @@ namespace ZenneLor
                 }
                 else if (record.FarewellStage > 0)
                 {
-                    if (record.FarewellDeadlineTicks > 0L && baseNow >= record.FarewellDeadlineTicks)
+                    if (record.FarewellDeadlineTicks > 0L && now >= record.FarewellDeadlineTicks)
                     {
                         FinishSpiritVisitNow(record, ghost, living);
                     }
-                    else if (record.NextScriptedSocialAttemptTicks <= baseNow && GhostNightQueueIsFree(ghost))
+                    else if (record.NextScriptedSocialAttemptTicks <= now && GhostNightQueueIsFree(ghost))
                     {
                         string scriptedDetail = "";
                         bool queuedScripted = false;
@@ -177,7 +177,7 @@ namespace ZenneLor
                             if (queuedScripted)
                             {
                                 record.FarewellStage = 3;
-                                record.NextScriptedSocialAttemptTicks = SpiritHugLoyalUntil(baseNow);
+                                record.NextScriptedSocialAttemptTicks = SpiritHugLoyalUntil(now);
                                 Log("SPIRIT_BOND HUG_LOYAL_WINDOW farewell until=" + record.NextScriptedSocialAttemptTicks.ToString(CultureInfo.InvariantCulture));
                             }
                             else EndSpiritHugAcceptanceOverride(record, living, ghost, "farewell-queue-failed");
@@ -189,7 +189,7 @@ namespace ZenneLor
                             continue;
                         }
                         if (!queuedScripted && record.FarewellStage < 3)
-                            record.NextScriptedSocialAttemptTicks = baseNow + SimClock.ConvertToTicks(2f, TimeUnit.Hours);
+                            record.NextScriptedSocialAttemptTicks = now + SimClock.ConvertToTicks(2f, TimeUnit.Hours);
                         else if (!queuedScripted || record.FarewellStage != 3)
                             record.NextScriptedSocialAttemptTicks = 0L;
                         Log("SPIRIT_BOND FAREWELL stage=" + record.FarewellStage.ToString(CultureInfo.InvariantCulture) + " detail=" + SafeName(scriptedDetail));
@@ -565,11 +565,11 @@ namespace ZenneLor
                 }
                 catch { }
 
-                Hashtable ht = new Hashtable(4);
-                ht["simOutfitKey"] = key;
-                ht["rigKey"] = CASUtils.GetRigKeyForAgeGenderSpecies(dead.Age | dead.Gender | dead.Species);
-                ht["enableSimPoseProcessing"] = 1;
-                ht["animationRunsInRealtime"] = 1;
+                Hashtable overrides = new Hashtable(4);
+                overrides["simOutfitKey"] = key;
+                overrides["rigKey"] = CASUtils.GetRigKeyForAgeGenderSpecies(dead.Age | dead.Gender | dead.Species);
+                overrides["enableSimPoseProcessing"] = 1;
+                overrides["animationRunsInRealtime"] = 1;
 
                 string typeName = "GameSim";
                 ProductVersion productVersion = ProductVersion.BaseGame;
@@ -586,7 +586,7 @@ namespace ZenneLor
                     pos,
                     0,
                     Vector3.UnitZ,
-                    ht,
+                    overrides,
                     init) as Sim;
                 if (ghost == null || ghost.HasBeenDestroyed) { detail = "CreateObjectWithOverrides returned null"; return null; }
 

@@ -40,7 +40,7 @@ namespace ZenneLor
                 throw new FormatException("Invalid cathedral tag length");
             int pad = text[text.Length - 1] == '=' ? 1 : 0;
             if (text[text.Length - 2] == '=') pad++;
-            byte[] covered = new byte[text.Length / 4 * 3 - pad];
+            byte[] bytes = new byte[text.Length / 4 * 3 - pad];
             int o = 0;
             for (int i = 0; i < text.Length; i += 4)
             {
@@ -53,11 +53,11 @@ namespace ZenneLor
                 if (a < 0 || bcode < 0 || c < 0 || d < 0 || (c3 && !c4) || ((c3 || c4) && i + 4 != text.Length) ||
                     (c3 && (bcode & 15) != 0) || (c4 && !c3 && (c & 3) != 0))
                     throw new FormatException("Invalid cathedral tag data");
-                covered[o++] = (byte)((a << 2) | (bcode >> 4));
-                if (!c3) covered[o++] = (byte)((bcode << 4) | (c >> 2));
-                if (!c4) covered[o++] = (byte)((c << 6) | d);
+                bytes[o++] = (byte)((a << 2) | (bcode >> 4));
+                if (!c3) bytes[o++] = (byte)((bcode << 4) | (c >> 2));
+                if (!c4) bytes[o++] = (byte)((c << 6) | d);
             }
-            return covered;
+            return bytes;
         }
 
         private static uint Checksum(byte[] data)
@@ -178,8 +178,8 @@ namespace ZenneLor
             byte[] packed = Pack(raw); bool compress = packed.Length < raw.Length;
             MemoryStream h = new MemoryStream(); w = new BinaryWriter(h);
             w.Write((byte)(compress ? 1 : 0)); w.Write(raw.Length); w.Write(Checksum(raw)); w.Write(compress ? packed : raw);
-            w.Flush(); byte[] covered = h.ToArray(); w.Close();
-            return Prefix + B64(covered) + "]";
+            w.Flush(); byte[] envelope = h.ToArray(); w.Close();
+            return Prefix + B64(envelope) + "]";
         }
 
         internal static PortableCathedralProfile Decode(string description)
@@ -190,12 +190,12 @@ namespace ZenneLor
             int end = description.IndexOf(']', start + Prefix.Length);
             if (end < 0 || description.IndexOf(Prefix, start + Prefix.Length, StringComparison.Ordinal) >= 0)
                 throw new FormatException("Ambiguous or truncated cathedral profile");
-            byte[] covered = UnB64(description.Substring(start + Prefix.Length, end - start - Prefix.Length));
-            if (covered.Length < 9) throw new FormatException("Truncated cathedral header");
-            BinaryReader h = new BinaryReader(new MemoryStream(covered));
+            byte[] envelope = UnB64(description.Substring(start + Prefix.Length, end - start - Prefix.Length));
+            if (envelope.Length < 9) throw new FormatException("Truncated cathedral header");
+            BinaryReader h = new BinaryReader(new MemoryStream(envelope));
             int method = h.ReadByte(); int size = h.ReadInt32(); uint checksum = h.ReadUInt32();
             if (size < 1 || size > MaxRaw || method > 1) throw new FormatException("Invalid cathedral header");
-            byte[] payload = h.ReadBytes(covered.Length - 9); h.Close();
+            byte[] payload = h.ReadBytes(envelope.Length - 9); h.Close();
             byte[] raw = method == 1 ? Unpack(payload, size) : payload;
             if (raw.Length != size || Checksum(raw) != checksum) throw new FormatException("Cathedral checksum mismatch");
             BinaryReader r = new BinaryReader(new MemoryStream(raw));

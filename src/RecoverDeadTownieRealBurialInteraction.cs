@@ -16,20 +16,20 @@ namespace ZenneLor
                 return false;
             }
 
-            string q = StringInputDialog.Show(
+            string townieName = StringInputDialog.Show(
                 "Afterlife — восстановить могилу",
                 "Введите имя или часть имени уже умершего горожанина.\n\nНапример: Анжелина Поттер\n\nAfterlife найдёт именно его родной EA Urnstone, в том числе в инвентаре мавзолея, и перенесёт в первый свободный слот сектора.",
                 "",
                 false,
                 ModalDialog.PauseMode.PauseSimulator);
 
-            if (q == null)
+            if (townieName == null)
             {
                 return true;
             }
 
             string details;
-            bool ok = Bootstrap.TryRecoverDeadTownieByName(q, out details);
+            bool ok = Bootstrap.TryRecoverDeadTownieByName(townieName, out details);
             Bootstrap.ShowAfterlifeDiagnosticDialog(
                 "Afterlife — восстановить могилу",
                 (ok ? "PASS / QUEUED.\n\n" : "FAIL.\n\n") + details,

@@ -16,14 +16,14 @@ namespace ZenneLor
                 return false;
             }
 
-            string q = StringInputDialog.Show(
+            string confirmation = StringInputDialog.Show(
                 "новый город",
                 "Это сбросит ВСЮ настройку кладбища: участки, собор, сцены, смотрителя и сектора.\n\nФизические могилы останутся на месте и удаляются отдельной командой.\n\nЧтобы подтвердить, введите: СБРОСИТЬ",
                 "",
                 false,
                 ModalDialog.PauseMode.PauseSimulator);
 
-            if (!string.Equals(q, "СБРОСИТЬ", System.StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(confirmation, "СБРОСИТЬ", System.StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

@@ -57,7 +57,7 @@ namespace ZenneLor
             }
 
             bool accepted = false;
-            bool replacementReset = false;
+            bool wasReset = false;
             Bootstrap.SpiritSharedNativeRunEntered(Shared, this, "DANCE_RUN", Actor, DanceStereo);
             try
             {
@@ -73,7 +73,7 @@ namespace ZenneLor
             }
             catch (ResetException)
             {
-                replacementReset = true;
+                wasReset = true;
                 throw;
             }
             catch (Exception exception)
@@ -84,11 +84,11 @@ namespace ZenneLor
             finally
             {
                 Bootstrap.SpiritSharedNativeRunFinished(Shared, "DANCE_RUN", Actor, DanceStereo,
-                    accepted, replacementReset);
+                    accepted, wasReset);
                 if (Shared != null)
                 {
                     // Release the visit-wide energy hold.
-                    if (replacementReset)
+                    if (wasReset)
                     {
                         Bootstrap.ReleaseSpiritVisitEnergyOnReset(Shared.EnergyHold);
                     }
@@ -229,7 +229,7 @@ namespace ZenneLor
             }
 
             bool succeeded = false;
-            bool replacementReset = false;
+            bool wasReset = false;
             Bootstrap.SpiritSharedNativeRunEntered(Shared, this, "DANCE_MUSIC_RUN", Actor, Target);
             try
             {
@@ -238,7 +238,7 @@ namespace ZenneLor
             }
             catch (ResetException)
             {
-                replacementReset = true;
+                wasReset = true;
                 throw;
             }
             catch (Exception exception)
@@ -250,7 +250,7 @@ namespace ZenneLor
             {
                 // Relay the native result to Bootstrap's state machine.
                 Bootstrap.SpiritSharedNativeRunFinished(Shared, "DANCE_MUSIC_RUN", Actor, Target,
-                    succeeded, replacementReset);
+                    succeeded, wasReset);
             }
         }
 
@@ -502,10 +502,10 @@ namespace ZenneLor
             {
                 return currentDeadline;
             }
-            long bootstrapDeadline = Math.Min(endsAt, startedAt + totalBudget);
-            if (now >= bootstrapDeadline) { return currentDeadline; }
+            long totalBudgetDeadline = Math.Min(endsAt, startedAt + totalBudget);
+            if (now >= totalBudgetDeadline) { return currentDeadline; }
             long steppedDeadline = Math.Max(currentDeadline, now + stepBudget);
-            return Math.Min(bootstrapDeadline, steppedDeadline);
+            return Math.Min(totalBudgetDeadline, steppedDeadline);
         }
 
         internal static SpiritSharedDecision DecideGame(long now, long startupUntil, long endsAt,
