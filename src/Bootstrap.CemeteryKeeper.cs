@@ -29,53 +29,53 @@ namespace ZenneLor
 
             float x = 0f, y = 0f, z = 0f;
             float fx = 0f, fz = 1f;
-            int cap = 0;
+            int savedModel = 0;
 
             if (sceneCount == 1 && pointIndex == 0)
             {
                 if (!sChapelS1P1Set) return false;
                 x = sChapelS1P1CX; y = sChapelS1P1CY; z = sChapelS1P1CZ;
-                fx = sChapelS1P1CFX; fz = sChapelS1P1CFZ; cap = sChapelS1P1Model;
+                fx = sChapelS1P1CFX; fz = sChapelS1P1CFZ; savedModel = sChapelS1P1Model;
             }
             else if (sceneCount == 2 && pointIndex == 0)
             {
                 if (!sChapelS2P1Set) return false;
                 x = sChapelS2P1CX; y = sChapelS2P1CY; z = sChapelS2P1CZ;
-                fx = sChapelS2P1CFX; fz = sChapelS2P1CFZ; cap = sChapelS2P1Model;
+                fx = sChapelS2P1CFX; fz = sChapelS2P1CFZ; savedModel = sChapelS2P1Model;
             }
             else if (sceneCount == 2 && pointIndex == 1)
             {
                 if (!sChapelS2P2Set) return false;
                 x = sChapelS2P2CX; y = sChapelS2P2CY; z = sChapelS2P2CZ;
-                fx = sChapelS2P2CFX; fz = sChapelS2P2CFZ; cap = sChapelS2P2Model;
+                fx = sChapelS2P2CFX; fz = sChapelS2P2CFZ; savedModel = sChapelS2P2Model;
             }
             else if (sceneCount == 3 && pointIndex == 0)
             {
                 if (!sChapelS3P1Set) return false;
                 x = sChapelS3P1CX; y = sChapelS3P1CY; z = sChapelS3P1CZ;
-                fx = sChapelS3P1CFX; fz = sChapelS3P1CFZ; cap = sChapelS3P1Model;
+                fx = sChapelS3P1CFX; fz = sChapelS3P1CFZ; savedModel = sChapelS3P1Model;
             }
             else if (sceneCount == 3 && pointIndex == 1)
             {
                 if (!sChapelS3P2Set) return false;
                 x = sChapelS3P2CX; y = sChapelS3P2CY; z = sChapelS3P2CZ;
-                fx = sChapelS3P2CFX; fz = sChapelS3P2CFZ; cap = sChapelS3P2Model;
+                fx = sChapelS3P2CFX; fz = sChapelS3P2CFZ; savedModel = sChapelS3P2Model;
             }
             else if (sceneCount == 3 && pointIndex == 2)
             {
                 if (!sChapelS3P3Set) return false;
                 x = sChapelS3P3CX; y = sChapelS3P3CY; z = sChapelS3P3CZ;
-                fx = sChapelS3P3CFX; fz = sChapelS3P3CFZ; cap = sChapelS3P3Model;
+                fx = sChapelS3P3CFX; fz = sChapelS3P3CFZ; savedModel = sChapelS3P3Model;
             }
             else
             {
                 return false;
             }
-            if (cap < 1) return false;
+            if (savedModel < 1) return false;
 
             position = new Vector3(x, y, z);
             forward = NormalizeHorizontalForward(new Vector3(fx, 0f, fz));
-            if (cap >= 1 && cap <= 3) model = cap;
+            if (savedModel >= 1 && savedModel <= 3) model = savedModel;
             return true;
         }
 
@@ -210,7 +210,7 @@ namespace ZenneLor
             return 0;
         }
 
-        private static object ConvertKeeperMemberValue(object value, Type destinationType)
+        private static object ConvertMemberValue(object value, Type destinationType)
         {
             if (destinationType == null) return value;
             if (value == null) return null;
@@ -232,7 +232,7 @@ namespace ZenneLor
             }
         }
 
-        private static bool WriteKeeperMember(object target, object value, params string[] names)
+        private static bool WriteHierarchyMember(object target, object value, params string[] names)
         {
             if (target == null || names == null) return false;
 
@@ -246,10 +246,10 @@ namespace ZenneLor
 
                     try
                     {
-                        PropertyInfo pi = CachedInventoryProperty(type, name, true);
+                        PropertyInfo pi = CachedProperty(type, name, true);
                         if (pi != null && pi.CanWrite)
                         {
-                            pi.SetValue(target, ConvertKeeperMemberValue(value, pi.PropertyType), null);
+                            pi.SetValue(target, ConvertMemberValue(value, pi.PropertyType), null);
                             return true;
                         }
                     }
@@ -259,10 +259,10 @@ namespace ZenneLor
 
                     try
                     {
-                        FieldInfo fi = CachedInventoryField(type, name, true);
+                        FieldInfo fi = CachedField(type, name, true);
                         if (fi != null && !fi.IsInitOnly)
                         {
-                            fi.SetValue(target, ConvertKeeperMemberValue(value, fi.FieldType));
+                            fi.SetValue(target, ConvertMemberValue(value, fi.FieldType));
                             return true;
                         }
                     }
@@ -277,7 +277,7 @@ namespace ZenneLor
             return false;
         }
 
-        private static PropertyInfo CachedInventoryProperty(Type type, string name, bool declaredOnly)
+        private static PropertyInfo CachedProperty(Type type, string name, bool declaredOnly)
         {
             Dictionary<Type, Dictionary<string, PropertyInfo>> typeCache = declaredOnly
                 ? sDeclaredPropertyCache
@@ -300,7 +300,7 @@ namespace ZenneLor
             return cached;
         }
 
-        private static FieldInfo CachedInventoryField(Type type, string name, bool declaredOnly)
+        private static FieldInfo CachedField(Type type, string name, bool declaredOnly)
         {
             Dictionary<Type, Dictionary<string, FieldInfo>> typeCache = declaredOnly
                 ? sDeclaredFieldCache
@@ -323,7 +323,7 @@ namespace ZenneLor
             return cached;
         }
 
-        private static object ReadKeeperMember(object target, params string[] names)
+        private static object ReadHierarchyMember(object target, params string[] names)
         {
             if (target == null || names == null) return null;
 
@@ -337,7 +337,7 @@ namespace ZenneLor
 
                     try
                     {
-                        PropertyInfo pi = CachedInventoryProperty(type, name, true);
+                        PropertyInfo pi = CachedProperty(type, name, true);
                         if (pi != null) return pi.GetValue(target, null);
                     }
                     catch
@@ -346,7 +346,7 @@ namespace ZenneLor
 
                     try
                     {
-                        FieldInfo fi = CachedInventoryField(type, name, true);
+                        FieldInfo fi = CachedField(type, name, true);
                         if (fi != null) return fi.GetValue(target);
                     }
                     catch
@@ -360,7 +360,7 @@ namespace ZenneLor
             return null;
         }
 
-        private static void InvokeKeeperNoArg(object target, params string[] methodNames)
+        private static void InvokeFirstNoArgMethod(object target, params string[] methodNames)
         {
             if (target == null || methodNames == null) return;
 
@@ -387,7 +387,7 @@ namespace ZenneLor
 
         private static int ReadKeeperAge(SimDescription description)
         {
-            object raw = ReadKeeperMember(description, "Age", "mAge", "SimAge", "mSimAge");
+            object raw = ReadHierarchyMember(description, "Age", "mAge", "SimAge", "mSimAge");
             if (raw == null) return 0;
             try { return Convert.ToInt32(raw, CultureInfo.InvariantCulture); }
             catch { return 0; }
@@ -445,31 +445,31 @@ namespace ZenneLor
             }
             if (sCemeteryKeeperAge != 0 && currentAge != 0 && sCemeteryKeeperAge != currentAge)
             {
-                WriteKeeperMember(description, sCemeteryKeeperAge, "Age", "mAge", "SimAge", "mSimAge");
+                WriteHierarchyMember(description, sCemeteryKeeperAge, "Age", "mAge", "SimAge", "mSimAge");
                 Log("CEMETERY_KEEPER AGE_RESTORE simId=" + description.SimDescriptionId.ToString(CultureInfo.InvariantCulture) + " from=" + currentAge.ToString(CultureInfo.InvariantCulture) + " to=" + sCemeteryKeeperAge.ToString(CultureInfo.InvariantCulture));
             }
-            WriteKeeperMember(description, false, "AgingEnabled", "mAgingEnabled");
-            WriteKeeperMember(description, 0f, "AgingYearsSinceLastAgeTransition", "mAgingYearsSinceLastAgeTransition", "YearsSinceLastAgeTransition");
-            WriteKeeperMember(description, 0f, "AgingYearsPassedSinceLastTransition", "mAgingYearsPassedSinceLastTransition");
-            WriteKeeperMember(description, true, "IsStoryProgressionProtected", "mIsStoryProgressionProtected");
-            InvokeKeeperNoArg(description, "AddStoryLineProgressionProtection");
-            WriteKeeperMember(description, false, "CanBeCulled", "mCanBeCulled");
-            WriteKeeperMember(description, false, "AllowCulling", "mAllowCulling");
-            WriteKeeperMember(description, true, "NeverCull", "mNeverCull");
-            WriteKeeperMember(description, false, "Killable", "mKillable", "IsKillable");
-            WriteKeeperMember(description, false, "CanDie", "mCanDie");
-            WriteKeeperMember(description, false, "AllowDeath", "mAllowDeath");
-            WriteKeeperMember(description, false, "CanBeKilled", "mCanBeKilled");
-            WriteKeeperMember(description, true, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
+            WriteHierarchyMember(description, false, "AgingEnabled", "mAgingEnabled");
+            WriteHierarchyMember(description, 0f, "AgingYearsSinceLastAgeTransition", "mAgingYearsSinceLastAgeTransition", "YearsSinceLastAgeTransition");
+            WriteHierarchyMember(description, 0f, "AgingYearsPassedSinceLastTransition", "mAgingYearsPassedSinceLastTransition");
+            WriteHierarchyMember(description, true, "IsStoryProgressionProtected", "mIsStoryProgressionProtected");
+            InvokeFirstNoArgMethod(description, "AddStoryLineProgressionProtection");
+            WriteHierarchyMember(description, false, "CanBeCulled", "mCanBeCulled");
+            WriteHierarchyMember(description, false, "AllowCulling", "mAllowCulling");
+            WriteHierarchyMember(description, true, "NeverCull", "mNeverCull");
+            WriteHierarchyMember(description, false, "Killable", "mKillable", "IsKillable");
+            WriteHierarchyMember(description, false, "CanDie", "mCanDie");
+            WriteHierarchyMember(description, false, "AllowDeath", "mAllowDeath");
+            WriteHierarchyMember(description, false, "CanBeKilled", "mCanBeKilled");
+            WriteHierarchyMember(description, true, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
 
             Sim sim = description.CreatedSim;
             if (sim != null)
             {
-                WriteKeeperMember(sim, false, "Killable", "mKillable", "IsKillable");
-                WriteKeeperMember(sim, false, "CanDie", "mCanDie");
-                WriteKeeperMember(sim, false, "AllowDeath", "mAllowDeath");
-                WriteKeeperMember(sim, false, "CanBeKilled", "mCanBeKilled");
-                WriteKeeperMember(sim, true, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
+                WriteHierarchyMember(sim, false, "Killable", "mKillable", "IsKillable");
+                WriteHierarchyMember(sim, false, "CanDie", "mCanDie");
+                WriteHierarchyMember(sim, false, "AllowDeath", "mAllowDeath");
+                WriteHierarchyMember(sim, false, "CanBeKilled", "mCanBeKilled");
+                WriteHierarchyMember(sim, true, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
                 FillCemeteryKeeperMotives(sim);
             }
         }
@@ -477,26 +477,26 @@ namespace ZenneLor
         private static void ReleaseCemeteryKeeperProtection(SimDescription description)
         {
             if (description == null) return;
-            WriteKeeperMember(description, true, "AgingEnabled", "mAgingEnabled");
-            WriteKeeperMember(description, false, "IsStoryProgressionProtected", "mIsStoryProgressionProtected");
-            InvokeKeeperNoArg(description, "RemoveStoryLineProgressionProtection");
-            WriteKeeperMember(description, true, "CanBeCulled", "mCanBeCulled");
-            WriteKeeperMember(description, true, "AllowCulling", "mAllowCulling");
-            WriteKeeperMember(description, false, "NeverCull", "mNeverCull");
-            WriteKeeperMember(description, true, "Killable", "mKillable", "IsKillable");
-            WriteKeeperMember(description, true, "CanDie", "mCanDie");
-            WriteKeeperMember(description, true, "AllowDeath", "mAllowDeath");
-            WriteKeeperMember(description, true, "CanBeKilled", "mCanBeKilled");
-            WriteKeeperMember(description, false, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
+            WriteHierarchyMember(description, true, "AgingEnabled", "mAgingEnabled");
+            WriteHierarchyMember(description, false, "IsStoryProgressionProtected", "mIsStoryProgressionProtected");
+            InvokeFirstNoArgMethod(description, "RemoveStoryLineProgressionProtection");
+            WriteHierarchyMember(description, true, "CanBeCulled", "mCanBeCulled");
+            WriteHierarchyMember(description, true, "AllowCulling", "mAllowCulling");
+            WriteHierarchyMember(description, false, "NeverCull", "mNeverCull");
+            WriteHierarchyMember(description, true, "Killable", "mKillable", "IsKillable");
+            WriteHierarchyMember(description, true, "CanDie", "mCanDie");
+            WriteHierarchyMember(description, true, "AllowDeath", "mAllowDeath");
+            WriteHierarchyMember(description, true, "CanBeKilled", "mCanBeKilled");
+            WriteHierarchyMember(description, false, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
 
             Sim sim = description.CreatedSim;
             if (sim != null)
             {
-                WriteKeeperMember(sim, true, "Killable", "mKillable", "IsKillable");
-                WriteKeeperMember(sim, true, "CanDie", "mCanDie");
-                WriteKeeperMember(sim, true, "AllowDeath", "mAllowDeath");
-                WriteKeeperMember(sim, true, "CanBeKilled", "mCanBeKilled");
-                WriteKeeperMember(sim, false, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
+                WriteHierarchyMember(sim, true, "Killable", "mKillable", "IsKillable");
+                WriteHierarchyMember(sim, true, "CanDie", "mCanDie");
+                WriteHierarchyMember(sim, true, "AllowDeath", "mAllowDeath");
+                WriteHierarchyMember(sim, true, "CanBeKilled", "mCanBeKilled");
+                WriteHierarchyMember(sim, false, "Immortal", "mImmortal", "IsImmortal", "mIsImmortal");
             }
         }
 
@@ -532,7 +532,7 @@ namespace ZenneLor
 
             try
             {
-                InvokeKeeperNoArg(keeper.InteractionQueue, "CancelAllInteractions");
+                InvokeFirstNoArgMethod(keeper.InteractionQueue, "CancelAllInteractions");
             }
             catch
             {
@@ -602,8 +602,8 @@ namespace ZenneLor
 
         private static void CemeteryKeeperWorkUpdate()
         {
-            long wdAutoTag = Talsavel.Performance.AfterlifeCallbackTiming.Begin("CemeteryKeeperWorkUpdate");
-            long wdPerfTag = Talsavel.Performance.ProfileClient.Begin("Afterlife", "CemeteryKeeperWorkUpdate");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("CemeteryKeeperWorkUpdate");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "CemeteryKeeperWorkUpdate");
             try
             {
                 if (sAfterlifeWorldClosing) return;
@@ -667,15 +667,15 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(wdPerfTag);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(wdAutoTag);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
         private static void MaintainCemeteryKeeper()
         {
-            long wdAutoTag = Talsavel.Performance.AfterlifeCallbackTiming.Begin("MaintainCemeteryKeeper");
-            long wdPerfTag = Talsavel.Performance.ProfileClient.Begin("Afterlife", "MaintainCemeteryKeeper");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("MaintainCemeteryKeeper");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "MaintainCemeteryKeeper");
             try
             {
                 SimDescription description = FindCemeteryKeeperDescription();
@@ -703,8 +703,8 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(wdPerfTag);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(wdAutoTag);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 

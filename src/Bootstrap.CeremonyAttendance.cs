@@ -391,13 +391,13 @@ namespace ZenneLor
                 return;
             }
             Vector3 facing = NormalizeHorizontalForward(benches[0].ForwardVector);
-            Vector3 deceased = sMourningCoffin.Position;
+            Vector3 coffinPosition = sMourningCoffin.Position;
             benches.Sort(delegate(GameObject left, GameObject right)
             {
-                float da = Math.Abs((deceased.x - left.Position.x) * facing.x
-                    + (deceased.z - left.Position.z) * facing.z);
-                float db = Math.Abs((deceased.x - right.Position.x) * facing.x
-                    + (deceased.z - right.Position.z) * facing.z);
+                float da = Math.Abs((coffinPosition.x - left.Position.x) * facing.x
+                    + (coffinPosition.z - left.Position.z) * facing.z);
+                float db = Math.Abs((coffinPosition.x - right.Position.x) * facing.x
+                    + (coffinPosition.z - right.Position.z) * facing.z);
                 int row = ((int)Math.Floor(da * 2f + 0.5f)).CompareTo(
                     (int)Math.Floor(db * 2f + 0.5f));
                 if (row != 0)
@@ -535,14 +535,14 @@ namespace ZenneLor
     private static float ReadCeremonyRelationshipLiking(object relationship)
     {
         if (relationship == null) return 0f;
-        object value = ReadKeeperMember(relationship,
+        object value = ReadHierarchyMember(relationship,
             "CurrentLTRLiking", "LTRLiking", "Liking", "mLiking");
         if (value == null)
         {
-            object lt = ReadKeeperMember(relationship,
+            object lt = ReadHierarchyMember(relationship,
                 "LTRelationship", "mLTRelationship",
                 "LongTermRelationship", "mLongTermRelationship");
-            value = ReadKeeperMember(lt,
+            value = ReadHierarchyMember(lt,
                 "Liking", "mLiking", "LTRLiking", "CurrentLTRLiking");
         }
         if (value == null) return 0f;
@@ -558,7 +558,7 @@ namespace ZenneLor
     {
         value = false;
         if (relationship == null || string.IsNullOrEmpty(name)) return false;
-        object field = ReadKeeperMember(relationship, name, "m" + name);
+        object field = ReadHierarchyMember(relationship, name, "m" + name);
         if (field is bool)
         {
             value = (bool)field;
@@ -598,12 +598,12 @@ namespace ZenneLor
         }
         try
         {
-            object role = ReadKeeperMember(sim,
+            object role = ReadHierarchyMember(sim,
                 "AssignedRole", "CurrentRole",
                 "mAssignedRole", "mCurrentRole");
             if (role == null)
             {
-                role = ReadKeeperMember(description,
+                role = ReadHierarchyMember(description,
                     "AssignedRole", "CurrentRole",
                     "mAssignedRole", "mCurrentRole");
             }
@@ -618,7 +618,7 @@ namespace ZenneLor
         try
         {
             object servicePerson =
-                ReadKeeperMember(description, "IsServicePerson",
+                ReadHierarchyMember(description, "IsServicePerson",
                     "mIsServicePerson");
             if (servicePerson is bool && (bool)servicePerson)
             {
@@ -629,7 +629,7 @@ namespace ZenneLor
         catch { }
         try
         {
-            object performing = ReadKeeperMember(sim,
+            object performing = ReadHierarchyMember(sim,
                 "IsPerformingAService", "mIsPerformingAService",
                 "WasCreatedByAService", "CreatedByService",
                 "mCreatedByService");

@@ -32,8 +32,8 @@ namespace ZenneLor
 
         static void CeremonySpeechController()
         {
-            long _ceremonyOpStamp = Talsavel.Performance.AfterlifeCallbackTiming.Begin("CeremonySpeechController");
-            long _profileStamp = Talsavel.Performance.ProfileClient.Begin("Afterlife", "CeremonySpeechController");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("CeremonySpeechController");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "CeremonySpeechController");
 
             try
             {
@@ -206,8 +206,8 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(_profileStamp);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(_ceremonyOpStamp);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -567,7 +567,7 @@ namespace ZenneLor
                     return;
                 }
 
-                object previousValue = ReadKeeperMember(phone, new string[]
+                object previousValue = ReadHierarchyMember(phone, new string[]
                 {
                     "IsSilenced", "Silenced", "mSilenced", "mIsSilenced",
                     "IsSilent", "mIsSilent", "PhoneSilent", "mPhoneSilent",
@@ -576,7 +576,7 @@ namespace ZenneLor
 
                 bool wasSilent = previousValue is bool && (bool)previousValue;
 
-                bool memberChanged = WriteKeeperMember(phone, true, new string[]
+                bool memberChanged = WriteHierarchyMember(phone, true, new string[]
                 {
                     "IsSilenced", "Silenced", "mSilenced", "mIsSilenced",
                     "IsSilent", "mIsSilent", "PhoneSilent", "mPhoneSilent",
@@ -618,7 +618,7 @@ namespace ZenneLor
                 return;
             }
 
-            bool memberRestored = WriteKeeperMember(phone, false, new string[]
+            bool memberRestored = WriteHierarchyMember(phone, false, new string[]
             {
                 "IsSilenced", "Silenced", "mSilenced", "mIsSilenced",
                 "IsSilent", "mIsSilent", "PhoneSilent", "mPhoneSilent",
@@ -657,7 +657,7 @@ namespace ZenneLor
             if (!sCeremonyFamilyAutonomyLock.ContainsKey(id))
             {
                 int mode = 0;
-                object autonomy = ReadKeeperMember(sim, new string[] { "Autonomy", "mAutonomy" });
+                object autonomy = ReadHierarchyMember(sim, new string[] { "Autonomy", "mAutonomy" });
 
                 // Prefer the Autonomy component API; fall back to the Sim itself.
                 if (TryInvokeCeremonyNoArg(autonomy,
@@ -690,7 +690,7 @@ namespace ZenneLor
 
                 try
                 {
-                    object value = ReadKeeperMember(autonomy,
+                    object value = ReadHierarchyMember(autonomy,
                         new string[] { "AutonomyDisabled", "mAutonomyDisabled" });
 
                     if (value is bool)
@@ -748,7 +748,7 @@ namespace ZenneLor
 
                 if (sim != null && !sim.HasBeenDestroyed)
                 {
-                    object autonomy = ReadKeeperMember(sim, new string[] { "Autonomy", "mAutonomy" });
+                    object autonomy = ReadHierarchyMember(sim, new string[] { "Autonomy", "mAutonomy" });
 
                     if (mode == 1)
                     {

@@ -33,8 +33,8 @@ namespace ZenneLor
 
         private static void OnCeremonyFollowWatchAlarm()
         {
-            long __afterlifeTiming = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyFollowWatchAlarm");
-            long __profPass = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonyFollowWatchAlarm");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyFollowWatchAlarm");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonyFollowWatchAlarm");
             try
             {
                 sCeremonyFollowWatchActive = false;
@@ -68,8 +68,8 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(__profPass);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(__afterlifeTiming);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -254,16 +254,16 @@ namespace ZenneLor
 
         private static void OnCeremonyFamilyGatherAlarm()
         {
-            long __afterlifeTiming = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyFamilyGatherAlarm");
-            long __profPass = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonyFamilyGatherAlarm");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyFamilyGatherAlarm");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonyFamilyGatherAlarm");
             try
             {
                 BeginCeremonyFamilyGathering("scheduled-06:00");
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(__profPass);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(__afterlifeTiming);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -289,9 +289,9 @@ namespace ZenneLor
             try
             {
                 DateAndTime now = SimClock.CurrentTime();
-                int h = (int)now.Hour;
-                int mi = (int)now.Minute;
-                int minutes = h * 60 + mi;
+                int hour = (int)now.Hour;
+                int minute = (int)now.Minute;
+                int minutes = hour * 60 + minute;
                 int delayMinutes = 12 * 60 - minutes;
                 string dayText = "сегодня";
                 if (delayMinutes <= 0)
@@ -321,8 +321,8 @@ namespace ZenneLor
                     + " target=" + (delayMinutes > 360 ? "06:00" : "immediate-within-6h"));
                 ArmCeremonyFollowWatch();
                 Log("CEREMONY_SCHEDULE PASS now="
-                    + h.ToString("00", CultureInfo.InvariantCulture) + ":"
-                    + mi.ToString("00", CultureInfo.InvariantCulture)
+                    + hour.ToString("00", CultureInfo.InvariantCulture) + ":"
+                    + minute.ToString("00", CultureInfo.InvariantCulture)
                     + " when=" + dayText
                     + " target=12:00 delayMinutes=" + delayMinutes
                     + " startTicks=" + sCeremonyStartTicks);
@@ -361,16 +361,16 @@ namespace ZenneLor
 
         private static void OnCeremonyStartAlarm()
         {
-            long __afterlifeTiming = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyStartAlarm");
-            long __profPass = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonyStartAlarm");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonyStartAlarm");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonyStartAlarm");
             try
             {
                 StartCeremonyNow("scheduled-12:00");
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(__profPass);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(__afterlifeTiming);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -575,7 +575,7 @@ namespace ZenneLor
                     removedPortraitFrames += RemoveTrackedPortraitForDeletedGrave(grave);
                     string ignored;
                     try { TryRemoveRealUrnFromInventory(grave, out ignored); } catch { }
-                    try { InvokeKeeperNoArg(grave, new string[] { "RemoveFromWorld" }); } catch { }
+                    try { InvokeFirstNoArgMethod(grave, new string[] { "RemoveFromWorld" }); } catch { }
                     grave.Destroy();
                     deleted++;
                     Log("CEMETERY_CITY_GRAVES_DELETE PASS lotId=" + lot.LotId

@@ -503,7 +503,7 @@ namespace ZenneLor
                 string state = "unknown";
                 try
                 {
-                    object rawState = ReadKeeperMember(interaction, new string[] { "InteractionState", "mInteractionState" });
+                    object rawState = ReadHierarchyMember(interaction, new string[] { "InteractionState", "mInteractionState" });
                     if (rawState != null) state = rawState.ToString();
                 }
                 catch { }

@@ -50,7 +50,7 @@ namespace ZenneLor
             if (description == null) { return 0f; }
             try
             {
-                object value = ReadKeeperMember(description, new string[] { "AgingYearsSinceLastAgeTransition", "YearsSinceLastAgeTransition", "mAgingYearsSinceLastAgeTransition" });
+                object value = ReadHierarchyMember(description, new string[] { "AgingYearsSinceLastAgeTransition", "YearsSinceLastAgeTransition", "mAgingYearsSinceLastAgeTransition" });
                 if (value != null) { return Convert.ToSingle(value, CultureInfo.InvariantCulture); }
             }
             catch { }
@@ -202,7 +202,7 @@ namespace ZenneLor
                 string t = current.GetType().FullName ?? current.GetType().Name ?? "";
                 string d = current.InteractionDefinition == null ? "" : (current.InteractionDefinition.GetType().FullName ?? current.InteractionDefinition.GetType().Name ?? "");
                 string text = t + " " + d;
-                return text.IndexOf("PracticeSpeech", StringComparison.OrdinalIgnoreCase) >= 0 && !current.Cancelled && ReadKeeperMember(current, new string[] { "mCurrentStateMachine" }) != null;
+                return text.IndexOf("PracticeSpeech", StringComparison.OrdinalIgnoreCase) >= 0 && !current.Cancelled && ReadHierarchyMember(current, new string[] { "mCurrentStateMachine" }) != null;
             }
             catch { return false; }
         }
@@ -233,7 +233,7 @@ namespace ZenneLor
         {
             if (sim == null || sim.HasBeenDestroyed || sim.InteractionQueue == null || podium == null || podium.HasBeenDestroyed || definition == null) { return false; }
             if (CeremonySpeakerHasPodiumInteraction(sim, podium)) { return true; }
-            try { InvokeKeeperNoArg(sim.InteractionQueue, new string[] { "CancelAllInteractions" }); }
+            try { InvokeFirstNoArgMethod(sim.InteractionQueue, new string[] { "CancelAllInteractions" }); }
             catch { }
             try
             {

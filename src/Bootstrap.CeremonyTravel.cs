@@ -512,7 +512,7 @@ namespace ZenneLor
             LockCeremonyFamilyMember(sim);
             try
             {
-                InvokeKeeperNoArg(sim.InteractionQueue, "CancelAllInteractions");
+                InvokeFirstNoArgMethod(sim.InteractionQueue, "CancelAllInteractions");
             }
             catch
             {
@@ -681,7 +681,7 @@ namespace ZenneLor
                     string stateName = "unknown";
                     bool isCurrent = object.ReferenceEquals(current, interaction);
                     try { interactionTypeName = interaction.GetType().FullName ?? interaction.GetType().Name ?? "unknown"; } catch { }
-                    try { object rawState = ReadKeeperMember(interaction, "InteractionState", "mInteractionState"); if (rawState != null) stateName = rawState.ToString(); } catch { }
+                    try { object rawState = ReadHierarchyMember(interaction, "InteractionState", "mInteractionState"); if (rawState != null) stateName = rawState.ToString(); } catch { }
 
                     try { interaction.MustRun = false; } catch { }
                     try { interaction.CancellableByPlayer = true; } catch { }

@@ -34,8 +34,8 @@ namespace ZenneLor
     {
     static void MaintainCemeteryGhosts(Sim[] sims)
     {
-        long cemeteryMaintenanceStart = Talsavel.Performance.AfterlifeCallbackTiming.Begin("MaintainCemeteryGhosts");
-        long profile = Talsavel.Performance.ProfileClient.Begin("Afterlife", "MaintainCemeteryGhosts");
+        long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("MaintainCemeteryGhosts");
+        long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "MaintainCemeteryGhosts");
         try {
         if (sAfterlifeWorldClosing || sims == null) return;
         for (int i = 0; i < sims.Length; i++) {
@@ -73,8 +73,8 @@ namespace ZenneLor
             } catch (ResetException) { throw; } catch (Exception e) { LogException("CEMETERY_GHOST RECOVER", e); }
         }
         } finally {
-            Talsavel.Performance.ProfileClient.End(profile);
-            Talsavel.Performance.AfterlifeCallbackTiming.End(cemeteryMaintenanceStart);
+            Talsavel.Performance.ProfileClient.End(profileToken);
+            Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
         }
     }
 
@@ -468,9 +468,9 @@ namespace ZenneLor
     static XmlElement FindFuneralPresetElement(XmlElement root, string element, string attribute, string value)
     {
         foreach (XmlNode child in root.ChildNodes) {
-            XmlElement child_element = child as XmlElement;
-            if (child_element != null && child_element.Name == element && child_element.GetAttribute(attribute) == value) {
-                return child_element;
+            XmlElement childElement = child as XmlElement;
+            if (childElement != null && childElement.Name == element && childElement.GetAttribute(attribute) == value) {
+                return childElement;
             }
         }
         return null;

@@ -199,10 +199,10 @@ namespace ZenneLor
         private static bool IsCeremonyPress(Sim sim)
         {
             if (sim == null || sim.SimDescription == null) return false;
-            object role = ReadKeeperMember(sim.SimDescription, "AssignedRole", "CurrentRole", "mAssignedRole", "mCurrentRole");
+            object role = ReadHierarchyMember(sim.SimDescription, "AssignedRole", "CurrentRole", "mAssignedRole", "mCurrentRole");
             if (role is RolePaparazzi) return true;
-            object manager = ReadKeeperMember(sim.SimDescription, "CareerManager", "mCareerManager");
-            object career = manager == null ? null : ReadKeeperMember(manager, "Occupation", "mOccupation", "Career", "mCareer");
+            object manager = ReadHierarchyMember(sim.SimDescription, "CareerManager", "mCareerManager");
+            object career = manager == null ? null : ReadHierarchyMember(manager, "Occupation", "mOccupation", "Career", "mCareer");
             string type = career == null ? "" : career.GetType().FullName ?? "";
             return type.IndexOf("Journalism", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("Journalist", StringComparison.OrdinalIgnoreCase) >= 0;
         }

@@ -109,7 +109,7 @@ namespace ZenneLor
                 try { createdSim = description.CreatedSim; } catch { }
                 if (createdSim != null && !createdSim.HasBeenDestroyed)
                 {
-                    try { InvokeKeeperNoArg(createdSim, "CancelAllInteractions"); } catch { }
+                    try { InvokeFirstNoArgMethod(createdSim, "CancelAllInteractions"); } catch { }
                     try { createdSim.Destroy(); } catch { }
                 }
 

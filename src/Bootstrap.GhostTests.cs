@@ -929,13 +929,13 @@ private static bool TryQueueEaGhostSummonInteraction(
                 {
                 }
 
-                WriteKeeperMember(
+                WriteHierarchyMember(
                     desc,
                     false,
                     "IsDead",
                     "mIsDead");
 
-                WriteKeeperMember(
+                WriteHierarchyMember(
                     desc,
                     (int)Sims3.Gameplay.CAS.SimDescription.DeathType.None,
                     "DeathStyle",

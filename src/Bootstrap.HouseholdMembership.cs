@@ -470,7 +470,7 @@ namespace ZenneLor
             ulong id = SpiritVisitSimId(ghost);
             if (id == 0ul || sSpiritVisitGhostAutonomyLock.ContainsKey(id)) return;
             int mode = 0;
-            object autonomy = ReadKeeperMember(ghost, new string[] { "Autonomy", "mAutonomy" });
+            object autonomy = ReadHierarchyMember(ghost, new string[] { "Autonomy", "mAutonomy" });
             if (TryInvokeCeremonyNoArg(autonomy, new string[] { "IncrementAutonomyDisabled" })) mode = 3;
             else if (TryInvokeCeremonyNoArg(ghost, new string[] { "IncrementAutonomyDisabled" })) mode = 4;
             else if (TryInvokeCeremonyNoArg(ghost, new string[] { "DisableAutonomousInteractions" })) mode = 1;
@@ -488,7 +488,7 @@ namespace ZenneLor
             sSpiritVisitGhostAutonomyLock.Remove(deadId);
             sSpiritVisitNextSocialTicks.Remove(deadId);
             if (!hadLock || ghost == null || ghost.HasBeenDestroyed) return;
-            object autonomy = ReadKeeperMember(ghost, new string[] { "Autonomy", "mAutonomy" });
+            object autonomy = ReadHierarchyMember(ghost, new string[] { "Autonomy", "mAutonomy" });
             if (mode == 1) TryInvokeCeremonyNoArg(ghost, new string[] { "EnableAutonomousInteractions" });
             else if (mode == 2) TryInvokeCeremonyNoArg(autonomy, new string[] { "EnableAutonomousInteractions" });
             else if (mode == 3) TryInvokeCeremonyNoArg(autonomy, new string[] { "DecrementAutonomyDisabled" });

@@ -107,7 +107,7 @@ namespace ZenneLor
                         {
                             string detail;
                             TryRemoveRealUrnFromInventory(urn, out detail);
-                            try { InvokeKeeperNoArg(urn, new[] { "RemoveFromWorld" }); } catch { }
+                            try { InvokeFirstNoArgMethod(urn, new[] { "RemoveFromWorld" }); } catch { }
                             ((ScriptObject)urn).Destroy();
                             deleted++;
                             Log("GRAVE_DELETE_SMALL PASS simId=" + simId.ToString(CultureInfo.InvariantCulture) +
@@ -299,7 +299,7 @@ namespace ZenneLor
                         bool originalRemoved = false;
                         try
                         {
-                            try { InvokeKeeperNoArg(original, new[] { "RemoveFromWorld" }); originalRemoved = true; }
+                            try { InvokeFirstNoArgMethod(original, new[] { "RemoveFromWorld" }); originalRemoved = true; }
                             catch { originalRemoved = false; }
                             string moveDetail;
                             if (!TryMoveRealUrnstoneToBurialSlot(replacement, lot, oldPosition, oldForward, out moveDetail))
@@ -455,7 +455,7 @@ namespace ZenneLor
                     return false;
                 }
                 if (!((ScriptObject)discard).HasBeenDestroyed) {
-                    InvokeKeeperNoArg(discard, new[] { "RemoveFromWorld" });
+                    InvokeFirstNoArgMethod(discard, new[] { "RemoveFromWorld" });
                     ((ScriptObject)discard).Destroy();
                 }
                 bool destroyed = ((ScriptObject)discard).HasBeenDestroyed;

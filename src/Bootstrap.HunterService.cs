@@ -52,10 +52,10 @@ namespace ZenneLor
         }
         private static void ReleaseAfterlifeHunterActor(AfterlifeHunterCase c)
         {
-            SimDescription h = c.HunterId == 0ul ? null : SimDescription.Find(c.HunterId); Sim a = h == null ? null : h.CreatedSim; Lot l = LotManager.GetLot(c.HomeLotId);
-            if (a != null && !a.HasBeenDestroyed && l != null && c.VehicleArrived && !c.VehicleDeparted) { long now = SimClock.CurrentTicks; if (now < c.NextAttempt) return; c.Attempts = 0; c.LeavingAt = now; c.NextAttempt = ForgottenGravePolicy.AddTime(now, SimClock.ConvertToTicks(1, TimeUnit.Hours)); SaveAfterlifeHunterCases(); NotifyAfterlifeHunter(AfterlifeText.Player("Охотник пока не может выехать. Проверьте, свободен ли проезд к дороге.", "The ghost hunter cannot leave yet. Check that the road is accessible."), false); return; }
-            ReleaseAfterlifeHunterVehicle(c, a);
-            if (h != null && h.SimDescriptionId == c.HunterId && c.HunterId != c.DeadId && h.Household == Household.NpcHousehold && !IsAfterlifeDead(h)) { UnlockSpiritVisitGhost(c.HunterId, a); if (a != null && !a.HasBeenDestroyed) a.RemoveFromWorld(); h.Dispose(); } else UnlockSpiritVisitGhost(c.HunterId, a);
+            SimDescription hunterDescription = c.HunterId == 0ul ? null : SimDescription.Find(c.HunterId); Sim hunter = hunterDescription == null ? null : hunterDescription.CreatedSim; Lot homeLot = LotManager.GetLot(c.HomeLotId);
+            if (hunter != null && !hunter.HasBeenDestroyed && homeLot != null && c.VehicleArrived && !c.VehicleDeparted) { long now = SimClock.CurrentTicks; if (now < c.NextAttempt) return; c.Attempts = 0; c.LeavingAt = now; c.NextAttempt = ForgottenGravePolicy.AddTime(now, SimClock.ConvertToTicks(1, TimeUnit.Hours)); SaveAfterlifeHunterCases(); NotifyAfterlifeHunter(AfterlifeText.Player("Охотник пока не может выехать. Проверьте, свободен ли проезд к дороге.", "The ghost hunter cannot leave yet. Check that the road is accessible."), false); return; }
+            ReleaseAfterlifeHunterVehicle(c, hunter);
+            if (hunterDescription != null && hunterDescription.SimDescriptionId == c.HunterId && c.HunterId != c.DeadId && hunterDescription.Household == Household.NpcHousehold && !IsAfterlifeDead(hunterDescription)) { UnlockSpiritVisitGhost(c.HunterId, hunter); if (hunter != null && !hunter.HasBeenDestroyed) hunter.RemoveFromWorld(); hunterDescription.Dispose(); } else UnlockSpiritVisitGhost(c.HunterId, hunter);
             sAfterlifeHunterUniforms.Remove(c.HunterId); c.HunterId = 0ul; c.Stage = 7; SaveAfterlifeHunterCases();
         }
         private static void UpdateAfterlifeHunterService()

@@ -604,7 +604,7 @@ namespace ZenneLor
                         {
                             try
                             {
-                                InvokeKeeperNoArg(original, new string[] { "RemoveFromWorld" });
+                                InvokeFirstNoArgMethod(original, new string[] { "RemoveFromWorld" });
                                 originalRemovedForClone = true;
                             }
                             catch

@@ -83,7 +83,7 @@ namespace ZenneLor
                 catch { }
                 if (placedOnLot && currentLotId != lot.LotId)
                 {
-                    InvokeKeeperNoArg(grave, new string[] { "RemoveFromWorld" });
+                    InvokeFirstNoArgMethod(grave, new string[] { "RemoveFromWorld" });
                     placedOnLot = false;
                 }
                 grave.SetPosition(position);
@@ -101,13 +101,13 @@ namespace ZenneLor
                 }
                 grave.SetPosition(position);
                 grave.SetForward(forward);
-                WriteKeeperMember(grave, true, new string[] { "PlacedInGraveyard", "mPlacedInGraveyard" });
+                WriteHierarchyMember(grave, true, new string[] { "PlacedInGraveyard", "mPlacedInGraveyard" });
                 try { grave.OnHandToolMovement(); }
                 catch (Exception ex) { LogException("REAL_BURIAL VISUAL_STATE", ex); }
                 bool isOutside = false;
                 bool hasParent = false;
                 try { isOutside = grave.IsOutside; } catch { }
-                try { hasParent = ReadKeeperMember(grave, new string[] { "Parent", "mParent" }) != null; } catch { }
+                try { hasParent = ReadHierarchyMember(grave, new string[] { "Parent", "mParent" }) != null; } catch { }
                 Log("REAL_BURIAL VISUAL isOutside=" + (isOutside ? "1" : "0") + " hasParent=" + (hasParent ? "1" : "0") +
                     " fromInventory=" + (fromInventory ? "1" : "0") + " objectId=" + grave.ObjectId);
                 Vector3 actual = grave.Position;

@@ -192,8 +192,8 @@ namespace ZenneLor
                     changedNeverSelectable = true;
                 }
 
-                bool clearedIsDead = WriteKeeperMember(dead, false, new string[] { "IsDead", "mIsDead" });
-                bool clearedDeathStyle = WriteKeeperMember(dead, 0, new string[] { "DeathStyle", "mDeathStyle", "DeathStyleVal", "mDeathStyleVal" });
+                bool clearedIsDead = WriteHierarchyMember(dead, false, new string[] { "IsDead", "mIsDead" });
+                bool clearedDeathStyle = WriteHierarchyMember(dead, 0, new string[] { "DeathStyle", "mDeathStyle", "DeathStyleVal", "mDeathStyleVal" });
                 livingRender = clearedIsDead || clearedDeathStyle;
                 Log("GRAVE_PORTRAIT LIVING_RENDER simId=" + dead.SimDescriptionId.ToString(CultureInfo.InvariantCulture) +
                     " oldIsDead=" + (oldIsDead ? "1" : "0") +
@@ -352,8 +352,8 @@ namespace ZenneLor
 
                 if (livingRender)
                 {
-                    WriteKeeperMember(dead, oldIsDead, new string[] { "IsDead", "mIsDead" });
-                    WriteKeeperMember(dead, oldDeathStyle, new string[] { "DeathStyle", "mDeathStyle", "DeathStyleVal", "mDeathStyleVal" });
+                    WriteHierarchyMember(dead, oldIsDead, new string[] { "IsDead", "mIsDead" });
+                    WriteHierarchyMember(dead, oldDeathStyle, new string[] { "DeathStyle", "mDeathStyle", "DeathStyleVal", "mDeathStyleVal" });
                     Log("GRAVE_PORTRAIT LIVING_RENDER_RESTORE simId=" + dead.SimDescriptionId.ToString(CultureInfo.InvariantCulture) +
                         " isDead=" + (oldIsDead ? "1" : "0") +
                         " deathStyle=" + oldDeathStyle.ToString());

@@ -176,9 +176,9 @@ namespace ZenneLor
             }
             catch { text += "; lot=?"; }
 
-            object inInventory = ReadKeeperMember(grave, "InInventory", "mInInventory");
+            object inInventory = ReadHierarchyMember(grave, "InInventory", "mInInventory");
             if (inInventory != null) text += "; inInventory=" + SafeName(inInventory.ToString());
-            object parent = ReadKeeperMember(grave, "InventoryParent", "ParentInventory", "mInventoryParent", "inventoryOwner");
+            object parent = ReadHierarchyMember(grave, "InventoryParent", "ParentInventory", "mInventoryParent", "inventoryOwner");
             if (parent != null) text += "; inventoryParent=" + SafeName(parent.GetType().FullName);
             return text;
         }
@@ -214,7 +214,7 @@ namespace ZenneLor
                 object nested = null;
                 try
                 {
-                    PropertyInfo property = CachedInventoryProperty(type, sUrnInventoryMemberNames[i], false);
+                    PropertyInfo property = CachedProperty(type, sUrnInventoryMemberNames[i], false);
                     if (property != null && property.GetIndexParameters().Length == 0)
                         nested = property.GetValue(value, null);
                 }
@@ -223,7 +223,7 @@ namespace ZenneLor
                 {
                     try
                     {
-                        FieldInfo field = CachedInventoryField(type, sUrnInventoryMemberNames[i], false);
+                        FieldInfo field = CachedField(type, sUrnInventoryMemberNames[i], false);
                         if (field != null) nested = field.GetValue(value);
                     }
                     catch { }
@@ -366,7 +366,7 @@ namespace ZenneLor
                     if (!IsMausoleumInventoryType(obj.GetType()))
                         continue;
 
-                    object inventory = ReadKeeperMember(obj, "Inventory", "InventoryComp", "mInventory", "mInventoryComp");
+                    object inventory = ReadHierarchyMember(obj, "Inventory", "InventoryComp", "mInventory", "mInventoryComp");
                     if (inventory == null)
                     {
                         try
@@ -471,7 +471,7 @@ namespace ZenneLor
                 {
                     GameObject obj = objects[i];
                     if (obj == null || obj.HasBeenDestroyed) continue;
-                    object inventory = ReadKeeperMember(obj, "Inventory", "InventoryComp", "mInventory", "mInventoryComp");
+                    object inventory = ReadHierarchyMember(obj, "Inventory", "InventoryComp", "mInventory", "mInventoryComp");
                     if (inventory == null)
                     {
                         try
@@ -579,7 +579,7 @@ namespace ZenneLor
 
             try
             {
-                object inInventory = ReadKeeperMember(grave, "InInventory", "mInInventory");
+                object inInventory = ReadHierarchyMember(grave, "InInventory", "mInInventory");
                 if (inInventory is bool && (bool)inInventory) parentFound = true;
             }
             catch { }
@@ -615,10 +615,10 @@ namespace ZenneLor
             }
             catch { }
 
-            object parent = ReadKeeperMember(grave, "InventoryParent", "ParentInventory", "mInventoryParent", "inventoryOwner");
+            object parent = ReadHierarchyMember(grave, "InventoryParent", "ParentInventory", "mInventoryParent", "inventoryOwner");
             if (parent != null)
             {
-                object comp = ReadKeeperMember(parent, "Inventory", "InventoryComp", "mInventory", "mInventoryComp");
+                object comp = ReadHierarchyMember(parent, "Inventory", "InventoryComp", "mInventory", "mInventoryComp");
                 if (comp != null && !object.ReferenceEquals(comp, parent)) parent = comp;
             }
             if (parent != null)
@@ -668,7 +668,7 @@ namespace ZenneLor
                 catch { }
             }
 
-            object after = ReadKeeperMember(grave, "InInventory", "mInInventory");
+            object after = ReadHierarchyMember(grave, "InInventory", "mInInventory");
             detail = string.Join(";", steps.ToArray()) + (after == null ? "" : ";inInventoryAfter=" + SafeName(after.ToString()));
             return parentFound;
         }

@@ -220,8 +220,8 @@ namespace ZenneLor
 
         private static bool TryReturnSpiritToGrave(ulong deadId, Sim ghost, out string detail)
         {
-            long __afterlifeCallbackTicks = Talsavel.Performance.AfterlifeCallbackTiming.Begin("TryReturnSpiritToGrave");
-            long __afterlifeProfileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "TryReturnSpiritToGrave");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("TryReturnSpiritToGrave");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "TryReturnSpiritToGrave");
         try
         {
             detail = "";
@@ -275,8 +275,8 @@ namespace ZenneLor
         }
         finally
         {
-            Talsavel.Performance.ProfileClient.End(__afterlifeProfileToken);
-            Talsavel.Performance.AfterlifeCallbackTiming.End(__afterlifeCallbackTicks);
+            Talsavel.Performance.ProfileClient.End(profileToken);
+            Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
         }
         }
 
@@ -346,8 +346,8 @@ namespace ZenneLor
 
         private static void SpiritBondVisitUpdate()
         {
-            long __afterlifeCallbackTicks = Talsavel.Performance.AfterlifeCallbackTiming.Begin("SpiritBondVisitUpdate");
-            long __afterlifeProfileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "SpiritBondVisitUpdate");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("SpiritBondVisitUpdate");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "SpiritBondVisitUpdate");
         try
         {
             if (sAfterlifeWorldClosing)
@@ -416,8 +416,8 @@ namespace ZenneLor
         }
         finally
         {
-            Talsavel.Performance.ProfileClient.End(__afterlifeProfileToken);
-            Talsavel.Performance.AfterlifeCallbackTiming.End(__afterlifeCallbackTicks);
+            Talsavel.Performance.ProfileClient.End(profileToken);
+            Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
         }
         }
 
@@ -480,8 +480,8 @@ namespace ZenneLor
 
         private static void UpdateGraveMemorySeason()
         {
-            long __afterlifeCallbackTicks = Talsavel.Performance.AfterlifeCallbackTiming.Begin("UpdateGraveMemorySeason");
-            long __afterlifeProfileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "UpdateGraveMemorySeason");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("UpdateGraveMemorySeason");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "UpdateGraveMemorySeason");
         try
         {
             string season = CurrentSeasonName();
@@ -524,8 +524,8 @@ namespace ZenneLor
         }
         finally
         {
-            Talsavel.Performance.ProfileClient.End(__afterlifeProfileToken);
-            Talsavel.Performance.AfterlifeCallbackTiming.End(__afterlifeCallbackTicks);
+            Talsavel.Performance.ProfileClient.End(profileToken);
+            Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
         }
         }
         private static void ShowGraveSpeechBalloon(Sim actor, string balloonIcon, string label)
@@ -632,10 +632,10 @@ namespace ZenneLor
                 LogException("GRAVE_MEMORY TALK_ANIM " + SafeName(label), ex);
             }
 
-            int beforeToday;
-            int beforeScore;
-            int applied = AddSpiritBondPoints(actor, grave, 5, "grave-talk:" + label, out beforeToday, out beforeScore);
-            detail = label + "." + AfterlifeText.Detail("\nЛичная связь: +", "\nPersonal bond: +") + applied.ToString(CultureInfo.InvariantCulture) + AfterlifeText.Detail(", сейчас ", ", now ") + beforeScore.ToString(CultureInfo.InvariantCulture) + "/200" + AfterlifeText.Detail(" (сегодня ", " (today ") + beforeToday.ToString(CultureInfo.InvariantCulture) + "/20).";
+            int gainedToday;
+            int scoreNow;
+            int applied = AddSpiritBondPoints(actor, grave, 5, "grave-talk:" + label, out gainedToday, out scoreNow);
+            detail = label + "." + AfterlifeText.Detail("\nЛичная связь: +", "\nPersonal bond: +") + applied.ToString(CultureInfo.InvariantCulture) + AfterlifeText.Detail(", сейчас ", ", now ") + scoreNow.ToString(CultureInfo.InvariantCulture) + "/200" + AfterlifeText.Detail(" (сегодня ", " (today ") + gainedToday.ToString(CultureInfo.InvariantCulture) + "/20).";
             return true;
         }
 

@@ -105,20 +105,20 @@ namespace ZenneLor {
 				return;
 			}
 			if (ghost == null || ghost.HasBeenDestroyed) return;
-			ulong did = SpiritVisitSimId(ghost);
-			if (did == 0) return;
+			ulong deadId = SpiritVisitSimId(ghost);
+			if (deadId == 0) return;
 			int now = Environment.TickCount;
 			if (result) {
-				sSpiritFollowFailCount.Remove(did);
-				sSpiritFollowRetryTick[did] = now + 1000;
+				sSpiritFollowFailCount.Remove(deadId);
+				sSpiritFollowRetryTick[deadId] = now + 1000;
 			} else {
 				int fails;
-				if (!sSpiritFollowFailCount.TryGetValue(did, out fails)) fails = 0;
+				if (!sSpiritFollowFailCount.TryGetValue(deadId, out fails)) fails = 0;
 				fails = fails >= 1000 ? 1000 : fails + 1;
-				sSpiritFollowFailCount[did] = fails;
+				sSpiritFollowFailCount[deadId] = fails;
 				int backoff = SpiritTvPolicy.FollowRetryMilliseconds(fails);
-				sSpiritFollowRetryTick[did] = now + backoff;
-				Log("SPIRIT_BOND FOLLOW_ROUTE_FAILED dead=" + did
+				sSpiritFollowRetryTick[deadId] = now + backoff;
+				Log("SPIRIT_BOND FOLLOW_ROUTE_FAILED dead=" + deadId
 					+ " failures=" + fails + " retryMs=" + backoff);
 			}
 		}

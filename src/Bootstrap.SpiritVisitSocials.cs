@@ -37,11 +37,11 @@ namespace ZenneLor
             GroupingSituation existing;
             if (sSpiritVisitGroups.TryGetValue(ghostId, out existing) && existing != null)
             {
-                bool living1 = false;
-                bool dead1 = false;
-                try { living1 = existing.IsSimInGroup(living); } catch { }
-                try { dead1 = existing.IsSimInGroup(ghost); } catch { }
-                if (living1 && dead1)
+                bool livingInGroup = false;
+                bool ghostInGroup = false;
+                try { livingInGroup = existing.IsSimInGroup(living); } catch { }
+                try { ghostInGroup = existing.IsSimInGroup(ghost); } catch { }
+                if (livingInGroup && ghostInGroup)
                 {
                     detail = "existing verified group";
                     return true;
@@ -68,13 +68,13 @@ namespace ZenneLor
                     Log("SPIRIT_BOND GROUP_REAL_FAIL reason=null");
                     return false;
                 }
-                bool living2 = false;
-                bool dead2 = false;
-                try { living2 = group.IsSimInGroup(living); } catch { }
-                try { dead2 = group.IsSimInGroup(ghost); } catch { }
-                if (!living2 || !dead2)
+                bool livingJoined = false;
+                bool ghostJoined = false;
+                try { livingJoined = group.IsSimInGroup(living); } catch { }
+                try { ghostJoined = group.IsSimInGroup(ghost); } catch { }
+                if (!livingJoined || !ghostJoined)
                 {
-                    detail = "membership failed living=" + (living2 ? "1" : "0") + " ghost=" + (dead2 ? "1" : "0");
+                    detail = "membership failed living=" + (livingJoined ? "1" : "0") + " ghost=" + (ghostJoined ? "1" : "0");
                     Log("SPIRIT_BOND GROUP_REAL_FAIL " + detail);
                     try { group.DisbandGroupingSituation(); } catch { }
                     return false;
@@ -249,19 +249,19 @@ namespace ZenneLor
         private static object SpiritVisitLongTermRelationship(object relationship)
         {
             if (relationship == null) return null;
-            return ReadKeeperMember(relationship, new string[] { "LTRelationship", "mLTRelationship", "LongTermRelationship", "mLongTermRelationship", "LTR", "mLTR" });
+            return ReadHierarchyMember(relationship, new string[] { "LTRelationship", "mLTRelationship", "LongTermRelationship", "mLongTermRelationship", "LTR", "mLTR" });
         }
 
         private static object SpiritVisitShortTermContext(object relationship)
         {
             if (relationship == null) return null;
-            return ReadKeeperMember(relationship, new string[] { "STC", "mSTC", "ShortTermContext", "mShortTermContext" });
+            return ReadHierarchyMember(relationship, new string[] { "STC", "mSTC", "ShortTermContext", "mShortTermContext" });
         }
 
         private static bool TryReadEnumInt(object target, out int value, params string[] names)
         {
             value = 0;
-            object raw = ReadKeeperMember(target, names);
+            object raw = ReadHierarchyMember(target, names);
             if (raw == null) return false;
             try { value = Convert.ToInt32(raw, CultureInfo.InvariantCulture); return true; }
             catch { return false; }
@@ -270,7 +270,7 @@ namespace ZenneLor
         private static bool TryReadEnumLong(object target, out long value, params string[] names)
         {
             value = 0L;
-            object raw = ReadKeeperMember(target, names);
+            object raw = ReadHierarchyMember(target, names);
             if (raw == null) return false;
             try { value = Convert.ToInt64(raw, CultureInfo.InvariantCulture); return true; }
             catch { return false; }
@@ -292,8 +292,8 @@ namespace ZenneLor
                         PropertyInfo p = type.GetProperty(name, flags);
                         if (p != null && p.CanWrite && p.PropertyType != null && p.PropertyType.IsEnum)
                         {
-                            object ev = Enum.Parse(p.PropertyType, enumName, true);
-                            p.SetValue(target, ev, null);
+                            object enumValue = Enum.Parse(p.PropertyType, enumName, true);
+                            p.SetValue(target, enumValue, null);
                             return true;
                         }
                     }
@@ -303,8 +303,8 @@ namespace ZenneLor
                         FieldInfo f = type.GetField(name, flags);
                         if (f != null && !f.IsInitOnly && f.FieldType != null && f.FieldType.IsEnum)
                         {
-                            object ev = Enum.Parse(f.FieldType, enumName, true);
-                            f.SetValue(target, ev);
+                            object enumValue = Enum.Parse(f.FieldType, enumName, true);
+                            f.SetValue(target, enumValue);
                             return true;
                         }
                     }
@@ -322,10 +322,10 @@ namespace ZenneLor
             bool wrote = false;
             if (rel != null)
             {
-                wrote = WriteKeeperMember(rel, liking, new string[] { "Liking", "mLiking", "LTRLiking", "CurrentLTRLiking" });
+                wrote = WriteHierarchyMember(rel, liking, new string[] { "Liking", "mLiking", "LTRLiking", "CurrentLTRLiking" });
                 if (wrote) TryInvokeCeremonyNoArg(rel, new string[] { "UpdateState", "CalculateLTRState" });
             }
-            if (!wrote) wrote = WriteKeeperMember(relationship, liking, new string[] { "CurrentLTRLiking", "LTRLiking", "Liking", "mLiking" });
+            if (!wrote) wrote = WriteHierarchyMember(relationship, liking, new string[] { "CurrentLTRLiking", "LTRLiking", "Liking", "mLiking" });
             return wrote;
         }
 
@@ -346,9 +346,9 @@ namespace ZenneLor
             visit.HugHadLtrState = TryReadEnumInt(ltr, out visit.HugOriginalLtrState, new string[] { "CurrentLTR", "mCurrentLtr", "CurrentLtr", "mCurrentLTR" });
             visit.HugHadStcState = TryReadEnumInt(stc, out visit.HugOriginalStcState, new string[] { "CurrentSTC", "mCurrentStc", "CurrentStc", "mCurrentSTC" });
             visit.HugHadStcCommodity = TryReadEnumLong(stc, out visit.HugOriginalStcCommodity, new string[] { "CurrentCommodity", "mCurrentCommodityType", "CurrentCommodityType" });
-            try { object o = ReadKeeperMember(stc, new string[] { "CurrentCommodityValue", "mCurrentCommodityValue" }); visit.HugOriginalStcCommodityValue = (o != null) ? Convert.ToSingle(o, CultureInfo.InvariantCulture) : 0f; } catch { visit.HugOriginalStcCommodityValue = 0f; }
-            try { object o = ReadKeeperMember(stc, new string[] { "mAsymmetricStcProgress", "AsymmetricStcProgress" }); visit.HugOriginalStcAsymmetric = (o != null) ? Convert.ToSingle(o, CultureInfo.InvariantCulture) : 0f; } catch { visit.HugOriginalStcAsymmetric = 0f; }
-            try { object o = ReadKeeperMember(stc, new string[] { "mSymmetricStcProgress", "SymmetricStcProgress" }); visit.HugOriginalStcSymmetric = (o != null) ? Convert.ToSingle(o, CultureInfo.InvariantCulture) : 0f; } catch { visit.HugOriginalStcSymmetric = 0f; }
+            try { object o = ReadHierarchyMember(stc, new string[] { "CurrentCommodityValue", "mCurrentCommodityValue" }); visit.HugOriginalStcCommodityValue = (o != null) ? Convert.ToSingle(o, CultureInfo.InvariantCulture) : 0f; } catch { visit.HugOriginalStcCommodityValue = 0f; }
+            try { object o = ReadHierarchyMember(stc, new string[] { "mAsymmetricStcProgress", "AsymmetricStcProgress" }); visit.HugOriginalStcAsymmetric = (o != null) ? Convert.ToSingle(o, CultureInfo.InvariantCulture) : 0f; } catch { visit.HugOriginalStcAsymmetric = 0f; }
+            try { object o = ReadHierarchyMember(stc, new string[] { "mSymmetricStcProgress", "SymmetricStcProgress" }); visit.HugOriginalStcSymmetric = (o != null) ? Convert.ToSingle(o, CultureInfo.InvariantCulture) : 0f; } catch { visit.HugOriginalStcSymmetric = 0f; }
 
             bool likingWritten = WriteSpiritVisitRelationshipLiking(relationship, 100f);
             bool ltrWritten = TryWriteEnumByName(ltr, "BestFriend", new string[] { "CurrentLTR", "mCurrentLtr", "CurrentLtr", "mCurrentLTR" });
@@ -358,13 +358,13 @@ namespace ZenneLor
             bool commodityWritten = TryWriteEnumByName(stc, "Friendly", new string[] { "CurrentCommodity", "mCurrentCommodityType", "CurrentCommodityType" });
             if (stc != null)
             {
-                WriteKeeperMember(stc, 100f, new string[] { "CurrentCommodityValue", "mCurrentCommodityValue" });
-                WriteKeeperMember(stc, 100f, new string[] { "mAsymmetricStcProgress", "AsymmetricStcProgress" });
-                WriteKeeperMember(stc, 100f, new string[] { "mSymmetricStcProgress", "SymmetricStcProgress" });
+                WriteHierarchyMember(stc, 100f, new string[] { "CurrentCommodityValue", "mCurrentCommodityValue" });
+                WriteHierarchyMember(stc, 100f, new string[] { "mAsymmetricStcProgress", "AsymmetricStcProgress" });
+                WriteHierarchyMember(stc, 100f, new string[] { "mSymmetricStcProgress", "SymmetricStcProgress" });
             }
             visit.HugAcceptanceOverrideActive = likingWritten || ltrWritten || stcWritten || commodityWritten;
-            object currentLtr = ReadKeeperMember(ltr, new string[] { "CurrentLTR", "mCurrentLtr", "CurrentLtr", "mCurrentLTR" });
-            object currentStc = ReadKeeperMember(stc, new string[] { "CurrentSTC", "mCurrentStc", "CurrentStc", "mCurrentSTC" });
+            object currentLtr = ReadHierarchyMember(ltr, new string[] { "CurrentLTR", "mCurrentLtr", "CurrentLtr", "mCurrentLTR" });
+            object currentStc = ReadHierarchyMember(stc, new string[] { "CurrentSTC", "mCurrentStc", "CurrentStc", "mCurrentSTC" });
             float effective = ReadCeremonyRelationshipLiking(relationship);
             Log("SPIRIT_BOND HUG_ACCEPT_BEGIN living=" + visit.LivingId.ToString(CultureInfo.InvariantCulture) +
                 " dead=" + visit.DeadId.ToString(CultureInfo.InvariantCulture) +
@@ -387,12 +387,12 @@ namespace ZenneLor
                 object ltr = SpiritVisitLongTermRelationship(relationship);
                 object stc = SpiritVisitShortTermContext(relationship);
                 restored = WriteSpiritVisitRelationshipLiking(relationship, visit.HugOriginalLiking);
-                if (visit.HugHadLtrState) WriteKeeperMember(ltr, visit.HugOriginalLtrState, new string[] { "CurrentLTR", "mCurrentLtr", "CurrentLtr", "mCurrentLTR" });
-                if (visit.HugHadStcState) WriteKeeperMember(stc, visit.HugOriginalStcState, new string[] { "CurrentSTC", "mCurrentStc", "CurrentStc", "mCurrentSTC" });
-                if (visit.HugHadStcCommodity) WriteKeeperMember(stc, visit.HugOriginalStcCommodity, new string[] { "CurrentCommodity", "mCurrentCommodityType", "CurrentCommodityType" });
-                WriteKeeperMember(stc, visit.HugOriginalStcCommodityValue, new string[] { "CurrentCommodityValue", "mCurrentCommodityValue" });
-                WriteKeeperMember(stc, visit.HugOriginalStcAsymmetric, new string[] { "mAsymmetricStcProgress", "AsymmetricStcProgress" });
-                WriteKeeperMember(stc, visit.HugOriginalStcSymmetric, new string[] { "mSymmetricStcProgress", "SymmetricStcProgress" });
+                if (visit.HugHadLtrState) WriteHierarchyMember(ltr, visit.HugOriginalLtrState, new string[] { "CurrentLTR", "mCurrentLtr", "CurrentLtr", "mCurrentLTR" });
+                if (visit.HugHadStcState) WriteHierarchyMember(stc, visit.HugOriginalStcState, new string[] { "CurrentSTC", "mCurrentStc", "CurrentStc", "mCurrentSTC" });
+                if (visit.HugHadStcCommodity) WriteHierarchyMember(stc, visit.HugOriginalStcCommodity, new string[] { "CurrentCommodity", "mCurrentCommodityType", "CurrentCommodityType" });
+                WriteHierarchyMember(stc, visit.HugOriginalStcCommodityValue, new string[] { "CurrentCommodityValue", "mCurrentCommodityValue" });
+                WriteHierarchyMember(stc, visit.HugOriginalStcAsymmetric, new string[] { "mAsymmetricStcProgress", "AsymmetricStcProgress" });
+                WriteHierarchyMember(stc, visit.HugOriginalStcSymmetric, new string[] { "mSymmetricStcProgress", "SymmetricStcProgress" });
             }
             Log("SPIRIT_BOND HUG_ACCEPT_END living=" + visit.LivingId.ToString(CultureInfo.InvariantCulture) +
                 " dead=" + visit.DeadId.ToString(CultureInfo.InvariantCulture) +

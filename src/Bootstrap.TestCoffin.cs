@@ -344,13 +344,13 @@ namespace ZenneLor
             {
                 try
                 {
-                    PropertyInfo property = CachedInventoryProperty(type, names[i], false);
+                    PropertyInfo property = CachedProperty(type, names[i], false);
                     if (property != null && property.GetIndexParameters().Length == 0) { return property.GetValue(obj, null); }
                 }
                 catch { }
                 try
                 {
-                    FieldInfo field = CachedInventoryField(type, names[i], false);
+                    FieldInfo field = CachedField(type, names[i], false);
                     if (field != null) { return field.GetValue(obj); }
                 }
                 catch { }

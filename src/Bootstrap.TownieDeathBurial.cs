@@ -325,9 +325,9 @@ namespace ZenneLor
         private static bool IsHumanTownieDescription(SimDescription description)
         {
             if (description == null) return false;
-            object isHumanObject = ReadKeeperMember(description, "IsHuman", "mIsHuman");
+            object isHumanObject = ReadHierarchyMember(description, "IsHuman", "mIsHuman");
             if (isHumanObject is bool) return (bool)isHumanObject;
-            object speciesObject = ReadKeeperMember(description, "Species", "mSpecies");
+            object speciesObject = ReadHierarchyMember(description, "Species", "mSpecies");
             if (speciesObject != null)
             {
                 string species = speciesObject.ToString();

@@ -373,17 +373,17 @@ namespace ZenneLor
                 if (description.SimDescriptionId == sCemeteryKeeperSimId &&
                     sCemeteryKeeperSimId != 0UL)
                 {
-                    WriteKeeperMember(description, false, "IsDead", "mIsDead");
-                    WriteKeeperMember(description, 0, "DeathStyle", "mDeathStyle",
+                    WriteHierarchyMember(description, false, "IsDead", "mIsDead");
+                    WriteHierarchyMember(description, 0, "DeathStyle", "mDeathStyle",
                         "DeathStyleVal", "mDeathStyleVal");
                     Sim keeperSim = description.CreatedSim;
                     if (keeperSim != null)
                     {
-                        WriteKeeperMember(keeperSim, false, "IsDead", "mIsDead");
-                        InvokeKeeperNoArg(keeperSim, "ResurrectSim",
+                        WriteHierarchyMember(keeperSim, false, "IsDead", "mIsDead");
+                        InvokeFirstNoArgMethod(keeperSim, "ResurrectSim",
                             "DeathResurrectSim", "Resurrect");
                     }
-                    InvokeKeeperNoArg(description, "ResurrectSim",
+                    InvokeFirstNoArgMethod(description, "ResurrectSim",
                         "DeathResurrectSim", "Resurrect");
                     ProtectCemeteryKeeperDescription(description);
                     Log("CEMETERY_KEEPER DEATH_INTERCEPT simId=" +

@@ -21,11 +21,11 @@ namespace ZenneLor
         internal CathedralFrame(CathedralPoint origin, float fx, float fz)
         {
             Origin = origin;
-            double l = Math.Sqrt((double)fx * fx + (double)fz * fz);
-            if (l < 0.0001d || double.IsNaN(l) || double.IsInfinity(l))
+            double length = Math.Sqrt((double)fx * fx + (double)fz * fz);
+            if (length < 0.0001d || double.IsNaN(length) || double.IsInfinity(length))
                 throw new FormatException("Invalid anchor direction");
-            FX = (float)(fx / l);
-            FZ = (float)(fz / l);
+            FX = (float)(fx / length);
+            FZ = (float)(fz / length);
         }
 
         internal CathedralPoint LocalPoint(CathedralPoint p)
@@ -163,7 +163,7 @@ namespace ZenneLor
                 for (int j = 0; j < i; j++)
                     if (a.SameKind(Anchors[j])) throw new FormatException("Ambiguous cathedral anchor");
             }
-            int[] chosen = new int[4];
+            int[] pointsPerScene = new int[4];
             bool[,] used = new bool[4, 3];
             for (int i = 0; i < Scenes.Count; i++)
             {
@@ -174,10 +174,10 @@ namespace ZenneLor
                     !Direction(s.TableForward) || !Direction(s.CoffinForward))
                     throw new FormatException("Invalid chapel scene point");
                 used[s.Scene, s.Index] = true;
-                chosen[s.Scene]++;
+                pointsPerScene[s.Scene]++;
             }
             for (int s = 1; s <= 3; s++)
-                if (chosen[s] != 0 && chosen[s] != s)
+                if (pointsPerScene[s] != 0 && pointsPerScene[s] != s)
                     throw new FormatException("Incomplete chapel scene");
             Dictionary<int, bool> numbers = new Dictionary<int, bool>();
             int points = 0;
