@@ -86,18 +86,18 @@ namespace ZenneLor
                 Bootstrap.LogSpiritNativeStage("HUNTER_SCAN", "BEGIN", Actor, SearchAnchor == null ? (GameObject)Actor : (GameObject)SearchAnchor);
                 EnterStateMachine("GhostHunter", "Enter Scan", "x");
                 AnimateSim("Scan");
-                bool sharedScanCompleted = DoTimedLoop(Math.Max(5f, GhostHunter.ScanForGhosts.kTimeToScan));
+                bool scanCompleted = DoTimedLoop(Math.Max(5f, GhostHunter.ScanForGhosts.kTimeToScan));
                 if (!Bootstrap.IsHunterGenerationCurrent(acceptedGeneration))
                 {
                     return false;
                 }
                 AnimateSim("Exit Scan");
-                EndCommodityUpdates(sharedScanCompleted);
+                EndCommodityUpdates(scanCompleted);
                 commodityUpdatesBegan = false;
                 StandardExit();
                 standardEntered = false;
                 Bootstrap.LogSpiritNativeStage("HUNTER_SCAN", "END", Actor, SearchAnchor == null ? (GameObject)Actor : (GameObject)SearchAnchor);
-                scanResult = sharedScanCompleted && !Cancelled && Bootstrap.HunterSearchAllowed(Actor, RequestToken, Target);
+                scanResult = scanCompleted && !Cancelled && Bootstrap.HunterSearchAllowed(Actor, RequestToken, Target);
                 return scanResult;
             }
             catch (ResetException)

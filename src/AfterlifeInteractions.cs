@@ -255,7 +255,7 @@ namespace ZenneLor
 
         public override bool Run()
         {
-            bool entered = false, commandsBegan = false, returnedForReset = false, weedCleared = false;
+            bool entered = false, commodityUpdatesBegan = false, loopCompleted = false, weedCleared = false;
             string clearReason = "";
             try
             {
@@ -267,27 +267,27 @@ namespace ZenneLor
                 }
                 StandardEntry();
                 entered = true;
-                BeginCommodityUpdates(); commandsBegan = true;
+                BeginCommodityUpdates(); commodityUpdatesBegan = true;
                 EnterStateMachine("plantMedium", "Enter Standing", "x");
                 AnimateSim("Loop Weed");
-                returnedForReset = DoTimedLoop(Weeds.Weed.kSimMinutesToWeed);
+                loopCompleted = DoTimedLoop(Weeds.Weed.kSimMinutesToWeed);
                 AnimateSim("Exit Standing");
-                Bootstrap.Log("GRAVE_CARE WEED_ANIM LOOP_END result=" + (returnedForReset ? "1" : "0"));
+                Bootstrap.Log("GRAVE_CARE WEED_ANIM LOOP_END result=" + (loopCompleted ? "1" : "0"));
                 weedCleared = Bootstrap.CleanGraveWeedPairFromWeed(Actor, Target, out clearReason);
-                if (commandsBegan) { EndCommodityUpdates(true); commandsBegan = false; }
+                if (commodityUpdatesBegan) { EndCommodityUpdates(true); commodityUpdatesBegan = false; }
                 if (entered) { StandardExit(); entered = false; }
                 if (!weedCleared && !string.IsNullOrEmpty(clearReason))
                     Bootstrap.ReportAfterlifePlayerAction(
                         AfterlifeText.Detail("Уход за могилой", "Grave care"), false, clearReason,
                         AfterlifeText.Detail("Не удалось убрать сорняки. Проверьте, свободен ли подход к могиле.",
                             "Could not clear the weeds. Check that the grave is accessible."));
-                return returnedForReset && weedCleared;
+                return loopCompleted && weedCleared;
             }
             catch (ResetException) { throw; }
             catch (Exception ex) { Bootstrap.LogException("GRAVE_CARE NATIVE_WEED_ANIM", ex); return false; }
             finally
             {
-                if (commandsBegan) { try { EndCommodityUpdates(false); } catch { } }
+                if (commodityUpdatesBegan) { try { EndCommodityUpdates(false); } catch { } }
                 if (entered) { try { StandardExit(); } catch { } }
             }
         }

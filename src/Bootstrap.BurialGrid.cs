@@ -253,42 +253,42 @@ namespace ZenneLor
             right = NormalizeHorizontalForward(right);
             float step = gridCellSize * 2f;
 
-            float minAlongForward = float.MaxValue;
-            float maxAlongForward = float.MinValue;
             float minAlongRight = float.MaxValue;
             float maxAlongRight = float.MinValue;
+            float minAlongForward = float.MaxValue;
+            float maxAlongForward = float.MinValue;
             for (int i = 0; i < frontier.Count; i++)
             {
                 Vector3 basePoint;
                 if (!worldPoints.TryGetValue(BurialCellKey(frontier[i]), out basePoint)) continue;
                 Vector3 delta = basePoint - anchorReference;
-                float alongForward = delta.x * right.x + delta.z * right.z;
-                float alongRight = delta.x * forward.x + delta.z * forward.z;
-                if (alongForward < minAlongForward) minAlongForward = alongForward;
-                if (alongForward > maxAlongForward) maxAlongForward = alongForward;
+                float alongRight = delta.x * right.x + delta.z * right.z;
+                float alongForward = delta.x * forward.x + delta.z * forward.z;
                 if (alongRight < minAlongRight) minAlongRight = alongRight;
                 if (alongRight > maxAlongRight) maxAlongRight = alongRight;
+                if (alongForward < minAlongForward) minAlongForward = alongForward;
+                if (alongForward > maxAlongForward) maxAlongForward = alongForward;
             }
-            if (minAlongForward == float.MaxValue || minAlongRight == float.MaxValue)
+            if (minAlongRight == float.MaxValue || minAlongForward == float.MaxValue)
             {
                 detail = AfterlifeText.Detail("Не удалось построить локальную сетку внутри сектора.", "Could not build a local grid inside the section.");
                 return false;
             }
 
-            int firstForward = (int)Math.Floor(minAlongForward / step) - 1;
-            int lastForward = (int)Math.Ceiling(maxAlongForward / step) + 1;
             int firstRight = (int)Math.Floor(minAlongRight / step) - 1;
             int lastRight = (int)Math.Ceiling(maxAlongRight / step) + 1;
+            int firstForward = (int)Math.Floor(minAlongForward / step) - 1;
+            int lastForward = (int)Math.Ceiling(maxAlongForward / step) + 1;
             Dictionary<string, bool> candidateLookup = new Dictionary<string, bool>();
 
-            for (int rightStep = firstRight; rightStep <= lastRight; rightStep++)
+            for (int forwardStep = firstForward; forwardStep <= lastForward; forwardStep++)
             {
-                for (int forwardStep = firstForward; forwardStep <= lastForward; forwardStep++)
+                for (int rightStep = firstRight; rightStep <= lastRight; rightStep++)
                 {
                     Vector3 candidate = new Vector3(
-                        anchorReference.x + right.x * forwardStep * step + forward.x * rightStep * step,
+                        anchorReference.x + right.x * rightStep * step + forward.x * forwardStep * step,
                         anchorReference.y,
-                        anchorReference.z + right.z * forwardStep * step + forward.z * rightStep * step);
+                        anchorReference.z + right.z * rightStep * step + forward.z * forwardStep * step);
                     candidate.y = World.GetTerrainHeight(candidate.x, candidate.z, true);
 
                     LotLocation candidateLocation = LotLocation.Invalid;

@@ -257,7 +257,7 @@ namespace ZenneLor
         }
         private static void MaintainCeremonyMourningOutfits()
         {
-            long cost = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
                 "MaintainCeremonyMourningOutfits");
             try {
                 if (sAfterlifeWorldClosing) return;
@@ -289,7 +289,7 @@ namespace ZenneLor
                 }
                 RequestCeremonyKeeperMourningOutfit();
             } finally {
-                Talsavel.Performance.AfterlifeCallbackTiming.End(cost);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
         private static void ResetCeremonyMourningOutfitRuntime()

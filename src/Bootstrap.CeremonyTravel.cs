@@ -272,19 +272,19 @@ namespace ZenneLor
                 }
             }
 
-            List<GameObject> finals = new List<GameObject>();
+            List<GameObject> benches = new List<GameObject>();
             try
             {
-                string graveyardName;
+                string graveyardDetail;
                 Lot graveyardLot;
-                if (!TryFindCityGraveyard(out graveyardLot, out graveyardName) || graveyardLot == null || graveyardLot.LotId != sChapelRoomLotId)
+                if (!TryFindCityGraveyard(out graveyardLot, out graveyardDetail) || graveyardLot == null || graveyardLot.LotId != sChapelRoomLotId)
                 {
-                    return finals;
+                    return benches;
                 }
                 GameObject[] objects = graveyardLot.GetObjects<GameObject>();
                 if (objects == null)
                 {
-                    return finals;
+                    return benches;
                 }
 
                 foreach (GameObject obj in objects)
@@ -303,19 +303,19 @@ namespace ZenneLor
                     Log("CEREMONY_SEAT SCAN objectId=" + obj.ObjectId.ToString() + " room=" + obj.RoomId.ToString(CultureInfo.InvariantCulture) + " altarRoom=" + sChapelRoomId.ToString(CultureInfo.InvariantCulture) + " nativeSeats=" + nativeSeats.ToString(CultureInfo.InvariantCulture) + " accepted=" + (accepted ? "1" : "0"));
                     if (accepted)
                     {
-                        finals.Add(obj);
+                        benches.Add(obj);
                     }
                 }
 
                 // Keep the eight benches nearest to the coffin.
-                finals.Sort(delegate(GameObject a, GameObject b)
+                benches.Sort(delegate(GameObject a, GameObject b)
                 {
-                    int by = CeremonyBenchDistanceSquared(a).CompareTo(CeremonyBenchDistanceSquared(b));
-                    return by != 0 ? by : a.ObjectId.Value.CompareTo(b.ObjectId.Value);
+                    int order = CeremonyBenchDistanceSquared(a).CompareTo(CeremonyBenchDistanceSquared(b));
+                    return order != 0 ? order : a.ObjectId.Value.CompareTo(b.ObjectId.Value);
                 });
-                if (finals.Count > 8)
+                if (benches.Count > 8)
                 {
-                    finals.RemoveRange(8, finals.Count - 8);
+                    benches.RemoveRange(8, benches.Count - 8);
                 }
             }
             catch (ResetException)
@@ -327,11 +327,11 @@ namespace ZenneLor
                 LogException("CEREMONY_SEAT SCAN", ex);
             }
 
-            sCeremonyBenchCache = new List<GameObject>(finals);
+            sCeremonyBenchCache = new List<GameObject>(benches);
             sCeremonyBenchCacheLotId = sChapelRoomLotId;
             sCeremonyBenchCacheUntil = now + SimClock.ConvertToTicks(15f, TimeUnit.Minutes); // removed furniture forces an early rebuild
-            Log("CEREMONY_SEAT BENCHES count=" + finals.Count.ToString(CultureInfo.InvariantCulture) + " capacity=" + (finals.Count * 2).ToString(CultureInfo.InvariantCulture));
-            return finals;
+            Log("CEREMONY_SEAT BENCHES count=" + benches.Count.ToString(CultureInfo.InvariantCulture) + " capacity=" + (benches.Count * 2).ToString(CultureInfo.InvariantCulture));
+            return benches;
         }
 
         private static List<InteractionInstance> CeremonyQueueSnapshot(Sim sim)

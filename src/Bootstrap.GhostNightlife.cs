@@ -299,8 +299,8 @@ namespace ZenneLor
 
         private static void GhostNightlifeUpdate()
         {
-            long t = Talsavel.Performance.AfterlifeCallbackTiming.Begin("GhostNightlifeUpdate");
-            long pt = Talsavel.Performance.ProfileClient.Begin("Afterlife", "GhostNightlifeUpdate");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("GhostNightlifeUpdate");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "GhostNightlifeUpdate");
             try
             {
                 if (!IsGhostNightTime()) return;
@@ -329,8 +329,8 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(pt);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(t);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 

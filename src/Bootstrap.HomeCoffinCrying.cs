@@ -351,10 +351,10 @@ namespace ZenneLor
                 }
                 sHomeCoffinIntroPending = false;
                 BeginHomeMourning(family);
-                int samples = ApplyMourningDaysBuff(family, sMourningDeceasedSimId);
+                int buffRecipients = ApplyMourningDaysBuff(family, sMourningDeceasedSimId);
                 Log("HOME_COFFIN_INTRO CONFIRMED endTicks=" + sMourningEndTicks.ToString(
                     CultureInfo.InvariantCulture) + " durationHours=48" +
-                    " buffRecipients=" + samples.ToString(CultureInfo.InvariantCulture));
+                    " buffRecipients=" + buffRecipients.ToString(CultureInfo.InvariantCulture));
             }
             catch (ResetException)
             {
@@ -615,10 +615,10 @@ namespace ZenneLor
                 Vector3 coffinCenter = sCeremonyFinaleCenters[graveIndex];
                 Vector3 forward = sCeremonyFinaleForwards[graveIndex];
                 Vector3 side = new Vector3(forward.z, 0f, -forward.x);
-                for (int side2 = -1; side2 <= 1; side2 += 2)
+                for (int sideSign = -1; sideSign <= 1; sideSign += 2)
                 {
                     StartCeremonyCoverEffect("ep6GenieLotSparks_main",
-                        coffinCenter + side * (side2 * 0.65f), forward, 0.75f);
+                        coffinCenter + side * (sideSign * 0.65f), forward, 0.75f);
                 }
             }
             if (sCeremonyFinaleEffects.Count == 0)
@@ -740,13 +740,13 @@ namespace ZenneLor
                     (graveView ? "2500" : "4000"));
                 return false;
             }
-            long realElapsed = DateTime.UtcNow.Ticks;
-            if (realElapsed < sCeremonyFinaleViewAt)
+            long realNowTicks = DateTime.UtcNow.Ticks;
+            if (realNowTicks < sCeremonyFinaleViewAt)
             {
-                sCeremonyFinaleViewAt = realElapsed;
+                sCeremonyFinaleViewAt = realNowTicks;
                 return false;
             }
-            return realElapsed - sCeremonyFinaleViewAt >=
+            return realNowTicks - sCeremonyFinaleViewAt >=
                 ((graveView ? 2500L : 4000L) * 10000L);
         }
 

@@ -265,9 +265,9 @@ namespace ZenneLor
             string text=AfterlifeText.ErrorOriginal(detail.Trim());
             string[] hints=new string[]{"Подробности записаны в лог.","Причина записана в лог.","Подробности в логе.","Соберите логи."};
             for (int i=0;i<hints.Length;i++) { string hint=hints[i]; text=text.Replace(hint,"").Trim(); }
-            bool human=false;
-            foreach (char c in text) if ((c>='А'&&c<='я')||c=='ё'||c=='Ё') { human=true;break; }
-            if (!human||text.Length==0||text.Length>700) return fallback;
+            bool hasCyrillic=false;
+            foreach (char c in text) if ((c>='А'&&c<='я')||c=='ё'||c=='Ё') { hasCyrillic=true;break; }
+            if (!hasCyrillic||text.Length==0||text.Length>700) return fallback;
             string[] diagnosticMarkers=new string[]{"PASS","FAIL","QUEUED","0x","key:","SimId","LotId","RoomId","ObjectId","SimDescription",
                 "Exception","CreateObject","GhostSetup","Urnstone","ResourceKey","object=","actor=","target=","reason=","queue=",
                 "queued=","preset=","frame=","x=","y=","z=","Соберите AFTERLIFE","смотри лог","смотрите лог","собери лог","Соберите логи"};

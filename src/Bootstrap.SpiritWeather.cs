@@ -580,10 +580,10 @@ namespace ZenneLor
                 && state.LivingState.RunSucceeded;
             bool ghostSucceeded = ghostFinished
                 && state.GhostState.RunSucceeded;
-            bool snowballsFinished = session.Kind
+            bool isSnowballs = session.Kind
                 == SpiritSharedKind.Snowballs;
             SnowWaterFight fight = state.Target as SnowWaterFight;
-            bool nativeGameOver = snowballsFinished && state.Together
+            bool nativeGameOver = isSnowballs && state.Together
                 && fight != null && fight.IsGameOver;
             SpiritWeatherDecision decision = SpiritWeatherPolicy.Decide(
                 now,
@@ -600,7 +600,7 @@ namespace ZenneLor
                 livingOutstanding && ghostOutstanding,
                 livingFinished && ghostFinished,
                 livingSucceeded && ghostSucceeded,
-                !snowballsFinished
+                !isSnowballs
                     && session.Kind != SpiritSharedKind.IceSkate
                     && ((livingSucceeded && ghostOutstanding)
                         || (ghostSucceeded && livingOutstanding)),

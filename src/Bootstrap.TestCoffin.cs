@@ -298,8 +298,8 @@ namespace ZenneLor
                     MethodInfo[] methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic);
                     for (int j = 0; j < methods.Length; j++)
                     {
-                        string lowerName = methods[j].Name;
-                        if (lowerName.IndexOf("Resource", StringComparison.OrdinalIgnoreCase) >= 0 || lowerName.IndexOf("Get", StringComparison.OrdinalIgnoreCase) == 0)
+                        string methodName = methods[j].Name;
+                        if (methodName.IndexOf("Resource", StringComparison.OrdinalIgnoreCase) >= 0 || methodName.IndexOf("Get", StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             Log("API_DIAG " + names[i] + " " + MethodSignature(methods[j]));
                         }

@@ -54,9 +54,9 @@ namespace ZenneLor
 
         public override bool Run()
         {
-            string ignoredMessage;
-            bool choiceAccepted = Bootstrap.StartSpiritWatchTvTogether(Actor, Target, out ignoredMessage);
-            try { Bootstrap.ReportAfterlifePlayerAction(AfterlifeText.Detail("Совместный просмотр телевизора", "Watch TV together"), choiceAccepted, ignoredMessage, AfterlifeText.Detail("Не удалось начать просмотр. Рядом нужен доступный телевизор.", "Could not start watching. An accessible TV is needed nearby.")); } catch { }
+            string message;
+            bool choiceAccepted = Bootstrap.StartSpiritWatchTvTogether(Actor, Target, out message);
+            try { Bootstrap.ReportAfterlifePlayerAction(AfterlifeText.Detail("Совместный просмотр телевизора", "Watch TV together"), choiceAccepted, message, AfterlifeText.Detail("Не удалось начать просмотр. Рядом нужен доступный телевизор.", "Could not start watching. An accessible TV is needed nearby.")); } catch { }
             return choiceAccepted;
         }
     }
@@ -104,9 +104,9 @@ namespace ZenneLor
 
         public override bool Run()
         {
-            string ignoredMessage;
-            bool stayed = Bootstrap.AskSpiritStayLonger(Actor, Target, out ignoredMessage);
-            try { Bootstrap.ReportAfterlifePlayerAction(AfterlifeText.Detail("Продление встречи с духом", "Extend the spirit's visit"), stayed, ignoredMessage, AfterlifeText.Detail("Сейчас не удалось продлить встречу с духом.", "Could not extend the spirit's visit right now.")); } catch { }
+            string message;
+            bool stayed = Bootstrap.AskSpiritStayLonger(Actor, Target, out message);
+            try { Bootstrap.ReportAfterlifePlayerAction(AfterlifeText.Detail("Продление встречи с духом", "Extend the spirit's visit"), stayed, message, AfterlifeText.Detail("Сейчас не удалось продлить встречу с духом.", "Could not extend the spirit's visit right now.")); } catch { }
             return stayed;
         }
     }
