@@ -39,8 +39,8 @@ namespace ZenneLor
 
         private bool PlaceHunterJigLocally()
         {
-            Vector3 maximumGap = Actor.Position - Target.Position;
-            if (maximumGap.LengthSqr() > 16f &&
+            Vector3 offsetToTarget = Actor.Position - Target.Position;
+            if (offsetToTarget.LengthSqr() > 16f &&
                 !Actor.RouteToObjectRadius(Target, 3f))
             {
                 return false;

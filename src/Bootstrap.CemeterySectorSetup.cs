@@ -78,11 +78,11 @@ namespace ZenneLor
             SetCemeterySectorCornerB(sector, Vector3.Zero);
 
             Lot burialLot;
-            Vector3 gridOrigin;
+            Vector3 gridForward;
             float gridSpacing;
             List<Vector3> activeCandidates;
             string scanProblem;
-            if (!TryScanFencedBurialSector(sector, target, out burialLot, out gridOrigin, out gridSpacing, out activeCandidates, out scanProblem))
+            if (!TryScanFencedBurialSector(sector, target, out burialLot, out gridForward, out gridSpacing, out activeCandidates, out scanProblem))
             {
                 SetCemeterySectorLayout(sector, false, 0UL, 1f, new Vector3(0f, 0f, 1f), null);
                 detail = AfterlifeText.Detail("Сектор сохранён, но быструю сетку построить не удалось: ", "The section was saved, but its cached burial grid could not be built: ") +
@@ -96,7 +96,7 @@ namespace ZenneLor
                 return false;
             }
 
-            SetCemeterySectorLayout(sector, true, burialLot.LotId, gridSpacing, gridOrigin, activeCandidates);
+            SetCemeterySectorLayout(sector, true, burialLot.LotId, gridSpacing, gridForward, activeCandidates);
             Log("CEMETERY_SECTOR FAST_LAYOUT PASS sector=" + sector.ToString(CultureInfo.InvariantCulture) +
                 " candidates=" + activeCandidates.Count.ToString(CultureInfo.InvariantCulture));
 
@@ -163,9 +163,9 @@ namespace ZenneLor
                 {
                     bool enabled;
                     ulong lotId;
-                    int valid;
+                    int roomId;
                     Vector3 seed, forward;
-                    if (TryGetCemeterySectorRaw(sectors[sectorScan], out enabled, out lotId, out valid, out seed, out forward))
+                    if (TryGetCemeterySectorRaw(sectors[sectorScan], out enabled, out lotId, out roomId, out seed, out forward))
                     {
                         if (enabled && lotId == cemeteryLotId) cemeterySectors.Add(sectors[sectorScan]);
                     }

@@ -48,8 +48,8 @@ namespace ZenneLor
             int[] seatFill = new int[benches.Count];
             for (int fi = 0; fi < familyAssigned; fi++)
             {
-                int oldBench = fi / 2;
-                if (oldBench >= 0 && oldBench < seatFill.Length) seatFill[oldBench]++;
+                int familyBench = fi / 2;
+                if (familyBench >= 0 && familyBench < seatFill.Length) seatFill[familyBench]++;
             }
 
             int batchIndex = 0;
@@ -275,11 +275,11 @@ namespace ZenneLor
             {
                 ulong otherId = ids[i];
                 if (otherId == id) return true;
-                GameObject occupant = null;
-                if (!sCeremonyFamilySeats.TryGetValue(otherId, out occupant) || !ReferenceEquals(occupant, seat)) continue;
-                SimDescription osd = FindCeremonyDescription(otherId);
-                Sim osim = osd == null ? null : osd.CreatedSim;
-                if (osim != null && !osim.HasBeenDestroyed && !IsCeremonyFamilySeatedOn(osim, seat)) return false;
+                GameObject otherSeat = null;
+                if (!sCeremonyFamilySeats.TryGetValue(otherId, out otherSeat) || !ReferenceEquals(otherSeat, seat)) continue;
+                SimDescription otherDescription = FindCeremonyDescription(otherId);
+                Sim otherSim = otherDescription == null ? null : otherDescription.CreatedSim;
+                if (otherSim != null && !otherSim.HasBeenDestroyed && !IsCeremonyFamilySeatedOn(otherSim, seat)) return false;
             }
             return true;
         }
@@ -319,7 +319,7 @@ namespace ZenneLor
                 LogException("CEREMONY_GUEST REFILL_CANDIDATES", ex);
             }
 
-            Comparison<SimDescription> freshCompare = delegate(SimDescription a, SimDescription b)
+            Comparison<SimDescription> byLiking = delegate(SimDescription a, SimDescription b)
             {
                 float la = 0f;
                 float lb = 0f;
@@ -329,14 +329,14 @@ namespace ZenneLor
                 if (cmp != 0) return cmp;
                 return a.SimDescriptionId.CompareTo(b.SimDescriptionId);
             };
-            Comparison<SimDescription> retryCompare = delegate(SimDescription a, SimDescription b)
+            Comparison<SimDescription> byId = delegate(SimDescription a, SimDescription b)
             {
                 return a.SimDescriptionId.CompareTo(b.SimDescriptionId);
             };
-            knownFresh.Sort(freshCompare);
-            knownRetry.Sort(freshCompare);
-            strangerFresh.Sort(retryCompare);
-            strangerRetry.Sort(retryCompare);
+            knownFresh.Sort(byLiking);
+            knownRetry.Sort(byLiking);
+            strangerFresh.Sort(byId);
+            strangerRetry.Sort(byId);
             List<SimDescription> ordered = new List<SimDescription>();
             ordered.AddRange(knownFresh);
             ordered.AddRange(strangerFresh);
@@ -366,7 +366,7 @@ namespace ZenneLor
             if (sCeremonyFamilyIds.Count >= target) return 0;
 
             List<SimDescription> candidates = BuildCeremonyRefillCandidateOrder(family, familyMembers);
-            int replaced = 0;
+            int added = 0;
             for (int i = 0; i < candidates.Count; i++)
             {
                 if (sCeremonyFamilyIds.Count >= target) break;
@@ -398,10 +398,10 @@ namespace ZenneLor
                     RemoveCeremonyGuest(id, "owner-queue-failed");
                     continue;
                 }
-                replaced++;
+                added++;
                 Log("CEREMONY_OWNER GUEST_ASSIGNED simId=" + id.ToString(CultureInfo.InvariantCulture) + " seat=" + bench.ObjectId.ToString());
             }
-            return replaced;
+            return added;
         }
 
         private static bool SendCeremonyGuestHome(Sim sim, string reason)
@@ -417,8 +417,8 @@ namespace ZenneLor
                 SimDescription sd = sim.SimDescription;
                 if (sd == null || sd.CreatedSim != sim || IsNativeDeathInProgress(sim) || CeremonyWardrobeInVehicle(sim)) return false;
                 Lot home = sim.LotHome;
-                GameObject owner = sim.LotCurrent;
-                if (home != null && ReferenceEquals(owner, home)) return true;
+                GameObject currentLot = sim.LotCurrent;
+                if (home != null && ReferenceEquals(currentLot, home)) return true;
 
                 foreach (InteractionInstance interaction in CeremonyQueueSnapshot(sim))
                 {

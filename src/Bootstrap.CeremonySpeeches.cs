@@ -75,8 +75,8 @@ namespace ZenneLor
                 bool better = rank > bestRank;
                 if (!better && rank == bestRank && progress > bestProgress) { better = true; }
                 bool tieProgress = System.Math.Abs(progress - bestProgress) < 0.0001f;
-                int oldId = bestId == 0UL ? -1 : (id < bestId ? -1 : 1);
-                if (!better && rank == bestRank && tieProgress && oldId < 0) { better = true; }
+                int idOrder = bestId == 0UL ? -1 : (id < bestId ? -1 : 1);
+                if (!better && rank == bestRank && tieProgress && idOrder < 0) { better = true; }
                 if (better) { bestId = id; bestRank = rank; bestProgress = progress; }
             }
             SimDescription selected = FindCeremonyDescription(bestId);
@@ -119,8 +119,8 @@ namespace ZenneLor
                     else if (obj is Sims3.Gameplay.Interfaces.IMirror) { best = Sims3.Gameplay.Objects.Decorations.Mirror.PracticeSpeech.Singleton; }
                     if (best != null)
                     {
-                        int bestObjectScore = obj is Sims3.Gameplay.Objects.HobbiesSkills.Podium ? 2000 : 500;
-                        if (bestObjectScore > bestScore) { bestScore = bestObjectScore; podium = obj; definition = best; }
+                        int objectScore = obj is Sims3.Gameplay.Objects.HobbiesSkills.Podium ? 2000 : 500;
+                        if (objectScore > bestScore) { bestScore = objectScore; podium = obj; definition = best; }
                     }
                     try
                     {
@@ -182,8 +182,8 @@ namespace ZenneLor
                 {
                     InteractionInstance interaction = queued[i];
                     if (interaction == null) { continue; }
-                    bool target = interaction.Target != null && object.ReferenceEquals(interaction.Target, podium);
-                    if (target && CeremonyInteractionLooksLikePodiumUse(interaction)) { return true; }
+                    bool targetsPodium = interaction.Target != null && object.ReferenceEquals(interaction.Target, podium);
+                    if (targetsPodium && CeremonyInteractionLooksLikePodiumUse(interaction)) { return true; }
                 }
             }
             catch { }
@@ -342,8 +342,8 @@ namespace ZenneLor
 
         static void OnCeremonySpeechStartAlarm()
         {
-            long afterlifeFn = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonySpeechStartAlarm");
-            long hmfProf = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonySpeechStartAlarm");
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin("OnCeremonySpeechStartAlarm");
+            long profileToken = Talsavel.Performance.ProfileClient.Begin("Afterlife", "OnCeremonySpeechStartAlarm");
             try
             {
             if (sCeremonySpeechStage > 0) { return; }
@@ -385,8 +385,8 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.ProfileClient.End(hmfProf);
-                Talsavel.Performance.AfterlifeCallbackTiming.End(afterlifeFn);
+                Talsavel.Performance.ProfileClient.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 

@@ -41,16 +41,16 @@ public partial class Bootstrap
             return owner != null;
         }
         Sim instanceActor = action.InstanceActor;
-        SpiritSharedActionState spiritSharedActionState = ((instanceActor == owner.Ghost) ? owner.LivingState : owner.GhostState);
-        while (spiritSharedActionState != null && !spiritSharedActionState.RunEntered && !spiritSharedActionState.RunFinished)
+        SpiritSharedActionState partnerState = ((instanceActor == owner.Ghost) ? owner.LivingState : owner.GhostState);
+        while (partnerState != null && !partnerState.RunEntered && !partnerState.RunFinished)
         {
-            SpiritVisitRecord spiritVisitRecord = FindSpiritVisitRecord(owner.LivingId, owner.DeadId);
-            if (!SpiritWeatherParticipantsValid(owner, owner.Living, owner.Ghost) || !SpiritWeatherConditions(owner) || spiritVisitRecord == null || spiritVisitRecord.FarewellStage != 0 || spiritVisitRecord.EndsAtTicks <= SimClock.CurrentTicks || SimClock.CurrentTicks >= Math.Min(owner.SynchronizingUntil, owner.EndsAt) || action.Cancelled || owner.PlayerCancelled || SpiritGameHasPlayerCancel(owner.Owned) || SpiritWeatherFailed(owner) || instanceActor.WaitForExitReason(1f, unchecked((ExitReason)(-5652481))))
+            SpiritVisitRecord visit = FindSpiritVisitRecord(owner.LivingId, owner.DeadId);
+            if (!SpiritWeatherParticipantsValid(owner, owner.Living, owner.Ghost) || !SpiritWeatherConditions(owner) || visit == null || visit.FarewellStage != 0 || visit.EndsAtTicks <= SimClock.CurrentTicks || SimClock.CurrentTicks >= Math.Min(owner.SynchronizingUntil, owner.EndsAt) || action.Cancelled || owner.PlayerCancelled || SpiritGameHasPlayerCancel(owner.Owned) || SpiritWeatherFailed(owner) || instanceActor.WaitForExitReason(1f, unchecked((ExitReason)(-5652481))))
             {
                 return false;
             }
         }
-        return spiritSharedActionState != null && spiritSharedActionState.RunEntered && !spiritSharedActionState.RunFinished;
+        return partnerState != null && partnerState.RunEntered && !partnerState.RunFinished;
     }
 
     internal static void SpiritWeatherFinished(SpiritSharedWeatherState owner, SpiritSharedActionState state, InteractionInstance action, bool result, bool reset)
@@ -109,7 +109,7 @@ public partial class Bootstrap
     {
         ulong simDescriptionId = speaker.SimDescription.SimDescriptionId;
         long currentTicks = SimClock.CurrentTicks;
-        long ticks = DateTime.UtcNow.Ticks;
+        long realNowTicks = DateTime.UtcNow.Ticks;
         if (sCeremonySpeakingStage != sCeremonySpeechStage || sCeremonySpeakingSpeaker != simDescriptionId)
         {
             ResetCeremonySpeakingClock();
@@ -119,19 +119,19 @@ public partial class Bootstrap
         }
         if (speaking && sCeremonySpeakingLastActive)
         {
-            long num = currentTicks - sCeremonySpeakingLastGame;
-            if (num > 0 && num <= SimClock.ConvertToTicks(2f, TimeUnit.Minutes))
+            long gameDelta = currentTicks - sCeremonySpeakingLastGame;
+            if (gameDelta > 0 && gameDelta <= SimClock.ConvertToTicks(2f, TimeUnit.Minutes))
             {
-                sCeremonySpeakingTicks += num;
-                long num2 = ticks - sCeremonySpeakingLastReal;
-                if (num2 > 0 && num2 <= 50000000)
+                sCeremonySpeakingTicks += gameDelta;
+                long realDelta = realNowTicks - sCeremonySpeakingLastReal;
+                if (realDelta > 0 && realDelta <= 50000000)
                 {
-                    sCeremonySpeakingRealTicks += num2;
+                    sCeremonySpeakingRealTicks += realDelta;
                 }
             }
         }
         sCeremonySpeakingLastGame = currentTicks;
-        sCeremonySpeakingLastReal = ticks;
+        sCeremonySpeakingLastReal = realNowTicks;
         sCeremonySpeakingLastActive = speaking;
         if (speaking && sCeremonySpeechStageEndTicks == 0L)
         {
@@ -161,11 +161,11 @@ public partial class Bootstrap
         {
             return true;
         }
-        if (!sCeremonyFamilySeats.TryGetValue(sCeremonySpeechFamilySpeakerId, out var value) || value == null || ((ScriptObject)value).HasBeenDestroyed)
+        if (!sCeremonyFamilySeats.TryGetValue(sCeremonySpeechFamilySpeakerId, out var seat) || seat == null || ((ScriptObject)seat).HasBeenDestroyed)
         {
             return true;
         }
-        if (IsCeremonyFamilySeatedOn(simDescription.CreatedSim, value))
+        if (IsCeremonyFamilySeatedOn(simDescription.CreatedSim, seat))
         {
             return true;
         }
@@ -250,16 +250,16 @@ public partial class Bootstrap
 
     private static void ReleaseCeremonyAudienceAfterSpeeches()
     {
-        List<ulong> list = new List<ulong>(sCeremonyFamilyIds);
+        List<ulong> familyIds = new List<ulong>(sCeremonyFamilyIds);
         sCeremonyFamilyGatherStarted = false;
         sCeremonySpeechStage = 4;
         sCeremonySpeechControllerPending = false;
         ReleaseAllCeremonyFamilyDiscipline("speeches-complete");
-        foreach (ulong item in list)
+        foreach (ulong id in familyIds)
         {
-            SimDescription simDescription = FindCeremonyDescription(item);
+            SimDescription simDescription = FindCeremonyDescription(id);
             Sim createdSim = simDescription?.CreatedSim;
-            if (createdSim != null && !((ScriptObject)createdSim).HasBeenDestroyed && item != sCemeteryKeeperSimId && !IsCeremonyPress(createdSim) && ((GameObject)createdSim).LotCurrent == CeremonyAttendanceLot())
+            if (createdSim != null && !((ScriptObject)createdSim).HasBeenDestroyed && id != sCemeteryKeeperSimId && !IsCeremonyPress(createdSim) && ((GameObject)createdSim).LotCurrent == CeremonyAttendanceLot())
             {
                 SendCeremonyGuestHome(createdSim, "speeches-complete");
             }
@@ -272,17 +272,17 @@ public partial class Bootstrap
         {
             if (!sCeremonyEveningPending)
             {
-                int num = CurrentSimMinutesOfDay();
-                if (num < 0)
+                int minuteOfDay = CurrentSimMinutesOfDay();
+                if (minuteOfDay < 0)
                 {
                     return;
                 }
-                int num2 = 1080 - num;
-                if (num2 < 0)
+                int minutesUntilEvening = 1080 - minuteOfDay;
+                if (minutesUntilEvening < 0)
                 {
-                    num2 += 1440;
+                    minutesUntilEvening += 1440;
                 }
-                sCeremonyEveningDueTicks = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)num2, TimeUnit.Minutes);
+                sCeremonyEveningDueTicks = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)minutesUntilEvening, TimeUnit.Minutes);
                 sCeremonyEveningPending = true;
                 ReleaseCeremonyAudienceAfterSpeeches();
                 RemoveMourningDaysBuff("speeches-complete");
@@ -298,9 +298,9 @@ public partial class Bootstrap
         {
             return;
         }
-        float num = Math.Max(0.02f, (float)SimClock.ConvertFromTicks(sCeremonyEveningDueTicks - SimClock.CurrentTicks, TimeUnit.Minutes));
+        float delayMinutes = Math.Max(0.02f, (float)SimClock.ConvertFromTicks(sCeremonyEveningDueTicks - SimClock.CurrentTicks, TimeUnit.Minutes));
         int generation = sCeremonyEveningGeneration;
-        sCeremonyEveningAlarm = AlarmManager.Global.AddAlarm(num, TimeUnit.Minutes, delegate
+        sCeremonyEveningAlarm = AlarmManager.Global.AddAlarm(delayMinutes, TimeUnit.Minutes, delegate
         {
             if (generation == sCeremonyEveningGeneration)
             {
@@ -386,23 +386,23 @@ public partial class Bootstrap
         {
             return false;
         }
-        int num = CurrentSimMinutesOfDay();
-        if (num < 0 || num >= 1440)
+        int minuteOfDay = CurrentSimMinutesOfDay();
+        if (minuteOfDay < 0 || minuteOfDay >= 1440)
         {
             return false;
         }
-        long num2 = SimClock.CurrentTicks - SimClock.ConvertToTicks((float)num, TimeUnit.Minutes);
-        long num3 = num2 + SimClock.ConvertToTicks(1440f, TimeUnit.Minutes);
-        if (sCeremonyStartTicks < num2)
+        long dayStartTicks = SimClock.CurrentTicks - SimClock.ConvertToTicks((float)minuteOfDay, TimeUnit.Minutes);
+        long dayEndTicks = dayStartTicks + SimClock.ConvertToTicks(1440f, TimeUnit.Minutes);
+        if (sCeremonyStartTicks < dayStartTicks)
         {
             return false;
         }
-        return sCeremonyStartTicks < num3;
+        return sCeremonyStartTicks < dayEndTicks;
     }
 
     private static bool IsCeremonyKeeperOutfitDayActive(ulong id)
     {
-        return id != 0L && id == sCemeteryKeeperSimId && sCeremonyMourningOutfits != null && sCeremonyMourningOutfits.TryGetValue(id, out var value) && value.KeeperUntilTicks > SimClock.CurrentTicks;
+        return id != 0L && id == sCemeteryKeeperSimId && sCeremonyMourningOutfits != null && sCeremonyMourningOutfits.TryGetValue(id, out var record) && record.KeeperUntilTicks > SimClock.CurrentTicks;
     }
 
     private static void KeepCeremonyKeeperOutfitForDay(ulong id, CeremonyMourningOutfitRecord record)
@@ -411,20 +411,20 @@ public partial class Bootstrap
         {
             return;
         }
-        int num = CurrentSimMinutesOfDay();
-        if (num < 0 || num >= 1440)
+        int minuteOfDay = CurrentSimMinutesOfDay();
+        if (minuteOfDay < 0 || minuteOfDay >= 1440)
         {
-            num = 0;
+            minuteOfDay = 0;
         }
-        long num2 = SimClock.ConvertToTicks(1440f, TimeUnit.Minutes);
-        long num3 = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)(1440 - num), TimeUnit.Minutes);
-        if (num2 > 0 && sCeremonyScheduled && sCeremonyStartTicks >= num3)
+        long dayTicks = SimClock.ConvertToTicks(1440f, TimeUnit.Minutes);
+        long keepUntilTicks = SimClock.CurrentTicks + SimClock.ConvertToTicks((float)(1440 - minuteOfDay), TimeUnit.Minutes);
+        if (dayTicks > 0 && sCeremonyScheduled && sCeremonyStartTicks >= keepUntilTicks)
         {
-            num3 += (sCeremonyStartTicks - num3) / num2 * (long)num2 + num2;
+            keepUntilTicks += (sCeremonyStartTicks - keepUntilTicks) / dayTicks * (long)dayTicks + dayTicks;
         }
-        if (num3 > record.KeeperUntilTicks)
+        if (keepUntilTicks > record.KeeperUntilTicks)
         {
-            record.KeeperUntilTicks = num3;
+            record.KeeperUntilTicks = keepUntilTicks;
         }
         if (record.KeeperUntilTicks > SimClock.CurrentTicks)
         {
@@ -467,8 +467,8 @@ public partial class Bootstrap
         ulong simDescriptionId = sim.SimDescription.SimDescriptionId;
         RequestCeremonyMourningOutfit(sim);
         CeremonyMourningOutfitRecord record = null;
-        bool num = sCeremonyMourningOutfits != null && sCeremonyMourningOutfits.TryGetValue(simDescriptionId, out record);
-        if (!num)
+        bool hasRecord = sCeremonyMourningOutfits != null && sCeremonyMourningOutfits.TryGetValue(simDescriptionId, out record);
+        if (!hasRecord)
         {
             record = null;
         }
@@ -484,15 +484,15 @@ public partial class Bootstrap
                 return false;
             }
         }
-        long value;
-        bool flag = sCeremonyDepartureOutfitWait.TryGetValue(simDescriptionId, out value);
+        long waitStartTicks;
+        bool waiting = sCeremonyDepartureOutfitWait.TryGetValue(simDescriptionId, out waitStartTicks);
         long currentTicks = SimClock.CurrentTicks;
-        if (!flag)
+        if (!waiting)
         {
-            value = currentTicks;
+            waitStartTicks = currentTicks;
             sCeremonyDepartureOutfitWait[simDescriptionId] = currentTicks;
         }
-        if ((record != null && !record.Ready && record.BuildAttempts >= 3) || currentTicks - value >= SimClock.ConvertToTicks(10f, TimeUnit.Minutes))
+        if ((record != null && !record.Ready && record.BuildAttempts >= 3) || currentTicks - waitStartTicks >= SimClock.ConvertToTicks(10f, TimeUnit.Minutes))
         {
             sCeremonyDepartureOutfitWait.Remove(simDescriptionId);
             Log("CEREMONY_CLOTHES BEFORE_TRAVEL unavailable=1 simId=" + simDescriptionId.ToString(CultureInfo.InvariantCulture));
@@ -555,46 +555,46 @@ public partial class Bootstrap
 
     private static ulong CeremonyUniformNameHash(string name)
     {
-        ulong num = 14695981039346656037uL;
+        ulong hash = 14695981039346656037uL;
         string text = name.ToLowerInvariant();
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
-            num *= 1099511628211uL;
-            num ^= (byte)c;
+            hash *= 1099511628211uL;
+            hash ^= (byte)c;
         }
-        return num;
+        return hash;
     }
 
     private static CASPart ResolveCeremonyUniformPart(CeremonyUniformPart reference, SimDescription d)
     {
-        CASPart cASPart = new CASPart(reference.Key);
-        List<ResourceKey> list = new List<ResourceKey>();
+        CASPart part = new CASPart(reference.Key);
+        List<ResourceKey> visitedKeys = new List<ResourceKey>();
         for (int i = 0; i < 8; i++)
         {
-            if ((cASPart.Key == ResourceKey.kInvalidResourceKey) || list.Contains(cASPart.Key))
+            if ((part.Key == ResourceKey.kInvalidResourceKey) || visitedKeys.Contains(part.Key))
             {
                 break;
             }
-            if (CeremonyUniformPartFits(cASPart, d, reference.Type))
+            if (CeremonyUniformPartFits(part, d, reference.Type))
             {
-                return cASPart;
+                return part;
             }
-            list.Add(cASPart.Key);
-            if (cASPart.ParentKey == ResourceKey.kInvalidResourceKey)
+            visitedKeys.Add(part.Key);
+            if (part.ParentKey == ResourceKey.kInvalidResourceKey)
             {
                 break;
             }
-            cASPart = new CASPart(cASPart.ParentKey);
+            part = new CASPart(part.ParentKey);
         }
-        string text = d.Elder ? "e" : "a";
-        text += ((d.Gender & CASAgeGenderFlags.Female) != 0) ? "f" : "m";
-        string name = text + reference.AssetName.Substring(2);
+        string agePrefix = d.Elder ? "e" : "a";
+        agePrefix += ((d.Gender & CASAgeGenderFlags.Female) != 0) ? "f" : "m";
+        string name = agePrefix + reference.AssetName.Substring(2);
         ResourceKey key = new ResourceKey(CeremonyUniformNameHash(name), 55242443u, reference.Key.GroupId);
-        CASPart cASPart2 = new CASPart(key);
-        if (CeremonyUniformPartFits(cASPart2, d, reference.Type))
+        CASPart namedPart = new CASPart(key);
+        if (CeremonyUniformPartFits(namedPart, d, reference.Type))
         {
-            return cASPart2;
+            return namedPart;
         }
         throw new InvalidOperationException("Requested ceremony garment unavailable: " + reference.AssetName + " age=" + d.Age);
     }
@@ -629,29 +629,29 @@ public partial class Bootstrap
 
     private static int ApplyCeremonyReferenceUniform(SimBuilder builder, SimDescription d)
     {
-        CeremonyUniformPart[] array = CeremonyUniformReferences(d);
-        if (array == null || array.Length == 0)
+        CeremonyUniformPart[] references = CeremonyUniformReferences(d);
+        if (references == null || references.Length == 0)
         {
             throw new InvalidOperationException("No ceremony profile for this age");
         }
-        List<CASPart> list = new List<CASPart>();
-        for (int i = 0; i < array.Length; i++)
+        List<CASPart> parts = new List<CASPart>();
+        for (int i = 0; i < references.Length; i++)
         {
-            list.Add(ResolveCeremonyUniformPart(array[i], d));
+            parts.Add(ResolveCeremonyUniformPart(references[i], d));
         }
         builder.RemoveParts(new BodyTypes[] { (BodyTypes)4, (BodyTypes)5, (BodyTypes)6, (BodyTypes)7, (BodyTypes)25, (BodyTypes)24 });
-        for (int j = 0; j < array.Length; j++)
+        for (int j = 0; j < references.Length; j++)
         {
-            CASPart cASPart = list[j];
-            string text = CeremonyUniformPresetForPart(array[j], cASPart);
-            if (!builder.AddPart(cASPart))
+            CASPart part = parts[j];
+            string preset = CeremonyUniformPresetForPart(references[j], part);
+            if (!builder.AddPart(part))
             {
-                throw new InvalidOperationException("Cannot add ceremony garment: " + array[j].AssetName);
+                throw new InvalidOperationException("Cannot add ceremony garment: " + references[j].AssetName);
             }
-            OutfitUtils.ApplyPresetStringToPart(builder, cASPart, text);
-            builder.SetPartPreset(cASPart.Key, null, text);
+            OutfitUtils.ApplyPresetStringToPart(builder, part, preset);
+            builder.SetPartPreset(part.Key, null, preset);
         }
-        return array.Length;
+        return references.Length;
     }
 
     internal static void RequestCeremonyMourningOutfit(Sim sim)
@@ -665,20 +665,20 @@ public partial class Bootstrap
         {
             sCeremonyMourningOutfits = new Dictionary<ulong, CeremonyMourningOutfitRecord>();
         }
-        if (sCeremonyMourningOutfits.TryGetValue(simDescriptionId, out var value))
+        if (sCeremonyMourningOutfits.TryGetValue(simDescriptionId, out var record))
         {
-            KeepCeremonyKeeperOutfitForDay(simDescriptionId, value);
-            if (value.Restoring)
+            KeepCeremonyKeeperOutfitForDay(simDescriptionId, record);
+            if (record.Restoring)
             {
                 return;
             }
-            if (value.UniformProfile != CeremonyUniformProfile(sim.SimDescription))
+            if (record.UniformProfile != CeremonyUniformProfile(sim.SimDescription))
             {
-                value.Ready = false;
-                value.BuildAttempts = 0;
-                value.NextAttemptTicks = 0L;
+                record.Ready = false;
+                record.BuildAttempts = 0;
+                record.NextAttemptTicks = 0L;
             }
-            if ((value.Revision == 67 && value.Ready && EnsureCeremonyMourningOutfitVisible(sim, value)) || (value.Revision == 67 && (value.BuildAttempts >= 3 || SimClock.CurrentTicks < value.NextAttemptTicks)))
+            if ((record.Revision == 67 && record.Ready && EnsureCeremonyMourningOutfitVisible(sim, record)) || (record.Revision == 67 && (record.BuildAttempts >= 3 || SimClock.CurrentTicks < record.NextAttemptTicks)))
             {
                 return;
             }

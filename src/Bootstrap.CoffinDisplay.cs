@@ -413,7 +413,7 @@ namespace ZenneLor
 
         // Funeral Parlor CC (object resources). The instances of the CC package are written nowhere in src/:
         // these are placeholders (FNV-64 of each constant's name) until the real instances are filled in.
-        internal const uint FuneralObjectType = 0x319E4F1Du; // OBJD
+        internal const uint ObjdResourceType = 0x319E4F1Du; // OBJD
         internal const ulong Coffin1Closed = 0xF3C572F47A0AF87BUL;
         internal const ulong Coffin1Open = 0x195D0F6A45C0982FUL;
         internal const ulong Coffin2Closed = 0x1B5948F4DB9E6528UL;
@@ -424,7 +424,7 @@ namespace ZenneLor
 
         internal static ResourceKey FuneralKey(ulong instance)
         {
-            return new ResourceKey(instance, FuneralObjectType, 0);
+            return new ResourceKey(instance, ObjdResourceType, 0);
         }
 
         internal static bool ProbeFuneralObject(ulong instance, string label, out string detail)

@@ -223,8 +223,8 @@ namespace ZenneLor
             if (lot == null || sCeremonyAccessLot == lot) return;
             if (sCeremonyAccessLot != null) DeactivateCeremonyAccess();
             bool publicBefore = sCeremonyAccessLotId == lot.LotId && sCeremonyAccessWasPublic;
-            foreach (IMetaObject public_ in Autonomy.PublicMetaObjects)
-                if (ReferenceEquals(public_, lot)) publicBefore = true;
+            foreach (IMetaObject publicObject in Autonomy.PublicMetaObjects)
+                if (ReferenceEquals(publicObject, lot)) publicBefore = true;
             sCeremonyAccessWasPublic = publicBefore;
             sCeremonyAccessLot = lot; sCeremonyAccessLotId = lot.LotId;
             Autonomy.RemovePublicMetaObject(lot);
@@ -329,13 +329,13 @@ namespace ZenneLor
             CaptureCeremonyStandPoint(sim);
             Vector3 side = new Vector3(sCeremonyStandForward.z, 0f, -sCeremonyStandForward.x);
             float direction = sim.SimDescription != null && sim.SimDescription.SimDescriptionId == sCemeteryKeeperSimId ? 1f : -1f;
-            float currentDistance = (sim.Position - sCeremonyStandPoint).LengthSqr(); currentDistance = (float)Math.Sqrt(currentDistance) + 2f;
+            float maxRouteDistance = (sim.Position - sCeremonyStandPoint).LengthSqr(); maxRouteDistance = (float)Math.Sqrt(maxRouteDistance) + 2f;
             for (int offset = 0; offset < 8; offset++)
             {
                 float across = offset < 4 ? direction : -direction;
                 Vector3 point = sCeremonyStandPoint + side * (across * 1.35f) - sCeremonyStandForward * ((offset % 4) * 0.25f);
                 Route route = sim.CreateRoute();
-                if (route.PlanToPoint(point).Succeeded() && route.GetDistanceRemaining() <= Math.Max(4f, currentDistance) && sim.DoRoute(route))
+                if (route.PlanToPoint(point).Succeeded() && route.GetDistanceRemaining() <= Math.Max(4f, maxRouteDistance) && sim.DoRoute(route))
                     return true;
             }
             return false;

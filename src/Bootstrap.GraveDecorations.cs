@@ -604,7 +604,7 @@ namespace ZenneLor
         {
             sAfterlifeHunterTokenValidated = false;
             sAfterlifeHunterCases = null;
-            sAfterlifeHunterPhoneScan = 0;
+            sAfterlifeHunterNextPhoneScanTicks = 0;
             sAfterlifeHunterRunningToken = 0;
             sAfterlifeHunterUniforms.Clear();
             sAfterlifeHunterEctoPresets.Clear();

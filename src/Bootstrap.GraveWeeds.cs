@@ -324,8 +324,8 @@ namespace ZenneLor
                 if (graves == null) return;
                 Weeds[] weedObjects = Queries.GetObjects<Weeds>();
                 long now = SimClock.CurrentTicks;
-                long checkDayTicks = SimClock.ConvertToTicks(6f, TimeUnit.Hours);
-                long checkDay = checkDayTicks <= 0L ? 0L : now / checkDayTicks;
+                long checkPeriodTicks = SimClock.ConvertToTicks(6f, TimeUnit.Hours);
+                long checkPeriod = checkPeriodTicks <= 0L ? 0L : now / checkPeriodTicks;
                 for (int i = 0; i < graves.Length; i++)
                 {
                     Urnstone grave = graves[i];
@@ -340,7 +340,7 @@ namespace ZenneLor
                     if (sGraveWeedNextEligibleTicks.TryGetValue(key, out nextEligible) && now < nextEligible) continue;
                     unchecked
                     {
-                        ulong roll = key ^ (ulong)(checkDay * 1103515245L + 12345L);
+                        ulong roll = key ^ (ulong)(checkPeriod * 1103515245L + 12345L);
                         int chance = (int)(roll % 100UL);
                         if (chance >= 12) continue;
                         string detail;

@@ -36,7 +36,7 @@ namespace ZenneLor
 
         private static void MaintainHomeMourning()
         {
-            long profileToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
                 "MaintainHomeMourning");
             try
             {
@@ -115,7 +115,7 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.AfterlifeCallbackTiming.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -402,7 +402,7 @@ namespace ZenneLor
 
         private static void MaintainFuneralDecorations()
         {
-            long profileToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
                 "MaintainFuneralDecorations");
             try
             {
@@ -440,7 +440,7 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.AfterlifeCallbackTiming.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 

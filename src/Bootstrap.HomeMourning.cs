@@ -403,11 +403,11 @@ namespace ZenneLor {
                     if(score==0) return a.Id.CompareTo(b.Id);
                     return score;
                 });
-                Vector3 r=new Vector3(home.mWorldToLotTransform.right.z,0f,
+                Vector3 lotAxis=new Vector3(home.mWorldToLotTransform.right.z,0f,
                     home.mWorldToLotTransform.at.z);
-                float rLength=(float)Math.Sqrt(r.x*r.x+r.z*r.z);
-                r=rLength>0.001f ? r*(1f/rLength) : new Vector3(0f,0f,1f);
-                Vector3 u=new Vector3(r.z,0f,-r.x);
+                float lotAxisLength=(float)Math.Sqrt(lotAxis.x*lotAxis.x+lotAxis.z*lotAxis.z);
+                lotAxis=lotAxisLength>0.001f ? lotAxis*(1f/lotAxisLength) : new Vector3(0f,0f,1f);
+                Vector3 lotCrossAxis=new Vector3(lotAxis.z,0f,-lotAxis.x);
                 int searches=0;
                 foreach(HomeMourningRoom room in candidates) {
                     Vector3 start=room.Sum*(1f/room.Count);
@@ -419,7 +419,7 @@ namespace ZenneLor {
                                 detail="bounded-home-placement-no-space";
                                 return false;
                             }
-                            Vector3 axisForward=axis==0 ? r : u;
+                            Vector3 axisForward=axis==0 ? lotAxis : lotCrossAxis;
                             table.SetPosition(from);
                             table.SetForward(axisForward);
                             World.FindGoodLocationParams p=new World.FindGoodLocationParams(from);
@@ -518,8 +518,8 @@ namespace ZenneLor {
                 new Dictionary<ulong,long>();
             long first=SimClock.CurrentTicks+
                 SimClock.ConvertToTicks(HomeMourningCryMinutes,TimeUnit.Minutes);
-            foreach(SimDescription sim in family.SimDescriptions) {
-                if(sim!=null) sHomeMourningNextCryTicks[sim.SimDescriptionId]=first;
+            foreach(SimDescription member in family.SimDescriptions) {
+                if(member!=null) sHomeMourningNextCryTicks[member.SimDescriptionId]=first;
             }
             sHomeMourningMaintenanceTicks=0L;
             AddInteraction(sMourningCoffin,HomeCoffinMourn.Singleton);

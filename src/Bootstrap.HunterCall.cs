@@ -22,7 +22,7 @@ namespace ZenneLor {
 public partial class Bootstrap {
     private static int sForgottenRuntimeGeneration;
     private static bool sPortraitNativeCaptureBusy;
-    private static long sAfterlifeHunterPhoneScan;
+    private static long sAfterlifeHunterNextPhoneScanTicks;
 
     static ForgottenGraveState FindHunterTarget(Sim caller) {
         if (sAfterlifeWorldClosing || caller == null || caller.HasBeenDestroyed || caller.SimDescription == null || caller.Household == null || caller.Household!=Household.ActiveHousehold || caller.SimDescription.ToddlerOrBelow || IsAfterlifeDead(caller.SimDescription) || !GameUtils.IsInstalled(ProductVersion.EP3)) return null; EnsureForgottenHaunts();
@@ -35,7 +35,7 @@ public partial class Bootstrap {
         return best;
     }
 
-    static ResourceKey AfterlifeEctoKey() { return new ResourceKey(3875028995892772844UL, FuneralObjectType, 0u); }
+    static ResourceKey AfterlifeEctoKey() { return new ResourceKey(3875028995892772844UL, ObjdResourceType, 0u); }
     internal static bool AfterlifeEctoInstalled() { return !sAfterlifeWorldClosing && World.ResourceExists(AfterlifeEctoKey()); }
     static bool ApplyAfterlifeEctoPreset(CarService car) {
         bool designing = false; int generation = sForgottenRuntimeGeneration;
@@ -44,8 +44,8 @@ public partial class Bootstrap {
             string preset = ObjectDesigner.GetDesignPreset(0u);
             if (string.IsNullOrEmpty(preset)) return false;
             ObjectDesigner.SetPresetInfo(car.ObjectId, preset);
-            SortedList<string, Complate> encoded = new SortedList<string, Complate>();
-            DesignModeSwap swap = Complate.SetupDesignSwap(car.ObjectId, encoded, false, null);
+            SortedList<string, Complate> patterns = new SortedList<string, Complate>();
+            DesignModeSwap swap = Complate.SetupDesignSwap(car.ObjectId, patterns, false, null);
             if (swap == null) return false; swap.ApplyToObject();
             if (!IsHunterGenerationCurrent(generation)) return false;
             ObjectDesigner.EndDesigning(true); designing = false; sAfterlifeHunterEctoPresets[car.ObjectId.mValue] = true;
@@ -87,8 +87,8 @@ public partial class Bootstrap {
     }
 
     static void SyncAfterlifeHunterPhones(bool force) {
-        if (sAfterlifeWorldClosing || (!force && SimClock.CurrentTicks < sAfterlifeHunterPhoneScan)) return;
-        sAfterlifeHunterPhoneScan = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(30f, TimeUnit.Minutes));
+        if (sAfterlifeWorldClosing || (!force && SimClock.CurrentTicks < sAfterlifeHunterNextPhoneScanTicks)) return;
+        sAfterlifeHunterNextPhoneScanTicks = ForgottenGravePolicy.AddTime(SimClock.CurrentTicks, SimClock.ConvertToTicks(30f, TimeUnit.Minutes));
         Household household = Household.ActiveHousehold; if (household == null) return;
         if (household.LotHome != null) foreach (Phone phone in household.LotHome.GetObjects<Phone>()) AddAfterlifeHunterPhone(phone);
         foreach (SimDescription description in household.SimDescriptions) { Sim sim = description == null ? null : description.CreatedSim; if (sim != null && !sim.HasBeenDestroyed && sim.Inventory != null) { AddAfterlifeHunterTestInteractions(sim); PhoneCell cell = sim.Inventory.Find<PhoneCell>(); if (cell != null) AddAfterlifeHunterPhone(cell); } }
@@ -130,8 +130,8 @@ public partial class Bootstrap {
         SimOutfit vehicleSuit = d.GetOutfit(OutfitCategories.Career, 0), everydaySuit = d.GetOutfit(OutfitCategories.Everyday, 0);
         if (vehicleSuit == null || !vehicleSuit.IsValid || everydaySuit != null && vehicleSuit.Key == everydaySuit.Key) return false;
         d.CareerOutfitIndex = 0;
-        OutfitCategories[] careerCategories = new OutfitCategories[] { OutfitCategories.Everyday, OutfitCategories.Formal, OutfitCategories.Athletic, OutfitCategories.Sleepwear, OutfitCategories.Swimwear, OutfitCategories.Outerwear };
-        for (int i = 0; i < careerCategories.Length; i++) { d.RemoveOutfits(careerCategories[i], true); d.AddOutfit(vehicleSuit, careerCategories[i], true); }
+        OutfitCategories[] replacedCategories = new OutfitCategories[] { OutfitCategories.Everyday, OutfitCategories.Formal, OutfitCategories.Athletic, OutfitCategories.Sleepwear, OutfitCategories.Swimwear, OutfitCategories.Outerwear };
+        for (int i = 0; i < replacedCategories.Length; i++) { d.RemoveOutfits(replacedCategories[i], true); d.AddOutfit(vehicleSuit, replacedCategories[i], true); }
         c.UniformProfile = 1; SaveAfterlifeHunterCases();
         Log("HUNTER UNIFORM_PREPARE END nativeLevel=5 pinned=1 hunter=" + c.HunterId);
         return true;

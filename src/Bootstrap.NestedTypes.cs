@@ -80,7 +80,7 @@ namespace ZenneLor {
                 CoffinBodyProfile(binding).Copy();
             string group = binding.CalibrationGroup;
             if (command == 3) {
-                string book = CoffinPoseGroups.Label(group) +
+                string fitReport = CoffinPoseGroups.Label(group) +
                     "\n\nСмещение относительно гроба, м:\nX: " +
                     profile.Values[0].ToString(
                         "0.0000",
@@ -99,7 +99,7 @@ namespace ZenneLor {
                         System.Globalization.CultureInfo.InvariantCulture) +
                     "°";
                 ShowAfterlifeDiagnosticDialog(
-                    "Подгонка текущей группы", book);
+                    "Подгонка текущей группы", fitReport);
                 return true;
             }
             if (command == 4) {
@@ -166,11 +166,11 @@ namespace ZenneLor {
                 profile.MoveStep = command == 25 ? 0.01 :
                     command == 26 ? 0.05 : 0.9;
             } else if (command >= 10 && command <= 21) {
-                int relation = command < 16
+                int commandOffset = command < 16
                     ? command - 10 : command - 16;
                 bool adjusted = command < 16
-                    ? profile.Move(relation / 2, relation % 2 == 0 ? 1 : -1)
-                    : profile.Rotate(relation / 2, relation % 2 == 0 ? 1 : -1);
+                    ? profile.Move(commandOffset / 2, commandOffset % 2 == 0 ? 1 : -1)
+                    : profile.Rotate(commandOffset / 2, commandOffset % 2 == 0 ? 1 : -1);
                 if (!adjusted) {
                     return false;
                 }

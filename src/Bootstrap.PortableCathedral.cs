@@ -120,8 +120,8 @@ namespace ZenneLor
                 bool assigned; ulong cemeteryId; int room; Vector3 seed, forward;
                 if (!TryGetCemeterySectorRaw(number, out assigned, out cemeteryId, out room, out seed, out forward)
                     || !assigned || cemeteryId != lot.LotId) continue;
-                Lot sectorLot; Vector3 layoutForward; float cell; List<Vector3> points; string name;
-                if (!TryGetCemeterySectorLayout(number, out sectorLot, out layoutForward, out cell, out points, out name)
+                Lot sectorLot; Vector3 layoutForward; float cell; List<Vector3> points; string detail;
+                if (!TryGetCemeterySectorLayout(number, out sectorLot, out layoutForward, out cell, out points, out detail)
                     || sectorLot == null || sectorLot.LotId != lot.LotId)
                     throw new InvalidOperationException("Пересохраните секторы захоронений: для переноса нужна готовая сетка каждого сектора.");
                 CathedralSector sector = new CathedralSector();

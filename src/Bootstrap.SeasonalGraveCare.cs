@@ -100,9 +100,9 @@ namespace ZenneLor
                 Lot currentLot = null;
                 try { currentLot = grave.LotCurrent; }
                 catch { }
-                string rotIgnored;
+                string detailIgnored;
                 Vector3 anchor, forwardIgnored;
-                if (currentLot == null || !TryGetGraveDecorationAnchor(grave, out anchor, out forwardIgnored, out rotIgnored)) continue;
+                if (currentLot == null || !TryGetGraveDecorationAnchor(grave, out anchor, out forwardIgnored, out detailIgnored)) continue;
                 List<Vector3> anchors;
                 if (!anchorsByLot.TryGetValue(currentLot, out anchors))
                 {
@@ -144,8 +144,8 @@ namespace ZenneLor
                     near++;
                     resourceChecks++;
                     ulong resourceId;
-                    string rot;
-                    if (!TryGetObjectResourceInstance(obj, out resourceId, out rot)) continue;
+                    string detail;
+                    if (!TryGetObjectResourceInstance(obj, out resourceId, out detail)) continue;
                     bool isCandle = resourceId == PearlescentCandleInstance;
                     bool isWreath = resourceId == FuneralWreath;
                     bool isVase = resourceId == FuneralVase1 || resourceId == FuneralVase2;
@@ -170,11 +170,11 @@ namespace ZenneLor
             if (grave == null || grave.HasBeenDestroyed) return false;
             try
             {
-                ulong gid;
-                string rot;
-                if (!TryGetObjectResourceInstance(grave, out gid, out rot)) return false;
-                if (gid == MediumHumanGraveInstance) { kind = "MEDIUM"; return true; }
-                if (gid == TallHumanGraveInstance) { kind = "TALL"; return true; }
+                ulong graveInstance;
+                string detail;
+                if (!TryGetObjectResourceInstance(grave, out graveInstance, out detail)) return false;
+                if (graveInstance == MediumHumanGraveInstance) { kind = "MEDIUM"; return true; }
+                if (graveInstance == TallHumanGraveInstance) { kind = "TALL"; return true; }
             }
             catch { }
             return false;
@@ -201,14 +201,14 @@ namespace ZenneLor
                 underPoint = grave.Position;
                 lotId = World.GetLotLocationAtFloor(underPoint, ref underCell);
                 if (lotId == 0UL) return false;
-                Vector3 gfp = CardinalBurialForward(grave.ForwardVector);
-                int fdx = 0, fdz = 0;
-                if (Math.Abs(gfp.x) >= Math.Abs(gfp.z)) fdx = gfp.x >= 0f ? 1 : -1; else fdz = gfp.z >= 0f ? 1 : -1;
+                Vector3 graveForward = CardinalBurialForward(grave.ForwardVector);
+                int frontStepX = 0, frontStepZ = 0;
+                if (Math.Abs(graveForward.x) >= Math.Abs(graveForward.z)) frontStepX = graveForward.x >= 0f ? 1 : -1; else frontStepZ = graveForward.z >= 0f ? 1 : -1;
                 if (kind == "MEDIUM")
                 {
                     Vector3 under = Vector3.Zero;
                     World.GetWorldPosition(lotId, underCell, ref under);
-                    frontCell = new LotLocation(underCell.mX + fdx, underCell.mZ + fdz, underCell.mLevel, underCell.mRoom);
+                    frontCell = new LotLocation(underCell.mX + frontStepX, underCell.mZ + frontStepZ, underCell.mLevel, underCell.mRoom);
                     Vector3 front = Vector3.Zero;
                     World.GetWorldPosition(lotId, frontCell, ref front);
                     float ox = grave.Position.x - under.x;
@@ -220,23 +220,23 @@ namespace ZenneLor
                     return true;
                 }
                 LotLocation head = underCell;
-                Vector3 hfp = CardinalBurialForward(new Vector3(gfp.z, 0f, -gfp.x));
-                int hdx = 0, hdz = 0;
-                if (Math.Abs(hfp.x) >= Math.Abs(hfp.z)) hdx = hfp.x >= 0f ? 1 : -1; else hdz = hfp.z >= 0f ? 1 : -1;
-                LotLocation feet = new LotLocation(head.mX - hdx, head.mZ - hdz, head.mLevel, head.mRoom);
-                LotLocation fc = new LotLocation(head.mX + fdx, head.mZ + fdz, head.mLevel, head.mRoom);
-                LotLocation fhc = new LotLocation(feet.mX + fdx, feet.mZ + fdz, feet.mLevel, head.mRoom);
-                Vector3 hp = Vector3.Zero, feetPos = Vector3.Zero, fp = Vector3.Zero, fhp = Vector3.Zero;
-                World.GetWorldPosition(lotId, head, ref hp);
+                Vector3 sideForward = CardinalBurialForward(new Vector3(graveForward.z, 0f, -graveForward.x));
+                int sideStepX = 0, sideStepZ = 0;
+                if (Math.Abs(sideForward.x) >= Math.Abs(sideForward.z)) sideStepX = sideForward.x >= 0f ? 1 : -1; else sideStepZ = sideForward.z >= 0f ? 1 : -1;
+                LotLocation feet = new LotLocation(head.mX - sideStepX, head.mZ - sideStepZ, head.mLevel, head.mRoom);
+                LotLocation frontHeadCell = new LotLocation(head.mX + frontStepX, head.mZ + frontStepZ, head.mLevel, head.mRoom);
+                LotLocation frontFeetCell = new LotLocation(feet.mX + frontStepX, feet.mZ + frontStepZ, feet.mLevel, head.mRoom);
+                Vector3 headPos = Vector3.Zero, feetPos = Vector3.Zero, frontHeadPos = Vector3.Zero, frontFeetPos = Vector3.Zero;
+                World.GetWorldPosition(lotId, head, ref headPos);
                 World.GetWorldPosition(lotId, feet, ref feetPos);
-                World.GetWorldPosition(lotId, fc, ref fp);
-                World.GetWorldPosition(lotId, fhc, ref fhp);
-                underPoint = new Vector3((hp.x + feetPos.x) * 0.5f, 0f, (hp.z + feetPos.z) * 0.5f);
-                frontPoint = new Vector3((fp.x + fhp.x) * 0.5f, 0f, (fp.z + fhp.z) * 0.5f);
+                World.GetWorldPosition(lotId, frontHeadCell, ref frontHeadPos);
+                World.GetWorldPosition(lotId, frontFeetCell, ref frontFeetPos);
+                underPoint = new Vector3((headPos.x + feetPos.x) * 0.5f, 0f, (headPos.z + feetPos.z) * 0.5f);
+                frontPoint = new Vector3((frontHeadPos.x + frontFeetPos.x) * 0.5f, 0f, (frontHeadPos.z + frontFeetPos.z) * 0.5f);
                 underPoint.y = World.GetTerrainHeight(underPoint.x, underPoint.z, true);
                 frontPoint.y = World.GetTerrainHeight(frontPoint.x, frontPoint.z, true);
                 underCell = head;
-                frontCell = fc;
+                frontCell = frontHeadCell;
                 return true;
             }
             catch (Exception ex) { LogException("GRAVE_CARE CELLS", ex); return false; }
@@ -288,13 +288,13 @@ namespace ZenneLor
 
             for (int n = 0; n < numbers.Count; n++)
             {
-                int candidate = numbers[n];
+                int sectorNumber = numbers[n];
                 Lot lot;
-                Vector3 marker;
+                Vector3 forward;
                 float spacing;
                 List<Vector3> anchors;
-                string style;
-                if (!TryGetCemeterySectorLayout(candidate, out lot, out marker, out spacing, out anchors, out style)) continue;
+                string detail;
+                if (!TryGetCemeterySectorLayout(sectorNumber, out lot, out forward, out spacing, out anchors, out detail)) continue;
                 if (lot == null || lot.LotId != anchorLot.LotId || anchors == null || anchors.Count == 0) continue;
 
                 float ownRadius = spacing * 0.8f;
@@ -311,7 +311,7 @@ namespace ZenneLor
                 if (anchorMinSq <= ownRadiusSq && anchorMinSq < bestDistance)
                 {
                     bestDistance = anchorMinSq;
-                    sector = candidate;
+                    sector = sectorNumber;
                     chosenLot = lot;
                     chosenAnchors = anchors;
                     chosenSpacing = spacing;

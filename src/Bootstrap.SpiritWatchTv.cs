@@ -371,21 +371,21 @@ namespace ZenneLor
 
                 for (int def = 0; def < accepted.Count; def++)
                 {
-                    WatchTV.Definition living0 = existing != null ? accepted[def] : CopySpiritTvDefinition(accepted[def]);
-                    WatchTV.Definition ghost0 = CopySpiritTvDefinition(living0);
+                    WatchTV.Definition livingCandidate = existing != null ? accepted[def] : CopySpiritTvDefinition(accepted[def]);
+                    WatchTV.Definition ghostCandidate = CopySpiritTvDefinition(livingCandidate);
                     string livingVerdict = "ExistingWatch";
                     string ghostVerdict;
                     bool livingPass = existing != null ||
-                        TestSpiritTvDefinition(living0, living, tv, InteractionPriorityLevel.UserDirected, out livingVerdict);
-                    bool ghostPass = TestSpiritTvDefinition(ghost0, ghost, tv, InteractionPriorityLevel.CriticalNPCBehavior, out ghostVerdict);
+                        TestSpiritTvDefinition(livingCandidate, living, tv, InteractionPriorityLevel.UserDirected, out livingVerdict);
+                    bool ghostPass = TestSpiritTvDefinition(ghostCandidate, ghost, tv, InteractionPriorityLevel.CriticalNPCBehavior, out ghostVerdict);
                     Log("SPIRIT_SHARED_TV DEF_TEST source=" + accepted[def].GetType().FullName +
                         " normalizedNative=" + (existing == null ? "1" : "0") +
-                        " channel=" + SafeName(living0.ChannelName) +
+                        " channel=" + SafeName(livingCandidate.ChannelName) +
                         " living=" + livingVerdict + " ghost=" + ghostVerdict);
                     if (livingPass && ghostPass)
                     {
-                        livingDefinition = living0;
-                        ghostDefinition = ghost0;
+                        livingDefinition = livingCandidate;
+                        ghostDefinition = ghostCandidate;
                         existingLiving = existing;
                         return tv;
                     }

@@ -254,7 +254,7 @@ namespace ZenneLor
                         exponentSign = -1;
                     }
                 }
-                int exponentDigits = i;
+                int exponentStart = i;
                 while (i < text.Length && text[i] >= '0' && text[i] <= '9')
                 {
                     exponent = exponent * 10 + text[i++] - '0';
@@ -263,7 +263,7 @@ namespace ZenneLor
                         return false;
                     }
                 }
-                if (i == exponentDigits)
+                if (i == exponentStart)
                 {
                     return false;
                 }
