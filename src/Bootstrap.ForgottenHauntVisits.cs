@@ -199,10 +199,10 @@ namespace ZenneLor
         private static bool IsCeremonyPress(Sim sim)
         {
             if (sim == null || sim.SimDescription == null) return false;
-            object role = ReadKeeperMember(sim.SimDescription, "AssignedRole", "CurrentRole", "mAssignedRole", "mCurrentRole");
+            object role = ReadHierarchyMember(sim.SimDescription, "AssignedRole", "CurrentRole", "mAssignedRole", "mCurrentRole");
             if (role is RolePaparazzi) return true;
-            object manager = ReadKeeperMember(sim.SimDescription, "CareerManager", "mCareerManager");
-            object career = manager == null ? null : ReadKeeperMember(manager, "Occupation", "mOccupation", "Career", "mCareer");
+            object manager = ReadHierarchyMember(sim.SimDescription, "CareerManager", "mCareerManager");
+            object career = manager == null ? null : ReadHierarchyMember(manager, "Occupation", "mOccupation", "Career", "mCareer");
             string type = career == null ? "" : career.GetType().FullName ?? "";
             return type.IndexOf("Journalism", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("Journalist", StringComparison.OrdinalIgnoreCase) >= 0;
         }
@@ -223,8 +223,8 @@ namespace ZenneLor
             if (lot == null || sCeremonyAccessLot == lot) return;
             if (sCeremonyAccessLot != null) DeactivateCeremonyAccess();
             bool publicBefore = sCeremonyAccessLotId == lot.LotId && sCeremonyAccessWasPublic;
-            foreach (IMetaObject public_ in Autonomy.PublicMetaObjects)
-                if (ReferenceEquals(public_, lot)) publicBefore = true;
+            foreach (IMetaObject publicObject in Autonomy.PublicMetaObjects)
+                if (ReferenceEquals(publicObject, lot)) publicBefore = true;
             sCeremonyAccessWasPublic = publicBefore;
             sCeremonyAccessLot = lot; sCeremonyAccessLotId = lot.LotId;
             Autonomy.RemovePublicMetaObject(lot);
@@ -329,13 +329,13 @@ namespace ZenneLor
             CaptureCeremonyStandPoint(sim);
             Vector3 side = new Vector3(sCeremonyStandForward.z, 0f, -sCeremonyStandForward.x);
             float direction = sim.SimDescription != null && sim.SimDescription.SimDescriptionId == sCemeteryKeeperSimId ? 1f : -1f;
-            float currentDistance = (sim.Position - sCeremonyStandPoint).LengthSqr(); currentDistance = (float)Math.Sqrt(currentDistance) + 2f;
+            float maxRouteDistance = (sim.Position - sCeremonyStandPoint).LengthSqr(); maxRouteDistance = (float)Math.Sqrt(maxRouteDistance) + 2f;
             for (int offset = 0; offset < 8; offset++)
             {
                 float across = offset < 4 ? direction : -direction;
                 Vector3 point = sCeremonyStandPoint + side * (across * 1.35f) - sCeremonyStandForward * ((offset % 4) * 0.25f);
                 Route route = sim.CreateRoute();
-                if (route.PlanToPoint(point).Succeeded() && route.GetDistanceRemaining() <= Math.Max(4f, currentDistance) && sim.DoRoute(route))
+                if (route.PlanToPoint(point).Succeeded() && route.GetDistanceRemaining() <= Math.Max(4f, maxRouteDistance) && sim.DoRoute(route))
                     return true;
             }
             return false;

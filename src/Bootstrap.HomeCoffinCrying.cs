@@ -36,7 +36,7 @@ namespace ZenneLor
 
         private static void MaintainHomeMourning()
         {
-            long profileToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
                 "MaintainHomeMourning");
             try
             {
@@ -115,7 +115,7 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.AfterlifeCallbackTiming.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -351,10 +351,10 @@ namespace ZenneLor
                 }
                 sHomeCoffinIntroPending = false;
                 BeginHomeMourning(family);
-                int samples = ApplyMourningDaysBuff(family, sMourningDeceasedSimId);
+                int buffRecipients = ApplyMourningDaysBuff(family, sMourningDeceasedSimId);
                 Log("HOME_COFFIN_INTRO CONFIRMED endTicks=" + sMourningEndTicks.ToString(
                     CultureInfo.InvariantCulture) + " durationHours=48" +
-                    " buffRecipients=" + samples.ToString(CultureInfo.InvariantCulture));
+                    " buffRecipients=" + buffRecipients.ToString(CultureInfo.InvariantCulture));
             }
             catch (ResetException)
             {
@@ -402,7 +402,7 @@ namespace ZenneLor
 
         private static void MaintainFuneralDecorations()
         {
-            long profileToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
+            long timingToken = Talsavel.Performance.AfterlifeCallbackTiming.Begin(
                 "MaintainFuneralDecorations");
             try
             {
@@ -440,7 +440,7 @@ namespace ZenneLor
             }
             finally
             {
-                Talsavel.Performance.AfterlifeCallbackTiming.End(profileToken);
+                Talsavel.Performance.AfterlifeCallbackTiming.End(timingToken);
             }
         }
 
@@ -615,10 +615,10 @@ namespace ZenneLor
                 Vector3 coffinCenter = sCeremonyFinaleCenters[graveIndex];
                 Vector3 forward = sCeremonyFinaleForwards[graveIndex];
                 Vector3 side = new Vector3(forward.z, 0f, -forward.x);
-                for (int side2 = -1; side2 <= 1; side2 += 2)
+                for (int sideSign = -1; sideSign <= 1; sideSign += 2)
                 {
                     StartCeremonyCoverEffect("ep6GenieLotSparks_main",
-                        coffinCenter + side * (side2 * 0.65f), forward, 0.75f);
+                        coffinCenter + side * (sideSign * 0.65f), forward, 0.75f);
                 }
             }
             if (sCeremonyFinaleEffects.Count == 0)
@@ -739,13 +739,13 @@ namespace ZenneLor
                     (graveView ? "2500" : "4000"));
                 return false;
             }
-            long realElapsed = DateTime.UtcNow.Ticks;
-            if (realElapsed < sCeremonyFinaleViewAt)
+            long realNowTicks = DateTime.UtcNow.Ticks;
+            if (realNowTicks < sCeremonyFinaleViewAt)
             {
-                sCeremonyFinaleViewAt = realElapsed;
+                sCeremonyFinaleViewAt = realNowTicks;
                 return false;
             }
-            return realElapsed - sCeremonyFinaleViewAt >=
+            return realNowTicks - sCeremonyFinaleViewAt >=
                 ((graveView ? 2500L : 4000L) * 10000L);
         }
 
