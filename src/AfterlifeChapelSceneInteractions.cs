@@ -42,7 +42,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -174,7 +174,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -264,7 +264,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -401,7 +401,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -482,7 +482,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -563,7 +563,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -644,7 +644,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -725,7 +725,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -806,7 +806,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 
@@ -878,7 +878,7 @@ namespace ZenneLor
             {
                 get
                 {
-                    return (InteractionVisualTypes)3;
+                    return InteractionVisualTypes.Trait;
                 }
             }
 

@@ -20,7 +20,7 @@ namespace ZenneLor
 {
     internal static class GraveCareTuning
     {
-        internal const InteractionVisualTypes VisualType = (InteractionVisualTypes)3;
+        internal const InteractionVisualTypes VisualType = InteractionVisualTypes.Trait;
         internal const Slot RakeRouteSlot = (Slot)824351308;
         internal const ProductVersion RakeProductVersion = (ProductVersion)32768;
         internal const EventTypeId RakedLeavesEvent = (EventTypeId)1161;

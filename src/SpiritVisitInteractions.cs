@@ -28,7 +28,7 @@ namespace ZenneLor
 
             public InteractionVisualTypes GetVisualType
             {
-                get { return (InteractionVisualTypes)3; }
+                get { return InteractionVisualTypes.Trait; }
             }
 
             public override string[] GetPath(bool isFemale)
@@ -79,7 +79,7 @@ namespace ZenneLor
 
             public InteractionVisualTypes GetVisualType
             {
-                get { return (InteractionVisualTypes)3; }
+                get { return InteractionVisualTypes.Trait; }
             }
 
             public override string[] GetPath(bool isFemale)
@@ -136,7 +136,7 @@ namespace ZenneLor
 
             public InteractionVisualTypes GetVisualType
             {
-                get { return (InteractionVisualTypes)3; }
+                get { return InteractionVisualTypes.Trait; }
             }
 
             public override bool Test(Sim actor, Lot target, bool isAutonomous, ref GreyedOutTooltipCallback tooltip)
@@ -206,7 +206,7 @@ namespace ZenneLor
 
             public InteractionVisualTypes GetVisualType
             {
-                get { return (InteractionVisualTypes)3; }
+                get { return InteractionVisualTypes.Trait; }
             }
 
             public override string GetInteractionName(Sim actor, Sim target, InteractionObjectPair pair)
