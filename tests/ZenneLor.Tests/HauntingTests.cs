@@ -64,7 +64,7 @@ public class HauntingTests
     [Fact]
     public void NeglectedGraveSpiritHauntsTheFamilyHomeInAutumnStaysThreeDaysAndComesBackNextYear()
     {
-        // As ../shared/runs/second-autumn.in, day by day (autumn is days 8-14, then again from day 36).
+        // Day by day through two autumns (autumn is days 8-14, then again from day 36).
         using Play play = new Play();
         play.Do("Gunther", "Old_Cemetery", "Visit Lot");
         play.Run("cheat Afterlife on");
