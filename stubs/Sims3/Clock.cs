@@ -12,7 +12,7 @@ namespace Sims3.Gameplay.Utilities
 
     public delegate void AlarmTimerCallback();
 
-    public enum AlarmType { DeleteOnReset, AlwaysPersisted, NeverPersisted }
+    public enum AlarmType { DeleteOnReset, NeverPersisted }
 
     public struct AlarmHandle
     {

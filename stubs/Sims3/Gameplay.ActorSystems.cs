@@ -112,7 +112,7 @@ namespace Sims3.Gameplay.ActorSystems
         public override string ToString() { return string.Join(",", mBuffs.Keys.Select(k => Enum.IsDefined(typeof(BuffNames), k) ? ((BuffNames)k).ToString() : "0x" + k.ToString("X16"))); }
     }
 
-    public enum TraitNames : ulong { Unknown = 0, LuckyDog = 1, Unlucky = 0x04C800171BD46B00UL, Loser = 0xB82D0015B9294440UL }
+    public enum TraitNames : ulong { LuckyDog = 1, Unlucky = 0x04C800171BD46B00UL, Loser = 0xB82D0015B9294440UL }
 
     /// <summary>The traits of a sim (the world gives them).</summary>
     public class TraitManager
